@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace telveTia;
+
+public enum TeachingLayout
+{
+    Classic,
+    Sides,
+    Focus,
+    Minimal
+}
