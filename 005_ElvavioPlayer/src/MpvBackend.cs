@@ -43,7 +43,11 @@ internal static class MpvInterop
                 return NativeLibrary.Load(path);
         }
 
-        // If neither candidate exists, the default probing for DllName is used; if that fails too,
+        // The same library on Linux, from the system library path.
+        if (NativeLibrary.TryLoad("libmpv.so.2", out var handle))
+            return handle;
+
+        // If none is found, the default probing for DllName is used; if that fails too,
         // the first call throws DllNotFoundException.
         return IntPtr.Zero;
     }
@@ -657,6 +661,17 @@ public sealed partial class MpvPlayer : IDisposable
                     Marshal.FreeHGlobal(ptrs[i]);
                 }
             }
+        }
+    }
+
+    public unsafe void SetOption(string name, string value)
+    {
+        var nameBytes = MpvInterop.ToUtf8(name);
+        var valueBytes = MpvInterop.ToUtf8(value);
+        fixed (byte* np = nameBytes)
+        fixed (byte* vp = valueBytes)
+        {
+            MpvInterop.mpv_set_option_string(_ctx, np, vp);
         }
     }
 
