@@ -30,11 +30,9 @@ public partial class MainWindow : Window
     private Guid? _cropTargetId;
     private bool _removeBgMode;
     private Guid? _removeBgTargetId;
-    private BoardEngine? _engine;             // 当前画板引擎实例
 
     /// <summary>是否将图片渲染在 Skia 层（true 时保留覆盖层控件用于编辑）。</summary>
     private static bool ImageRenderInSkia = false;
-    private readonly Dictionary<Guid, Border> _imageControls = new();
     private int _cropDragEdge = -1; // 0=左,1=右,2=上,3=下
     private int _cropHoverEdge = -1;
     private float _cropLeft, _cropRight, _cropTop, _cropBottom;

@@ -48,7 +48,6 @@ using SKFontManager = SkiaSharp.SKFontManager;
 using SKPaintSurfaceEventArgs = SkiaSharp.Views.Desktop.SKPaintSurfaceEventArgs;
 using SKStrokeCap = SkiaSharp.SKStrokeCap;
 using SKStrokeJoin = SkiaSharp.SKStrokeJoin;
-using SKTileMode = SkiaSharp.SKTileMode;
 using SKTextAlign = SkiaSharp.SKTextAlign;
 using SKTypeface = SkiaSharp.SKTypeface;
 using SKPathOp = SkiaSharp.SKPathOp;

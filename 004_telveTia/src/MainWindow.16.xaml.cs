@@ -29,21 +29,6 @@ public partial class MainWindow : Window
     private static bool StyleDebug = false;
     private static bool FontDebug = true;
     private static int _styleDebugSeq = 0;
-    // ── 引擎 ──────────────────────────────────────────────────────────────────
-    private Elvavio.Engine.BoardEngine _engine = null!;
-
-    // ── 图片/视频/文本 WPF 控件映射（按 Id 索引）─────────────────────────────
-    private readonly Dictionary<Guid, System.Windows.Controls.Border> _imageControls = [];
-    private readonly Dictionary<Guid, VideoPlayerControl> _videoPlayers = [];
-    private readonly Dictionary<Guid, System.Windows.Controls.Border> _textControls = [];
-    private readonly Dictionary<Guid, ShapeControl> _shapeControls = [];
-    private readonly Dictionary<Guid, ShapeControl> _iconControls = [];
-    private readonly Dictionary<Guid, System.Windows.Controls.Image> _iconImageControls = [];
-    private readonly Dictionary<Guid, TableControl> _tableControls = [];
-    private readonly Dictionary<Guid, VideoButtonControl> _videoButtonControls = [];
-    private readonly Dictionary<Guid, System.Windows.Controls.Border> _hyperlinkBadges = [];
-    private readonly Dictionary<Guid, PdfControl> _pdfControls = [];
-
     // ════════ 样式排查：会话 Runs 转储 ════════
     // 核心不变量：逻辑 Text 与 Runs 必须长度完全一致。
     private void DumpSessionRuns(string stage)

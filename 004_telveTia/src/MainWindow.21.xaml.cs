@@ -1,4 +1,3 @@
-using telveTia.Streaming;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -19,7 +18,6 @@ using Elvavio.Engine;
 using Elvavio.Engine.Commands;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Media;
-using Elvavio.Engine.Tools;
 using Elvavio.Player;
 using Microsoft.Win32;
 using QRCoder;

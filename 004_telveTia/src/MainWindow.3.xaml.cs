@@ -20,7 +20,6 @@ using SkiaSharp.Views.WPF;
 using Elvavio.Engine;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Storage;
 using Elvavio.TextEditor;
 
 namespace telveTia;

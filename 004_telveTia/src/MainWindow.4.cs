@@ -11,7 +11,6 @@ using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Elvavio.Engine.Services;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfAnimation = System.Windows.Media.Animation;
 using Elvavio.Player;

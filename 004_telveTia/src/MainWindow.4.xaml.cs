@@ -14,8 +14,6 @@ using Elvavio.Engine;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.Tools;
-using Elvavio.Engine.History;
 using Drawing = System.Drawing;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
@@ -24,7 +22,6 @@ using System.Linq;
 using Elvavio.TextEditor;
 using Elvavio.Player;
 using Svg.Skia;
-using Elvavio.Engine.IO;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 

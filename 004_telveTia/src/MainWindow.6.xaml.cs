@@ -11,14 +11,11 @@ using Elvavio.Player;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using Elvavio.Engine;
-using Elvavio.Engine.Bezier;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Editing;
 using Elvavio.Engine.Media;
 using Elvavio.Engine.MindMap;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.Shapes;
 using Elvavio.TextEditor;
 using MessageBox = System.Windows.MessageBox;
 

@@ -13,22 +13,11 @@ using Microsoft.Win32;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using Elvavio.Engine;
-using Elvavio.Engine.Attention;
-using Elvavio.Engine.Concept;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.MindMap;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.RoboAPI;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Persistence;
-using Elvavio.Engine.Mermaid;
-using Elvavio.Engine.Report;
-using Elvavio.Engine.Board;
-using Elvavio.Engine.Bookshelf;
-using Elvavio.Engine.Announcement;
-using Elvavio.Engine.Clipboard;
-using Elvavio.Engine.Form;
-using Elvavio.Engine.Storyboard;
 
 namespace telveTia;
 

@@ -6,12 +6,8 @@ using System.Windows.Media;
 using System.Text.Json;
 using FontFamily = System.Windows.Media.FontFamily;
 using Elvavio.Engine;
-using Elvavio.Engine.Animation;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Editing;
-using Elvavio.Engine.History;
-using Elvavio.Engine.Interaction;
 using Elvavio.Engine.Media;
 using Elvavio.Engine.Rendering;
 

@@ -4,11 +4,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Elvavio.Engine.Config;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Elvavio.TextEditor;
-using FontStyle = Elvavio.TextEditor.FontStyle;
 
 namespace telveTia;
 

@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using System.Windows.Media;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Editing;
 using Elvavio.Engine.MindMap;
 using Elvavio.Engine.Media;
 using Microsoft.Win32;

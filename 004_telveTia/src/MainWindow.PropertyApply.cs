@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Editing;
 using Elvavio.Engine.Media;
 using Elvavio.Engine.Rendering;
 using SkiaSharp;

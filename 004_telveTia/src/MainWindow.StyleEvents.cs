@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using Elvavio.Engine;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Drawing;
 using Elvavio.Engine.Media;
 using Microsoft.Win32;
 using SkSize=SkiaSharp.SKSize;

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private BoardEngine _engine = new();
+    private BoardEngine _engine = null!;
     private bool _isSelectMode = true;
     private readonly ObservableCollection<TabItem> _tabs = new();
     private readonly Dictionary<Guid, BoardEngine> _tabEngines = new(); // key=tab.Id, value=engine
@@ -111,9 +111,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<Guid, PdfControl> _pdfControls = new();
     private readonly Dictionary<Guid, Grid> _imageContentGrids = new(); // 图片内容区域（用于题注偏移量计算）
     private readonly Dictionary<Guid, bool> _imageIsGif = new(); // 缓存是否 GIF
-    private int _cropDragEdge = -1; // 当前拖动的边：0=左 1=上 2=右 3=下，-1=无
-    private int _cropHoverEdge = -1; // 鼠标悬停的边
-    private string _cropOrigSource = ""; // 进入裁剪模式前的源图路径
     private float _bgTolerance = 30f; // 透明化容差（0–255）
     private readonly List<PointF2> _bezierPoints = new(); // 贝塞尔路径锚点（预览显示）
     private readonly List<PointF2> _bezierTangents = new(); // 每个锚点的切线方向向量（预览显示用）

@@ -11,7 +11,6 @@ using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Application = System.Windows.Application;
 using AppConfig = Elvavio.Engine.Persistence.AppConfig;
-using AppDialog = Elvavio.Engine.Persistence.AppDialog;
 using MessageBox = System.Windows.MessageBox;
 
 namespace telveTia;
