@@ -572,7 +572,7 @@ namespace telveTia
 
         #region 多媒体插入窗口
 
-        private void ShowToolPopup(FrameworkElement content, UIElement placementTarget, PlacementMode placement)
+        private void ShowToolPopup(FrameworkElement content, UIElement placementTarget, PlacementMode placement = PlacementMode.Center)
         {
             CloseToolPopup();
             var popup = new Popup

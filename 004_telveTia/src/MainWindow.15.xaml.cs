@@ -351,9 +351,9 @@ namespace telveTia
             // The "present" tag opens a 720-wide windowed presentation. "live-fullscreen" forces
             // full screen with no fill. Any other tag does nothing.
             if (tag == "present")
-                StartTeaching(fullscreen: false, presentWidth: 720);
+                StartTeaching(liveMode: false, liveWidth: 720);
             else if (tag == "live-fullscreen")
-                StartTeaching(fullscreen: true, presentWidth: 0, liveFill: false, liveForceFullscreen: true);
+                StartTeaching(liveMode: true, liveWidth: 0, liveFillScreen: false, liveFullscreen: true);
         }
 
         private void LiveBtn_Click(object sender, RoutedEventArgs e)
@@ -374,18 +374,18 @@ namespace telveTia
         {
             if (sender is MenuItem mi && mi.Tag is string tag && tag == "fill")
             {
-                StartTeaching(fullscreen: true, presentWidth: 0, liveFill: true);
+                StartTeaching(liveMode: true, liveWidth: 0, liveFillScreen: true);
                 return;
             }
             if (sender is MenuItem mif && mif.Tag is string tagF && tagF == "fullscreen")
             {
-                StartTeaching(fullscreen: true, presentWidth: 0, liveFill: false, liveForceFullscreen: true);
+                StartTeaching(liveMode: true, liveWidth: 0, liveFillScreen: false, liveFullscreen: true);
                 return;
             }
             double width = 720.0;
             if (sender is MenuItem menuItem && menuItem.Tag is string tagValue && double.TryParse(tagValue, out var val) && val > 0)
                 width = val;
-            StartTeaching(fullscreen: true, presentWidth: width);
+            StartTeaching(liveMode: true, liveWidth: width);
         }
 
         private void TeachingSettingsBtn_Click(object sender, RoutedEventArgs e)
@@ -761,7 +761,7 @@ namespace telveTia
             if (sid && ss && sc) return; // 非悬空；单次确认不报（高频防刷）
             if (!sid && !ss && !sc) return; // 一致为空
             // 悬空：会话引用残留却没有存活的引导窗口——这就是“完全不响应、标题灰”的键盘/滚轮死锁源头
-            DcLog("编辑会话悬空", $@"where={where} editingTextId={sid} editSession={ss} editController={sc} target={(target is Elvavio.Engine.Document.TextElement t ? "«" + t.Content + "»" : target?.GetType().Name)} focused={focName}");
+            DcLog("编辑会话悬空", $@"where={where} editingTextId={sid} editSession={ss} editController={sc} target={(target is Elvavio.Engine.Document.TextElement t ? "«" + t.Text + "»" : target?.GetType().Name)} focused={focName}");
         }
 
         #endregion

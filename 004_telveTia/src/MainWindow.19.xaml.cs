@@ -193,7 +193,7 @@ public partial class MainWindow : WpfWindow
             ? false
             : _editingTextId == textItem.Id)
         {
-            EndTextEditV2(confirm: true);
+            EndTextEditV2(commit: true);
             SelectionOverlay?.InvalidateVisual();
             return;
         }

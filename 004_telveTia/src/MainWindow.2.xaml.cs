@@ -391,7 +391,7 @@ public partial class MainWindow : Window
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     ImageSource thumb;
-                    using (var bmp = engine.RenderPageToBitmap(p, thumbW, thumbH, alpha: false))
+                    using (var bmp = engine.RenderPageToBitmap(p, thumbW, thumbH, highFidelity: false))
                     {
                         if (bmp is null)
                         {
@@ -484,7 +484,7 @@ public partial class MainWindow : Window
 
         // Returns null when the engine cannot render right now. The caller then keeps an empty
         // thumbnail.
-        var bmp = _engine.RenderPageToBitmap(page, thumbW, thumbH, alpha: false);
+        var bmp = _engine.RenderPageToBitmap(page, thumbW, thumbH, highFidelity: false);
         if (bmp is null) return null;
 
         using (bmp)

@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         {
             // Releasing capture stops the canvas from receiving further drag moves after the
             // handle drag ends.
-            EndHandleDragUi(revertPosition: false);
+            EndHandleDragUi(commit: false);
             ReleaseCanvasCapture();
             SyncMediaControls();
             UpdateStatus();
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         }
         if (e.Key == Key.Escape && _cropMode)
         {
-            ExitCropMode(applied: true);
+            ExitCropMode(restoreLayout: true);
             StatusText.Text = "已取消裁剪";
             e.Handled = true;
             return;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             _isMoving = false;
             _mediaDragging = false;
             _mediaDragElement = null;
-            _engine.EndMove(revertToStart: false);
+            _engine.EndMove(commit: false);
             RebuildMediaControls();
             SyncMediaControls();
             InvalidateCanvas();
@@ -284,27 +284,27 @@ public partial class MainWindow : Window
         }
         else if (e.Key == Key.F5)
         {
-            StartTeaching(false, 720, full: false);
+            StartTeaching(false, 720, liveFullscreen: false);
             e.Handled = true;
         }
         else if (e.Key == Key.F7)
         {
-            StartTeaching(true, 576, full: false);
+            StartTeaching(true, 576, liveFullscreen: false);
             e.Handled = true;
         }
         else if (e.Key == Key.F8)
         {
-            StartTeaching(true, 720, full: false);
+            StartTeaching(true, 720, liveFullscreen: false);
             e.Handled = true;
         }
         else if (e.Key == Key.F9)
         {
-            StartTeaching(true, 1080, full: false);
+            StartTeaching(true, 1080, liveFullscreen: false);
             e.Handled = true;
         }
         else if (e.Key == Key.F11)
         {
-            StartTeaching(true, 0, full: true);
+            StartTeaching(true, 0, liveFullscreen: true);
             e.Handled = true;
         }
         else if (e.Key == Key.P && Keyboard.Modifiers == ModifierKeys.Control)
@@ -706,7 +706,7 @@ public partial class MainWindow : Window
                 // cleared inside the queued callback.
                 _gpuFallbackScheduled = true;
                 // 注意：这里 BeginInvoke 而非 Invoke —— 绝不能在 PaintSurface 回调同步栈里切换控件可见性
-                Dispatcher.BeginInvoke(new Action(() => { _gpuFallbackScheduled = false; if (!UseCpuCanvas) SwitchToCpuCanvas(persist: false); }), DispatcherPriority.Background);
+                Dispatcher.BeginInvoke(new Action(() => { _gpuFallbackScheduled = false; if (!UseCpuCanvas) SwitchToCpuCanvas(manual: false); }), DispatcherPriority.Background);
             }
         }
     }

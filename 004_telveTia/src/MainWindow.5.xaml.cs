@@ -40,7 +40,7 @@ namespace telveTia
             if (DoubleClickDebug)
             {
                 var __dcPos = e.GetPosition(CanvasElement);
-                var __dcHit = _engine.HitTestElementAtScreen(new SKPoint((float)__dcPos.X, (float)__dcPos.Y), singleClickOnly: false);
+                var __dcHit = _engine.HitTestElementAtScreen(new SKPoint((float)__dcPos.X, (float)__dcPos.Y), allowEnterGroup: false);
                 if (e.ClickCount == 2) DcBeginDoubleClick("CanvasElement_MouseDown");
                 DcLog("[1-入口画布]",$"ClickCount={e.ClickCount} 点=({__dcPos.X:F1},{__dcPos.Y:F1}) " + $"命中={__dcHit?.GetType().Name ?? "null"}({__dcHit?.Id.ToString().Substring(0, 8) ?? "-"}) " + $"scale={_engine.Viewport.Scale:F4}");
             }
@@ -53,11 +53,11 @@ namespace telveTia
             if (TextEditDebug)
             {
                 var __tePos = e.GetPosition(CanvasElement);
-                var __teHit = _engine.HitTestElementAtScreen(new SKPoint((float)__tePos.X, (float)__tePos.Y), singleClickOnly: false) as TextElement;
+                var __teHit = _engine.HitTestElementAtScreen(new SKPoint((float)__tePos.X, (float)__tePos.Y), allowEnterGroup: false) as TextElement;
                 if (__teHit != null)
                 {
                     bool __hasCtrl = _textControls.TryGetValue(__teHit.Id, out var __ctrl);
-                    TELog($"OverlayDown 画布点=({__tePos.X:0.#},{__tePos.Y:0.#}) " + $"命中文本={Short(__teHit.Id)} " + $"有控件={__hasCtrl} " + $"控件尺寸={(__hasCtrl ? $"{__ctrl.ActualWidth:0.#}x{__ctrl.ActualHeight:0.#}" : "-")} " + $"逻辑框=({__teHit.LayoutBounds.Left:0.#},{__teHit.LayoutBounds.Top:0.#} " + $"{__teHit.LayoutBounds.Width:0.#}x{__teHit.LayoutBounds.Height:0.#}) " + $"scale={_engine.Viewport.Scale:0.0000} ClickCount={e.ClickCount}", console: true);
+                    TELog($"OverlayDown 画布点=({__tePos.X:0.#},{__tePos.Y:0.#}) " + $"命中文本={Short(__teHit.Id)} " + $"有控件={__hasCtrl} " + $"控件尺寸={(__hasCtrl ? $"{__ctrl.ActualWidth:0.#}x{__ctrl.ActualHeight:0.#}" : "-")} " + $"逻辑框=({__teHit.LayoutBounds.Left:0.#},{__teHit.LayoutBounds.Top:0.#} " + $"{__teHit.LayoutBounds.Width:0.#}x{__teHit.LayoutBounds.Height:0.#}) " + $"scale={_engine.Viewport.Scale:0.0000} ClickCount={e.ClickCount}", force: true);
                 }
             }
             // 关系线挂起状态下左键 → 在点击处落下关系线
@@ -288,7 +288,7 @@ namespace telveTia
             // ✅ 格式刷激活时：拦截点击，将命中文本作为应用目标
             if (_formatBrushSample != null)
             {
-                var fbTarget = _engine.HitTestElementAtScreen(skPoint, singleClickOnly: false);
+                var fbTarget = _engine.HitTestElementAtScreen(skPoint, allowEnterGroup: false);
                 // The format brush only captures clicks on a valid target that is also a
                 // TextElement. Any other hit cancels the brush.
                 bool fbCanTarget = CanApplyFormatBrushTo(fbTarget);
@@ -312,7 +312,7 @@ namespace telveTia
                         // follows then applies the sample to it.
                         _formatBrushPendingTarget = txt.Id;
                         FbLog($"CanvasMouseDown.进入编辑态 目标Id={txt.Id.ToString().Substring(0, 8)} pending已设置");
-                        BeginTextEdit(txt, clearOnFirstInput: false, clickScreen: pos, cursorToEnd: false);
+                        BeginTextEdit(txt, selectAll: false, caretAtMouse: pos, selectWordAtCaret: false);
 
                         // 进入编辑状态后由用户拖拽确认范围
                         StatusText.Text = "格式刷：拖拽框选要应用格式的文字，松开后应用";
@@ -370,7 +370,7 @@ namespace telveTia
                         if (_editingTextId.HasValue) EndActiveTextEdit();
                         if (_editingShapeTextId.HasValue) EndShapeTextEdit(commit: true);
                         _engine.SelectElement(dblText);
-                        BeginTextEdit(dblText, clearOnFirstInput: false, clickScreen: e.GetPosition(MediaOverlay), cursorToEnd: true);
+                        BeginTextEdit(dblText, selectAll: false, caretAtMouse: e.GetPosition(MediaOverlay), selectWordAtCaret: true);
                         e.Handled = true;
                         return;
                     }
@@ -692,12 +692,12 @@ namespace telveTia
             _clickAdditive = additive;
             // The previous selected state is read before SelectElementAtScreen changes the
             // selection, so MouseUp can compare against it.
-            _clickWasSelected = _engine.HitTestElementAtScreen(skPoint, singleClickOnly: true)?.IsSelected ?? false;
+            _clickWasSelected = _engine.HitTestElementAtScreen(skPoint, allowEnterGroup: true)?.IsSelected ?? false;
             _clickMoved = false;
 
-            // trackClick records the click for the engine, and enterNested lets the hit reach
-            // nested elements.
-            bool hit = _engine.SelectElementAtScreen(skPoint, additive, enterNested: true, trackClick: true);
+            // deferDeselect leaves an additive click on a selected element to mouse-up, and
+            // allowEnterGroup lets the hit reach nested elements.
+            bool hit = _engine.SelectElementAtScreen(skPoint, additive, allowEnterGroup: true, deferDeselect: true);
             SelLog($"[选中] 点击处=({skPoint.X:0.#},{skPoint.Y:0.#}) 累加={additive} " + $"命中={hit} 命中类型={_engine.SelectedElement?.GetType().Name ?? "null"} " + $"命中Kind={(_engine.SelectedElement is ShapeElement sk3 ? sk3.Kind.ToString() : "—")}\n" + $"    {SelSnapshot()}");
 
             // The shape text edit is committed when the click selected anything other than the

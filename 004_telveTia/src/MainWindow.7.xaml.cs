@@ -121,7 +121,7 @@ public partial class MainWindow
 
         // 句柄拖拽中捕获被盗（按住左键返回后 WPF 丢了捕获，但状态未结束）：
         // 取消 UI 层语义，不标脏：避免滞留未释放的状态致白板卡死
-        EndHandleDragUi(committed: false);
+        EndHandleDragUi(commit: false);
         // 仅解除捕获，不改动选择，避免"点击空白处"取消本应保留的选择
         if (_isRubberBanding) { _isRubberBanding = false; }
         _placingTextDrag = false;
@@ -249,7 +249,7 @@ public partial class MainWindow
         if (_isDraggingHandle)
         {
             // 提交该次句柄拖拽
-            EndHandleDragUi(committed: true);
+            EndHandleDragUi(commit: true);
 
             ReleaseCanvasCapture();
 
@@ -296,7 +296,7 @@ public partial class MainWindow
                 _engine.EndMove(false);
                 var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
                 var skPos = new SKPoint((float)upPoint.X, (float)upPoint.Y);
-                _engine.SelectElementAtScreen(skPos, shift, enterGroupExpand: true);
+                _engine.SelectElementAtScreen(skPos, shift, allowEnterGroup: true);
                 SyncMediaControls();
                 UpdateStatus();
                 InvalidateCanvas();

@@ -148,7 +148,7 @@ public partial class MainWindow
         if (_editingShapeTextId.HasValue &&
             !_engine.SelectedClosedShapeItems.ToList().Any(s => s.Id == _editingShapeTextId.Value))
         {
-            EndShapeTextEdit(keepEditing: true);
+            EndShapeTextEdit(commit: true);
         }
     }
 
@@ -313,7 +313,7 @@ public partial class MainWindow
             // index is 1 instead of 2.
             case IconElement icon:
                 ClosedShapePanel.Visibility = Visibility.Visible;
-                ShowShapeTextTab(bShow: false);
+                ShowShapeTextTab(visible: false);
                 RefreshIconShapePanel(icon);
                 SwitchShapeTab(ResolveTab(PanelKind.Shape, _shapeTab, layoutIndex: 1));
                 break;
@@ -526,7 +526,7 @@ public partial class MainWindow
             SetAlignButtonActive(VAlignBottomBtn, text.VerticalAlign == VerticalAlignKind.Bottom);
 
             // 字符间距与段落间距
-            InitCharSpacingCombo(TextCharSpacingCombo, clearDropDowns: false);
+            InitCharSpacingCombo(TextCharSpacingCombo, isShape: false);
             SyncCharSpacingCombo(TextCharSpacingCombo, text.CharacterSpacing);
             TextParaBeforeSlider.Value = text.ParagraphSpacingBefore;
             TextParaAfterSlider.Value = text.ParagraphSpacingAfter;

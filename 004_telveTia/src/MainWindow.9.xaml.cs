@@ -237,7 +237,7 @@ public partial class MainWindow : Window
             {
                 swatchStroke = Color.FromArgb(0x00, swatchStroke.R, swatchStroke.G, swatchStroke.B);
             }
-            var thumbnail = ShapeThumbnailFactory.Create(shape, swatchFill, swatchStroke, strokeWidth: 5d, forceOutlineOnly: outlineOnly);
+            var thumbnail = ShapeThumbnailFactory.Create(shape, swatchFill, swatchStroke, borderThickness: 5d, outlineOnly: outlineOnly);
 
             var btn = new Button
             {

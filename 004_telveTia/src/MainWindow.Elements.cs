@@ -205,7 +205,7 @@ public partial class MainWindow
             // null, so nothing is selected or redrawn afterwards.
             created = tag switch
             {
-                0 => mindMap.InsertSibling(node, "新节点", below: true),
+                0 => mindMap.InsertSibling(node, "新节点", after: true),
                 1 => mindMap.AddChildTo(node, "新节点"),
                 2 => mindMap.InsertParent(node, "新节点"),
                 _ => null,

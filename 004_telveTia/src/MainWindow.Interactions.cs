@@ -23,12 +23,12 @@ public partial class MainWindow
         if (GraphBtnIcon is null || LineBtnIcon is null) return;
 
         var settings = AppConfig.Settings;
-        var lineKind = DrawStylePanel.NormalizeKind(settings.DrawLineKind, isLine: true);
+        var lineKind = DrawStylePanel.NormalizeKind(settings.DrawLineKind, forLine: true);
         var lineColor = ColorRgba.FromHex(settings.DrawLineColor, ColorRgba.Black);
         var lineWidth = settings.DrawLineWidth;
         var lineDash = DrawStylePanel.NormalizeDashKind(settings.DrawLineStyle, StrokeStyleKind.Solid);
 
-        var shapeKind = DrawStylePanel.NormalizeKind(settings.DrawShapeKind, isLine: false);
+        var shapeKind = DrawStylePanel.NormalizeKind(settings.DrawShapeKind, forLine: false);
         var shapeStroke = ColorRgba.FromHex(settings.DrawShapeStrokeColor, ColorRgba.Black);
         var hasFill = settings.DrawShapeHasFill;
         var shapeFill = ColorRgba.FromHex(settings.DrawShapeFillColor, ColorRgba.Black);

@@ -31,7 +31,7 @@ namespace telveTia
     {
         #region 图片介质控件
 
-        private void ApplyMediaBounds(FrameworkElement control, Bounds bounds, float rotationRadians)
+        private void ApplyMediaBounds(FrameworkElement control, Bounds bounds, float rotationRadians = 0f)
         {
             // When the viewport scale is unusable the control keeps its last geometry instead of
             // being sized from a broken transform.

@@ -203,7 +203,7 @@ public partial class MainWindow
         }
 
         var pseudoText = BuildPseudoTextElementFromShape(shape);
-        BeginTextEditV2(pseudoText, initialSelectAll: true);
+        BeginTextEditV2(pseudoText, selectAll: true, caretAtMouse: null, selectWordAtCaret: false);
         StatusText.Text = "形状文字编辑：输入后点击空白处或 Ctrl+Enter 完成";
     }
 

@@ -29,8 +29,8 @@ public partial class MainWindow
 {
     private void BuildWordArtButtons()
     {
-        BuildWordArtButtonsInto(ShapeWordArtPanel, isShape: true);
-        BuildWordArtButtonsInto(TextWordArtPanel, isShape: false);
+        BuildWordArtButtonsInto(ShapeWordArtPanel, isShapeText: true);
+        BuildWordArtButtonsInto(TextWordArtPanel, isShapeText: false);
     }
 
     private void BuildFontSizeCombos()

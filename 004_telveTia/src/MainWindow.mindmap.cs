@@ -350,7 +350,7 @@ public partial class MainWindow
                         {
                             MindMapNode? newParent = null;
                             ExecuteMindMapStructureChange(mindMap,
-                                () => { newParent = mindMap.InsertParent(selectedNode); });
+                                () => { newParent = mindMap.InsertParent(selectedNode, "新节点"); });
                             if (newParent != null)
                             {
                                 mindMap.SelectedNodeId = newParent.Id;
