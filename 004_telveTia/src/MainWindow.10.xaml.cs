@@ -524,7 +524,7 @@ namespace telveTia
                     // itself.
                     if (element is GroupElement g && g.Children.Count > 0 && expandBtn.IsAncestorOf((DependencyObject)e.OriginalSource))
                     {
-                        _engine?.TrySelectElement(willExpand ? g.Children[0] : g);
+                        _engine?.SelectElement(willExpand ? g.Children[0] : g);
                         SelectionOverlay?.InvalidateVisual();
                         UpdateLayerSelectionVisual();
                     }
@@ -561,23 +561,25 @@ namespace telveTia
                 // A double click only focuses the element and does not arm a drag.
                 if (e.ClickCount == 2)
                 {
-                    TryFocusLayerElement(element);
+                    SelectLayerElement(element, additive: false);
                     e.Handled = true;
                     return;
                 }
                 // A single click records the drag source but does not mark a drag as started.
                 // Capturing the mouse routes the following moves and the release to this row even
-                // outside it.
+                // outside it. Ctrl or Shift adds to the selection, as on the canvas.
                 _layerDragSource = element;
                 _layerDragging = false;
-                TryFocusLayerElement(element);
+                _layerDragStartPoint = e.GetPosition(null);
+                _layerGhostGrabOffset = e.GetPosition(outer);
+                SelectLayerElement(element, (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0);
                 outer.CaptureMouse();
                 e.Handled = true;
             };
             outer.MouseLeftButtonUp += (_, e) =>
             {
-                // Clearing _layerDragging before the ghost and EndLayerDrag cleanup means a
-                // LostMouseCapture raised during that cleanup finds no drag and does nothing more.
+                // FinishLayerDrag clears _layerDragging before its commit, so a LostMouseCapture
+                // raised during that cleanup finds no drag and does nothing more.
                 if (_layerDragging)
                 {
                     // 保证 HoverRow 指向最终落点行，再执行提交
@@ -585,16 +587,12 @@ namespace telveTia
                     // Hit-test again at release so the commit uses the row under the final pointer
                     // position, not the last MouseMove.
                     _layerHoverRow = rowUnderCursor;
-                    // The commit runs while the drag source and hover row are still set. They are
-                    // cleared only afterwards.
-                    CommitLayerDrag();
-                    _layerDragging = false;
-                    DestroyLayerGhost();
-                    _layerDragSource = null;
-                    EndLayerDrag();
+                    FinishLayerDrag(true);
+                    outer.ReleaseMouseCapture();
                     e.Handled = true;
                     return;
                 }
+                _layerDragSource = null;
                 outer.ReleaseMouseCapture();
                 e.Handled = true;
             };
@@ -603,25 +601,22 @@ namespace telveTia
                 // Losing capture mid-drag ends the drag without committing, so the order is left
                 // unchanged. After a normal release, _layerDragging is already false here.
                 if (_layerDragging)
-                {
-                    _layerDragging = false;
-                    DestroyLayerGhost();
+                    FinishLayerDrag(false);
+                else
                     _layerDragSource = null;
-                    EndLayerDrag();
-                }
             };
             outer.MouseRightButtonUp += (_, e) =>
             {
                 var menu = new ContextMenu();
                 var ungroup = new MenuItem { Header = "解散组" };
-                ungroup.Click += (_, _) => { if (element is GroupElement g) { _engine?.UngroupElement(g); RebuildMediaControls(); SyncMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); } };
+                ungroup.Click += (_, _) => { if (element is GroupElement g) { _engine.SelectElement(g); _engine.UngroupSelected(); RebuildMediaControls(); SyncMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); } };
                 // Only a group with at least one child can be dissolved from the menu.
                 ungroup.IsEnabled = element is GroupElement gr && gr.Children.Count > 0;
                 menu.Items.Add(ungroup);
                 menu.Items.Add(new Separator());
                 var del = new MenuItem { Header = "删除" };
                 // Deletes this row's element only, regardless of the current selection.
-                del.Click += (_, _) => { _engine?.DeleteElements(new[] { element }); RebuildMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); };
+                del.Click += (_, _) => { _engine.SelectElement(element); _engine.DeleteSelectedElements(); RebuildMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); };
                 menu.Items.Add(del);
                 menu.PlacementTarget = outer;
                 menu.IsOpen = true;
@@ -630,7 +625,17 @@ namespace telveTia
             outer.MouseMove += (_, e) =>
             {
                 if (_layerDragging)
+                {
                     UpdateLayerDrag(e);
+                    return;
+                }
+                // The drag starts once the pointer passes the system drag distance on either axis.
+                if (e.LeftButton != MouseButtonState.Pressed || _layerDragSource == null) return;
+                var p = e.GetPosition(null);
+                if (Math.Abs(p.Y - _layerDragStartPoint.Y) < SystemParameters.MinimumVerticalDragDistance
+                    && Math.Abs(p.X - _layerDragStartPoint.X) < SystemParameters.MinimumHorizontalDragDistance) return;
+                BeginLayerDrag(outer);
+                UpdateLayerDrag(e);
             };
             return outer;
         }

@@ -394,6 +394,10 @@ namespace telveTia
                     Mouse.OverrideCursor = null;
                 }
             }
+
+            public MainWindow alw;
+            public Border control;
+            public TextElement element;
         }
 
         private sealed class dr

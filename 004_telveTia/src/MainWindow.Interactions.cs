@@ -299,7 +299,7 @@ public partial class MainWindow
             icon.FillColor,
             newImageData,
             icon.AspectRatio > 0 ? icon.AspectRatio : 1f,
-            info.ViewBoxSize > 0 ? info.ViewBoxSize : LayerTabIndex);
+            info.ViewBoxSize > 0 ? info.ViewBoxSize : IconInfo.DefaultViewBoxSize);
 
         var oldBounds = icon.LayoutBounds;
         // Running through History makes the icon swap undoable, and the old bounds are passed so

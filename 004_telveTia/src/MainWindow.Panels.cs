@@ -195,7 +195,7 @@ public partial class MainWindow
             LineEndArrowCheckBox.IsChecked = line.EndArrow;
             LineStyleCombo.SelectedIndex = (int)line.BorderStyle;
             LineColorOpacitySlider.Value = line.Color.A;
-            LineColorOpacityValue.Text = $"{line.Color.A * MaxCharSpacing:0}%";
+            LineColorOpacityValue.Text = $"{line.Color.A * PercentScale:0}%";
             LineStrokeWidthSlider2.Value = line.BorderStrokeWidth;
             LineStrokeWidthValue2.Text = $"{line.BorderStrokeWidth:0.0} 磅";
             LineStrokePositionCombo.SelectedIndex = (int)line.BorderStrokePosition;
@@ -277,7 +277,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        LineColorOpacityValue.Text = $"{v * MaxCharSpacing:0}%";
+        LineColorOpacityValue.Text = $"{v * PercentScale:0}%";
         // 线条颜色 = BoardElement.Color
         foreach (var shape in _engine.SelectedLineItems)
         {

@@ -79,9 +79,9 @@ public partial class MainWindow
             TextShadowOpacitySlider.Value = lbEff.ShadowOpacity;
             SetReflectionButtonVisual(TextReflectionBtn, lbEff.HasReflection, lbEff.ReflectionPreset);
             TextReflectionOpacitySlider.Value = lbEff.ReflectionOpacity;
-            // The percentage label is the reflection opacity multiplied by MaxCharSpacing and
+            // The percentage label is the reflection opacity multiplied by PercentScale and
             // rounded to a whole number.
-            TextReflectionOpacityValue.Text = $"{lbEff.ReflectionOpacity * MaxCharSpacing:0}%";
+            TextReflectionOpacityValue.Text = $"{lbEff.ReflectionOpacity * PercentScale:0}%";
             TextReflectionDistanceSlider.Value = lbEff.ReflectionDistance;
             TextReflectionDistanceValue.Text = $"{lbEff.ReflectionDistance:0}磅";
             // A shape with null Effects shows fully opaque (1.0) here. The closed-shape and icon
@@ -113,10 +113,10 @@ public partial class MainWindow
 
             ShapeFillOpacitySlider.Value = shape.FillColor.A;
             // The same percentage scaling as the text reflection label: alpha multiplied by
-            // MaxCharSpacing and rounded.
-            ShapeFillOpacityValue.Text = $"{shape.FillColor.A * MaxCharSpacing:0}%";
+            // PercentScale and rounded.
+            ShapeFillOpacityValue.Text = $"{shape.FillColor.A * PercentScale:0}%";
             ShapeBorderOpacitySlider.Value = shape.Color.A;
-            ShapeBorderOpacityValue.Text = $"{shape.Color.A * MaxCharSpacing:0}%";
+            ShapeBorderOpacityValue.Text = $"{shape.Color.A * PercentScale:0}%";
             // The border style and stroke position combos are indexed by enum value, so their item
             // order has to match the enums.
             ShapeBorderStyleCombo.SelectedIndex = (int)shape.BorderStyle;
@@ -181,7 +181,7 @@ public partial class MainWindow
             ShapeShadowColorBtn.Background = ToOpaqueBrush(shpEff.ShadowColor);
             SetReflectionButtonVisual(ShapeReflectionBtn, shpEff.HasReflection, shpEff.ReflectionPreset);
             ShapeReflectionOpacitySlider.Value = shpEff.ReflectionOpacity;
-            ShapeReflectionOpacityValue.Text = $"{shpEff.ReflectionOpacity * MaxCharSpacing:0}%";
+            ShapeReflectionOpacityValue.Text = $"{shpEff.ReflectionOpacity * PercentScale:0}%";
             ShapeReflectionDistanceSlider.Value = shpEff.ReflectionDistance;
             ShapeReflectionDistanceValue.Text = $"{shpEff.ReflectionDistance:0}磅";
             ShapeOpacitySlider.Value = shpEff.Opacity;
@@ -214,9 +214,9 @@ public partial class MainWindow
             IconChangePanel.Visibility = Visibility.Visible;
             ShapeStrokeWidthSlider.Value = icon.StrokeWidth;
             ShapeFillOpacitySlider.Value = icon.FillColor.A;
-            ShapeFillOpacityValue.Text = $"{icon.FillColor.A * MaxCharSpacing:0}%";
+            ShapeFillOpacityValue.Text = $"{icon.FillColor.A * PercentScale:0}%";
             ShapeBorderOpacitySlider.Value = icon.Color.A;
-            ShapeBorderOpacityValue.Text = $"{icon.Color.A * MaxCharSpacing:0}%";
+            ShapeBorderOpacityValue.Text = $"{icon.Color.A * PercentScale:0}%";
             // The border style and stroke rows are collapsed, and ShowShapeTextTab(false) is
             // called, before SetIconStyleOnlyControls(true). That method collapses the same rows
             // again, so the result does not depend on this order.
@@ -237,7 +237,7 @@ public partial class MainWindow
             ShapeShadowColorBtn.Background = ToOpaqueBrush(iconEff.ShadowColor);
             SetReflectionButtonVisual(ShapeReflectionBtn, iconEff.HasReflection, iconEff.ReflectionPreset);
             ShapeReflectionOpacitySlider.Value = iconEff.ReflectionOpacity;
-            ShapeReflectionOpacityValue.Text = $"{iconEff.ReflectionOpacity * MaxCharSpacing:0}%";
+            ShapeReflectionOpacityValue.Text = $"{iconEff.ReflectionOpacity * PercentScale:0}%";
             ShapeReflectionDistanceSlider.Value = iconEff.ReflectionDistance;
             ShapeReflectionDistanceValue.Text = $"{iconEff.ReflectionDistance:0}磅";
             ShapeOpacitySlider.Value = iconEff.Opacity;

@@ -466,7 +466,7 @@ public partial class MainWindow
 
     /// <summary>
     /// 字形行高（DIP，缓存）。key=(family,size,bold,italic)。
-    /// 以 FormattedText 测得的 Baseline 为基准，加上 LayerDropEdgeWeight 比例的留白；
+    /// 以 FormattedText 测得的 Baseline 为基准，加上 GlyphLineRoomFactor 比例的留白；
     /// 测量失败时回落 fontSize*1.05。
     /// </summary>
     private static double GlyphLineHeightDips(string? fontFamily, double fontSize, bool bold, bool italic)
@@ -489,9 +489,9 @@ public partial class MainWindow
                 System.Windows.FlowDirection.LeftToRight, typeface, fontSize,
                 System.Windows.Media.Brushes.Black,
                 VisualTreeHelper.GetDpi(System.Windows.Application.Current?.MainWindow ?? (Visual)new System.Windows.Media.DrawingVisual()).PixelsPerDip);
-            // Baseline 无效时按 fontSize*0.8 估算，再加 LayerDropEdgeWeight 比例的留白。
+            // Baseline 无效时按 fontSize*0.8 估算，再加 GlyphLineRoomFactor 比例的留白。
             var baseline = ft.Baseline > 0 ? ft.Baseline : fontSize * 0.8d;
-            var roomy = baseline * LayerDropEdgeWeight;
+            var roomy = baseline * GlyphLineRoomFactor;
             h = baseline + roomy;
         }
         catch

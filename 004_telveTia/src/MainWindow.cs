@@ -80,7 +80,7 @@ public partial class MainWindow : Window
 
     private bool _recentSortAscending = true;
     private readonly List<RecentFileItem> _recentFiles = new();
-    private readonly Dictionary<string, (long size, DateTime modified, float wMm, float hMm, int sortPage, int pageNum)> _docMetaCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (long size, DateTime modified, float W, float H, int Pages, int Elements)> _docMetaCache = new(StringComparer.OrdinalIgnoreCase);
     private int _pendingRightMenuEdgeSegment = -1;
     private readonly List<BoardElement> _lastStyleSelection = new(); // 最近选中（含多选），供滑块拖动改样式
     private double _lastPreviewFontSize = double.NaN;

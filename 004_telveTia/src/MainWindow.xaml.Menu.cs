@@ -146,7 +146,7 @@ namespace telveTia
         // 主页 "新建..." 按钮：新建空白标签并进入编辑器。
         private void HomeNewFileBtn_Click(object sender, RoutedEventArgs e)
         {
-            CreateNewTab();
+            if (!CreateNewTab()) return;
             ShowEditView();
         }
 

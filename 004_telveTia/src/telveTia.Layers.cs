@@ -17,6 +17,30 @@ namespace telveTia;
 
 public partial class MainWindow
 {
+    // ── 图层面板：拖拽与页签状态 ──
+    private const int LayerTabIndex = 3;                 // 图层页签（各面板的 0/1/2 为其它页签）
+    private const double LayerDropEdgeWeight = 0.3;      // 行上/下边缘带比例，中间带沿用上次结果
+    private static readonly Color LayerDropIndicatorColor = Color.FromRgb(0x3B, 0x82, 0xF6);
+    private static readonly Color LayerRowIdleBorder = Color.FromRgb(0xE5, 0xE7, 0xEB);
+    private static bool LayerDragDebug = false;
+    private bool _layerDragging;
+    private BoardElement? _layerDragSource;
+    private Point _layerDragStartPoint;
+    private Point _layerGhostGrabOffset;
+    private Border? _layerGhost;
+    private Border? _layerHoverRow;
+    private Border? _layerPlaceholderRow;
+    private Border? _layerDropIndicatorRow;
+    private bool _layerDropIndicatorBelow;
+    private Border? _layerDropSideRow;
+    private bool _layerDropSideBelow;
+    private bool _layerTabActive;
+    private Guid _layerThumbPageId;
+    // 各面板最近选中的页签
+    private int _imageTab, _textTab, _shapeTab, _lineTab, _videoTab, _tableTab, _pageTab, _mindMapTab;
+    private Guid? _tabContextElementId;
+    private PanelKind _tabContextKind;
+
     private void FinishLayerDrag(bool commit)
     {
         // Capture the drag state before it is reset below, because the commit step still needs the
