@@ -655,24 +655,24 @@ public sealed partial class BoardEngine
             case SelectionHandle.LineEnd:
                 MoveLineEndpoint(currentWorld, 1);
                 break;
-            // Checked from the highest base down, so BezierTangentOutBase must sit above
-            // BezierTangentInBase, and that above LineVertexBase, in the enum. Each range then
+            // Checked from the highest base down, so BezierOutTangent must sit above
+            // BezierInTangent, and that above BezierVertex, in the enum. Each range then
             // runs up to the next base. The index is the handle value minus its base; for example,
             // base plus 3 means vertex 3.
             default:
-                if (_activeHandle >= SelectionHandle.BezierTangentOutBase)
+                if (_activeHandle >= SelectionHandle.BezierOutTangent)
                 {
-                    var idx = (int)_activeHandle - (int)SelectionHandle.BezierTangentOutBase;
+                    var idx = (int)_activeHandle - (int)SelectionHandle.BezierOutTangent;
                     MoveBezierTangent(currentWorld, idx, true);
                 }
-                else if (_activeHandle >= SelectionHandle.BezierTangentInBase)
+                else if (_activeHandle >= SelectionHandle.BezierInTangent)
                 {
-                    var idx = (int)_activeHandle - (int)SelectionHandle.BezierTangentInBase;
+                    var idx = (int)_activeHandle - (int)SelectionHandle.BezierInTangent;
                     MoveBezierTangent(currentWorld, idx, false);
                 }
-                else if (_activeHandle >= SelectionHandle.LineVertexBase)
+                else if (_activeHandle >= SelectionHandle.BezierVertex)
                 {
-                    var idx = (int)_activeHandle - (int)SelectionHandle.LineVertexBase;
+                    var idx = (int)_activeHandle - (int)SelectionHandle.BezierVertex;
                     MoveLineVertex(currentWorld, idx);
                 }
                 break;

@@ -3,7 +3,6 @@ using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Geometry;
 using Elvavio.Engine.Input;
-using Elvavio.Engine.Recognition;
 using Elvavio.Engine.Rendering;
 
 namespace Elvavio.Engine;

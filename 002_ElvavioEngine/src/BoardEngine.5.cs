@@ -125,7 +125,7 @@ public sealed partial class BoardEngine
         // relative to the original bounds; scaling the live element would multiply the previous
         // frame's result again.
         RestoreFromSnapshot();
-        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, lockAspectRatio: true);
+        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, scaleTextSize: true);
         ApplyScaleAlignment();
     }
 
@@ -159,7 +159,7 @@ public sealed partial class BoardEngine
         float scaleX = LocksAspectRatio(_dragTargetElement!) ? scaleY : 1f;
 
         RestoreFromSnapshot();
-        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, lockAspectRatio: false);
+        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, scaleTextSize: false);
         ApplyScaleAlignment();
     }
 
@@ -190,7 +190,7 @@ public sealed partial class BoardEngine
         float scaleY = LocksAspectRatio(_dragTargetElement!) ? scaleX : 1f;
 
         RestoreFromSnapshot();
-        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, lockAspectRatio: false);
+        ApplyLocalBoundsScale(anchorX, anchorY, scaleX, scaleY, scaleTextSize: false);
         ApplyScaleAlignment();
     }
 
@@ -278,11 +278,11 @@ public sealed partial class BoardEngine
             snapDist, guideLen, hideOuterDist,
             pageFrame: pageFrame,
             rotationFactor: rotFactor,
-            otherRotations: otherRotations,
-            previousMatch: null,
-            viewportScale: Viewport.Scale,
-            draggedCategory: CategoryOf(_dragTargetElement),
-            otherCategories: otherCategories,
+            referenceRotations: otherRotations,
+            sameGroupIndices: null,
+            scale: Viewport.Scale,
+            movingCategory: CategoryOf(_dragTargetElement),
+            referenceCategories: otherCategories,
             true,
             null,
             out _, out _);

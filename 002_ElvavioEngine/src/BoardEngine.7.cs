@@ -128,7 +128,7 @@ public sealed partial class BoardEngine
         var vp = ctx.Viewport;
         foreach (var guide in _activeGuides)
         {
-            if (guide.Kind == AlignmentKind.Alignment)
+            if (guide.Kind == GuideKind.Edge)
             {
                 using var paint = new SKPaint
                 {

@@ -1,13 +1,9 @@
-using Elvavio.Engine.Annotations;
 using Elvavio.Engine.Core;
-using Elvavio.Engine.Editing;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Geometry;
-using Elvavio.Engine.History;
 using Elvavio.Engine.Media;
 using Elvavio.Engine.Rendering;
 using Elvavio.Engine.Input;
-using Elvavio.Engine.Text;
 using SkiaSharp;
 
 namespace Elvavio.Engine;
@@ -147,21 +143,21 @@ public sealed partial class BoardEngine
 
             default:
                 // Indexed handles are checked from the highest range start down, so each value
-                // falls into the nearest range below it; with Tangent1Start at 200 and
-                // Tangent2Start at 300, handle 305 maps to second-tangent index 5.
-                if (_activeHandle >= SelectionHandle.BezierTangent2Start)
+                // falls into the nearest range below it; with BezierInTangent at 2000 and
+                // BezierOutTangent at 3000, handle 3005 maps to second-tangent index 5.
+                if (_activeHandle >= SelectionHandle.BezierOutTangent)
                 {
-                    int index = _activeHandle - SelectionHandle.BezierTangent2Start;
-                    MoveBezierTangent(currentWorld, index, useSecondTangent: true);
+                    int index = _activeHandle - SelectionHandle.BezierOutTangent;
+                    MoveBezierTangent(currentWorld, index, isOut: true);
                 }
-                else if (_activeHandle >= SelectionHandle.BezierTangent1Start)
+                else if (_activeHandle >= SelectionHandle.BezierInTangent)
                 {
-                    int index = _activeHandle - SelectionHandle.BezierTangent1Start;
-                    MoveBezierTangent(currentWorld, index, useSecondTangent: false);
+                    int index = _activeHandle - SelectionHandle.BezierInTangent;
+                    MoveBezierTangent(currentWorld, index, isOut: false);
                 }
-                else if (_activeHandle >= SelectionHandle.LineVertexStart)
+                else if (_activeHandle >= SelectionHandle.BezierVertex)
                 {
-                    int index = _activeHandle - SelectionHandle.LineVertexStart;
+                    int index = _activeHandle - SelectionHandle.BezierVertex;
                     MoveLineVertex(currentWorld, index);
                 }
                 break;

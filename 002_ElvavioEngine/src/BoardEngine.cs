@@ -22,7 +22,7 @@ public sealed partial class BoardEngine
     public CommandHistory History { get; } = new();
     public GestureRecognizer Gestures { get; } = new();
     public ShapeRecognizer ShapeRecognizer { get; } = new();
-    public StrokeSmoother Smoother { get; } = new(windowSize: 4, strength: 0.6f);
+    public StrokeSmoother Smoother { get; } = new(window: 4, alpha: 0.6f);
     public BoardRenderer Renderer { get; } = new();
     public DocumentStore Store { get; } = new(null);
     public Viewport Viewport { get; } = new();
@@ -594,7 +594,7 @@ public sealed partial class BoardEngine
             Kind = icon.Kind,
             VectorKind = (ShapeKind)icon.ShapeKind,
             SvgData = icon.SvgData ?? "",
-            ViewBoxSize = icon.ViewBoxSize > 0 ? icon.ViewBoxSize : 100f,
+            ViewBoxSize = icon.ViewBoxSize > 0 ? icon.ViewBoxSize : 100,
             HasFill = icon.HasFill,
             FillColor = ColorRgba.FromArgb((byte)icon.FillA, (byte)icon.FillR, (byte)icon.FillG, (byte)icon.FillB),
             LayoutBounds = bounds,
@@ -641,7 +641,7 @@ public sealed partial class BoardEngine
             """;
         cmd.Parameters.AddWithValue("$id", assetId);
         cmd.Parameters.AddWithValue("$name", fileName);
-        cmd.Parameters.AddWithValue("$kind", (int)MediaAssetKind.Image);
+        cmd.Parameters.AddWithValue("$kind", (int)MediaKind.Image);
         cmd.Parameters.AddWithValue("$mime", GetImageMime(fileName));
         cmd.Parameters.AddWithValue("$ext", Path.GetExtension(fileName));
         cmd.Parameters.AddWithValue("$data", data);

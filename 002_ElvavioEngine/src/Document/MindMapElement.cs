@@ -144,7 +144,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         // They take the same dx/dy as the nodes so both stay in one coordinate space.
         FishboneTrunks.Clear();
         foreach (var (k, v) in result.Trunks)
-            FishboneTrunks[k] = (v.X + dx, v.YMin + dy, v.YMax + dy);
+            FishboneTrunks[k] = (v.TrunkX + dx, MathF.Min(v.TrunkEndY, v.ANormY) + dy, MathF.Max(v.TrunkEndY, v.ANormY) + dy);
 
         return shifted;
     }

@@ -196,7 +196,7 @@ public sealed class ShapeElement : BoardElement, IFillableShape
     }
 
     /// <summary>是否为纯线段（Line / Arrow / DoubleArrow）。</summary>
-    public bool IsLineShape => Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow or ShapeKind.CurveShape or ShapeKind.Freeform or ShapeKind.CurveSurface;
+    public bool IsLineShape => Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow or ShapeKind.Bezier or ShapeKind.BezierArrow or ShapeKind.Freeform or ShapeKind.CurveSurface;
 
     /// <summary>是否为历史用户曲线（Bezier / BezierArrow）。</summary>
     public bool IsBezier => Kind is ShapeKind.Bezier or ShapeKind.BezierArrow;

@@ -1334,8 +1334,8 @@ public static class DocumentSerializer
         node.Width = dto.Width > 0 ? dto.Width : 140f;
         node.Height = dto.Height > 0 ? dto.Height : 44f;
         node.Collapsed = dto.Collapsed;
-        // Only sides 1 and 2 are kept; any other stored value becomes Default.
-        node.Side = dto.Side is 1 or 2 ? (MindMapSide)dto.Side : MindMapSide.Default;
+        // Only sides 1 and 2 are kept; any other stored value becomes Auto.
+        node.Side = dto.Side is 1 or 2 ? (MindMapSide)dto.Side : MindMapSide.Auto;
         foreach (var a in dto.Attachments ?? new List<MindMapAttachmentDto>())
         {
             node.Attachments.Add(new MindMapAttachment

@@ -374,28 +374,28 @@ public sealed class IconStore : IIconProvider
         // Changing an Id leaves the old row in place and inserts a new one.
         Add("10001", "圆形", "基础", "圆,circle", (int)ShapeKind.Ellipse, 65, 105, 225);
         Add("10002", "矩形", "基础", "矩形,方框,rectangle", (int)ShapeKind.Rectangle, 65, 105, 225);
-        Add("10003", "圆角矩形", "基础", "圆角,rounded", (int)ShapeKind.RoundedRect, 65, 105, 225);
+        Add("10003", "圆角矩形", "基础", "圆角,rounded", (int)ShapeKind.RoundedRectangle, 65, 105, 225);
         Add("10004", "三角形", "基础", "三角,triangle", (int)ShapeKind.Triangle, 65, 105, 225);
-        Add("10005", "五角星", "基础", "星,star", (int)ShapeKind.Star5, 255, 193, 7);
+        Add("10005", "五角星", "基础", "星,star", (int)ShapeKind.Star, 255, 193, 7);
         Add("10006", "菱形", "基础", "菱形,diamond", (int)ShapeKind.Diamond, 65, 105, 225);
         Add("10007", "六边形", "基础", "六边形,hexagon", (int)ShapeKind.Hexagon, 65, 105, 225);
         Add("10008", "五边形", "基础", "五边形,pentagon", (int)ShapeKind.Pentagon, 65, 105, 225);
-        Add("10009", "圆环", "基础", "圆环,空心,donut", (int)ShapeKind.RingDonut, 65, 105, 225);
+        Add("10009", "圆环", "基础", "圆环,空心,donut", (int)ShapeKind.Donut, 65, 105, 225);
         Add("10010", "十字形", "基础", "十字,cross", (int)ShapeKind.Cross, 65, 105, 225);
         Add("10100", "右箭头", "箭头", "箭头,右,arrow,right", (int)ShapeKind.RightArrow, 65, 105, 225);
         Add("10101", "粗箭头", "箭头", "箭头,块,block", (int)ShapeKind.BlockArrow, 65, 105, 225);
-        Add("10104", "双向箭头", "箭头", "双向,左右,double", (int)ShapeKind.LeftRightArrow, 65, 105, 225);
+        Add("10104", "双向箭头", "箭头", "双向,左右,double", (int)ShapeKind.DoubleArrow, 65, 105, 225);
         Add("10200", "心形", "符号", "心,爱心,heart", (int)ShapeKind.Heart, 239, 68, 68);
         Add("10201", "太阳", "符号", "太阳,阳光,sun", (int)ShapeKind.Sun, 255, 152, 0);
-        Add("10202", "月牙", "符号", "月亮,月牙,moon", (int)ShapeKind.Moon, 124, 58, 237);
+        Add("10202", "月牙", "符号", "月亮,月牙,moon", (int)ShapeKind.CrescentMoon, 124, 58, 237);
         Add("10203", "闪电", "符号", "闪电,lightning", (int)ShapeKind.Lightning, 255, 193, 7);
-        Add("10204", "笑脸", "符号", "笑脸,smile", (int)ShapeKind.Smile, 255, 193, 7);
+        Add("10204", "笑脸", "符号", "笑脸,smile", (int)ShapeKind.SmileyFace, 255, 193, 7);
         Add("10205", "六角星", "符号", "六角星,hexagram", (int)ShapeKind.Hexagram, 65, 105, 225);
         Add("10206", "八角星", "符号", "八角星,octagram", (int)ShapeKind.Octagram, 65, 105, 225);
         Add("10207", "爆炸框", "符号", "爆炸,explosion", (int)ShapeKind.Explosion, 255, 152, 0);
         Add("10400", "圆柱", "立体", "圆柱,cylinder", (int)ShapeKind.Cylinder, 65, 105, 225);
         Add("10401", "立方体", "立体", "立方体,cube", (int)ShapeKind.Cube, 65, 105, 225);
-        Add("10402", "标注框", "标注", "标注,气泡,callout", (int)ShapeKind.CalloutRounded, 255, 193, 7);
+        Add("10402", "标注框", "标注", "标注,气泡,callout", (int)ShapeKind.Callout, 255, 193, 7);
         Add("10403", "平行四边形", "基础", "平行四边形,parallelogram", (int)ShapeKind.Parallelogram, 65, 105, 225);
         Add("10404", "梯形", "基础", "梯形,trapezoid", (int)ShapeKind.Trapezoid, 65, 105, 225);
         // These three use Source common, not builtin. Ids 10500–10502 must not collide with the

@@ -12,5 +12,9 @@ public enum LoginDenyReason
     NotLoggedIn                  ,
     DeviceNotRegistered      ,
     DeviceDisabled           ,
-    SessionExpired 
+    SessionExpired ,
+    Expired,
+    Unknown,
+    DeviceExpired,
+    DeviceMismatch
 }

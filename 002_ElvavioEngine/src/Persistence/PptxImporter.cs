@@ -449,7 +449,7 @@ namespace Elvavio.Engine.Persistence
             // A frame that has no visible text adds nothing to the page.
             if (string.IsNullOrWhiteSpace(text)) return;
 
-            var textElement = new TextElement
+            var textElement = new Document.TextElement
             {
                 Text = text,
                 FontSize = 24,

@@ -3,7 +3,6 @@ using Elvavio.Engine.Diagnostics;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Media;
 using SkiaSharp;
-using Elvavio.Engine.Presentation;
 namespace Elvavio.Engine.Rendering
 {
     /// <summary>
@@ -193,7 +192,7 @@ namespace Elvavio.Engine.Rendering
                 VideoItem            => RenderVideos,
                 StrokeElement        => true,
                 VideoButtonElement   => RenderMediaElements,
-                IconElement icon     => icon.Kind == IconElementKind.ExtendedLibraryShape
+                IconElement icon     => icon.Kind == IconKind.Vector
                                         ? RenderShapes : RenderImageElements,
                 MindMapElement       => true,
                 _                    => false,

@@ -571,12 +571,12 @@ public sealed partial class BoardRenderer
     /// <summary>
     /// 判定本次绘制使用的连线风格。
     ///
-    /// 优先级：显式设置 ConnectorStyle（非 Default）> 布局类型的默认值
+    /// 优先级：显式设置 ConnectorStyle（非 Auto）> 布局类型的默认值
     /// （曲线布局用曲线，其余布局用直角折线）。
     /// </summary>
     private static MindMapConnectorStyle ResolveConnectorStyle(MindMapElement mindMap)
     {
-        if (mindMap.ConnectorStyle != MindMapConnectorStyle.Default)
+        if (mindMap.ConnectorStyle != MindMapConnectorStyle.Auto)
         {
             return mindMap.ConnectorStyle;
         }

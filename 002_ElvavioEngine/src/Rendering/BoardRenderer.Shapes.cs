@@ -178,7 +178,7 @@ public sealed partial class BoardRenderer
     private void DrawIcon(RenderContext ctx, IconElement icon)
     {
         // 预设图标：可用 SVG 准确表达时按 SVG 绘制，否则用矢量顶点绘制为图形。
-        if (icon.Kind == IconKind.Preset)
+        if (icon.Kind == IconKind.Vector)
         {
             if (!string.IsNullOrWhiteSpace(icon.SvgData) &&
                 Document.IconElement.CanExpressAccuratelyWithSvg(icon.VectorKind))
