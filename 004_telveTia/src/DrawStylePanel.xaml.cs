@@ -21,10 +21,10 @@ public partial class DrawStylePanel : UserControl
 
     private static readonly KindOption[] ShapeKinds =
     [
-        new(ShapeKind.Polygon, "自由多边形", "M2,11 L5,3 L12,2 L17,8 L13,16 L5,15 Z"),
-        new(ShapeKind.FreeSurface, "自由曲面", "M2,10 C4,3 8,15 11,8 C14,2 16,10 18,10"),
+        new(ShapeKind.Freeform, "自由多边形", "M2,11 L5,3 L12,2 L17,8 L13,16 L5,15 Z"),
+        new(ShapeKind.CurveSurface, "自由曲面", "M2,10 C4,3 8,15 11,8 C14,2 16,10 18,10"),
         new(ShapeKind.Rectangle, "矩形", "M2,3 H18 V15 H2 Z"),
-        new(ShapeKind.RoundedRect, "圆角矩形", "M5,3 H15 A3,3 0 0 1 18,6 V12 A3,3 0 0 1 15,15 H5 A3,3 0 0 1 2,12 V6 A3,3 0 0 1 5,3 Z"),
+        new(ShapeKind.RoundedRectangle, "圆角矩形", "M5,3 H15 A3,3 0 0 1 18,6 V12 A3,3 0 0 1 15,15 H5 A3,3 0 0 1 2,12 V6 A3,3 0 0 1 5,3 Z"),
         new(ShapeKind.Ellipse, "椭圆", "M10,3 A8,6 0 1 1 9.99,3 Z"),
         new(ShapeKind.Triangle, "三角形", "M10,3 L18,15 H2 Z"),
         new(ShapeKind.Diamond, "菱形", "M10,2 L18,9 L10,16 L2,9 Z"),
@@ -37,7 +37,7 @@ public partial class DrawStylePanel : UserControl
 
     private static readonly KindOption[] LineKinds =
     [
-        new(ShapeKind.BezierStroke, "贝塞尔", "M2,14 C6,14 6,3 10,3 C14,3 14,14 18,14"),
+        new(ShapeKind.Bezier, "贝塞尔", "M2,14 C6,14 6,3 10,3 C14,3 14,14 18,14"),
         new(ShapeKind.Line, "直线", "M3,15 L17,3"),
         new(ShapeKind.Arrow, "箭头", "M3,15 L17,3 M12,3 H17 V8"),
         new(ShapeKind.DoubleArrow, "双向箭头", "M3,15 L17,3 M3,11 V15 H7 M13,3 H17 V7"),
@@ -56,8 +56,8 @@ public partial class DrawStylePanel : UserControl
     private static readonly (StrokeStyleKind Kind, string Label)[] DashOptions =
     [
         (StrokeStyleKind.Solid, "实线"),
-        (StrokeStyleKind.ShortDash, "短虚线"),
-        (StrokeStyleKind.Dash, "虚线"),
+        (StrokeStyleKind.Dash, "短虚线"),
+        (StrokeStyleKind.DashMedium, "虚线"),
         (StrokeStyleKind.DashDot, "点划线"),
         (StrokeStyleKind.Dot, "点线")
     ];
@@ -80,10 +80,10 @@ public partial class DrawStylePanel : UserControl
     public ShapeKind CurrentKind => _forLine ? CurrentLineKind : CurrentShapeKind;
 
     /// <summary>当前选中的图形类型。</summary>
-    public ShapeKind CurrentShapeKind { get; private set; } = ShapeKind.Polygon;
+    public ShapeKind CurrentShapeKind { get; private set; } = ShapeKind.Freeform;
 
     /// <summary>当前选中的线条类型。</summary>
-    public ShapeKind CurrentLineKind { get; private set; } = ShapeKind.BezierStroke;
+    public ShapeKind CurrentLineKind { get; private set; } = ShapeKind.Bezier;
 
     public DrawStylePanel()
     {
@@ -114,8 +114,8 @@ public partial class DrawStylePanel : UserControl
     private void LoadKindsFromConfig()
     {
         AppSettings cfg = AppConfig.Settings;
-        CurrentShapeKind = ReadKind(cfg.DrawShapeKind, ShapeKinds, ShapeKind.Polygon);
-        CurrentLineKind = ReadKind(cfg.DrawLineKind, LineKinds, ShapeKind.BezierStroke);
+        CurrentShapeKind = ReadKind(cfg.DrawShapeKind, ShapeKinds, ShapeKind.Freeform);
+        CurrentLineKind = ReadKind(cfg.DrawLineKind, LineKinds, ShapeKind.Bezier);
     }
 
     private static ShapeKind ReadKind(int raw, KindOption[] allowed, ShapeKind fallback)
@@ -140,7 +140,7 @@ public partial class DrawStylePanel : UserControl
 
     /// <summary>按当前模式规整 ID（图形 or 线条）。</summary>
     public static ShapeKind NormalizeKind(int raw, bool forLine)
-        => ReadKind(raw, forLine ? LineKinds : ShapeKinds, forLine ? ShapeKind.BezierStroke : ShapeKind.Polygon);
+        => ReadKind(raw, forLine ? LineKinds : ShapeKinds, forLine ? ShapeKind.Bezier : ShapeKind.Freeform);
 
     /// <summary>图形类型对应的图标路径（「实时形状」预览按钮复用）。</summary>
     public static string? IconForShape(ShapeKind kind)
@@ -410,10 +410,10 @@ public partial class DrawStylePanel : UserControl
         {
             // Solid has no case and keeps an unset dash array, so it draws a continuous line. The
             // dash numbers are in multiples of the 1.8 stroke thickness.
-            case StrokeStyleKind.ShortDash:
+            case StrokeStyleKind.Dash:
                 line.StrokeDashArray = [3, 2];
                 break;
-            case StrokeStyleKind.Dash:
+            case StrokeStyleKind.DashMedium:
                 line.StrokeDashArray = [5, 3];
                 break;
             case StrokeStyleKind.DashDot:

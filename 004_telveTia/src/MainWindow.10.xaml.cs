@@ -106,7 +106,7 @@ namespace telveTia
 
         private void AlignHCenter_Click(object sender, RoutedEventArgs e)
         {
-            DoAlign(BoardEngine.AlignMode.HCenter);
+            DoAlign(BoardEngine.AlignMode.HorizontalCenter);
         }
 
         private void AlignRight_Click(object sender, RoutedEventArgs e)
@@ -121,7 +121,7 @@ namespace telveTia
 
         private void AlignVCenter_Click(object sender, RoutedEventArgs e)
         {
-            DoAlign(BoardEngine.AlignMode.VCenter);
+            DoAlign(BoardEngine.AlignMode.VerticalCenter);
         }
 
         private void AlignBottom_Click(object sender, RoutedEventArgs e)
@@ -144,7 +144,7 @@ namespace telveTia
             // 这里在单选下改为"居中到画布"
             if (_engine.SelectedElements.Count(el => !el.IsLocked) == 1)
             {
-                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.HCenter);
+                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.HorizontalCenter);
             }
             else
             {
@@ -157,7 +157,7 @@ namespace telveTia
         {
             if (_engine.SelectedElements.Count(el => !el.IsLocked) == 1)
             {
-                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.VCenter);
+                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.VerticalCenter);
             }
             else
             {

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         // A copy of the points is passed so that clearing _bezierPoints below does not touch the
         // inserted shape's vertices.
         var shape = _engine.InsertShape(shapeKindResult, new List<PointF2>(_bezierPoints));
-        bool hasDrawnTangents = shapeKindResult == ShapeKind.FreehandPolygon || shapeKindResult == ShapeKind.Polyline;
+        bool hasDrawnTangents = shapeKindResult == ShapeKind.Freeform || shapeKindResult == ShapeKind.Polyline;
         if (hasDrawnTangents)
         {
             // Called before the loop so that OutTangents and InTangents exist for every vertex
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         {
             StatusText.Text = GetShapeName(shapeKindResult) + "已绘制并选中（拖动可移动，单击边线可调整顶点）";
         }
-        else if (shapeKindResult == ShapeKind.BezierCurve || shapeKindResult == ShapeKind.BezierArrow)
+        else if (shapeKindResult == ShapeKind.Bezier || shapeKindResult == ShapeKind.BezierArrow)
         {
             StatusText.Text = "贝塞尔曲线已绘制，拖动锚点调整";
         }
@@ -88,20 +88,20 @@ public partial class MainWindow : Window
         ShapeKind.Arrow => "箭头",
         ShapeKind.DoubleArrow => "双向箭头",
         ShapeKind.Polyline => "多段线",
-        ShapeKind.BezierCurve => "贝塞尔曲线",
+        ShapeKind.Bezier => "贝塞尔曲线",
         ShapeKind.BezierArrow => "贝塞尔箭头",
-        ShapeKind.Connector => "肘形连接符",
-        ShapeKind.FreehandPolygon => "自由多边形",
-        ShapeKind.FreehandCurve => "自由曲面",
-        ShapeKind.Rect => "矩形",
-        ShapeKind.RoundRect => "圆角矩形",
+        ShapeKind.ElbowConnector => "肘形连接符",
+        ShapeKind.Freeform => "自由多边形",
+        ShapeKind.CurveSurface => "自由曲面",
+        ShapeKind.Rectangle => "矩形",
+        ShapeKind.RoundedRectangle => "圆角矩形",
         ShapeKind.Ellipse => "椭圆",
         ShapeKind.Triangle => "三角形",
         ShapeKind.Diamond => "菱形",
         ShapeKind.Hexagon => "六边形",
         ShapeKind.Pentagon => "五边形",
         ShapeKind.Star => "五角星",
-        ShapeKind.ChevronArrow => "箭头形",
+        ShapeKind.BlockArrow => "箭头形",
         ShapeKind.RightArrow => "直角箭头",
         ShapeKind.Cylinder => "圆柱",
         ShapeKind.Cube => "立方体",
@@ -114,21 +114,21 @@ public partial class MainWindow : Window
         ShapeKind.Cross => "十字形",
         ShapeKind.Heart => "心形",
         ShapeKind.Lightning => "闪电",
-        ShapeKind.Moon => "月牙",
+        ShapeKind.CrescentMoon => "月牙",
         ShapeKind.Sun => "太阳",
-        ShapeKind.Smiley => "笑脸",
+        ShapeKind.SmileyFace => "笑脸",
         ShapeKind.Donut => "圆环",
-        ShapeKind.Star6 => "六角星",
-        ShapeKind.Star8 => "八角星",
-        ShapeKind.DoubleChevron => "人字形箭头",
-        ShapeKind.Pentagon2 => "五边形箭头",
+        ShapeKind.Hexagram => "六角星",
+        ShapeKind.Octagram => "八角星",
+        ShapeKind.Chevron => "人字形箭头",
+        ShapeKind.PentagonArrow => "五边形箭头",
         ShapeKind.FlowTerminator => "终止符",
         ShapeKind.FlowDocument => "文档",
         ShapeKind.FlowProcess => "过程",
-        ShapeKind.Burst => "爆炸框",
-        ShapeKind.FlowScroll => "横卷形",
+        ShapeKind.Explosion => "爆炸框",
+        ShapeKind.HorizontalScroll => "横卷形",
         ShapeKind.Arc => "弧形",
-        ShapeKind.FlowFrame => "画框矩形",
+        ShapeKind.FramedRectangle => "画框矩形",
         _ => "形状"
     };
 
@@ -148,14 +148,14 @@ public partial class MainWindow : Window
             case ShapeKind.Line:
             case ShapeKind.Arrow:
             case ShapeKind.DoubleArrow:
-            case ShapeKind.Connector:
+            case ShapeKind.ElbowConnector:
                 points.Add(w0);
                 points.Add(w1);
                 break;
-            case ShapeKind.Rect:
-            case ShapeKind.RoundRect:
+            case ShapeKind.Rectangle:
+            case ShapeKind.RoundedRectangle:
             case ShapeKind.Ellipse:
-            case ShapeKind.ChevronArrow:
+            case ShapeKind.BlockArrow:
             case ShapeKind.RightArrow:
             case ShapeKind.Cylinder:
             case ShapeKind.Cube:
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
                     }
                 }
                 break;
-            case ShapeKind.BezierCurve:
+            case ShapeKind.Bezier:
             case ShapeKind.BezierArrow:
                 points.Add(w0);
                 points.Add(w1);
@@ -230,14 +230,14 @@ public partial class MainWindow : Window
                 break;
             case ShapeKind.Heart:
             case ShapeKind.Lightning:
-            case ShapeKind.Moon:
+            case ShapeKind.CrescentMoon:
             case ShapeKind.Sun:
-            case ShapeKind.Smiley:
+            case ShapeKind.SmileyFace:
             case ShapeKind.Donut:
-            case ShapeKind.DoubleChevron:
-            case ShapeKind.Pentagon2:
+            case ShapeKind.Chevron:
+            case ShapeKind.PentagonArrow:
             case ShapeKind.Arc:
-            case ShapeKind.FlowScroll:
+            case ShapeKind.HorizontalScroll:
                 points.Add(new PointF2(Math.Min(w0.X, w1.X), Math.Min(w0.Y, w1.Y)));
                 points.Add(new PointF2(Math.Max(w0.X, w1.X), Math.Max(w0.Y, w1.Y)));
                 break;
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
                     points.Add(new PointF2((float)(cx - arm), (float)(cy - arm)));
                 }
                 break;
-            case ShapeKind.Star6:
+            case ShapeKind.Hexagram:
                 {
                     double left = Math.Min(w0.X, w1.X), right = Math.Max(w0.X, w1.X);
                     double top = Math.Min(w0.Y, w1.Y), bottom = Math.Max(w0.Y, w1.Y);
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
                     }
                 }
                 break;
-            case ShapeKind.Star8:
+            case ShapeKind.Octagram:
                 {
                     double left = Math.Min(w0.X, w1.X), right = Math.Max(w0.X, w1.X);
                     double top = Math.Min(w0.Y, w1.Y), bottom = Math.Max(w0.Y, w1.Y);
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
                 points.Add(new PointF2(Math.Min(w0.X, w1.X), Math.Min(w0.Y, w1.Y)));
                 points.Add(new PointF2(Math.Max(w0.X, w1.X), Math.Max(w0.Y, w1.Y)));
                 break;
-            case ShapeKind.Burst:
+            case ShapeKind.Explosion:
                 {
                     double left = Math.Min(w0.X, w1.X), right = Math.Max(w0.X, w1.X);
                     double top = Math.Min(w0.Y, w1.Y), bottom = Math.Max(w0.Y, w1.Y);
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
                     }
                 }
                 break;
-            case ShapeKind.FlowFrame:
+            case ShapeKind.FramedRectangle:
                 points.Add(new PointF2(Math.Min(w0.X, w1.X), Math.Min(w0.Y, w1.Y)));
                 points.Add(new PointF2(Math.Max(w0.X, w1.X), Math.Max(w0.Y, w1.Y)));
                 break;
@@ -491,9 +491,9 @@ public partial class MainWindow : Window
         float[]? pattern = kind switch
         {
             StrokeStyleKind.Dash => new float[] { 3f, 2f },
-            StrokeStyleKind.Dot => new float[] { 5f, 3f },
+            StrokeStyleKind.DashMedium => new float[] { 5f, 3f },
             StrokeStyleKind.DashDot => new float[] { 5f, 2f, 1f, 2f },
-            StrokeStyleKind.Scatter => new float[] { 1f, 2f },
+            StrokeStyleKind.Dot => new float[] { 1f, 2f },
             _ => null
         };
         // Solid and any unlisted kind return no path effect, so the stroke draws solid.

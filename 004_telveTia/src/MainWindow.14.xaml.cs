@@ -95,7 +95,7 @@ namespace telveTia
                     DrawArrowHead(canvas, new SKPoint(x0, y0), new SKPoint(x1, y1), stroke);
                     break;
 
-                case ShapeKind.Curve:
+                case ShapeKind.BezierArrow:
                 case ShapeKind.Bezier:
                 {
                     // The control-point offset is a third of the horizontal span, kept between 10
@@ -173,7 +173,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RoundRectangle:
+                case ShapeKind.RoundedRectangle:
                 {
                     var rect = new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1));
                     // The corner radius is 15% of the shorter side. For example, a 200x80 box
@@ -190,7 +190,7 @@ namespace telveTia
                     DrawArrowHead(canvas, new SKPoint(x1, y1), new SKPoint(x0, y0), stroke);
                     break;
 
-                case ShapeKind.CurveArrow:
+                case ShapeKind.ElbowConnector:
                     // This shape is an L-shaped polyline (horizontal, then vertical) with no head
                     // drawn, even though the kind is named CurveArrow.
                     path.MoveTo(x0, y0);
@@ -215,7 +215,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.WideRightArrow:
+                case ShapeKind.BlockArrow:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // Same as RightArrow, but the shaft spans 20% to 80% of the height.
@@ -269,7 +269,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RoundedCallout:
+                case ShapeKind.Callout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l, h = b - t;
@@ -291,7 +291,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RectangleCallout:
+                case ShapeKind.RectCallout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l;
@@ -306,7 +306,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.OvalCallout:
+                case ShapeKind.EllipseCallout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l;
@@ -395,7 +395,7 @@ namespace telveTia
                     path.Close();
                     break;
                 }
-                case ShapeKind.Crescent:
+                case ShapeKind.CrescentMoon:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float cx = (l + r) / 2, cy = (t + b) / 2;
@@ -452,13 +452,13 @@ namespace telveTia
                     }
                     break;
                 }
-                case ShapeKind.Circle:
+                case ShapeKind.SmileyFace:
                     // Like Ellipse, this uses the whole box, so it is only round when the drag is
                     // square.
                     path.AddOval(new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1)));
                     break;
 
-                case ShapeKind.Ring:
+                case ShapeKind.Donut:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, rx=(r-l)/2, ry=(b-t)/2;
@@ -470,7 +470,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Star12:
+                case ShapeKind.Hexagram:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -485,7 +485,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Star16:
+                case ShapeKind.Octagram:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -500,7 +500,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Parallelogram2:
+                case ShapeKind.Chevron:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     var w=r-l;
@@ -512,7 +512,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.HomePlate:
+                case ShapeKind.PentagonArrow:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The point takes the right 40% of the width.
@@ -523,7 +523,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Pill:
+                case ShapeKind.FlowTerminator:
                 {
                     var rect = new SKRect(Math.Min(x0, x1), Math.Min(y0, y1), Math.Max(x0, x1), Math.Max(y0, y1));
                     // A radius of half the shorter side makes the short ends fully round.
@@ -531,7 +531,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Document:
+                case ShapeKind.FlowDocument:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The wave at the bottom sits cut (15% of the height) above the bottom. Its
@@ -547,14 +547,14 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Plaque:
+                case ShapeKind.FlowProcess:
                 {
                     var rect = new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1));
                     path.AddRoundRect(new SKRoundRect(rect, Math.Min(rect.Width, rect.Height) * 0.15f));
                     break;
                 }
 
-                case ShapeKind.Snowflake:
+                case ShapeKind.Explosion:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -571,7 +571,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Capsule:
+                case ShapeKind.HorizontalScroll:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l, h = b - t;
@@ -597,7 +597,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.QuarterCircle:
+                case ShapeKind.Arc:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float ra=(r-l)/2, rb=(b-t)/2, cx=(l+r)/2, cy=(t+b)/2;
@@ -613,7 +613,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Frame:
+                case ShapeKind.FramedRectangle:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The border is 20% of the shorter side. Because it is taken from both sides,

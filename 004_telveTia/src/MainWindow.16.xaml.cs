@@ -390,11 +390,11 @@ public partial class MainWindow : Window
                     Canvas.SetLeft(badge, left);
                     Canvas.SetTop(badge, top - 24);
                     break;
-                case Elvavio.Engine.Media.BadgePosition.Right:
+                case Elvavio.Engine.Media.BadgePosition.RightTop:
                     Canvas.SetLeft(badge, left + width - 8);
                     Canvas.SetTop(badge, top + 6);
                     break;
-                case Elvavio.Engine.Media.BadgePosition.Left:
+                case Elvavio.Engine.Media.BadgePosition.LeftTop:
                     Canvas.SetLeft(badge, left - 16);
                     Canvas.SetTop(badge, top + 6);
                     break;

@@ -258,7 +258,7 @@ namespace telveTia
             ApplyReflectionToControl(border, style);
         }
 
-        // 根据阴影样式切换：WPF DropShadowEffect，或透视投影底板 Rectangle（ShadowKind.YougeTrace）
+        // 根据阴影样式切换：WPF DropShadowEffect，或透视投影底板 Rectangle（ShadowKind.Floor）
         private void ApplyImageShadowEffect(System.Windows.Controls.Border border, Elvavio.Engine.Media.ImageStyle style)
         {
             // Skia 渲染图像模式下，内容网格已折叠时不使用 WPF 阴影
@@ -281,7 +281,7 @@ namespace telveTia
                 ApplyFloorShadowToControl(border, style);
                 return;
             }
-            if (style.ShadowKind == ShadowKind.YougeTrace)
+            if (style.ShadowKind == ShadowKind.Floor)
             {
                 // 透视投影：不用 WPF DropShadowEffect，改由底板 Rectangle 绘制
                 border.Effect = null;
@@ -386,7 +386,7 @@ namespace telveTia
             double opacity = shadowColor.A * style.ShadowOpacity;
 
             // 显示条件：HasShadow && YougeTrace && 宽高 > 0 && 不透明度 > 0.001
-            if (!style.HasShadow || style.ShadowKind != ShadowKind.YougeTrace
+            if (!style.HasShadow || style.ShadowKind != ShadowKind.Floor
                 || w <= 0 || h <= 0 || opacity <= 0.001f)
             {
                 floorRect.Visibility = System.Windows.Visibility.Collapsed;
@@ -526,16 +526,16 @@ namespace telveTia
 
             switch (style.Shape)
             {
-                case ImageShape.Rounded:
-                case ImageShape.RoundedTall:
-                case ImageShape.Squircle:
+                case ImageShape.RoundedSmall:
+                case ImageShape.RoundedMedium:
+                case ImageShape.RoundedLarge:
                     // The radius is a fraction of the shorter side: 8%, 16% or 24%. For a 200×100
                     // image that gives 8, 16 or 24.
                     var radius = style.Shape switch
                     {
-                        ImageShape.Rounded => System.Math.Min(borderW, borderH) * 0.08,
-                        ImageShape.RoundedTall => System.Math.Min(borderW, borderH) * 0.16,
-                        ImageShape.Squircle => System.Math.Min(borderW, borderH) * 0.24,
+                        ImageShape.RoundedSmall => System.Math.Min(borderW, borderH) * 0.08,
+                        ImageShape.RoundedMedium => System.Math.Min(borderW, borderH) * 0.16,
+                        ImageShape.RoundedLarge => System.Math.Min(borderW, borderH) * 0.24,
                         _ => 0.0
                     };
                     var outerRadius = radius;
@@ -553,7 +553,7 @@ namespace telveTia
                     shapeClip.Margin = bw > 0 ? new System.Windows.Thickness(-bw) : new System.Windows.Thickness(0);
                     break;
 
-                case ImageShape.Circle:
+                case ImageShape.Ellipse:
                     imageCtrl.Clip = new System.Windows.Media.EllipseGeometry(
                         new System.Windows.Point(borderW / 2, borderH / 2), borderW / 2, borderH / 2);
                     shapeClip.BorderThickness = new System.Windows.Thickness(0);

@@ -285,10 +285,10 @@ public partial class MainWindow : Window
         var presets = new[]
         {
             (ImageShape.None, "无"),
-            (ImageShape.Rect, "矩形"),
-            (ImageShape.Rounded2, "圆角小"),
-            (ImageShape.Rounded4, "圆角中"),
-            (ImageShape.Rounded8, "圆角大"),
+            (ImageShape.Rectangle, "矩形"),
+            (ImageShape.RoundedSmall, "圆角小"),
+            (ImageShape.RoundedMedium, "圆角中"),
+            (ImageShape.RoundedLarge, "圆角大"),
             (ImageShape.Ellipse, "椭圆"),
         };
         foreach (var (shape, label) in presets)
@@ -319,10 +319,10 @@ public partial class MainWindow : Window
         btn.ToolTip = shape switch
         {
             ImageShape.None => "无边框",
-            ImageShape.Rect => "矩形",
-            ImageShape.Rounded2 => "圆角矩形（小）",
-            ImageShape.Rounded4 => "圆角矩形（中）",
-            ImageShape.Rounded8 => "圆角矩形（大）",
+            ImageShape.Rectangle => "矩形",
+            ImageShape.RoundedSmall => "圆角矩形（小）",
+            ImageShape.RoundedMedium => "圆角矩形（中）",
+            ImageShape.RoundedLarge => "圆角矩形（大）",
             ImageShape.Ellipse => "椭圆",
             _ => "边框形状",
         };
@@ -364,9 +364,9 @@ public partial class MainWindow : Window
             // The corner radii are fixed thumbnail sizes and do not scale with bodyW or bodyH.
             double rxy = shape switch
             {
-                ImageShape.Rounded2 => 3,
-                ImageShape.Rounded4 => 7,
-                ImageShape.Rounded8 => 12,
+                ImageShape.RoundedSmall => 3,
+                ImageShape.RoundedMedium => 7,
+                ImageShape.RoundedLarge => 12,
                 _ => 0,
             };
             shapeEl = new Rectangle { Width = bodyW, Height = bodyH, RadiusX = rxy, RadiusY = rxy, Fill = brush };
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
                 BorderBrush = new SolidColorBrush(Color.FromRgb(0xD0, 0xD5, 0xDD)),
                 BorderThickness = new Thickness(1),
                 Tag = preset,
-                ToolTip = i == 0 ? "无阴影" : (preset == ShadowPreset.Perspective1 || preset == ShadowPreset.Perspective2)
+                ToolTip = i == 0 ? "无阴影" : (preset == ShadowPreset.Preset7 || preset == ShadowPreset.Preset8)
                     ? $"预设{i}（立体投影）"
                     : $"预设{i}",
             };
@@ -444,7 +444,7 @@ public partial class MainWindow : Window
             var pr = p.Value;
             // The ThreeDSideFront kind is drawn as a sheared plate and not as a drop shadow, and
             // it returns before any effect is set.
-            if (pr.Kind == ShadowKind.ThreeDSideFront)
+            if (pr.Kind == ShadowKind.Floor)
             {
                 double h = bodyH * 0.3;
                 // Angles of 180 or more shear the plate one way and smaller angles the other,

@@ -522,7 +522,7 @@ namespace telveTia
         private static bool IsInterchangeableShape(ShapeKind kind)
         {
             return kind == ShapeKind.Rectangle      // 矩形
-                || kind == ShapeKind.RoundedRect    // 圆角矩形
+                || kind == ShapeKind.RoundedRectangle    // 圆角矩形
                 || kind == ShapeKind.Ellipse;       // 椭圆
         }
 
@@ -537,7 +537,7 @@ namespace telveTia
             var items = new[]
             {
                 (ShapeKind.Rectangle,   "矩形"),
-                (ShapeKind.RoundedRect, "圆角矩形"),
+                (ShapeKind.RoundedRectangle, "圆角矩形"),
                 (ShapeKind.Ellipse,     "椭圆")
             };
 

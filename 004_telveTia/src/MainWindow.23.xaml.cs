@@ -433,7 +433,7 @@ namespace telveTia
             {
                 // The sibling is inserted on the left only when the handle that was used is
                 // SideLeft.
-                this.sibling = this.aov.aos.mindMap.InsertSibling(this.aov.node, "新节点", this.aov.handle == MindMapNodeHandle.SideLeft);
+                this.sibling = this.aov.aos.mindMap.InsertSibling(this.aov.node, "新节点", this.aov.handle == MindMapNodeHandle.InsertAbove);
             }
 
             public MindMapNode sibling;

@@ -48,8 +48,8 @@ public partial class MainWindow : Window
             if (e is ShapeElement sh)
             {
                 bool isLine = sh.Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow
-                                       or ShapeKind.Polyline or ShapeKind.Bezier or ShapeKind.Curve
-                                       or ShapeKind.Connector or ShapeKind.Polygon or ShapeKind.ClosedBezier;
+                                       or ShapeKind.Polyline or ShapeKind.Bezier or ShapeKind.Bezier
+                                       or ShapeKind.ElbowConnector or ShapeKind.Freeform or ShapeKind.CurveSurface;
                 sb.Append(
                     $" | Id={sh.Id.ToString()[..8]} Kind={sh.Kind} " +
                     $"顶点数={sh.Vertices.Count} IsSelected={sh.IsSelected} IsLocked={sh.IsLocked} " +
@@ -76,9 +76,9 @@ public partial class MainWindow : Window
         for (int i = elems.Count - 1; i >= 0; i--)
         {
             if (elems[i] is not ShapeElement sh) continue;
-            bool isBezierKind = sh.Kind is ShapeKind.Bezier or ShapeKind.Curve or ShapeKind.ClosedBezier;
+            bool isBezierKind = sh.Kind is ShapeKind.Bezier or ShapeKind.Bezier or ShapeKind.CurveSurface;
             bool isPolylineKind = sh.Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow
-                                          or ShapeKind.Polyline or ShapeKind.Connector or ShapeKind.Polygon;
+                                          or ShapeKind.Polyline or ShapeKind.ElbowConnector or ShapeKind.Freeform;
             if (isBezierKind)
             {
                 // Bezier/闭合 Smooth 笔迹：命中曲线段（HitTestBezierSegment >= 0）即可；闭合曲线另判闭合段。
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
                     return sh;
                 // A closed curve also needs its closing segment tested, which only exists with at
                 // least three vertices.
-                if (sh.Kind == ShapeKind.ClosedBezier && sh.Vertices.Count >= 3)
+                if (sh.Kind == ShapeKind.CurveSurface && sh.Vertices.Count >= 3)
                 {
                     if (_engine.Renderer.SelectionRenderer.HitTestClosedSmoothSegment(
                             _engine.Viewport, sh, screenPoint, threshold))
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
                     return sh;
                 // A polygon's implicit edge from the last vertex back to the first is tested
                 // separately, and needs at least three vertices.
-                if (sh.Kind == ShapeKind.Polygon && sh.Vertices.Count >= 3)
+                if (sh.Kind == ShapeKind.Freeform && sh.Vertices.Count >= 3)
                 {
                     if (_engine.Renderer.SelectionRenderer.HitTestClosingSegment(
                             _engine.Viewport, sh, screenPoint, threshold))

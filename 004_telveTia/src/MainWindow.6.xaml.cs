@@ -489,7 +489,7 @@ public partial class MainWindow
         {
             SelectionHandle.TopLeft or SelectionHandle.BottomRight => 45f,
             SelectionHandle.TopRight or SelectionHandle.BottomLeft => 135f,
-            SelectionHandle.Top or SelectionHandle.Bottom => 90f,
+            SelectionHandle.TopMiddle or SelectionHandle.BottomMiddle => 90f,
             _ => 0f,
         };
         // Rotation is stored in radians, while the handle base angles are in degrees.

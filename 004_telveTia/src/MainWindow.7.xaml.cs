@@ -186,7 +186,7 @@ public partial class MainWindow
         }
 
         // 绘制模式：多点放置（非连续绘制，按临时序一个个放置）
-        if (_bezierDrawing && _drawingShapeKind != null && _drawingShapeKind != ShapeKind.Freehand)
+        if (_bezierDrawing && _drawingShapeKind != null && _drawingShapeKind != ShapeKind.Polyline)
         {
             if (e.ChangedButton != MouseButton.Left) return;
 

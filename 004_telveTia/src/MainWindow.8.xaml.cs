@@ -90,9 +90,9 @@ public partial class MainWindow
 
         var sr = _engine.Renderer.SelectionRenderer;
         // Only these two kinds have an implicit segment from the last vertex back to the first.
-        bool closed = shape.Kind == ShapeKind.Polygon || shape.Kind == ShapeKind.ClosedSmoothCurve;
+        bool closed = shape.Kind == ShapeKind.Freeform || shape.Kind == ShapeKind.CurveSurface;
 
-        if (shape.Kind == ShapeKind.Curve || shape.Kind == ShapeKind.SmoothCurve || shape.Kind == ShapeKind.ClosedSmoothCurve)
+        if (shape.Kind == ShapeKind.Bezier || shape.Kind == ShapeKind.Bezier || shape.Kind == ShapeKind.CurveSurface)
         {
             // The 6f tolerance is the same for every edge test. Bezier segments are tried first. A
             // miss on a closed smooth curve then checks the closing segment.

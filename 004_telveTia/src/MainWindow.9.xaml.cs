@@ -491,11 +491,11 @@ public partial class MainWindow : Window
             shape.BorderStyle = newStyle;
             // 红色 / 黑色虚线本质是固定颜色的细虚线，一切换就自动切到预设颜色，
             // 避免用户切到虚线后仍保留默认黑，看不清选择效果。
-            if (newStyle == StrokeStyleKind.DashRed)
+            if (newStyle == StrokeStyleKind.HighSpeedRail)
             {
                 shape.Color = ColorRgba.Red;
             }
-            else if (newStyle == StrokeStyleKind.DashBlack)
+            else if (newStyle == StrokeStyleKind.NormalRail)
             {
                 shape.Color = ColorRgba.Black;
             }
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
         var fx = _engine.SelectedElements
             .Where(x => x is not StrokeElement)
             .FirstOrDefault()?.Effects;
-        var isDirectional = fx?.ShadowKind == ShadowKind.Directional;
+        var isDirectional = fx?.ShadowKind == ShadowKind.Floor;
         // 方向阴影不显示角度行。
         ShapeShadowAngleRow.Visibility = (vis && !isDirectional) ? Visibility.Visible : Visibility.Collapsed;
         ShapeShadowColorRow.Visibility = vis ? Visibility.Visible : Visibility.Collapsed;

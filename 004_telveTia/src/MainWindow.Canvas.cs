@@ -629,7 +629,7 @@ public partial class MainWindow
             try
             {
                 SKPoint from, to;
-                if (guide.Kind == GuideKind.Segment)
+                if (guide.Kind == GuideKind.Spacing)
                 {
                     from = _engine.Viewport.ToScreen(guide.PointA);
                     to = _engine.Viewport.ToScreen(guide.PointB);

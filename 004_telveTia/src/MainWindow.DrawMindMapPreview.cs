@@ -405,7 +405,7 @@ public partial class MainWindow
         if (showHover)
             preview.Add(_engine.Viewport.ToCanvas((float)_bezierHoverScreen.X, (float)_bezierHoverScreen.Y));
 
-        bool isBezierKind = _drawingShapeKind == ShapeKind.Bezier || _drawingShapeKind == ShapeKind.ClosedBezier;
+        bool isBezierKind = _drawingShapeKind == ShapeKind.Bezier || _drawingShapeKind == ShapeKind.CurveSurface;
 
         // A single point has no segment, so only the vertex markers are drawn.
         if (preview.Count >= 2)
@@ -415,7 +415,7 @@ public partial class MainWindow
             if (isBezierKind)
             {
                 // 钢笔工具：使用用户拖出的切线
-                bool closed = _drawingShapeKind == ShapeKind.ClosedBezier;
+                bool closed = _drawingShapeKind == ShapeKind.CurveSurface;
                 for (int i = 0; i < preview.Count - 1; i++)
                 {
                     var from = preview[i];
@@ -467,10 +467,10 @@ public partial class MainWindow
             else
             {
                 // 平滑曲线：自动计算切线
-                bool closedCurve = _drawingShapeKind == ShapeKind.ClosedCurve;
+                bool closedCurve = _drawingShapeKind == ShapeKind.CurveSurface;
                 // Vertices is given the preview list itself, so the tangent arrays are computed
                 // for the same count as preview, including any hover point.
-                var smooth = new ShapeElement { Kind = ShapeKind.Curve, Vertices = preview };
+                var smooth = new ShapeElement { Kind = ShapeKind.Bezier, Vertices = preview };
                 if (closedCurve)
                     smooth.AutoComputeClosedSmoothTangents();
                 else
@@ -524,7 +524,7 @@ public partial class MainWindow
         }
 
         // 切线控制柄
-        if (_drawingShapeKind == ShapeKind.ClosedBezier || _drawingShapeKind == ShapeKind.Bezier)
+        if (_drawingShapeKind == ShapeKind.CurveSurface || _drawingShapeKind == ShapeKind.Bezier)
         {
             using var tangentDash = SKPathEffect.CreateDash(new[] { 3f, 3f }, 0);
             using var tangentLinePaint = new SKPaint

@@ -363,7 +363,7 @@ public partial class MainWindow
             s.BorderColor = new ColorRgba(1, 1, 1, 1);
             // A border added to a plain rectangle rounds its corners; any other shape already
             // chosen is kept.
-            if (s.Shape == ImageShape.Rectangle) s.Shape = ImageShape.Rounded;
+            if (s.Shape == ImageShape.Rectangle) s.Shape = ImageShape.RoundedSmall;
         });
         SyncImageBorderSummary();
     }
@@ -386,7 +386,7 @@ public partial class MainWindow
     {
         // Reflection presets also move the reflection sliders, so those are resynchronised along
         // with the border summary.
-        ApplyStyle(s => s.ApplyReflectionPreset(ReflectionPreset.Close));
+        ApplyStyle(s => s.ApplyReflectionPreset(ReflectionPreset.Preset1));
         SyncImageReflectionControls();
         SyncImageBorderSummary();
     }
@@ -459,7 +459,7 @@ public partial class MainWindow
         var selected = _engine.SelectedElements.OfType<ImageItem>().FirstOrDefault();
         // Angle has no meaning for an inward shadow, so its row stays hidden when the first
         // selected picture uses one, even while the other rows expand.
-        bool otherInward = selected?.Style.ShadowKind == ShadowKind.Inward;
+        bool otherInward = selected?.Style.ShadowKind == ShadowKind.Floor;
         ImageShadowAngleRow.Visibility = (show && !otherInward) ? Visibility.Visible : Visibility.Collapsed;
         ImageShadowColorRow.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         ImageShadowDistanceRow.Visibility = show ? Visibility.Visible : Visibility.Collapsed;

@@ -123,10 +123,10 @@ public partial class MainWindow
         // including Solid, clears the dash array.
         icon.StrokeDashArray = kind switch
         {
-            StrokeStyleKind.Dashed => new DoubleCollection { 3, 2 },
+            StrokeStyleKind.Dash => new DoubleCollection { 3, 2 },
             StrokeStyleKind.DashDot => new DoubleCollection { 5, 3 },
             StrokeStyleKind.DashDotDot => new DoubleCollection { 5, 2, 1, 2 },
-            StrokeStyleKind.Dotted => new DoubleCollection { 1, 2 },
+            StrokeStyleKind.Dot => new DoubleCollection { 1, 2 },
             _ => null
         };
     }
@@ -173,7 +173,7 @@ public partial class MainWindow
     /// </summary>
     private static bool IsOpenPathKind(ShapeKind kind) =>
         kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow or ShapeKind.Polyline
-            or ShapeKind.Curve or ShapeKind.Bezier or ShapeKind.Freehand;
+            or ShapeKind.Bezier or ShapeKind.Bezier or ShapeKind.Polyline;
 
     private void IconBtn_Click(object sender, RoutedEventArgs e)
     {
@@ -454,7 +454,7 @@ public partial class MainWindow
         try
         {
             vb.VideoSource = path;
-            vb.BindKind = MediaBindKind.File;
+            vb.BindKind = MediaBindKind.Video;
             // A newly bound video starts inactive, so it is not shown until it is played or
             // selected.
             vb.IsActive = false;
@@ -604,7 +604,7 @@ public partial class MainWindow
         // These kinds are drawn point by point, while every other kind is drawn by dragging.
         // Starting with empty point lists makes sure points left from an earlier session are never
         // reused.
-        if (kind == ShapeKind.Curve || kind == ShapeKind.CurveArrow || kind == ShapeKind.Polygon || kind == ShapeKind.DoubleArrow || kind == ShapeKind.Bezier)
+        if (kind == ShapeKind.Bezier || kind == ShapeKind.BezierArrow || kind == ShapeKind.Freeform || kind == ShapeKind.DoubleArrow || kind == ShapeKind.Bezier)
         {
             _bezierDrawing = true;
             _bezierPoints.Clear();
@@ -613,7 +613,7 @@ public partial class MainWindow
             _bezierTangentIndex = -1;
             CanvasElement.Cursor = System.Windows.Input.Cursors.Cross;
             var name = GetShapeName(kind);
-            var hasTangent = kind == ShapeKind.CurveArrow || kind == ShapeKind.Bezier;
+            var hasTangent = kind == ShapeKind.BezierArrow || kind == ShapeKind.Bezier;
             StatusText.Text = hasTangent
                 ? $"{name}：单击放置顶点，按住拖动可拉出曲线控制点，双击/右键结束（Esc 取消）"
                 : $"{name}：单击放置顶点，双击结束（Esc 取消）";

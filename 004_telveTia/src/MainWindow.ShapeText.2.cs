@@ -407,7 +407,7 @@ public partial class MainWindow
         double t;
         switch (shape.VerticalAlign)
         {
-            case VerticalAlignKind.Center: t = lt.Y + Math.Max(0, (h - totalH) / 2); break;
+            case VerticalAlignKind.Middle: t = lt.Y + Math.Max(0, (h - totalH) / 2); break;
             case VerticalAlignKind.Bottom: t = lt.Y + Math.Max(0, h - totalH); break;
             default: t = lt.Y; break;
         }
@@ -433,7 +433,7 @@ public partial class MainWindow
         double iv = Math.Min(tp, h / 2);
         switch (textItem.VerticalAlign)
         {
-            case VerticalAlignKind.Center: t = lt.Y + iv + Math.Max(0, (contentHeight - totalH) / 2); break;
+            case VerticalAlignKind.Middle: t = lt.Y + iv + Math.Max(0, (contentHeight - totalH) / 2); break;
             case VerticalAlignKind.Bottom: t = lt.Y + iv + Math.Max(0, contentHeight - totalH); break;
         }
         return new SKPoint((float)(ptOnOverlay.X - l), (float)(ptOnOverlay.Y - t));

@@ -380,7 +380,7 @@ public partial class MainWindow
     private static VerticalAlignment ToVerticalAlignment(VerticalAlignKind kind) =>
         kind switch
         {
-            VerticalAlignKind.Center => VerticalAlignment.Center,
+            VerticalAlignKind.Middle => VerticalAlignment.Center,
             VerticalAlignKind.Bottom => VerticalAlignment.Bottom,
             _ => VerticalAlignment.Top
         };

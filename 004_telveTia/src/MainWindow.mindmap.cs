@@ -332,12 +332,12 @@ public partial class MainWindow
                             }
                             break;
                         }
-                        case MindMapNodeHandle.AddSiblingAfter:
-                        case MindMapNodeHandle.AddSiblingBefore:
+                        case MindMapNodeHandle.InsertBelow:
+                        case MindMapNodeHandle.InsertAbove:
                         {
                             MindMapNode? sibling = null;
                             ExecuteMindMapStructureChange(mindMap,
-                                () => { sibling = mindMap.InsertSibling(selectedNode, handle == MindMapNodeHandle.AddSiblingBefore); });
+                                () => { sibling = mindMap.InsertSibling(selectedNode, handle == MindMapNodeHandle.InsertAbove); });
                             if (sibling != null)
                             {
                                 mindMap.SelectedNodeId = sibling.Id;
@@ -346,7 +346,7 @@ public partial class MainWindow
                             }
                             break;
                         }
-                        case MindMapNodeHandle.AddParent:
+                        case MindMapNodeHandle.InsertParent:
                         {
                             MindMapNode? newParent = null;
                             ExecuteMindMapStructureChange(mindMap,

@@ -407,7 +407,7 @@ public partial class MainWindow : Window
                     }
                     break;
 
-                case HyperlinkKind.Website:
+                case HyperlinkKind.Web:
                     if (string.IsNullOrEmpty(target)) break;
                     // Only http and https URLs are handed to the shell, which keeps file: or
                     // custom schemes from launching other programs.

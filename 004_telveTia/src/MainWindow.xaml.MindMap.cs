@@ -315,12 +315,12 @@ namespace telveTia
         private static MindMapConnectorStyle ResolveConnectorStyleForUi(MindMapElement mindMap)
         {
             // An explicitly set style always wins; only None is inferred from the layout.
-            if (mindMap.ConnectorStyle != MindMapConnectorStyle.None) return mindMap.ConnectorStyle;
+            if (mindMap.ConnectorStyle != MindMapConnectorStyle.Auto) return mindMap.ConnectorStyle;
             // Brace layouts preview as Bezier and every other layout as RightAngle, matching the
             // default branch of BuildConnectorPreview.
-            return mindMap.LayoutKind != MindMapLayoutKind.Brace
-                ? MindMapConnectorStyle.RightAngle
-                : MindMapConnectorStyle.Bezier;
+            return mindMap.LayoutKind != MindMapLayoutKind.Curved
+                ? MindMapConnectorStyle.Elbow
+                : MindMapConnectorStyle.Curve;
         }
 
         // "连接线"下拉按钮打开弹层
@@ -471,7 +471,7 @@ namespace telveTia
                             new Point(fromX, fromY),
                             new Point(toX, inY)));
                         break;
-                    case MindMapConnectorStyle.DirectBezier:
+                    case MindMapConnectorStyle.RoundedElbow:
                         {
                             // 圆角肘形：水平 → 竖直 → 圆角 → 水平。
                             double dx = Math.Abs(toX - fromX);
@@ -515,7 +515,7 @@ namespace telveTia
                             });
                             break;
                         }
-                    case MindMapConnectorStyle.Bezier:
+                    case MindMapConnectorStyle.Curve:
                         // 默认曲线。
                         canvas.Children.Add(MakeCurve(
                             new Point(fromX, fromY),

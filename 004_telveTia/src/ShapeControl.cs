@@ -327,7 +327,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                         DrawArrowHead(dc, a, bb, strokeBrush, strokePen);
                 }
                 break;
-            case ShapeKind.CurvedLine:
+            case ShapeKind.Polyline:
                 if (shape.Vertices.Count >= 2)
                 {
                     var start = ToLocal(shape.Vertices[0], w, h, b);
@@ -382,7 +382,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 }
                 break;
 
-            case ShapeKind.Polygon:
+            case ShapeKind.Freeform:
                 if (shape.Vertices.Count >= 3)
                 {
                     var gp = new StreamGeometry();
@@ -402,7 +402,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 }
                 break;
 
-            case ShapeKind.ClosedCurve:
+            case ShapeKind.CurveSurface:
                 {
                     if (shape.Vertices.Count < 3) break;
                     shape.EnsureTangents();
@@ -447,8 +447,8 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 }
                 break;
 
-            case ShapeKind.Freehand:
-            case ShapeKind.Smooth:
+            case ShapeKind.Bezier:
+            case ShapeKind.BezierArrow:
                 {
                     if (shape.Vertices.Count < 2) break;
                     shape.EnsureTangents();
@@ -591,17 +591,17 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
             case ShapeKind.Grid:
                 break;
 
-            case ShapeKind.St4:
+            case ShapeKind.Star:
                 if (shape.Vertices.Count < 2) break;
                 DrawStar(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.Estat:
+            case ShapeKind.BlockArrow:
                 if (shape.Vertices.Count < 2) break;
                 DrawBlockArrow(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.Parstx:
+            case ShapeKind.RightArrow:
                 if (shape.Vertices.Count < 2) break;
                 DrawRightArrow(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
@@ -616,39 +616,39 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 DrawCube(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.BorderCallout1:
-            case ShapeKind.BorderCallout2:
-            case ShapeKind.BorderCallout3:
-            case ShapeKind.AccentBorderCallout1:
-            case ShapeKind.AccentBorderCallout2:
-            case ShapeKind.AccentBorderCallout3:
-            case ShapeKind.BentConnector3:
-            case ShapeKind.Curve2:
+            case ShapeKind.Diamond:
+            case ShapeKind.Parallelogram:
+            case ShapeKind.Trapezoid:
+            case ShapeKind.Cross:
+            case ShapeKind.Hexagram:
+            case ShapeKind.Octagram:
+            case ShapeKind.FlowTerminator:
+            case ShapeKind.FlowDocument:
                 // These kinds need at least three vertices to form a closed outline.
                 if (shape.Vertices.Count < 3) break;
                 DrawPolygonShape(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
-            case ShapeKind.Callout1:
+            case ShapeKind.Callout:
                 if (shape.Vertices.Count < 2) break;
                 DrawCallout(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.Callout2:
+            case ShapeKind.RectCallout:
                 if (shape.Vertices.Count < 2) break;
                 DrawRectCallout(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.Callout3:
+            case ShapeKind.EllipseCallout:
                 if (shape.Vertices.Count < 2) break;
                 DrawEllipseCallout(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.Frame:
+            case ShapeKind.FramedRectangle:
                 if (shape.Vertices.Count < 2) break;
                 DrawFramedRectangle(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.RoundRectangle:
+            case ShapeKind.FlowProcess:
                 if (shape.Vertices.Count < 2) break;
                 {
                     var rect = GetLocalRect(shape, w, h, b);
@@ -664,7 +664,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 DrawHeart(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.LightningBolt:
+            case ShapeKind.Lightning:
                 if (shape.Vertices.Count < 2) break;
                 DrawLightning(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
@@ -699,7 +699,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 DrawPentagonArrow(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
 
-            case ShapeKind.SealStar32:
+            case ShapeKind.Explosion:
                 if (shape.Vertices.Count < 3) break;
                 DrawPolygonShape(dc, shape, w, h, b, strokeBrush, strokePen, fillBrush);
                 break;
@@ -2317,15 +2317,15 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         // Intervals are multiples of the pen's thickness, so dashes grow with wider strokes.
         double[]? intervals = style switch
         {
-            StrokeStyleKind.RoundDot => new[] { 1.2, 2.2 },
-            StrokeStyleKind.SquareDot => new[] { 3.2, 2.2 },
-            StrokeStyleKind.Dash => new[] { 4.0, 1.2, 1.2, 1.2 },
-            StrokeStyleKind.LongDash => new[] { 4.0, 1.2, 1.2, 1.2, 1.2, 1.2 },
+            StrokeStyleKind.Dash => new[] { 1.2, 2.2 },
+            StrokeStyleKind.DashMedium => new[] { 3.2, 2.2 },
+            StrokeStyleKind.DashDot => new[] { 4.0, 1.2, 1.2, 1.2 },
+            StrokeStyleKind.DashDotDot => new[] { 4.0, 1.2, 1.2, 1.2, 1.2, 1.2 },
             StrokeStyleKind.LongDashDot => new[] { 8.0, 1.2, 1.2, 1.2, 1.2, 1.2 },
             StrokeStyleKind.LongDashDotDot => new[] { 8.0, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2 },
-            StrokeStyleKind.SystemDash => new[] { 3.0, 1.2, 1.2, 1.2 },
-            StrokeStyleKind.SystemDot => new[] { 3.0, 1.0, 1.0, 1.0, 1.0, 1.0 },
-            StrokeStyleKind.SystemDashDot => new[] { 1.0, 1.0 },
+            StrokeStyleKind.ThinDashDot => new[] { 3.0, 1.2, 1.2, 1.2 },
+            StrokeStyleKind.SystemDashDotDot => new[] { 3.0, 1.0, 1.0, 1.0, 1.0, 1.0 },
+            StrokeStyleKind.Dot => new[] { 1.0, 1.0 },
             _ => null,
         };
         if (intervals != null)
@@ -2382,15 +2382,15 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         (double[] intervals, double minUnit)? pattern = style switch
         {
             StrokeStyleKind.Solid => null,
-            StrokeStyleKind.RoundDot => (new[] { 1.2, 2.2 }, 2.0),
-            StrokeStyleKind.SquareDot => (new[] { 3.2, 2.2 }, 1.0),
-            StrokeStyleKind.Dash => (new[] { 4.0, 1.2, 1.2, 1.2 }, 1.0),
-            StrokeStyleKind.LongDash => (new[] { 4.0, 1.2, 1.2, 1.2, 1.2, 1.2 }, 1.0),
+            StrokeStyleKind.Dash => (new[] { 1.2, 2.2 }, 2.0),
+            StrokeStyleKind.DashMedium => (new[] { 3.2, 2.2 }, 1.0),
+            StrokeStyleKind.DashDot => (new[] { 4.0, 1.2, 1.2, 1.2 }, 1.0),
+            StrokeStyleKind.DashDotDot => (new[] { 4.0, 1.2, 1.2, 1.2, 1.2, 1.2 }, 1.0),
             StrokeStyleKind.LongDashDot => (new[] { 8.0, 1.2, 1.2, 1.2, 1.2, 1.2 }, 1.0),
             StrokeStyleKind.LongDashDotDot => (new[] { 8.0, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2 }, 1.0),
-            StrokeStyleKind.SystemDash => (new[] { 3.0, 1.2, 1.2, 1.2 }, 1.0),
-            StrokeStyleKind.SystemDot => (new[] { 3.0, 1.0, 1.0, 1.0, 1.0, 1.0 }, 1.0),
-            StrokeStyleKind.SystemDashDot => (new[] { 1.0, 1.0 }, 1.0),
+            StrokeStyleKind.ThinDashDot => (new[] { 3.0, 1.2, 1.2, 1.2 }, 1.0),
+            StrokeStyleKind.SystemDashDotDot => (new[] { 3.0, 1.0, 1.0, 1.0, 1.0, 1.0 }, 1.0),
+            StrokeStyleKind.Dot => (new[] { 1.0, 1.0 }, 1.0),
             _ => null,
         };
         if (!pattern.HasValue) return null;
@@ -2461,11 +2461,11 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
     }
 
     private static bool IsOutlineStyle(StrokeStyleKind style) => style is
-        StrokeStyleKind.OutlineRedBlackWhite or
-        StrokeStyleKind.OutlineBlackWhite or
-        StrokeStyleKind.OutlineBlueWhite or
-        StrokeStyleKind.OutlineWatermelon or
-        StrokeStyleKind.OutlineCrimsonSea;
+        StrokeStyleKind.HighSpeedRail or
+        StrokeStyleKind.NormalRail or
+        StrokeStyleKind.OutlineColorDash or
+        StrokeStyleKind.OutlineWhiteDash or
+        StrokeStyleKind.OutlineBlackDash;
 
     private static List<System.Windows.Media.Pen>? BuildStrokeLayerPens(ShapeElement shape, double w)
     {
@@ -2476,30 +2476,30 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         var mainBrush = ToBrush(shape.Color);
         return shape.BorderStyle switch
         {
-            StrokeStyleKind.OutlineRedBlackWhite => new List<System.Windows.Media.Pen>
+            StrokeStyleKind.HighSpeedRail => new List<System.Windows.Media.Pen>
             {
                 sk(System.Windows.Media.Brushes.Red, w),
                 sk(System.Windows.Media.Brushes.White, w * 0.65),
                 sk(System.Windows.Media.Brushes.Red, w, new[] { 3.0, 3.0 }),
             },
-            StrokeStyleKind.OutlineBlackWhite => new List<System.Windows.Media.Pen>
+            StrokeStyleKind.NormalRail => new List<System.Windows.Media.Pen>
             {
                 sk(System.Windows.Media.Brushes.Black, w),
                 sk(System.Windows.Media.Brushes.White, w * 0.65),
                 sk(System.Windows.Media.Brushes.Black, w, new[] { 3.0, 3.0 }),
             },
-            StrokeStyleKind.OutlineBlueWhite => new List<System.Windows.Media.Pen>
+            StrokeStyleKind.OutlineColorDash => new List<System.Windows.Media.Pen>
             {
                 sk(mainBrush, w),
                 sk(System.Windows.Media.Brushes.White, w * 0.65),
                 sk(mainBrush, w, new[] { 3.0, 3.0 }),
             },
-            StrokeStyleKind.OutlineWatermelon => new List<System.Windows.Media.Pen>
+            StrokeStyleKind.OutlineWhiteDash => new List<System.Windows.Media.Pen>
             {
                 sk(System.Windows.Media.Brushes.White, w),
                 sk(mainBrush, w * 0.6, new[] { 4.0, 4.0 }),
             },
-            StrokeStyleKind.OutlineCrimsonSea => new List<System.Windows.Media.Pen>
+            StrokeStyleKind.OutlineBlackDash => new List<System.Windows.Media.Pen>
             {
                 sk(System.Windows.Media.Brushes.Black, w),
                 sk(System.Windows.Media.Brushes.White, w * 0.8),

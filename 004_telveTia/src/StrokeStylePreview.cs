@@ -21,26 +21,26 @@ internal static class StrokeStylePreview
         style switch
         {
             StrokeStyleKind.Solid => null,
-            StrokeStyleKind.SingleDot => [1.2, 2.2],
-            StrokeStyleKind.SingleDot2 => [3.2, 2.2],
-            StrokeStyleKind.SingleAndDotted => [4, 1.2, 1.2, 1.2],
-            StrokeStyleKind.SingleAndDoubleDotted => [4, 1.2, 1.2, 1.2, 1.2, 1.2],
-            StrokeStyleKind.SingleAndLongDotted => [8, 1.2, 1.2, 1.2, 1.2, 1.2],
-            StrokeStyleKind.SingleAndLongDoubleDotted => [8, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2],
-            StrokeStyleKind.SingleAndSingleDotted => [3, 1.2, 1.2, 1.2],
-            StrokeStyleKind.SingleAndDenseDotted => [3, 1, 1, 1, 1, 1],
-            StrokeStyleKind.Dotted => [1, 1],
-            StrokeStyleKind.ColorDoubleLine => [3, 3],
-            StrokeStyleKind.SingleGreenDashed => [3, 3],
-            StrokeStyleKind.DoubleWhiteGreenDashed => [3, 3],
-            StrokeStyleKind.BlackWhiteDashed => [4, 4],
-            StrokeStyleKind.DoubleLine => [5, 2],
+            StrokeStyleKind.Dash => [1.2, 2.2],
+            StrokeStyleKind.DashMedium => [3.2, 2.2],
+            StrokeStyleKind.DashDot => [4, 1.2, 1.2, 1.2],
+            StrokeStyleKind.DashDotDot => [4, 1.2, 1.2, 1.2, 1.2, 1.2],
+            StrokeStyleKind.LongDashDot => [8, 1.2, 1.2, 1.2, 1.2, 1.2],
+            StrokeStyleKind.LongDashDotDot => [8, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2, 1.2],
+            StrokeStyleKind.ThinDashDot => [3, 1.2, 1.2, 1.2],
+            StrokeStyleKind.SystemDashDotDot => [3, 1, 1, 1, 1, 1],
+            StrokeStyleKind.Dot => [1, 1],
+            StrokeStyleKind.HighSpeedRail => [3, 3],
+            StrokeStyleKind.NormalRail => [3, 3],
+            StrokeStyleKind.OutlineColorDash => [3, 3],
+            StrokeStyleKind.OutlineWhiteDash => [4, 4],
+            StrokeStyleKind.OutlineBlackDash => [5, 2],
             _ => null,
         };
     private static bool IsComposite(StrokeStyleKind style) =>
-        style is StrokeStyleKind.DoubleLine or StrokeStyleKind.ColorDoubleLine
-            or StrokeStyleKind.SingleGreenDashed or StrokeStyleKind.DoubleWhiteGreenDashed
-            or StrokeStyleKind.BlackWhiteDashed;
+        style is StrokeStyleKind.OutlineBlackDash or StrokeStyleKind.HighSpeedRail
+            or StrokeStyleKind.NormalRail or StrokeStyleKind.OutlineColorDash
+            or StrokeStyleKind.OutlineWhiteDash;
 
     public static FrameworkElement CreateItem(StrokeStyleKind style, string text)
     {
@@ -112,28 +112,28 @@ internal static class StrokeStylePreview
             // Layer order matters. The full-width colored line goes first, then a narrower white
             // line leaves two colored edges (3 vs 1.95 leaves 0.525 DIP each side), then the
             // dashed line is drawn over both. Reordering hides layers.
-            case StrokeStyleKind.ColorDoubleLine:
+            case StrokeStyleKind.HighSpeedRail:
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width, Brushes.Red));
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width * 0.65, Brushes.White));
                 grid.Children.Add(CreateLine(style, width, Brushes.Red));
                 break;
-            case StrokeStyleKind.SingleGreenDashed:
+            case StrokeStyleKind.NormalRail:
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width, Brushes.Black));
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width * 0.65, Brushes.White));
                 grid.Children.Add(CreateLine(style, width, Brushes.Black));
                 break;
-            case StrokeStyleKind.DoubleWhiteGreenDashed:
+            case StrokeStyleKind.OutlineColorDash:
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width, Brushes.SteelBlue));
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width * 0.65, Brushes.White));
                 grid.Children.Add(CreateLine(style, width, Brushes.SteelBlue));
                 break;
-            case StrokeStyleKind.BlackWhiteDashed:
+            case StrokeStyleKind.OutlineWhiteDash:
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width, Brushes.White));
                 // This style is only two layers, a white base with a thinner dashed line on top.
                 // The dash array scales with thickness, so [4, 4] at 1.8 gives 7.2 DIP dashes.
                 grid.Children.Add(CreateLine(style, width * 0.6, Brushes.SteelBlue));
                 break;
-            case StrokeStyleKind.DoubleLine:
+            case StrokeStyleKind.OutlineBlackDash:
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width, Brushes.Black));
                 grid.Children.Add(CreateLine(StrokeStyleKind.Solid, width * 0.8, Brushes.White));
                 // The white layer (2.4) leaves 0.3 DIP black edges, and the main line (2.25) is
@@ -147,8 +147,8 @@ internal static class StrokeStylePreview
     private static Brush MainLineBrush(StrokeStyleKind style) =>
         style switch
         {
-            StrokeStyleKind.ColorDoubleLine => Brushes.Red,
-            StrokeStyleKind.SingleGreenDashed => Brushes.Black,
+            StrokeStyleKind.HighSpeedRail => Brushes.Red,
+            StrokeStyleKind.NormalRail => Brushes.Black,
             _ => new SolidColorBrush(Color.FromRgb(55, 65, 81)),
         };
 

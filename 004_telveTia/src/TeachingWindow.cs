@@ -31,7 +31,7 @@ public partial class TeachingWindow
             };
             // Elements with a link but a Hidden badge position get no badge at all, so clicks
             // cannot reach them.
-            if (info != null && GetBadgePosition(el) != BadgePosition.Hidden)
+            if (info != null && GetBadgePosition(el) != BadgePosition.None)
             {
                 var badge = CreateHyperlinkBadge();
                 // The element is kept in Tag so the click handler can dispatch on its type.
@@ -72,7 +72,7 @@ public partial class TeachingWindow
             }
 
             var pos = GetBadgePosition(el);
-            if (pos == BadgePosition.Hidden)
+            if (pos == BadgePosition.None)
             {
                 border.Visibility = System.Windows.Visibility.Collapsed;
                 continue;
@@ -85,15 +85,15 @@ public partial class TeachingWindow
             border.Visibility = System.Windows.Visibility.Visible;
             switch (pos)
             {
-                case BadgePosition.Top:
+                case BadgePosition.TopLeft:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP1.X);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y - 24);
                     break;
-                case BadgePosition.Right:
+                case BadgePosition.RightTop:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP2.X - 8);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y + 6);
                     break;
-                case BadgePosition.Bottom:
+                case BadgePosition.LeftTop:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP1.X - 16);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y + 6);
                     break;

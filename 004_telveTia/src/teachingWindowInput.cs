@@ -56,7 +56,7 @@ namespace telveTia
             {
                 if (_threeFingerClearFired) return false;
                 if (!AppConfig.Settings.ClearScreenOnThreeFingerSwipe) return false;
-                if (_engine.CurrentTool != ToolType.Free) return false;
+                if (_engine.CurrentTool != ToolType.Pen) return false;
                 if (_threeFingerTouches.Count < 3) return false;
 
                 int id = e.TouchDevice.Id;
@@ -96,7 +96,7 @@ namespace telveTia
             {
                 if (_threeFingerClearFired) return;
                 if (!AppConfig.Settings.ClearScreenOnThreeFingerSwipe) return;
-                if (_engine.CurrentTool != ToolType.Free) return;
+                if (_engine.CurrentTool != ToolType.Pen) return;
                 if (_threeFingerTouches.Count < 3) return;
 
                 // 结束当前落笔；若页面原本无批注，则撤销三指按压产生的笔迹后不再清空
@@ -800,7 +800,7 @@ namespace telveTia
         {
             if (_isSelectMode)
             {
-                SetTool(ToolType.Free);
+                SetTool(ToolType.Pen);
             }
             else
             {
@@ -911,7 +911,7 @@ namespace telveTia
 
             // 退出涂鸦模式
             _inDoodleMode = false;
-            _engine.CurrentTool = ToolType.Free;
+            _engine.CurrentTool = ToolType.Pen;
             _erasing = false;
             _floatingEraseActive = false;
             // Doodle mode may have changed the pen, so the saved pen settings and the free tool

@@ -56,4 +56,5 @@ public enum ShapeKind
     /// CurveSurface keeps its value if members are added before it.
     /// </summary>
     CurveSurface = 45, // 曲面
+    Grid = 46,         // 网格
 }

@@ -10,4 +10,5 @@ public enum MindMapAttachmentKind
     Audio = 1,
     Video = 2,
     Icon = 3,
+    Link = 4,
 }

@@ -26,6 +26,12 @@ public enum SelectionHandle
     ArcInner = 14,        // 扇形内侧控制点手柄
     LineStart = 15,       // 直线起始端点手柄
     LineEnd = 16,         // 直线结束端点手柄
+    Move = 17,            // 整体移动
+    Fill = 18,            // 填充
+    Outline = 19,         // 轮廓
+    Shadow = 20,          // 阴影
+    ShapeOutlineHandle = 21, // 形状轮廓几何手柄
+    ShapeFillHandle = 22,    // 形状填充几何手柄
     /// <summary>
     /// Bezier handles are base plus point index, e.g. vertex 3 is 1003; indices must stay below
     /// 1000 so ranges do not overlap.
@@ -33,4 +39,5 @@ public enum SelectionHandle
     BezierVertex = 1000,             // Bezier 顶点手柄基数
     BezierInTangent = 2000,          // Bezier 入控制点手柄基数
     BezierOutTangent = 3000,         // Bezier 出控制点手柄基数
+    IconNormalizedAnchorBase = 4000, // 图标归一化锚点手柄基数
 }
