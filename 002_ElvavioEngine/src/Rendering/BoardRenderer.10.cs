@@ -34,8 +34,8 @@ namespace Elvavio.Engine.Rendering
             float trunkX, yParentTarget, spineTop, spineBottom;
             if (anc != null && mindMap != null && mindMap.FishboneTrunks.TryGetValue(anc.Id, out var tr))
             {
-                var sp = ctx.ToScreen(new PointF2(tr.X, tr.YTop));
-                var sb = ctx.ToScreen(new PointF2(tr.X, tr.YBottom));
+                var sp = ctx.ToScreen(new PointF2(tr.X, tr.YMin));
+                var sb = ctx.ToScreen(new PointF2(tr.X, tr.YMax));
                 trunkX = sp.X; spineTop = sp.Y; spineBottom = sb.Y;
             }
             else
@@ -341,7 +341,7 @@ namespace Elvavio.Engine.Rendering
                 {
                     // Image above text: reserve space for image at top
                     var imgSize = MeasureAttachmentDisplaySize(node.Attachments[0]);
-                    float imgH = imgSize.Height * elementScale * screenScale;
+                    float imgH = imgSize.H * elementScale * screenScale;
                     float imgPad = 6f * elementScale * screenScale;
                     // This reserves the top pad, the image height and 6 px more below it. The
                     // first two must match the layout in DrawSingleImageAttachment, or the text
@@ -350,7 +350,7 @@ namespace Elvavio.Engine.Rendering
                 }
                 else
                 {
-                    var rowH = MeasureAttachmentRow(node).Height * elementScale * screenScale;
+                    var rowH = MeasureAttachmentRow(node).H * elementScale * screenScale;
                     // In list mode the attachment row's height is removed from the bottom, because
                     // the list is drawn upward from the node's bottom edge.
                     bottomBoundary -= rowH;
@@ -385,8 +385,8 @@ namespace Elvavio.Engine.Rendering
         private void DrawSingleImageAttachment(RenderContext ctx, MindMapElement mindMap, MindMapAttachment att, SKRect rect, float elementScale, float scale)
         {
             var imgSize = MeasureAttachmentDisplaySize(att);
-            float imgW = imgSize.Width * elementScale * scale;
-            float imgH = imgSize.Height * elementScale * scale;
+            float imgW = imgSize.W * elementScale * scale;
+            float imgH = imgSize.H * elementScale * scale;
             float pad = 6f * elementScale * scale;
             float imgX = rect.MidX - imgW / 2;
             float imgY = rect.Top + pad;

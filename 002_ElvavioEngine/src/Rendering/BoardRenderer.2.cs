@@ -103,7 +103,7 @@ namespace Elvavio.Engine.Rendering
             switch (element)
             {
                 case StrokeElement stroke:
-                    DrawStroke(ctx, stroke, includeMedia: true, includeText: true);
+                    DrawStroke(ctx, stroke);
                     break;
                 case ShapeElement shape:
                     DrawShape(ctx, shape);

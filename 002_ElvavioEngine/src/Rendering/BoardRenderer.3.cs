@@ -449,6 +449,18 @@ public sealed partial class BoardRenderer
             return SKPathEffect.CreateDash(intervals, 0f);
         }
 
+        // 虚线层用平头端点，实线层用圆头（同 BuildBorderStrokeUnderlay）。
+        SKPaint Stroke(float width, SKColor color, SKPathEffect? effect) => new SKPaint
+        {
+            Color = color,
+            StrokeWidth = width,
+            IsAntialias = true,
+            Style = SKPaintStyle.Stroke,
+            StrokeCap = effect != null ? SKStrokeCap.Butt : SKStrokeCap.Round,
+            StrokeJoin = SKStrokeJoin.Round,
+            PathEffect = effect
+        };
+
         // Returns null when the scaled width is zero or negative, and also for any style outside
         // the cases below.
         float mainWidth = shape.StrokeWidth * scale;

@@ -674,7 +674,7 @@ public sealed partial class BoardRenderer
                 var frame = gifAnim.GetCurrentFrame();
                 if (frame != null)
                 {
-                    DrawImageCore(ctx, image, frame, borrowed: true);
+                    DrawImageCore(ctx, image, frame, isAnimated: true);
                     ImgTrace.Record(ShortId(image.Id), "GIF动画帧");
                 }
                 else
@@ -725,7 +725,7 @@ public sealed partial class BoardRenderer
                         var gif = GifAnimator.GetFirstFrame(image.Source!, data);
                         if (gif != null)
                         {
-                            DrawImageCore(ctx, image, gif, borrowed: true);
+                            DrawImageCore(ctx, image, gif, isAnimated: true);
                             ImgTrace.Record(ShortId(image.Id), "GIF首帧(整段走后台)");
                         }
                         else

@@ -523,7 +523,7 @@ public sealed partial class BoardRenderer
     /// </summary>
     private void DrawMindMapRelationLabel(RenderContext ctx, string label, float cx, float cy, float ms, float scale)
     {
-        DrawMindMapLabelBox(ctx, label, "联系", cx, cy, ms, scale, compactExport: false, allowBlankPlaceholder: false);
+        DrawMindMapLabelBox(ctx, label, "联系", cx, cy, ms, scale);
     }
 
     /// <summary>
