@@ -82,17 +82,7 @@ public sealed partial class BoardRenderer
     }
 
     /// <summary>字符个数（代理对算一个）。</summary>
-    private static int CountChars(string text)
-    {
-        int count = 0;
-        for (int i = 0; i < text.Length; i++)
-        {
-            if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
-                i++;
-            count++;
-        }
-        return count;
-    }
+    private static int CountChars(string text) => text.EnumerateRunes().Count();
 
     /// <summary>按字型覆盖把文本切段：主字型缺字的字符改用回退字型（回退字型也没有时仍用主字型）。</summary>
     private static void BuildCharTypefaceSegments(SKFont font, string text, out List<(int Start, int End, SKTypeface? Typeface)> segments)
