@@ -97,7 +97,7 @@ namespace telveTia
 
                 // 注意 ETag 只能设为远端返回过的真实值，命中时返回 304。
                 // 绝不传 `"*"`——那会"匹配任何 CDN 缓存副本"。
-                using (var req = new HttpRequestMessage(HttpMethod.Get, FeedUrl))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, AppConfig.ServiceUrl(FeedUrl)))
                 {
                     // The header is sent only when a previous response carried an ETag; with no
                     // stored value the request is unconditional and always returns a full body.

@@ -116,7 +116,7 @@ public partial class LoginWindow : Window
                 return;
 
             const string baseUrl = "http://portal.example/usercenter/userset/index.aspx";
-            var url = baseUrl + "?token=" + System.Uri.EscapeDataString(s.LoginToken);
+            var url = AppConfig.ServiceUrl(baseUrl) + "?token=" + System.Uri.EscapeDataString(s.LoginToken);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = url,
@@ -129,7 +129,7 @@ public partial class LoginWindow : Window
                 "打开失败",
                 "无法打开浏览器。\n\n可以点「复制详情」把下面地址复制到浏览器访问：",
                 FriendlyDialogKind.Warning,
-                detail: "http://portal.example/usercenter/userset/index.aspx");
+                copyText: AppConfig.ServiceUrl("http://portal.example/usercenter/userset/index.aspx"));
         }
     }
 
@@ -183,7 +183,7 @@ public partial class LoginWindow : Window
     {
         for (var current = source; current != null; current = VisualTreeHelper.GetParent(current))
         {
-            if (current is TextBox or PasswordBox or System.Windows.Controls.Button or CheckBox)
+            if (current is TextBox or System.Windows.Controls.PasswordBox or System.Windows.Controls.Button or CheckBox)
                 return true;
         }
 
@@ -339,7 +339,7 @@ public partial class LoginWindow : Window
                 OnQrLoginSuccess(result);
             }
         }
-        catch (System.InvalidOperationException ex)
+        catch (QrLoginService.LoginException ex) when (ex.Kind == QrLoginService.LoginFailureKind.Expired)
         {
             _qrLoginActive = false;
             _qrPollTimer.Stop();

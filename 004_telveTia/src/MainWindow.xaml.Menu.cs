@@ -101,7 +101,7 @@ namespace telveTia
                     "退出登录",
                     "确定要退出登录吗？",
                     FriendlyDialogKind.Info,
-                    confirmText: "退出登录",
+                    okText: "退出登录",
                     cancelText: "取消");
                 if (!confirmed) return;
                 (Application.Current as App)?.Logout();

@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using Elvavio.Engine.Persistence;
 
 namespace telveTia;
 
@@ -52,7 +53,7 @@ public static class QrLoginService
         HttpResponseMessage resp;
         try
         {
-            resp = await Http.GetAsync(GetQrUrl).ConfigureAwait(false);
+            resp = await Http.GetAsync(AppConfig.ServiceUrl(GetQrUrl)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -140,7 +141,7 @@ public static class QrLoginService
         HttpResponseMessage resp;
         try
         {
-            resp = await Http.PostAsync(PollUrl, content).ConfigureAwait(false);
+            resp = await Http.PostAsync(AppConfig.ServiceUrl(PollUrl), content).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -151,7 +152,7 @@ public static class QrLoginService
         if (doc == null) return null; // 解析失败 → 继续轮询
 
         var root = doc.RootElement;
-        if (JsonSafe.GetInt(root, "code") == 403) throw Fail(); // 二维码过期 → 外层刷新
+        if (JsonSafe.GetInt(root, "code") == 403) throw Fail(LoginFailureKind.Expired); // 二维码过期 → 外层刷新
 
         if (!JsonSafe.IsOk(root)) return null; // 未扫码等正常等待态 → 继续轮询
 

@@ -85,7 +85,7 @@ internal static class UpdateService
     /// </summary>
     public static async Task<UpdateCheckResult> CheckAsync(bool forceFullFetch = false)
     {
-        string feed = "http://updates.example/other/elvavioBorad/latest.json";
+        string feed = Elvavio.Engine.Persistence.AppConfig.ServiceUrl("http://updates.example/other/elvavioBorad/latest.json");
         if (string.IsNullOrWhiteSpace(feed))
             return new UpdateCheckResult(UpdateCheckStatus.Failed, null, "未配置更新服务器地址");
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using Elvavio.Engine.Persistence;
 
 namespace telveTia;
 
@@ -65,7 +66,7 @@ public static class VipService
         string text;
         try
         {
-            text = await Http.GetStringAsync(ProductsStaticUrl).ConfigureAwait(false);
+            text = await Http.GetStringAsync(AppConfig.ServiceUrl(ProductsStaticUrl)).ConfigureAwait(false);
             Log($"套餐静态文件：{text.Length} 字节");
         }
         catch (System.Exception ex)
@@ -132,7 +133,7 @@ public static class VipService
     /// <summary>回退主站获取套餐：ANew01_VipManager_001forbuyCtrol.aspx（返回全量 details）。</summary>
     private static async Task<string> GetProductsFromServerAsync(string token)
     {
-        var url = $"{ProductsUrl}?vid=1835&token={Uri.EscapeDataString(token)}&fromApp={FromApp}";
+        var url = $"{AppConfig.ServiceUrl(ProductsUrl)}?vid=1835&token={Uri.EscapeDataString(token)}&fromApp={FromApp}";
         LogDivider("获取套餐 回退主站");
         Log($"GET {Redact(url, token)}");
         try
@@ -189,7 +190,7 @@ public static class VipService
             $"周期参数={timeParam} 数量={timeAmount} Amount={product.Amount} Month={product.Month} " +
             $"ProductId={product.ProductId} VID={vipId}");
 
-        var resp = await Http.PostAsync(OrderUrl, content).ConfigureAwait(false);
+        var resp = await Http.PostAsync(AppConfig.ServiceUrl(OrderUrl), content).ConfigureAwait(false);
         var orderJson = await ReadAsUtf8Async(resp).ConfigureAwait(false);
 
         LogDivider("创建订单 响应");
@@ -241,7 +242,7 @@ public static class VipService
         Log("Content-Type：application/x-www-form-urlencoded; charset=utf-8");
         Log("User-Agent：telveTia/1.0");
         Log($"POST 参数（原始串）：{string.Join("&", payload.Select(kv => $"{kv.Key}={(kv.Key == "token" ? "***" : kv.Value)}"))}");
-        using var resp = await Http.PostAsync(CheckUrl, content).ConfigureAwait(false);
+        using var resp = await Http.PostAsync(AppConfig.ServiceUrl(CheckUrl), content).ConfigureAwait(false);
         var json = await ReadAsUtf8Async(resp).ConfigureAwait(false);
 
         LogDivider("检查支付 响应");
@@ -274,7 +275,7 @@ public static class VipService
     {
         try
         {
-            var url = $"{AlipayCreateUrl}?out_trade_no={Uri.EscapeDataString(orderNumber)}";
+            var url = $"{AppConfig.ServiceUrl(AlipayCreateUrl)}?out_trade_no={Uri.EscapeDataString(orderNumber)}";
             var payload = new Dictionary<string, string> { ["ACtest"] = "Zfb" };
             using var content = new FormUrlEncodedContent(payload);
 
@@ -322,7 +323,7 @@ public static class VipService
     {
         try
         {
-            var url = $"{AlipayCloseUrl}?out_trade_no={Uri.EscapeDataString(orderNumber)}";
+            var url = $"{AppConfig.ServiceUrl(AlipayCloseUrl)}?out_trade_no={Uri.EscapeDataString(orderNumber)}";
             var payload = new Dictionary<string, string> { ["ACtest"] = "Zfb" };
             using var content = new FormUrlEncodedContent(payload);
             Log($"关闭支付宝订单 请求链接：{url}");

@@ -189,7 +189,7 @@ public static class AppConfig
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-            using var req = new HttpRequestMessage(HttpMethod.Head, "https://www.baidu.com");
+            using var req = new HttpRequestMessage(HttpMethod.Head, ServiceUrl("https://www.baidu.com"));
             using var resp = http.SendAsync(req).GetAwaiter().GetResult();
             return resp.IsSuccessStatusCode;
         }
@@ -207,7 +207,7 @@ public static class AppConfig
         {
             using var handler = new HttpClientHandler { AllowAutoRedirect = true };
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
-            using var resp = http.GetAsync("http://www.vendor.example/").GetAwaiter().GetResult();
+            using var resp = http.GetAsync(ServiceUrl("http://www.vendor.example/")).GetAwaiter().GetResult();
             return true;
         }
         catch
@@ -218,6 +218,17 @@ public static class AppConfig
 
     public static bool HasNetwork()
         => IsNetworkUp();
+
+    /// <summary>按 Settings.ServiceBaseUrl 改写服务地址：保留路径与查询，换用其协议与主机（含端口）；未设置时原样返回。</summary>
+    public static string ServiceUrl(string url)
+    {
+        var b = Settings.ServiceBaseUrl;
+        if (string.IsNullOrWhiteSpace(b)
+            || !Uri.TryCreate(b, UriKind.Absolute, out var baseUri)
+            || !Uri.TryCreate(url, UriKind.Absolute, out var u))
+            return url;
+        return baseUri.GetLeftPart(UriPartial.Authority) + u.PathAndQuery;
+    }
 
     private static readonly string ConfigPath = AppPaths.ConfigPath;
 

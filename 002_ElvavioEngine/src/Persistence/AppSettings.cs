@@ -84,6 +84,9 @@ public sealed class AppSettings
     public int ExportImageDpi { get; set; }
     public DateTime LastUpdateCheckUtc { get; set; } = DateTime.MinValue;
 
+    /// <summary>服务地址（如 http://127.0.0.1:5080）：非空时所有服务请求改用它的协议与主机（含端口），路径与查询不变。</summary>
+    public string ServiceBaseUrl { get; set; } = string.Empty;
+
     public List<string> RecentOpenedFiles { get; set; } = [];
     public List<string> RecentFilesHidden { get; set; } = [];
     public Dictionary<string, int> RecentOpenCounts { get; set; }
