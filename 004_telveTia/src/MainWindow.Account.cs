@@ -34,6 +34,7 @@ public partial class MainWindow
     /// <summary>每 10 秒：非离线模式下登录已失效 → 停止检测，经 App.Logout 回到登录页。</summary>
     private void CheckLoginExpiry()
     {
+        if (AccountChecksPaused(_loginExpiryTimer)) return;
         if (AppConfig.Settings.OfflineLogin || AppConfig.IsLoginValid()) return;
         _loginExpiryTimer.Stop();
         FriendlyDialog.ShowMessage("需要重新登录",
@@ -45,7 +46,7 @@ public partial class MainWindow
     /// <summary>每 10 分钟（及课堂结束后）：服务器可达时刷新权益与用户信息；离线模式按提示要求重新登录一次。</summary>
     private async void CheckNetworkRecovery()
     {
-        if (_networkCheckBusy) return;
+        if (_networkCheckBusy || AccountChecksPaused(_networkCheckTimer)) return;
         _networkCheckBusy = true;
         try
         {
@@ -70,6 +71,13 @@ public partial class MainWindow
         }
         catch { }
         finally { _networkCheckBusy = false; }
+    }
+
+    /// <summary>已关闭的窗口停掉检测（计时器不随窗口关闭而停）；登录页打开期间不打扰。</summary>
+    private bool AccountChecksPaused(DispatcherTimer timer)
+    {
+        if (!IsLoaded) { timer.Stop(); return true; }
+        return Application.Current?.Windows.OfType<LoginWindow>().Any() == true;
     }
 
     // ── 用户中心 ──
