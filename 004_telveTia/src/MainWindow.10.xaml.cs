@@ -103,7 +103,7 @@ namespace telveTia
 
         private void AlignHCenter_Click(object sender, RoutedEventArgs e)
         {
-            DoAlign(BoardEngine.AlignMode.HCenter);
+            DoAlign(BoardEngine.AlignMode.HorizontalCenter);
         }
 
         private void AlignRight_Click(object sender, RoutedEventArgs e)
@@ -118,7 +118,7 @@ namespace telveTia
 
         private void AlignVCenter_Click(object sender, RoutedEventArgs e)
         {
-            DoAlign(BoardEngine.AlignMode.VCenter);
+            DoAlign(BoardEngine.AlignMode.VerticalCenter);
         }
 
         private void AlignBottom_Click(object sender, RoutedEventArgs e)
@@ -141,7 +141,7 @@ namespace telveTia
             // 这里在单选下改为"居中到画布"
             if (_engine.SelectedElements.Count(el => !el.IsLocked) == 1)
             {
-                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.HCenter);
+                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.HorizontalCenter);
             }
             else
             {
@@ -154,7 +154,7 @@ namespace telveTia
         {
             if (_engine.SelectedElements.Count(el => !el.IsLocked) == 1)
             {
-                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.VCenter);
+                _engine.AlignSelectedToCanvas(BoardEngine.AlignMode.VerticalCenter);
             }
             else
             {

@@ -94,7 +94,7 @@ namespace telveTia
                     DrawArrowHead(canvas, new SKPoint(x0, y0), new SKPoint(x1, y1), stroke);
                     break;
 
-                case ShapeKind.Curve:
+                case ShapeKind.BezierArrow:
                 case ShapeKind.Bezier:
                 {
                     // The control-point offset is a third of the horizontal span, kept between 10
@@ -172,7 +172,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RoundRectangle:
+                case ShapeKind.RoundedRectangle:
                 {
                     var rect = new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1));
                     // The corner radius is 15% of the shorter side. For example, a 200x80 box
@@ -189,7 +189,7 @@ namespace telveTia
                     DrawArrowHead(canvas, new SKPoint(x1, y1), new SKPoint(x0, y0), stroke);
                     break;
 
-                case ShapeKind.CurveArrow:
+                case ShapeKind.ElbowConnector:
                     // This shape is an L-shaped polyline (horizontal, then vertical) with no head
                     // drawn, even though the kind is named CurveArrow.
                     path.MoveTo(x0, y0);
@@ -214,7 +214,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.WideRightArrow:
+                case ShapeKind.BlockArrow:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // Same as RightArrow, but the shaft spans 20% to 80% of the height.
@@ -268,7 +268,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RoundedCallout:
+                case ShapeKind.Callout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l, h = b - t;
@@ -290,7 +290,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.RectangleCallout:
+                case ShapeKind.RectCallout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l;
@@ -305,7 +305,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.OvalCallout:
+                case ShapeKind.EllipseCallout:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l;
@@ -394,7 +394,7 @@ namespace telveTia
                     path.Close();
                     break;
                 }
-                case ShapeKind.Crescent:
+                case ShapeKind.CrescentMoon:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float cx = (l + r) / 2, cy = (t + b) / 2;
@@ -451,13 +451,13 @@ namespace telveTia
                     }
                     break;
                 }
-                case ShapeKind.Circle:
+                case ShapeKind.SmileyFace:
                     // Like Ellipse, this uses the whole box, so it is only round when the drag is
                     // square.
                     path.AddOval(new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1)));
                     break;
 
-                case ShapeKind.Ring:
+                case ShapeKind.Donut:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, rx=(r-l)/2, ry=(b-t)/2;
@@ -469,7 +469,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Star12:
+                case ShapeKind.Hexagram:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -484,7 +484,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Star16:
+                case ShapeKind.Octagram:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -499,7 +499,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Parallelogram2:
+                case ShapeKind.Chevron:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     var w=r-l;
@@ -511,7 +511,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.HomePlate:
+                case ShapeKind.PentagonArrow:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The point takes the right 40% of the width.
@@ -522,7 +522,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Pill:
+                case ShapeKind.FlowTerminator:
                 {
                     var rect = new SKRect(Math.Min(x0, x1), Math.Min(y0, y1), Math.Max(x0, x1), Math.Max(y0, y1));
                     // A radius of half the shorter side makes the short ends fully round.
@@ -530,7 +530,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Document:
+                case ShapeKind.FlowDocument:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The wave at the bottom sits cut (15% of the height) above the bottom. Its
@@ -546,14 +546,14 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Plaque:
+                case ShapeKind.FlowProcess:
                 {
                     var rect = new SKRect(Math.Min(x0,x1), Math.Min(y0,y1), Math.Max(x0,x1), Math.Max(y0,y1));
                     path.AddRoundRect(new SKRoundRect(rect, Math.Min(rect.Width, rect.Height) * 0.15f));
                     break;
                 }
 
-                case ShapeKind.Snowflake:
+                case ShapeKind.Explosion:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float cx=(l+r)/2, cy=(t+b)/2, outerR=Math.Min(r-l,b-t)/2;
@@ -570,7 +570,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Capsule:
+                case ShapeKind.HorizontalScroll:
                 {
                     float l = Math.Min(x0, x1), r = Math.Max(x0, x1), t = Math.Min(y0, y1), b = Math.Max(y0, y1);
                     float w = r - l, h = b - t;
@@ -596,7 +596,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.QuarterCircle:
+                case ShapeKind.Arc:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     float ra=(r-l)/2, rb=(b-t)/2, cx=(l+r)/2, cy=(t+b)/2;
@@ -612,7 +612,7 @@ namespace telveTia
                     break;
                 }
 
-                case ShapeKind.Frame:
+                case ShapeKind.FramedRectangle:
                 {
                     float l=Math.Min(x0,x1), r=Math.Max(x0,x1), t=Math.Min(y0,y1), b=Math.Max(y0,y1);
                     // The border is 20% of the shorter side. Because it is taken from both sides,
