@@ -337,7 +337,7 @@ public partial class MainWindow
                         {
                             MindMapNode? sibling = null;
                             ExecuteMindMapStructureChange(mindMap,
-                                () => { sibling = mindMap.InsertSibling(selectedNode, handle == MindMapNodeHandle.InsertAbove); });
+                                () => { sibling = mindMap.InsertSibling(selectedNode, "新节点", handle == MindMapNodeHandle.InsertBelow); });
                             if (sibling != null)
                             {
                                 mindMap.SelectedNodeId = sibling.Id;
