@@ -165,6 +165,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
+            engine.Renderer.Dispose();
             ShowFailure("导入失败", ex);
             return;
         }
@@ -302,7 +303,9 @@ public partial class MainWindow
             }
             catch (Exception ex) when (ex is FileNotFoundException or InvalidDataException)
             {
-                new BoardEngine().Save(path);
+                var blank = new BoardEngine();
+                try { blank.Save(path); }
+                finally { blank.Renderer.Dispose(); }
             }
             return path;
         }
