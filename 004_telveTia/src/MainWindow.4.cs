@@ -61,7 +61,7 @@ namespace telveTia
             if (liveMode)
             {
                 // 直播模式：隐藏主窗体，激活/复用 _liveWindow
-                if (_liveWindow == null) _liveWindow = new TeachingWindow(_engine, liveMode: true, liveWidth: liveWidth);
+                if (_liveWindow == null) _liveWindow = new TeachingWindow(_engine, isLiveMode: true, liveWidth: liveWidth);
 
                 // Fullscreen takes precedence over fill-screen, which takes precedence over a
                 // fixed width, when more than one flag is set.
@@ -87,7 +87,7 @@ namespace telveTia
             {
                 // Report mode shows the window modally, so AfterTeachingSession runs only once the
                 // report window has closed.
-                new TeachingWindow(_engine, liveMode: false, liveWidth: 720)
+                new TeachingWindow(_engine, isLiveMode: false, liveWidth: 720)
                 {
                     Owner = this
                 }.ShowDialog();
