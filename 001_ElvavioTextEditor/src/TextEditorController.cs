@@ -369,6 +369,25 @@ public sealed class TextEditorController
         Invalidated?.Invoke();
     }
 
+    // 宿主转发的拖动：拖选进行中时把选区延伸到该点（宿主坐标，同 PointerToContent 的输入）。
+    public void TryDragSelect(Point hostPoint)
+    {
+        if (!_dragging) return;
+        _session.SetSelection(_dragAnchor, TextLayout.HitTest(Layout, ToContent(hostPoint)));
+        Invalidated?.Invoke();
+    }
+
+    // 宿主转发的左键抬起：按最终点定下选区并结束拖选，与指针面抬起相同。
+    public void UpdateDragSelect(Point hostPoint)
+    {
+        if (!_dragging) return;
+        TryDragSelect(hostPoint);
+        _dragging = false;
+        _pointerSurface?.ReleaseMouseCapture();
+        RequestAutoScroll?.Invoke(0);
+        PointerUp?.Invoke();
+    }
+
     private void OnMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (CanHandleInput?.Invoke() == false)

@@ -453,8 +453,8 @@ public partial class MainWindow : System.Windows.Window
         var att = node.Attachments[attIndex];
         var rect = mindMap.GetAttachmentRowTextRect(node, attIndex);
         if (rect == null) return;
-        var tl = _engine.Viewport.ToScreen(new Elvavio.Engine.Core.PointF2(rect.Value.x, rect.Value.y));
-        var br = _engine.Viewport.ToScreen(new Elvavio.Engine.Core.PointF2(rect.Value.x + rect.Value.w, rect.Value.y + rect.Value.h));
+        var tl = _engine.Viewport.ToScreen(new Elvavio.Engine.Core.PointF2(rect.Value.X, rect.Value.Y));
+        var br = _engine.Viewport.ToScreen(new Elvavio.Engine.Core.PointF2(rect.Value.X + rect.Value.W, rect.Value.Y + rect.Value.H));
         double w = Math.Max(br.X - tl.X, 80), h = Math.Max(br.Y - tl.Y, 22);
         var editor = new TextBox
         {

@@ -118,6 +118,7 @@ public partial class MainWindow
             : p => ToEditContentLocal(textItem, p);
         // Without an overlay the height is 0.
         controller.ViewportHeight = (float)(MediaOverlay?.ActualHeight ?? 0);
+        controller.RequestAutoScroll = RequestEditAutoScroll;
         StopAutoScroll();
 
         var box = ResolveImeBox(textItem.Id);

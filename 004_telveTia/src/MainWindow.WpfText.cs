@@ -721,7 +721,7 @@ public partial class MainWindow
             {
                 // 双击：选中点击处的词
                 TextDragHost = null;
-                PlaceCaretByCanvasClick(pointInItem, selectWord: true);
+                PlaceCaretByCanvasClick(e.GetPosition(MediaOverlay), selectWord: true);
                 e.Handled = true;
                 return;
             }
@@ -730,22 +730,20 @@ public partial class MainWindow
             _textEditorMouseDown = true;
             CaptureMouse(); control.Focus();
             TextDragHost = control;
-            PlaceCaretByCanvasClick(pointInItem);
+            PlaceCaretByCanvasClick(e.GetPosition(MediaOverlay));
             PlacePointerRegionByElementPoint(element, pointInItem);
             e.Handled = true;
         };
         control.MouseMove += (sender, e) =>
         {
             if (!_textEditorMouseDown || TextDragHost != control) return;
-            var pointInItem = e.GetPosition(control);
-            _editController?.TryDragSelect(pointInItem);
+            _editController?.TryDragSelect(e.GetPosition(MediaOverlay));
             e.Handled = true;
         };
         control.MouseLeftButtonUp += (sender, e) =>
         {
             if (!_textEditorMouseDown) return;
-            var pointInItem = e.GetPosition(control);
-            _editController?.UpdateDragSelect(pointInItem);
+            _editController?.UpdateDragSelect(e.GetPosition(MediaOverlay));
             _textEditorMouseDown = false;
             ReleaseMouseCapture();
             TextDragHost = null;
@@ -780,14 +778,14 @@ public partial class MainWindow
                     }
                     catch { }
                     TextDragHost = control;
-                    PlaceCaretByCanvasClick(e.GetPosition(control));
+                    PlaceCaretByCanvasClick(e.GetPosition(MediaOverlay));
                     e.Handled = true;
                 }
             };
             control.PreviewMouseMove += (sender, e) =>
             {
                 if (!_textEditorMouseDown || TextDragHost != control) return;
-                _editController?.TryDragSelect(e.GetPosition(control));
+                _editController?.TryDragSelect(e.GetPosition(MediaOverlay));
                 e.Handled = true;
             };
             control.MouseLeave += (sender, e) =>
