@@ -28,7 +28,8 @@ public partial class MainWindow
     private static readonly double[] FontSizePresets =
         { 8, 9, 10, 10.5, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 32, 36, 40, 44, 48, 54, 60, 72, 80, 96 };
 
-    // 字距预设（pt）
+    // 字距（pt）：上限与预设
+    private const float MaxCharSpacing = 100f;
     private static readonly float[] CharSpacingPresets = { 0f, 1f, 2f, 3f, 5f, 8f, 10f, 15f, 20f };
 
     // 字体下拉优先列出的常用中文字体（已安装的才列出）
