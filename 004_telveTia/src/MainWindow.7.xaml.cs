@@ -364,7 +364,7 @@ public partial class MainWindow
                 if (txtEl is { IsLocked: false })
                 {
                     _engine.EndMove(false);
-                    BeginTextEdit(txtEl, selectAll: false, hitOverlayPos: e.GetPosition(MediaOverlay));
+                    BeginTextEdit(txtEl, selectAll: false, caretAtMouse: e.GetPosition(MediaOverlay));
                     SyncMediaControls();
                     UpdateStatus();
                     InvalidateCanvas();
