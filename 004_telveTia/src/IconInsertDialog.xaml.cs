@@ -70,7 +70,7 @@ public partial class IconInsertDialog : UserControl
         // The list is loaded once. Every later filter, count and category tab is worked out from
         // this in-memory copy, so icons added to the store afterwards do not appear until the
         // panel is rebuilt.
-        _allIcons = _store.QueryIcons();
+        _allIcons = _store.QueryIcons("", "");
 
         // Source buttons, then category tabs, then the list. The tabs and the list both read
         // _currentSource, and the tabs must exist so the list's category matches a highlighted

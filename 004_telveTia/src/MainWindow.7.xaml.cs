@@ -664,8 +664,8 @@ public partial class MainWindow
         try
         {
             Mouse.OverrideCursor = Cursors.Wait;
-            // includeFormBitmap: true → 含表单位图
-            bitmap = _engine.RenderPageToBitmap(_engine.Document.CurrentPage, pixelWidth, pixelHeight, includeFormBitmap: true);
+            // highFidelity: true → 高保真渲染
+            bitmap = _engine.RenderPageToBitmap(_engine.Document.CurrentPage, pixelWidth, pixelHeight, highFidelity: true);
         }
         finally
         {

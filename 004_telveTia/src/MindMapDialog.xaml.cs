@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -23,7 +24,7 @@ public partial class MindMapDialog : UserControl
     public MindMapDialog()
     {
         InitializeComponent();
-        OrthogonalPreview.Source = RenderPreview(MindMapLayoutKind.Orthogonal);
+        OrthogonalPreview.Source = RenderPreview(MindMapLayoutKind.Right);
         DownPreview.Source = RenderPreview(MindMapLayoutKind.Down);
         FishbonePreview.Source = RenderPreview(MindMapLayoutKind.Fishbone);
     }
@@ -165,7 +166,7 @@ public partial class MindMapDialog : UserControl
             path.MoveTo(parentPt);
             // Curve is handled here although no preview requests it; every other kind gets a
             // three-segment elbow through the horizontal midpoint.
-            if (kind == MindMapLayoutKind.Curve)
+            if (kind == MindMapLayoutKind.Curved)
             {
                 var dx = childPt.X - parentPt.X;
                 var dy = childPt.Y - parentPt.Y;
@@ -347,7 +348,7 @@ public partial class MindMapDialog : UserControl
         }
     }
 
-    private static MindMapNode BuildSampleTree(MindMapLayoutKind kind = MindMapLayoutKind.Orthogonal)
+    private static MindMapNode BuildSampleTree(MindMapLayoutKind kind = MindMapLayoutKind.Right)
     {
         var root = new MindMapNode("中心主题");
         if (kind == MindMapLayoutKind.Fishbone)
@@ -366,7 +367,7 @@ public partial class MindMapDialog : UserControl
         return root;
     }
 
-    private void OrthogonalBtn_Click(object sender, RoutedEventArgs e) => Select(MindMapLayoutKind.Orthogonal);
+    private void OrthogonalBtn_Click(object sender, RoutedEventArgs e) => Select(MindMapLayoutKind.Right);
     private void DownBtn_Click(object sender, RoutedEventArgs e) => Select(MindMapLayoutKind.Down);
     private void FishboneBtn_Click(object sender, RoutedEventArgs e) => Select(MindMapLayoutKind.Fishbone);
 

@@ -557,7 +557,7 @@ public partial class MainWindow
             LayoutPreviewCanvas.Children.Add(r);
         }
 
-        LayoutDescText.Text = def.Preset == PageLayoutPreset.Blank
+        LayoutDescText.Text = def.Preset == PageLayoutPreset.Empty
             ? "当前为空白布局，可点击「更改布局」选择预设排版"
             : "当前布局：" + def.Name;
     }
@@ -601,7 +601,7 @@ public partial class MainWindow
         page.LayoutPreset = (int)preset;
         _engine.Save();
 
-        if (preset == PageLayoutPreset.Blank)
+        if (preset == PageLayoutPreset.Empty)
         {
             RefreshPageBackgroundPanel();
             SyncMediaControls();
