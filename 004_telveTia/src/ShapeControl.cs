@@ -728,7 +728,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         {
             if (effects.ShadowKind == ShadowKind.Floor)
             {
-                var angle = effects.GetShadowOffset().dy >= 0 ? -45d : 45d;
+                var angle = effects.GetShadowOffset().offsetY >= 0 ? -45d : 45d;
                 var flatten = 0.3d;
                 var tint = effects.ShadowColor;
                 var shadowOpacity = System.Math.Clamp(tint.A * effects.ShadowOpacity, 0f, 1f);
