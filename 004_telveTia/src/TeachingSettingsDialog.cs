@@ -44,9 +44,9 @@ public partial class TeachingSettingsDialog : Window
         switch (style)
         {
             case PenStyle.Brush: PenBrush.IsChecked = true; break;
-            case PenStyle.Fountain: PenFountain.IsChecked = true; break;
+            case PenStyle.FountainPen: PenFountain.IsChecked = true; break;
             case PenStyle.Highlighter: PenHighlighter.IsChecked = true; break;
-            case PenStyle.Board: PenBoard.IsChecked = true; break;
+            case PenStyle.BoardPen: PenBoard.IsChecked = true; break;
             // An unrecognised stored style shows as Normal rather than leaving no pen selected.
             default: PenNormal.IsChecked = true; break;
         }
@@ -55,9 +55,9 @@ public partial class TeachingSettingsDialog : Window
     private PenStyle GetSelectedPenStyle()
     {
         if (PenBrush.IsChecked == true) return PenStyle.Brush;
-        if (PenFountain.IsChecked == true) return PenStyle.Fountain;
+        if (PenFountain.IsChecked == true) return PenStyle.FountainPen;
         if (PenHighlighter.IsChecked == true) return PenStyle.Highlighter;
-        if (PenBoard.IsChecked == true) return PenStyle.Board;
+        if (PenBoard.IsChecked == true) return PenStyle.BoardPen;
         // Normal is the fallback when no pen button is checked.
         return PenStyle.Normal;
     }

@@ -7,14 +7,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using ElvavioTextEditor;
 using Elvavio.Engine;
 using Elvavio.Player;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using ElvavioSvgHost;
 using Svg;
 using Svg.Skia;
 
@@ -79,7 +77,7 @@ public partial class TeachingWindow : Window
             var host = LiveMediaHost;
             switch (_liveMediaStyle)
             {
-                case LiveMediaStyle.Full: // 铺满舞台
+                case LiveMediaStyle.Fill: // 铺满舞台
                     host.HorizontalAlignment = HorizontalAlignment.Stretch;
                     host.VerticalAlignment = VerticalAlignment.Stretch;
                     host.Width = double.NaN;
@@ -659,7 +657,7 @@ public partial class TeachingWindow : Window
         }
 
         // 铺满样式：没有"内容外区域"，不处理
-        if (_liveMediaStyle == LiveMediaStyle.Full)
+        if (_liveMediaStyle == LiveMediaStyle.Fill)
         {
             LiveDiag($"  判定：铺满样式，无内容外区域 → 不处理");
             return;
@@ -794,7 +792,7 @@ public partial class TeachingWindow : Window
     /// </summary>
     private void HandleLiveMediaOutsideClick(MouseButtonEventArgs e)
     {
-        if (_liveMediaStyle == LiveMediaStyle.Full) return; // 铺满样式没有"内容外区域"
+        if (_liveMediaStyle == LiveMediaStyle.Fill) return; // 铺满样式没有"内容外区域"
         if (_liveStyleMenuOpen) return; // 样式菜单打开时继续保留操作
 
         if (_liveMediaIsImage)
@@ -833,7 +831,7 @@ public partial class TeachingWindow : Window
     private void LiveMediaStage_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (!_liveMediaIsPdf) { HandleLiveMediaOutsideClick(e); return; }
-        if (_liveMediaStyle == LiveMediaStyle.Full) return;
+        if (_liveMediaStyle == LiveMediaStyle.Fill) return;
         if (_liveStyleMenuOpen) return;
         var pos = e.GetPosition(LiveMediaHost);
         // In Overlay style the host is sized to the page, so the host bounds are used. Other

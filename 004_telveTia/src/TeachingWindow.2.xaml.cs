@@ -14,10 +14,8 @@ using System.Windows.Media;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Microsoft.Win32;
-using Elvavio.Engine.Formats;
 using Elvavio.Engine.Persistence;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.Sync;
 using Elvavio.Player;
 using Elvavio.TextEditor;
 using SkiaSharp;
@@ -110,7 +108,7 @@ public partial class TeachingWindow : Window
             };
             using var border = new SKPaint
             {
-                Color = new SKColor(120, 120, 120, _floatingEraseActive ? (byte)PageThumbWidth : (byte)255),
+                Color = new SKColor(120, 120, 120, _floatingEraseActive ? EraserPressedBorderAlpha : (byte)255),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 2f,
                 IsAntialias = true,
@@ -240,7 +238,7 @@ public partial class TeachingWindow : Window
                     if (sPts.Count >= 2)
                         canvas.DrawLine(sPts[0].X, sPts[0].Y, sPts[1].X, sPts[1].Y, paint);
                     break;
-                case ShapeKind.Rect:
+                case ShapeKind.Rectangle:
                     {
                         // The corners are normalised with Min and Abs, so dragging up or left
                         // still gives a positive-size rect.
@@ -256,7 +254,7 @@ public partial class TeachingWindow : Window
                         canvas.DrawOval(er, paint);
                     }
                     break;
-                case ShapeKind.Polygon:
+                case ShapeKind.Star:
                     {
                         using var star = new SKPath();
                         // The path joins the vertices in order and closes back to the first one.
@@ -594,39 +592,39 @@ private void EraserBtn_Click(object sender, RoutedEventArgs e)
 
         private void LineBtn_Click(object sender, RoutedEventArgs e)
         {
-            SetTool(Elvavio.Engine.Core.ToolType.LineTool);
+            SetTool(Elvavio.Engine.Core.ToolType.Line);
             CloseMoreMenuIfNeeded();
         }
 
         private void RectBtn_Click(object sender, RoutedEventArgs e)
         {
-            SetTool(Elvavio.Engine.Core.ToolType.RectTool);
+            SetTool(Elvavio.Engine.Core.ToolType.Rectangle);
             CloseMoreMenuIfNeeded();
         }
 
         private void EllipseBtn_Click(object sender, RoutedEventArgs e)
         {
-            SetTool(Elvavio.Engine.Core.ToolType.EllipseTool);
+            SetTool(Elvavio.Engine.Core.ToolType.Ellipse);
             CloseMoreMenuIfNeeded();
         }
 
         private void ArrowBtn_Click(object sender, RoutedEventArgs e)
         {
-            SetTool(Elvavio.Engine.Core.ToolType.ArrowTool);
+            SetTool(Elvavio.Engine.Core.ToolType.Arrow);
             CloseMoreMenuIfNeeded();
         }
 
         private void StarBtn_Click(object sender, RoutedEventArgs e)
         {
-            SetTool(Elvavio.Engine.Core.ToolType.PolygonTool);
+            SetTool(Elvavio.Engine.Core.ToolType.Star);
             CloseMoreMenuIfNeeded();
         }
 
-        private void LineBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.LineTool); }
-        private void RectBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.RectTool); }
-        private void EllipseBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.EllipseTool); }
-        private void ArrowBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.ArrowTool); }
-        private void StarBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.PolygonTool); }
+        private void LineBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.Line); }
+        private void RectBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.Rectangle); }
+        private void EllipseBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.Ellipse); }
+        private void ArrowBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.Arrow); }
+        private void StarBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SetTool(Elvavio.Engine.Core.ToolType.Star); }
 
         private void SelectBtn_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -786,9 +784,9 @@ private void EraserBtn_Click(object sender, RoutedEventArgs e)
             }
             Apply(PenStyleNormal, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.Normal);
             Apply(PenStyleBrush, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.Brush);
-            Apply(PenStyleFountain, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.Fountain);
+            Apply(PenStyleFountain, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.FountainPen);
             Apply(PenStyleHighlighter, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.Highlighter);
-            Apply(PenStyleBoard, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.Board);
+            Apply(PenStyleBoard, _engine.CurrentPenStyle == Elvavio.Engine.Core.PenStyle.BoardPen);
         }
 
         private void PenStyleOption_Click(object sender, RoutedEventArgs e)

@@ -1,15 +1,12 @@
 using Elvavio.Player;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Drawing;
-using Elvavio.Engine.InkPower;
 using Elvavio.Engine.Input;
 using Elvavio.Engine;
 using Elvavio.Engine.Media;
 using Elvavio.Engine.MindMap;
 using Elvavio.Engine.Persistence;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.Rendering.OcRay;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using SkiaSharp;
@@ -174,9 +171,6 @@ public partial class TeachingWindow : Window
         if (index < 0 || index >= node.Attachments.Count) return false;
 
         MindMapAttachment attachment = node.Attachments[index];
-        // Link attachments return false here, so a link attachment opens nothing through this
-        // method.
-        if (attachment.Kind == MindMapAttachmentKind.Link) return false;
         if (string.IsNullOrEmpty(attachment.AssetId)) return false;
 
         string tempFile = _engine.Assets.ExportMediaToTempFile(attachment.AssetId);
@@ -387,7 +381,8 @@ public partial class TeachingWindow : Window
         _liveImageDrawnRect = new Rect(left / scaleX, top / scaleY, drawW / scaleX, drawH / scaleY);
 
         using var paint = new SKPaint { IsAntialias = true };
-        canvas.DrawBitmap(bmp,
+        using var img = SKImage.FromBitmap(bmp);
+        canvas.DrawImage(img,
             new SKRect(0, 0, bmp.Width, bmp.Height),
             new SKRect(left, top, left + drawW, top + drawH),
             new SKSamplingOptions(SKCubicResampler.Mitchell),

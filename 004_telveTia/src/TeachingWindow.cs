@@ -29,9 +29,9 @@ public partial class TeachingWindow
                 IconElement icn when icn.Hyperlink != HyperlinkKind.None => (icn.Hyperlink, icn.HyperlinkTarget, icn.UseInternalTool),
                 _ => null
             };
-            // Elements with a link but a Hidden badge position get no badge at all, so clicks
+            // Elements with a link but a None badge position get no badge at all, so clicks
             // cannot reach them.
-            if (info != null && GetBadgePosition(el) != BadgePosition.Hidden)
+            if (info != null && GetBadgePosition(el) != BadgePosition.None)
             {
                 var badge = CreateHyperlinkBadge();
                 // The element is kept in Tag so the click handler can dispatch on its type.
@@ -72,7 +72,7 @@ public partial class TeachingWindow
             }
 
             var pos = GetBadgePosition(el);
-            if (pos == BadgePosition.Hidden)
+            if (pos == BadgePosition.None)
             {
                 border.Visibility = System.Windows.Visibility.Collapsed;
                 continue;
@@ -85,15 +85,15 @@ public partial class TeachingWindow
             border.Visibility = System.Windows.Visibility.Visible;
             switch (pos)
             {
-                case BadgePosition.Top:
+                case BadgePosition.TopLeft:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP1.X);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y - 24);
                     break;
-                case BadgePosition.Right:
+                case BadgePosition.RightTop:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP2.X - 8);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y + 6);
                     break;
-                case BadgePosition.Bottom:
+                case BadgePosition.LeftTop:
                     System.Windows.Controls.Canvas.SetLeft(border, screenP1.X - 16);
                     System.Windows.Controls.Canvas.SetTop(border, screenP1.Y + 6);
                     break;
@@ -268,7 +268,7 @@ public partial class TeachingWindow
         try
         {
             var surface = e.Surface;
-            var info = new SkiaSharp.SKImageInfo(SWP_SHOWWINDOW, SWP_SHOWWINDOW,
+            var info = new SkiaSharp.SKImageInfo(GpuReadbackSize, GpuReadbackSize,
                 SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Unpremul);
             using (var bitmap = new SkiaSharp.SKBitmap(info))
             {
@@ -303,13 +303,13 @@ public partial class TeachingWindow
             {
                 for (int x = 8; x < 56; x++)
                 {
-                    int i = (y * SWP_SHOWWINDOW + x) * 4;
+                    int i = (y * GpuReadbackSize + x) * 4;
                     // A short readback ends the row early. Only pixels actually read are counted
                     // in sampled, so a tiny buffer gives a ratio over fewer samples, or false when
                     // no sample fits.
                     if (i + 2 >= pixels.Length) break;
                     sampled++;
-                    if (pixels[i] > SWP_NOACTIVATE || pixels[i + 1] > SWP_NOACTIVATE || pixels[i + 2] > SWP_NOACTIVATE || pixels[i + 3] > SWP_NOACTIVATE)
+                    if (pixels[i] > BlackThreshold || pixels[i + 1] > BlackThreshold || pixels[i + 2] > BlackThreshold)
                         nonBlack++;
                 }
             }

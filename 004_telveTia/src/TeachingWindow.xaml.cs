@@ -91,11 +91,11 @@ public partial class TeachingWindow : Window
     private Point _liveImageAnchorUV = new Point(0.5, 0.5);
     // Full-screen teaching: current video zoom multiplier (1.0 = default width)
     private double _liveImageZoom = 1.0;
-    public TeachingWindow(BoardEngine engine, bool liveMode = false, double liveWidth = 720)
+    public TeachingWindow(BoardEngine engine, bool isLiveMode = false, double liveWidth = 720)
     {
         _engine = engine;
-        LiveMode = liveMode;
-        if (liveMode && liveWidth > 0) LiveWindowWidth = liveWidth;
+        LiveMode = isLiveMode;
+        if (isLiveMode && liveWidth > 0) LiveWindowWidth = liveWidth;
 
         _engine.CurrentTool = ToolType.Pen;
 
@@ -137,7 +137,7 @@ public partial class TeachingWindow : Window
             }
         };
 
-        if (liveMode)
+        if (isLiveMode)
         {
             WindowStyle = WindowStyle.SingleBorderWindow;
             ResizeMode = ResizeMode.CanResize;
@@ -209,7 +209,7 @@ public partial class TeachingWindow : Window
                 if (_liveMediaStyle != LiveMediaStyle.Overlay) return;
                 // Refitting is skipped during a drag so that the drag position is not overwritten.
                 if (_liveVideoDragActive || _liveContentDragging) return;
-                ApplyLiveMediaStyle(loadMedia: false);
+                ApplyLiveMediaStyle(resetPan: false);
             };
         }
 
@@ -652,10 +652,10 @@ public partial class TeachingWindow : Window
             ? (double)_viewport.CanvasHeight / _viewport.CanvasWidth
             : 9.0 / 16.0;
         var work = SystemParameters.WorkArea;
-        // The vertical cap is the work-area height minus ThreeFingerHoldMoveThreshold, never below
+        // The vertical cap is the work-area height minus LiveWorkAreaMargin, never below
         // LiveWindowMinHeight. Width is then derived from the capped height by the page aspect and
         // floored at 160.
-        var minHeightFlush = Math.Max(LiveWindowMinHeight, work.Height - ThreeFingerHoldMoveThreshold);
+        var minHeightFlush = Math.Max(LiveWindowMinHeight, work.Height - LiveWorkAreaMargin);
         if (h > minHeightFlush)
         {
             h = minHeightFlush;

@@ -11,15 +11,9 @@ using System.Windows.Media.Imaging;
 using SkiaSharp;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Media;
-using Elvavio.Engine.BoardEngine;
-using Elvavio.Engine.Drawing;
+using AnnotationButton = Elvavio.Engine.BoardEngine.AnnotationButton;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.History;
-using Elvavio.Engine.Selection;
-using Elvavio.Engine.Text;
-using Elvavio.Engine.Tools;
 using Elvavio.Engine.Persistence;
-using Elvavio.Engine.Assets;
 using Microsoft.Win32;
 
 namespace telveTia
@@ -35,8 +29,6 @@ namespace telveTia
         // 定时器到点时仍保持 3 指且无明显位移则清空（位移则放弃）。
         // 触点抬起使触点数不足 3 时停止判定，避免三指按压被后续两指操作连带触发。
         // ================================================================
-        private readonly Dictionary<int, (double X, double Y, long At)> _threeFingerTouches
-            = new Dictionary<int, (double X, double Y, long At)>();
         /// <summary>
         /// Set once a clear has run. It stays set until every finger has lifted, so a single long
         /// hold clears at most once.
@@ -56,7 +48,7 @@ namespace telveTia
             {
                 if (_threeFingerClearFired) return false;
                 if (!AppConfig.Settings.ClearScreenOnThreeFingerSwipe) return false;
-                if (_engine.CurrentTool != ToolType.Free) return false;
+                if (_engine.CurrentTool != ToolType.Pen) return false;
                 if (_threeFingerTouches.Count < 3) return false;
 
                 int id = e.TouchDevice.Id;
@@ -96,7 +88,7 @@ namespace telveTia
             {
                 if (_threeFingerClearFired) return;
                 if (!AppConfig.Settings.ClearScreenOnThreeFingerSwipe) return;
-                if (_engine.CurrentTool != ToolType.Free) return;
+                if (_engine.CurrentTool != ToolType.Pen) return;
                 if (_threeFingerTouches.Count < 3) return;
 
                 // 结束当前落笔；若页面原本无批注，则撤销三指按压产生的笔迹后不再清空
@@ -800,7 +792,7 @@ namespace telveTia
         {
             if (_isSelectMode)
             {
-                SetTool(ToolType.Free);
+                SetTool(ToolType.Pen);
             }
             else
             {
@@ -911,7 +903,7 @@ namespace telveTia
 
             // 退出涂鸦模式
             _inDoodleMode = false;
-            _engine.CurrentTool = ToolType.Free;
+            _engine.CurrentTool = ToolType.Pen;
             _erasing = false;
             _floatingEraseActive = false;
             // Doodle mode may have changed the pen, so the saved pen settings and the free tool
