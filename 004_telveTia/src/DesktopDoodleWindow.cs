@@ -8,7 +8,7 @@ using System.Windows.Media;
 using Elvavio.Engine;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
-using Elvavio.Engine.Input;
+using TouchPoint = Elvavio.Engine.Input.TouchPoint;
 using Elvavio.Engine.Rendering;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
