@@ -14,10 +14,8 @@ using System.Windows.Media;
 using Elvavio.Engine.Core;
 using Elvavio.Engine.Document;
 using Microsoft.Win32;
-using Elvavio.Engine.Formats;
 using Elvavio.Engine.Persistence;
 using Elvavio.Engine.Rendering;
-using Elvavio.Engine.Sync;
 using Elvavio.Player;
 using Elvavio.TextEditor;
 using SkiaSharp;
@@ -110,7 +108,7 @@ public partial class TeachingWindow : Window
             };
             using var border = new SKPaint
             {
-                Color = new SKColor(120, 120, 120, _floatingEraseActive ? (byte)PageThumbWidth : (byte)255),
+                Color = new SKColor(120, 120, 120, _floatingEraseActive ? EraserPressedBorderAlpha : (byte)255),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 2f,
                 IsAntialias = true,

@@ -29,7 +29,7 @@ public partial class TeachingWindow
                 IconElement icn when icn.Hyperlink != HyperlinkKind.None => (icn.Hyperlink, icn.HyperlinkTarget, icn.UseInternalTool),
                 _ => null
             };
-            // Elements with a link but a Hidden badge position get no badge at all, so clicks
+            // Elements with a link but a None badge position get no badge at all, so clicks
             // cannot reach them.
             if (info != null && GetBadgePosition(el) != BadgePosition.None)
             {
@@ -268,7 +268,7 @@ public partial class TeachingWindow
         try
         {
             var surface = e.Surface;
-            var info = new SkiaSharp.SKImageInfo(SWP_SHOWWINDOW, SWP_SHOWWINDOW,
+            var info = new SkiaSharp.SKImageInfo(GpuReadbackSize, GpuReadbackSize,
                 SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Unpremul);
             using (var bitmap = new SkiaSharp.SKBitmap(info))
             {
@@ -303,13 +303,13 @@ public partial class TeachingWindow
             {
                 for (int x = 8; x < 56; x++)
                 {
-                    int i = (y * SWP_SHOWWINDOW + x) * 4;
+                    int i = (y * GpuReadbackSize + x) * 4;
                     // A short readback ends the row early. Only pixels actually read are counted
                     // in sampled, so a tiny buffer gives a ratio over fewer samples, or false when
                     // no sample fits.
                     if (i + 2 >= pixels.Length) break;
                     sampled++;
-                    if (pixels[i] > SWP_NOACTIVATE || pixels[i + 1] > SWP_NOACTIVATE || pixels[i + 2] > SWP_NOACTIVATE || pixels[i + 3] > SWP_NOACTIVATE)
+                    if (pixels[i] > BlackThreshold || pixels[i + 1] > BlackThreshold || pixels[i + 2] > BlackThreshold)
                         nonBlack++;
                 }
             }
