@@ -538,7 +538,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Builds the window's controls in code rather than from markup: every field above starts as an
-    /// empty control, and this method only attaches handlers. Several controls share one handler:
+    /// empty control; this method attaches handlers, then the Build* methods of MainWindow.View.cs
+    /// place, label and tag the controls and set Content. Several controls share one handler:
     /// six live-quality items, two report items, four cell-style buttons, four cell-width buttons
     /// and four sort headers. Those handlers must tell the source apart from the sender, because
     /// nothing else differs between the hookups. Controls made through the New* helpers stay in
@@ -570,6 +571,7 @@ public partial class MainWindow : Window
         var reportButton = NewButton(ReportBtn_Click);
         var reportMenuItems = new[] { NewMenuItem(ReportMenu_Click), NewMenuItem(ReportMenu_Click) };
         ToolBarVersionText.MouseLeftButtonUp += ToolBarVersionText_Click;
+        var teachingSettingsButton = NewButton(TeachingSettingsBtn_Click);
         FileBtn.Click += FileBtn_Click;
         var openMenuItem = NewMenuItem(OpenBtn_Click);
         var saveAsMenuItem = NewMenuItem(SaveAsBtn_Click);
@@ -892,6 +894,23 @@ public partial class MainWindow : Window
         ToastOverlay.MouseLeftButtonDown += ToastOverlay_MouseLeftButtonDown;
         ToastCard.MouseLeftButtonDown += ToastCard_MouseLeftButtonDown;
         ToastPrimaryBtn.Click += ToastPrimaryBtn_Click;
+
+        // Place the controls, locals included (MainWindow.View.cs)
+        BuildTitleBar(appBrandButton, minimizeButton);
+        BuildToolBar(new[] { openMenuItem, saveAsMenuItem, importMenuItem, canvasSizeMenuItem }, saveButton, mediaButton,
+            textButton, graphArrow, lineArrow, videoButtonMenuItem, testShapesMenuItem, reportButton, reportMenuItems,
+            liveQualityItems, teachingSettingsButton);
+        BuildImagePanel(imageBorderLabel, imageShadowLabel, imageReflectionLabel);
+        BuildTextPanel(textReflectionLabel);
+        BuildClosedShapePanel(shapeFillLabel, shapeBorderLabel, shapeShadowLabel, shapeReflectionLabel);
+        BuildLayoutPanel(
+            new[] { alignLeftButton, alignHCenterButton, alignRightButton, alignTopButton, alignVCenterButton, alignBottomButton },
+            new[] { rotateLeftButton, rotateRightButton, flipHorizontalButton, flipVerticalButton });
+        BuildEditView(addPageButton);
+        BuildHomeView(userAvatarButton, homeNewFileButton, homeOpenButton, recentSortHeaders);
+        BuildImagePreview(imagePreviewCloseButton, imagePreviewZoomOutButton, imagePreviewZoomInButton,
+            imagePreviewFitButton, imagePreviewActualButton);
+        BuildRoot();
     }
 
     /// <summary>
