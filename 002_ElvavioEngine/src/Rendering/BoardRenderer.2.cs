@@ -3,7 +3,6 @@ using Elvavio.Engine.Diagnostics;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Media;
 using SkiaSharp;
-using Elvavio.Engine.Presentation;
 namespace Elvavio.Engine.Rendering
 {
     /// <summary>
@@ -103,7 +102,7 @@ namespace Elvavio.Engine.Rendering
             switch (element)
             {
                 case StrokeElement stroke:
-                    DrawStroke(ctx, stroke, includeMedia: true, includeText: true);
+                    DrawStroke(ctx, stroke);
                     break;
                 case ShapeElement shape:
                     DrawShape(ctx, shape);
@@ -193,7 +192,7 @@ namespace Elvavio.Engine.Rendering
                 VideoItem            => RenderVideos,
                 StrokeElement        => true,
                 VideoButtonElement   => RenderMediaElements,
-                IconElement icon     => icon.Kind == IconElementKind.ExtendedLibraryShape
+                IconElement icon     => icon.Kind == IconKind.Vector
                                         ? RenderShapes : RenderImageElements,
                 MindMapElement       => true,
                 _                    => false,
