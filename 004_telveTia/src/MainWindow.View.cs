@@ -481,11 +481,9 @@ public partial class MainWindow
         LayFill(TextSubPanel, LayOutlineRows(TextOutlineNoneBtn, TextOutlineColorBtn, TextOutlineStyleCombo,
             TextOutlineWidthSlider, TextOutlineWidthValue, TextOutlineOpacitySlider, TextOutlineOpacityValue));
         LayFill(TextSubPanel, LayHeader("阴影"), LayWrap(TextShadowCheckBox, LayColorButton(ShadowColorBtn, "阴影颜色")));
-        LayFill(TextSubPanel, LayShadowRows(
-            new Grid(), TextShadowAngleSlider, TextShadowAngleValue,
-            new Grid(), TextShadowDistanceSlider, TextShadowDistanceValue,
-            new Grid(), TextShadowBlurSlider, TextShadowBlurValue,
-            new Grid(), TextShadowOpacitySlider, TextShadowOpacityValue, collapsed: false));
+        LayFill(TextSubPanel, LayShadowRows(TextShadowAngleSlider, TextShadowAngleValue,
+            TextShadowDistanceSlider, TextShadowDistanceValue, TextShadowBlurSlider, TextShadowBlurValue,
+            TextShadowOpacitySlider, TextShadowOpacityValue));
         LayFill(TextSubPanel,
             LayHeaderRow(TextReflectionHeaderRow, reflectionLabel, TextReflectionArrow, "倒影", LayLabel(TextReflectionBtn, "无", "倒影预设")),
             LayPopup(TextReflectionPopup, TextReflectionBtn, TextReflectionPresetPanel),
@@ -581,11 +579,9 @@ public partial class MainWindow
             LayWrap(LineStartArrowCheckBox, LineEndArrowCheckBox),
             LayHeader("阴影"), LayWrap(LineShadowCheckBox, LayColorButton(LineShadowColorBtn, "阴影颜色")),
             LaySwatches(ShadowColor_Click));
-        LayFill(LineSubPanel, LayShadowRows(
-            new Grid(), LineShadowAngleSlider, LineShadowAngleValue,
-            new Grid(), LineShadowDistanceSlider, LineShadowDistanceValue,
-            new Grid(), LineShadowBlurSlider, LineShadowBlurValue,
-            new Grid(), LineShadowOpacitySlider, LineShadowOpacityValue, collapsed: false));
+        LayFill(LineSubPanel, LayShadowRows(LineShadowAngleSlider, LineShadowAngleValue,
+            LineShadowDistanceSlider, LineShadowDistanceValue, LineShadowBlurSlider, LineShadowBlurValue,
+            LineShadowOpacitySlider, LineShadowOpacityValue));
         LayFill(LineSubPanel,
             LayHeader("倒影"), LineReflectionCheckBox,
             LayRow("不透明度", LaySlider(LineReflectionOpacitySlider, 0, 1), LineReflectionOpacityValue),
@@ -820,6 +816,12 @@ public partial class MainWindow
             foreach (var row in rows) LayDetail(row);
         return rows;
     }
+
+    // 不折叠的阴影行（文字、线条）
+    private static UIElement[] LayShadowRows(Slider angle, TextBlock angleValue, Slider distance, TextBlock distanceValue,
+        Slider blur, TextBlock blurValue, Slider opacity, TextBlock opacityValue)
+        => LayShadowRows(new Grid(), angle, angleValue, new Grid(), distance, distanceValue,
+            new Grid(), blur, blurValue, new Grid(), opacity, opacityValue, collapsed: false);
 
     private static ComboBox LayStrokePositions(ComboBox combo) => LayItems(combo, "外侧", "居中", "内侧");
 
