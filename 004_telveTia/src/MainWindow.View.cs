@@ -155,6 +155,7 @@ public partial class MainWindow
         }
         var card = new Border
         {
+            Width = 240,
             Background = Brushes.White,
             Padding = new Thickness(16),
             Child = LayStack(Orientation.Vertical,
