@@ -408,6 +408,12 @@ public partial class MainWindow : Window
     /// <summary>探测 GL 上下文：在 Loaded 等已有 current 上下文的时机调用</summary>
     private void ProbeGpuContext(string phase)
     {
+        // OpenTK 的 GL 入口只在它自己的上下文里加载；没有时调用 GL 会访问空指针（进程直接崩溃，catch 不到）。
+        if (OpenTK.Graphics.GraphicsContext.CurrentContext == null)
+        {
+            GpuLog($"[{phase}] 无 current GL 上下文，跳过探测");
+            return;
+        }
         try
         {
             var version = OpenTK.Graphics.OpenGL.GL.GetString(OpenTK.Graphics.OpenGL.StringName.Version);
