@@ -406,6 +406,8 @@ namespace telveTia
             InvalidateCanvas();
             RecentLog($"[PERF]   UpdateScrollbars+Invalidate {sw.ElapsedMilliseconds} ms");
             Title = "TelveTia 白板 - " + tab.Title;
+            // 激活的文档即显示（命令行/管道打开、恢复稿从主页进入编辑视图）
+            ShowEditView();
         }
 
         private void CloseTab(TabItem tab)
@@ -444,7 +446,10 @@ namespace telveTia
         private void TabItem_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (sender is FrameworkElement fe && fe.DataContext is TabItem tab)
+            {
                 ActivateTab(tab);
+                ShowEditView();   // 在主页点当前标签也回到编辑视图
+            }
         }
 
         private void TabCloseBtn_Click(object sender, RoutedEventArgs e)
