@@ -589,9 +589,16 @@ public partial class MainWindow : Window
                 wpfImage.Freeze();
                 var imgCtrl = new System.Windows.Controls.Image { Source = wpfImage, Stretch = System.Windows.Media.Stretch.Uniform };
                 var dlg = new PrintDialog();
-                // The image control is printed directly without being placed in a visual tree. An
-                // unnamed tab falls back to "未命名" in the job title.
-                if (dlg.ShowDialog() == true) dlg.PrintVisual(imgCtrl, "TelveTia 白板 - " + (_activeTab?.Title ?? "未命名"));
+                // The image control is printed directly without being placed in a visual tree, so it
+                // is laid out on the printable area first (unlaid out it has no size and prints
+                // blank). An unnamed tab falls back to "未命名" in the job title.
+                if (dlg.ShowDialog() == true)
+                {
+                    var area = new Size(dlg.PrintableAreaWidth, dlg.PrintableAreaHeight);
+                    imgCtrl.Measure(area);
+                    imgCtrl.Arrange(new Rect(area));
+                    dlg.PrintVisual(imgCtrl, "TelveTia 白板 - " + (_activeTab?.Title ?? "未命名"));
+                }
             }
             catch (Exception ex) { ShowFailure("打印预览失败", ex); }
         }
