@@ -12,6 +12,7 @@ public partial class TeachingWindow
     private const int SWP_NOACTIVATE = 0x0010;
     private const int SWP_FRAMECHANGED = 0x0020;
     private const int SWP_SHOWWINDOW = 0x0040;
+    private const int SWP_HIDEWINDOW = 0x0080;
     private const int GWL_STYLE = -16;
     private const int GWL_EXSTYLE = -20;
     private const long WS_VISIBLE = 0x10000000L;

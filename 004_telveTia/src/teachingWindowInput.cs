@@ -893,7 +893,10 @@ namespace telveTia
 
             // Taken before hiding, while the window still reports the screen it is on.
             var r = GetCurrentScreenRect();
-            Hide();
+            // 汇报窗口是模态的：WPF 的 Hide 会结束它的 ShowDialog（主窗口随即按汇报已结束处理），故只在本机层隐藏
+            if (LiveMode) Hide();
+            else SetWindowPos(new System.Windows.Interop.WindowInteropHelper(this).Handle, IntPtr.Zero, 0, 0, 0, 0,
+                SWP_HIDEWINDOW | SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
             Owner?.Hide();
 
             var doodleWin = new DesktopDoodleWindow(_engine, r.Left, r.Top, r.Right, r.Bottom);
@@ -914,7 +917,7 @@ namespace telveTia
             // The window was closed during the dialog. It is marked as closing and not shown
             // again.
             if (_closed) { _closing = true; return; }
-            Show();
+            Show();   // 汇报模式下由 EnterTrueFullscreen 在本机层重新显示
             Owner?.Show();
             if (LiveMode)
             {
