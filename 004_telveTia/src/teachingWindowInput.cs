@@ -918,7 +918,8 @@ namespace telveTia
             // again.
             if (_closed) { _closing = true; return; }
             Show();   // 汇报模式下由 EnterTrueFullscreen 在本机层重新显示
-            Owner?.Show();
+            // 直播时主窗口本就隐藏
+            if (!LiveMode) Owner?.Show();
             if (LiveMode)
             {
                 // 直播模式恢复锁定的画面比例
