@@ -30,6 +30,8 @@ public partial class TeachingWindow
         AccumulateUsage();
         _usageLastTick = 0;
         RestoreEngineAfterTeaching();
+        // 全屏时先恢复标题栏与非置顶（隐藏后 RestoreLiveWindowChrome 不再处理）
+        RestoreLiveWindowChrome();
         Hide();
         if (Owner is MainWindow main)
         {

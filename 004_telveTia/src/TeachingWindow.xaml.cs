@@ -397,7 +397,8 @@ public partial class TeachingWindow : Window
         LiveWindowWidth = width;
         _liveFillScreen = false;
         RestoreLiveWindowChrome();
-        if (IsVisible)
+        // 复用的直播窗口在再次显示前也按新宽度设置（首次显示由 SetupLiveMode 处理）
+        if (IsVisible || _liveSessionStarted)
         {
             // Height follows the page aspect, with 16:9 as the fallback while the canvas size is
             // still 0. For example, a 720-wide window over a 1920x1080 page is 405 high, or
@@ -470,7 +471,7 @@ public partial class TeachingWindow : Window
         // topmost, so filling the screen works on a normal framed window.
         RestoreLiveWindowChrome();
         _liveFillScreen = true;
-        if (IsVisible)
+        if (IsVisible || _liveSessionStarted)
         {
             LiveDiag("① 窗口已可见 → 立即 FitLiveToScreen");
             FitLiveToScreen();
