@@ -66,8 +66,8 @@ public partial class TeachingWindow
     /// <summary>隐藏过的直播窗口再次显示：按新会话重置工具、页面与计时。</summary>
     private void BeginLiveSession()
     {
-        _viewport.CanvasWidth = _engine.Viewport.CanvasWidth;
-        _viewport.CanvasHeight = _engine.Viewport.CanvasHeight;
+        // SetCanvasSize 重算适配（窗口尺寸不变时 SetViewportSize 不会重算）
+        _viewport.SetCanvasSize(_engine.Viewport.CanvasWidth, _engine.Viewport.CanvasHeight);
         _engine.CurrentTool = ToolType.Pen;
         ApplyRenderQuality();
         ApplySavedPenSettings();
