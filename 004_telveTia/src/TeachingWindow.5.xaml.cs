@@ -209,7 +209,8 @@ public partial class TeachingWindow : Window
         PenBtn.LostMouseCapture += PenBtn_LostMouseCapture;
         PenBtn.TouchDown += PenBtn_TouchDown;
         PenBtn.TouchUp += PenBtn_TouchUp;
-        PenBtn.MouseRightButtonDown += PenBtn_MouseRightButtonDown;
+        // 松开右键再弹出：按下时弹出的弹层（StaysOpen=false）会被随后落在弹层外的松开关闭
+        PenBtn.MouseRightButtonUp += PenBtn_MouseRightButtonDown;
 
         EraserBtnIcon = new TextBlock { Text = "🧽" };
         EraserBtnLabel = new TextBlock { Text = "清除" };
