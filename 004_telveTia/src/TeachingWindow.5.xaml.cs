@@ -366,6 +366,8 @@ public partial class TeachingWindow : Window
             AnnotationColorButton("#FF000000"), AnnotationColorButton("#FFE53935"), AnnotationColorButton("#FF1E88E5"),
             AnnotationColorButton("#FF43A047"), AnnotationColorButton("#FFFDD835")));
         AnnotationColorPopup.Placement = PlacementMode.MousePoint;
+        // 色板在按下批注的颜色按钮时弹出：让指针落在色板内，随后的松开才不会把它关掉
+        AnnotationColorPopup.HorizontalOffset = AnnotationColorPopup.VerticalOffset = -6;
         AnnotationColorPopup.Closed += AnnotationColorPopup_Closed;
         RootGrid.Children.Add(AnnotationColorPopup);
 
