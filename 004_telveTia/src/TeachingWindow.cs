@@ -169,6 +169,9 @@ public partial class TeachingWindow
         {
             try
             {
+                // 本程序用的 OpenTK 只在它自己建立过 GL 上下文后才载入入口；未载入时 GL.GetString
+                // 调用空指针、进程崩溃（catch 接不住），此时交由渲染回调探针判定。
+                if (OpenTK.Graphics.GraphicsContext.CurrentContext == null) return;
                 // A null string from GetString becomes empty, which IsOpenGlVersionSufficient
                 // treats as insufficient.
                 string version = OpenTK.Graphics.OpenGL.GL.GetString(OpenTK.Graphics.OpenGL.StringName.Version) ?? "";
