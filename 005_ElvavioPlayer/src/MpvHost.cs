@@ -8,13 +8,17 @@ namespace Elvavio.Player;
 
 /// <summary>
 /// Hosts a native child window for mpv ("wid"). Left-button and move messages of that window are
-/// forwarded as host-relative points in DIPs.
+/// forwarded as host-relative points in DIPs. mpv makes its own window inside the disabled inner
+/// window <see cref="Hwnd"/>; hit-testing skips a disabled child and everything in it, so the mouse
+/// reaches the hosted window and this WndProc.
 /// </summary>
 public sealed class MpvHost : HwndHost
 {
     private const int WS_CHILD = 0x40000000;
     private const int WS_VISIBLE = 0x10000000;
     private const int WS_CLIPCHILDREN = 0x02000000;
+    private const int WS_DISABLED = 0x08000000;
+    private const int WM_SIZE = 0x0005;
     private const int SS_NOTIFY = 0x100; // without it a static window is transparent to the mouse
     private const int WM_MOUSEMOVE = 0x0200;
     private const int WM_LBUTTONDOWN = 0x0201;
@@ -23,7 +27,9 @@ public sealed class MpvHost : HwndHost
     private const uint TME_LEAVE = 0x2;
 
     private bool _tracking;
+    private IntPtr _outer;
 
+    /// <summary>The "wid" handed to mpv: a disabled window filling the hosted one.</summary>
     public IntPtr Hwnd { get; private set; }
 
     public event EventHandler? HandleCreated;
@@ -65,30 +71,38 @@ public sealed class MpvHost : HwndHost
     [DllImport("user32.dll")]
     private static extern bool TrackMouseEvent(ref TRACKMOUSEEVENT tme);
 
+    [DllImport("user32.dll")]
+    private static extern bool MoveWindow(IntPtr hwnd, int x, int y, int width, int height, bool repaint);
+
     protected override HandleRef BuildWindowCore(HandleRef hwndParent)
     {
-        Hwnd = CreateWindowEx(0, "static", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | SS_NOTIFY,
+        _outer = CreateWindowEx(0, "static", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | SS_NOTIFY,
             0, 0, 1, 1, hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+        Hwnd = CreateWindowEx(0, "static", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | WS_DISABLED,
+            0, 0, 1, 1, _outer, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         HandleCreated?.Invoke(this, EventArgs.Empty);
-        return new HandleRef(this, Hwnd);
+        return new HandleRef(this, _outer);
     }
 
     protected override void DestroyWindowCore(HandleRef hwnd)
     {
         DestroyWindow(hwnd.Handle);
-        Hwnd = IntPtr.Zero;
+        Hwnd = _outer = IntPtr.Zero;
     }
 
     public void ShowNativeWindow(bool show)
     {
-        if (Hwnd != IntPtr.Zero)
-            ShowWindow(Hwnd, show ? 5 : 0); // SW_SHOW : SW_HIDE
+        if (_outer != IntPtr.Zero)
+            ShowWindow(_outer, show ? 5 : 0); // SW_SHOW : SW_HIDE
     }
 
     protected override IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
         switch (msg)
         {
+            case WM_SIZE:
+                MoveWindow(Hwnd, 0, 0, (int)(lParam.ToInt64() & 0xFFFF), (int)((lParam.ToInt64() >> 16) & 0xFFFF), true);
+                break;
             case WM_LBUTTONDOWN:
                 MouseDownForwarded?.Invoke(ToDip(lParam));
                 break;
