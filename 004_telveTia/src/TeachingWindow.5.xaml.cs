@@ -209,7 +209,8 @@ public partial class TeachingWindow : Window
         PenBtn.LostMouseCapture += PenBtn_LostMouseCapture;
         PenBtn.TouchDown += PenBtn_TouchDown;
         PenBtn.TouchUp += PenBtn_TouchUp;
-        PenBtn.MouseRightButtonDown += PenBtn_MouseRightButtonDown;
+        // 松开右键再弹出：按下时弹出的弹层（StaysOpen=false）会被随后落在弹层外的松开关闭
+        PenBtn.MouseRightButtonUp += PenBtn_MouseRightButtonDown;
 
         EraserBtnIcon = new TextBlock { Text = "🧽" };
         EraserBtnLabel = new TextBlock { Text = "清除" };
@@ -365,6 +366,8 @@ public partial class TeachingWindow : Window
             AnnotationColorButton("#FF000000"), AnnotationColorButton("#FFE53935"), AnnotationColorButton("#FF1E88E5"),
             AnnotationColorButton("#FF43A047"), AnnotationColorButton("#FFFDD835")));
         AnnotationColorPopup.Placement = PlacementMode.MousePoint;
+        // 色板在按下批注的颜色按钮时弹出：让指针落在色板内，随后的松开才不会把它关掉
+        AnnotationColorPopup.HorizontalOffset = AnnotationColorPopup.VerticalOffset = -6;
         AnnotationColorPopup.Closed += AnnotationColorPopup_Closed;
         RootGrid.Children.Add(AnnotationColorPopup);
 
