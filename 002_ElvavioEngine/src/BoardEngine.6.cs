@@ -422,6 +422,7 @@ public sealed partial class BoardEngine
 
                 var viewport = new Rendering.Viewport();
                 viewport.MinFitScale = 0;
+                viewport.FitMargin = 0;
                 // The full canvas size is fitted into width×height, so the whole page is scaled
                 // into the bitmap. A MinFitScale of 0 lets it shrink below the usual minimum.
                 viewport.SetCanvasSize(originalCanvasW, originalCanvasH);

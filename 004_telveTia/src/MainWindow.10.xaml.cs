@@ -607,19 +607,7 @@ namespace telveTia
             };
             outer.MouseRightButtonUp += (_, e) =>
             {
-                var menu = new ContextMenu();
-                var ungroup = new MenuItem { Header = "解散组" };
-                ungroup.Click += (_, _) => { if (element is GroupElement g) { _engine.SelectElement(g); _engine.UngroupSelected(); RebuildMediaControls(); SyncMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); } };
-                // Only a group with at least one child can be dissolved from the menu.
-                ungroup.IsEnabled = element is GroupElement gr && gr.Children.Count > 0;
-                menu.Items.Add(ungroup);
-                menu.Items.Add(new Separator());
-                var del = new MenuItem { Header = "删除" };
-                // Deletes this row's element only, regardless of the current selection.
-                del.Click += (_, _) => { _engine.SelectElement(element); _engine.DeleteSelectedElements(); RebuildMediaControls(); RefreshLayerPanel(); AfterLayoutChanged(); };
-                menu.Items.Add(del);
-                menu.PlacementTarget = outer;
-                menu.IsOpen = true;
+                ShowLayerRowContextMenu(outer, element);
                 e.Handled = true;
             };
             outer.MouseMove += (_, e) =>

@@ -595,6 +595,7 @@ public partial class MainWindow : Window
         _thumbRefreshTimer?.Stop();
         _gifTimer?.Stop();
         _caretBlinkTimer?.Stop();
+        _autoSaveTimer.Stop();
         StopAutoScroll();
     }
 

@@ -213,6 +213,7 @@ public partial class MainWindow : System.Windows.Window
                 if (el is TableElement t && t.Id == id)
                 {
                     t.SetCellText(r, c, editor.Text);
+                    if (_tableControls.TryGetValue(id, out var tableControl)) tableControl.InvalidateVisual();
                     break;
                 }
             }

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             if (e is ShapeElement sh)
             {
                 bool isLine = sh.Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow
-                                       or ShapeKind.Polyline or ShapeKind.Bezier or ShapeKind.Bezier
+                                       or ShapeKind.Polyline or ShapeKind.Bezier or ShapeKind.BezierArrow
                                        or ShapeKind.ElbowConnector or ShapeKind.Freeform or ShapeKind.CurveSurface;
                 sb.Append(
                     $" | Id={sh.Id.ToString()[..8]} Kind={sh.Kind} " +
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         for (int i = elems.Count - 1; i >= 0; i--)
         {
             if (elems[i] is not ShapeElement sh) continue;
-            bool isBezierKind = sh.Kind is ShapeKind.Bezier or ShapeKind.Bezier or ShapeKind.CurveSurface;
+            bool isBezierKind = sh.Kind is ShapeKind.Bezier or ShapeKind.BezierArrow or ShapeKind.CurveSurface;
             bool isPolylineKind = sh.Kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow
                                           or ShapeKind.Polyline or ShapeKind.ElbowConnector or ShapeKind.Freeform;
             if (isBezierKind)

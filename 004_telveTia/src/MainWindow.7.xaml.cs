@@ -175,7 +175,7 @@ public partial class MainWindow
         }
 
         // 绘制模式：多点放置（非连续绘制，按临时序一个个放置）
-        if (_bezierDrawing && _drawingShapeKind != null && _drawingShapeKind != ShapeKind.Polyline)
+        if (_bezierDrawing && _drawingShapeKind != null)
         {
             if (e.ChangedButton != MouseButton.Left) return;
 
@@ -184,11 +184,11 @@ public partial class MainWindow
             _bezierTangentIndex    = -1;
             ReleaseCanvasCapture();
 
-            var hint = (_drawingShapeKind == ShapeKind.Bezier || _drawingShapeKind == ShapeKind.Arrow)
+            var hint = (_drawingShapeKind == ShapeKind.Freeform || _drawingShapeKind == ShapeKind.Polyline)
                 ? "（按住拖动可拉出曲线控制点，右键或双击结束）"
                 : "（双击结束，Esc 取消）";
             // A free polygon needs at least 3 vertices. With 1 placed, the hint asks for 2 more.
-            if (_drawingShapeKind == ShapeKind.Bezier && _bezierPoints.Count < 3)
+            if (_drawingShapeKind == ShapeKind.Freeform && _bezierPoints.Count < 3)
             {
                 var need = 3 - _bezierPoints.Count;
                 hint = $"（自由多边形至少需要 3 个顶点，还差 {need} 个）";

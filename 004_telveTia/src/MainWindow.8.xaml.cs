@@ -88,7 +88,7 @@ public partial class MainWindow
         // Only these two kinds have an implicit segment from the last vertex back to the first.
         bool closed = shape.Kind == ShapeKind.Freeform || shape.Kind == ShapeKind.CurveSurface;
 
-        if (shape.Kind == ShapeKind.Bezier || shape.Kind == ShapeKind.Bezier || shape.Kind == ShapeKind.CurveSurface)
+        if (shape.Kind == ShapeKind.Bezier || shape.Kind == ShapeKind.BezierArrow || shape.Kind == ShapeKind.CurveSurface)
         {
             // The 6f tolerance is the same for every edge test. Bezier segments are tried first. A
             // miss on a closed smooth curve then checks the closing segment.

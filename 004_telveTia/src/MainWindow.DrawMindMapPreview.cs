@@ -405,7 +405,7 @@ public partial class MainWindow
         if (showHover)
             preview.Add(_engine.Viewport.ToCanvas((float)_bezierHoverScreen.X, (float)_bezierHoverScreen.Y));
 
-        bool isBezierKind = _drawingShapeKind == ShapeKind.Bezier || _drawingShapeKind == ShapeKind.CurveSurface;
+        bool isBezierKind = _drawingShapeKind == ShapeKind.Polyline || _drawingShapeKind == ShapeKind.Freeform;
 
         // A single point has no segment, so only the vertex markers are drawn.
         if (preview.Count >= 2)
@@ -415,7 +415,7 @@ public partial class MainWindow
             if (isBezierKind)
             {
                 // 钢笔工具：使用用户拖出的切线
-                bool closed = _drawingShapeKind == ShapeKind.CurveSurface;
+                bool closed = _drawingShapeKind == ShapeKind.Freeform;
                 for (int i = 0; i < preview.Count - 1; i++)
                 {
                     var from = preview[i];
@@ -524,7 +524,7 @@ public partial class MainWindow
         }
 
         // 切线控制柄
-        if (_drawingShapeKind == ShapeKind.CurveSurface || _drawingShapeKind == ShapeKind.Bezier)
+        if (_drawingShapeKind == ShapeKind.Freeform || _drawingShapeKind == ShapeKind.Polyline)
         {
             using var tangentDash = SKPathEffect.CreateDash(new[] { 3f, 3f }, 0);
             using var tangentLinePaint = new SKPaint

@@ -173,7 +173,7 @@ public partial class MainWindow
     /// </summary>
     private static bool IsOpenPathKind(ShapeKind kind) =>
         kind is ShapeKind.Line or ShapeKind.Arrow or ShapeKind.DoubleArrow or ShapeKind.Polyline
-            or ShapeKind.Bezier or ShapeKind.Bezier or ShapeKind.Polyline;
+            or ShapeKind.Bezier or ShapeKind.BezierArrow or ShapeKind.ElbowConnector;
 
     private void IconBtn_Click(object sender, RoutedEventArgs e)
     {
@@ -604,7 +604,7 @@ public partial class MainWindow
         // These kinds are drawn point by point, while every other kind is drawn by dragging.
         // Starting with empty point lists makes sure points left from an earlier session are never
         // reused.
-        if (kind == ShapeKind.Bezier || kind == ShapeKind.BezierArrow || kind == ShapeKind.Freeform || kind == ShapeKind.DoubleArrow || kind == ShapeKind.Bezier)
+        if (kind == ShapeKind.Bezier || kind == ShapeKind.BezierArrow || kind == ShapeKind.Freeform || kind == ShapeKind.CurveSurface || kind == ShapeKind.Polyline)
         {
             _bezierDrawing = true;
             _bezierPoints.Clear();
@@ -613,7 +613,7 @@ public partial class MainWindow
             _bezierTangentIndex = -1;
             CanvasElement.Cursor = System.Windows.Input.Cursors.Cross;
             var name = GetShapeName(kind);
-            var hasTangent = kind == ShapeKind.BezierArrow || kind == ShapeKind.Bezier;
+            var hasTangent = kind == ShapeKind.Freeform || kind == ShapeKind.Polyline;
             StatusText.Text = hasTangent
                 ? $"{name}：单击放置顶点，按住拖动可拉出曲线控制点，双击/右键结束（Esc 取消）"
                 : $"{name}：单击放置顶点，双击结束（Esc 取消）";

@@ -541,6 +541,7 @@ public partial class TeachingWindow : Window
 
             _eraserHoldTimer.Stop();
             _eraserHoldFired = false;
+            _engine.CommitAnnotationAction();
             // The eraser is clamped into the window before its position is saved, so an off-screen
             // drag is not persisted.
             ClampFloatingEraser();

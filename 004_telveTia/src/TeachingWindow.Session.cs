@@ -25,9 +25,10 @@ public partial class TeachingWindow
         ClearLiveMediaOverlay();
         if (_pageThumbPanelOpen) ClosePageThumbPanel();
         _usageTimer?.Stop();
-        _countdownTimer?.Stop();
         _gifTimer.Stop();
         AccumulateUsage();
+        // Stopped after AccumulateUsage, which starts a countdown when the timer is off and the limit is used up.
+        _countdownTimer?.Stop();
         _usageLastTick = 0;
         RestoreEngineAfterTeaching();
         // 全屏时先恢复标题栏与非置顶（隐藏后 RestoreLiveWindowChrome 不再处理）
@@ -170,12 +171,13 @@ public partial class TeachingWindow
         _countdownTimer?.Start();
     }
 
-    /// <summary>每秒扣减；到 0 时结束会话（正在书写或桌面涂鸦中则等其结束）。</summary>
+    /// <summary>每秒扣减；到 0 时结束会话（正在书写则等其结束；桌面涂鸦先结束，下一拍退出）。</summary>
     private void OnCountdownTick()
     {
         if (_countdownRemaining > 0) _countdownRemaining--;
         CountdownText.Text = $"今日免费时长已用完，{_countdownRemaining} 秒后自动退出";
         if (_countdownRemaining > 0) return;
+        if (_inDoodleMode) _doodleWindow?.Close();
         if (_engine.ActiveStroke != null || _inDoodleMode) return;
         _countdownTimer?.Stop();
         CountdownBanner.Visibility = Visibility.Collapsed;

@@ -80,6 +80,7 @@ public partial class TeachingWindow
     // ── 布局 / 缩略图 ──
     private TeachingLayout _layout;
     private bool _doodleAtCenter, _minimalExpanded, _inDoodleMode;
+    private DesktopDoodleWindow? _doodleWindow;
     private enum ThumbDockSide { Right = 0, Left }
     private ThumbDockSide _thumbDockSide;
     private bool _pageThumbPanelOpen;

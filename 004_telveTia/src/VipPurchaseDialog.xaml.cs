@@ -64,6 +64,8 @@ public partial class VipPurchaseDialog : Window
             "ZVIP" => _info.ZvipRights,
             _ => _info.VipRights,
         };
+        double originYearFee = _info.GetOriginYearFee(p.Type);
+        if (originYearFee > 0) RightsText.Text += $"\n{p.Type} 原价年费 ¥{originYearFee:0.##}";
     }
 
     private VipService.Product? SelectedProduct()

@@ -899,7 +899,7 @@ namespace telveTia
                 SWP_HIDEWINDOW | SWP_NOMOVE | SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
             Owner?.Hide();
 
-            var doodleWin = new DesktopDoodleWindow(_engine, r.Left, r.Top, r.Right, r.Bottom);
+            var doodleWin = _doodleWindow = new DesktopDoodleWindow(_engine, r.Left, r.Top, r.Right, r.Bottom);
             // ShowDialog blocks until the overlay closes. Everything below runs only after the
             // user leaves doodle mode.
             doodleWin.ShowDialog();

@@ -30,7 +30,7 @@ public class RenderingTests
     /// <summary>Maps a world rectangle to pixels the way RenderPageToBitmap fits the page into the bitmap.</summary>
     private static SKRect ToPixels(Bounds b)
     {
-        var vp = new Viewport { MinFitScale = 0 };
+        var vp = new Viewport { MinFitScale = 0, FitMargin = 0 };
         vp.SetCanvasSize(Size, Size);
         vp.SetViewportSize(Size, Size);
         var tl = vp.ToScreen(b.Left, b.Top);
@@ -81,6 +81,8 @@ public class RenderingTests
 
         using var bmp = engine.RenderPageToBitmap(engine.Document.CurrentPage, Size, Size, false);
         Assert.NotNull(bmp);
+        // The page fills the bitmap: no grey band of the viewport's fit margin around it.
+        Assert.NotEqual(engine.Renderer.ViewportBackground, bmp.GetPixel(1, 1));
 
         // The two runs keep their own colours, in order, inside the text box.
         var red = PixelsOf(bmp, Red);
