@@ -90,7 +90,8 @@ public sealed class RichTextEditAdapter
         int start = WpfLengthToPlainLength(begin);
         // Strip a trailing paragraph break so that a selection running to the end of a paragraph
         // does not count that terminator as a selected character.
-        int length = WpfLengthToPlainLength(sel.TrimEnd('\r', '\n'));
+        string selTrim = sel.EndsWith("\r\n", StringComparison.Ordinal) ? sel[..^2] : (sel.Length > 0 && (sel[^1] == '\n' || sel[^1] == '\r')) ? sel[..^1] : sel;
+        int length = WpfLengthToPlainLength(selTrim);
         ClampSelection(GetPlainText(box), ref start, ref length);
         return (start, length);
     }
