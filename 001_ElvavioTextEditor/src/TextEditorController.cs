@@ -446,23 +446,25 @@ public sealed class TextEditorController
         if (!_dragging) return;
         if (_pointerSurface == null) return;
 
-        SKPoint pos = ToContent(e.GetPosition(_pointerSurface));
+        Point raw = e.GetPosition(_pointerSurface);
+        SKPoint pos = ToContent(raw);
+        float viewY = (float)raw.Y;
 
         // 检测拖动位置是否接近边缘，如果是则触发自动滚动
         if (ViewportHeight > 0 && RequestAutoScroll != null)
         {
-            // The top and bottom edge bands are 8 units high in content coordinates. The scroll
+            // The top and bottom edge bands are 8 units high in pointer-surface coordinates. The scroll
             // amount is how far the pointer is past the band edge: at y = -12 it is -20, and with
             // a height of 500 at y = 510 it is 18.
-            if (pos.Y < 8)
+            if (viewY < 8)
             {
                 // 拖动到顶部边缘附近
-                RequestAutoScroll(pos.Y - 8); // 用超界距离表示滚动速度
+                RequestAutoScroll(viewY - 8); // 用超界距离表示滚动速度
             }
-            else if (pos.Y > ViewportHeight - 8)
+            else if (viewY > ViewportHeight - 8)
             {
                 // 拖动到底部边缘附近
-                RequestAutoScroll(pos.Y - (ViewportHeight - 8));
+                RequestAutoScroll(viewY - (ViewportHeight - 8));
             }
             else
             {
