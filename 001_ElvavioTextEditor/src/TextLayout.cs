@@ -22,6 +22,7 @@ public sealed class LayoutLine
     public float[] Advances = Array.Empty<float>(); // 本行每个可见字符的前进量（代理对计为一个）
     public float[] CharLeft = Array.Empty<float>(); // 每字符“槽”左边界坐标（长度 = CharCount+1），起点为 0
     public float   Width;      // 本行总宽 = CharLeft[CharCount]
+    internal int[] SlotStarts = Array.Empty<int>(); // 每槽在行内的 UTF-16 起始偏移（长度 = CharCount+1）
 
     public int CharCount => Advances.Length;
 
@@ -83,7 +84,15 @@ public sealed class TextLayoutResult
         // A line missing from LineOffsets is drawn at the top; Measure always fills one offset per
         // line.
         float rowTop = top + (line < LineOffsets.Length ? LineOffsets[line] : 0f);
-        return new SKPoint(left + l.XOfInLine(inLine), rowTop);
+        return new SKPoint(left + l.XOfInLine(SlotOfOffset(l, inLine)), rowTop);
+    }
+
+    static int SlotOfOffset(LayoutLine l, int offset)
+    {
+        if (l.SlotStarts.Length == 0) return offset;
+        int k = 0;
+        while (k < l.SlotStarts.Length - 1 && l.SlotStarts[k] < offset) k++;
+        return k;
     }
 }
 
@@ -150,7 +159,7 @@ public static class TextLayout
         {
             if (text[i] == '\n') { widths[i] = 0f; continue; }
             var style = ResolveStyle(i, runs, defaultRun);
-            var font = GetFont(fontCache, style);
+            var font = GetFont(fontCache, style, baseFontSize);
             int pairLen = 1;
             if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
                 pairLen = 2;
@@ -291,18 +300,22 @@ public static class TextLayout
 
         var adv = new float[visibleCount];
         var left = new float[visibleCount + 1];
+        var starts = new int[visibleCount + 1];
 
         int advIdx = 0;
         for (int i = start; i < end; i++)
         {
             if (char.IsLowSurrogate(text[i]) && i > start && char.IsHighSurrogate(text[i - 1])) continue;
+            starts[advIdx] = i - start;
             adv[advIdx] = widths[i];
             advIdx++;
         }
+        starts[visibleCount] = end - start;
         for (int k = 0; k < visibleCount; k++) left[k + 1] = left[k] + adv[k];
 
         line.Advances = adv;
         line.CharLeft = left;
+        line.SlotStarts = starts;
         line.Width = left[visibleCount];
         return line;
     }
@@ -320,11 +333,12 @@ public static class TextLayout
         return runs[runs.Count - 1];
     }
 
-    static SKFont GetFont(Dictionary<(float, string, bool, bool), SKFont> cache, TextRun style)
+    static SKFont GetFont(Dictionary<(float, string, bool, bool), SKFont> cache, TextRun style, float fallbackSize)
     {
-        var key = (style.FontSize, style.FontFamily, style.Bold, style.Italic);
+        float size = style.FontSize > 0f ? style.FontSize : fallbackSize;
+        var key = (size, style.FontFamily, style.Bold, style.Italic);
         if (cache.TryGetValue(key, out var f)) return f;
-        var sized = BuildFont(style, style.FontSize);
+        var sized = BuildFont(style, size);
         cache[key] = sized;
         return sized;
     }
@@ -371,10 +385,11 @@ public static class TextLayout
         idx = Math.Clamp(idx, 0, layout.Lines.Count - 1);
 
         var target = layout.Lines[idx];
-        // The in-line slot is added straight to StartIndex, so on lines with surrogate pairs the
-        // result is a slot count, not a UTF-16 offset.
-        return target.StartIndex + HitTestInLine(target, p.X);
+        // The in-line slot is mapped back to its UTF-16 offset before being added to StartIndex.
+        return target.StartIndex + OffsetOfSlot(target, HitTestInLine(target, p.X));
     }
+
+    static int OffsetOfSlot(LayoutLine l, int slot) => slot < l.SlotStarts.Length ? l.SlotStarts[slot] : slot;
 
     /// <summary>行内按槽中线比较求最近槽：x ≤ 0 → 0；越过末槽中线 → CharCount。</summary>
     public static int HitTestInLine(LayoutLine line, float x)
@@ -396,6 +411,6 @@ public static class TextLayout
     /// <summary>由行与相对行首的 x 坐标求文本索引。</summary>
     public static int HitTestInLineByX(LayoutLine target, float relX)
     {
-        return target.StartIndex + HitTestInLine(target, relX);
+        return target.StartIndex + OffsetOfSlot(target, HitTestInLine(target, relX));
     }
 }
