@@ -105,9 +105,9 @@ public sealed partial class BoardEngine
             else if (el is GroupElement group)
             {
                 BoardElement? hitChild = null;
-                foreach (var child in group.Children)
+                foreach (var child in Enumerable.Reverse(group.Children))
                 {
-                    // The first child in list order that is hit wins, not the topmost one drawn.
+                    // The topmost child drawn that is hit wins, matching the top-level hit order.
                     if (HitTestElement(child, screenPoint)) { hitChild = child; break; }
                 }
                 if (hitChild is not null)
