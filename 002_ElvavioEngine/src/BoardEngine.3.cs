@@ -471,6 +471,8 @@ public sealed partial class BoardEngine
 
     public bool IsMoveSessionActive => _sessionActive;
 
+    private readonly List<BoardElement> _sessionCopySourceSelection = new();
+
     public bool BeginMove(SKPoint screenPoint)
     {
         if (SelectedElement == null) return false;
@@ -555,6 +557,8 @@ public sealed partial class BoardEngine
                 Document.CurrentPage.AddAfter(el, copy);
             }
 
+            _sessionCopySourceSelection.Clear();
+            _sessionCopySourceSelection.AddRange(_selectedElements);
             ClearSelection();
 
             foreach (var copy in _sessionCopies)
@@ -579,6 +583,15 @@ public sealed partial class BoardEngine
                 Document.CurrentPage.Remove(copy);
             }
             _sessionCopies.Clear();
+
+            ClearSelection();
+            foreach (var el in _sessionCopySourceSelection)
+            {
+                el.IsSelected = true;
+                _selectedElements.Add(el);
+            }
+            SelectedElement = _selectedElements.Count > 0 ? _selectedElements[^1] : null;
+            _sessionCopySourceSelection.Clear();
 
             _sessionElements.Clear();
             _sessionStartBounds.Clear();
