@@ -330,6 +330,7 @@ public sealed partial class BoardEngine
     {
         // Does nothing unless a handle drag is in progress.
         if (_dragTargetElement == null) return;
+        var original = _dragOriginalElement;
         // 释放引用即丢弃中途复制体，原件无需恢复（本就未被修改）
         _activeHandle = SelectionHandle.None;
         _dragTargetElement = null;
@@ -341,6 +342,7 @@ public sealed partial class BoardEngine
         _snapshotTextMetrics = null;
         _activeGuides.Clear();
         _handleDragBeforeGeometry = null;
+        if (original != null) RefreshParentGroupsOf(new[] { original });
     }
 
     /// <summary>
