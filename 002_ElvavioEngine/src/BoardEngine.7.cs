@@ -373,9 +373,9 @@ public sealed partial class BoardEngine
             var el = list[i];
             if (el is StrokeElement stroke)
             {
-                // The stroke is always replaced by its surviving pieces, even when nothing was
-                // erased. A stroke with no point inside the radius comes back as one new
-                // equivalent element, so the reference changes.
+                // A stroke with no point inside the radius is left untouched. Otherwise it is
+                // replaced by its surviving pieces, so the reference changes.
+                if (!stroke.Points.Any(pt => pt.DistanceTo(point) <= radius)) continue;
                 var pieces = SplitStrokeByErasure(stroke, point, radius);
                 bool wasSelected = SelectedAnnotation == stroke;
                 list.RemoveAt(i);
@@ -439,6 +439,7 @@ public sealed partial class BoardEngine
             var el = list[i];
             if (el is StrokeElement stroke)
             {
+                if (!stroke.Points.Any(pt => rect.Contains(pt))) continue;
                 var pieces = SplitStrokeByRectErasure(stroke, rect);
                 int keptPoints = 0;
                 foreach (var p in pieces) keptPoints += p.Points.Count;
