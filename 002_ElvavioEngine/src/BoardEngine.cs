@@ -675,12 +675,14 @@ public sealed partial class BoardEngine
             if (_annotations.TryGetValue(Document.CurrentPage.Id, out var list))
             {
                 // Scans from the topmost annotation down and removes only the first whose bounds
-                // contain the point; this removal bypasses the annotation undo stack.
+                // contain the point; this removal is recorded on the annotation undo stack.
                 for (int i = list.Count - 1; i >= 0; i--)
                 {
                     if (list[i].GetBounds().Contains(point))
                     {
+                        var before = SnapshotAnnotations(Document.CurrentPage.Id);
                         list.RemoveAt(i);
+                        PushAnnotationCommand(Document.CurrentPage.Id, before, SnapshotAnnotations(Document.CurrentPage.Id));
                         return;
                     }
                 }
