@@ -43,9 +43,9 @@ public sealed class RemoveElementsCommand : IEngineCommand
 
     public void Undo()
     {
-        // The loop runs forward because an earlier entry can be the predecessor of a later one,
+        // The loop runs in reverse because a later entry can be the predecessor of an earlier one,
         // and it has to be back on the page first.
-        for (int i = 0; i < _removed.Count; i++)
+        for (int i = _removed.Count - 1; i >= 0; i--)
         {
             var (element, predecessor) = _removed[i];
             // Re-insert directly after its recorded predecessor so relative order is preserved even
