@@ -49,6 +49,9 @@ namespace Elvavio.Engine.Document
 
                 case ShapeElement shape:
                     TransformPoints(shape.Vertices, anchor, scaleX, scaleY, 0);
+                    // Tangents are offsets relative to their vertex, so they scale about the origin.
+                    TransformPoints(shape.OutTangents, new PointF2(0f, 0f), scaleX, scaleY, 0);
+                    TransformPoints(shape.InTangents, new PointF2(0f, 0f), scaleX, scaleY, 0);
                     if (scaleTextMetrics)
                     {
                         // Text metrics follow only when requested, so a plain geometric resize
@@ -408,14 +411,16 @@ namespace Elvavio.Engine.Document
 
         private static void RotateAroundPoint(BoardElement element, PointF2 center, float angleRadians)
         {
-            // Nested groups pass through unchanged themselves; only the leaf elements move and
-            // rotate.
+            // Nested groups orbit their own box and accumulate rotation, while their children
+            // move and rotate individually.
             if (element is GroupElement group)
             {
                 foreach (var child in group.Children)
                 {
                     RotateAroundPoint(child, center, angleRadians);
                 }
+                group.LayoutBounds = RotateBounds(group.LayoutBounds, center, angleRadians);
+                group.Rotation = (group.Rotation + angleRadians) % (2 * MathF.PI);
                 return;
             }
 
@@ -429,8 +434,10 @@ namespace Elvavio.Engine.Document
             {
                 // 多边形：顶点本身不绕外部中心旋转，只平移其几何中心，
                 // 自身朝向通过 Rotation 累加表达。
+                var oldBox = shape.GetBounds();
                 RotateShapeCenter(shape.Vertices, center, angleRadians);
                 shape.Rotation = (shape.Rotation + angleRadians) % (2 * MathF.PI);
+                ShiftEraseMasks(shape, oldBox, shape.GetBounds());
                 return;
             }
 
@@ -438,9 +445,26 @@ namespace Elvavio.Engine.Document
             {
                 // The box keeps its width and height while its center orbits; the visible turn
                 // comes from Rotation.
-                transformable.LayoutBounds = RotateBounds(transformable.LayoutBounds, center, angleRadians);
+                var oldBox = transformable.LayoutBounds;
+                transformable.LayoutBounds = RotateBounds(oldBox, center, angleRadians);
                 element.Rotation = (element.Rotation + angleRadians) % (2 * MathF.PI);
+                if (element is VideoButtonElement videoButton)
+                {
+                    videoButton.VideoBounds = RotateBounds(videoButton.VideoBounds, center, angleRadians);
+                }
+                ShiftEraseMasks(element, oldBox, transformable.LayoutBounds);
             }
+        }
+
+        /// <summary>
+        /// Erase masks are clipped in the element's own rotated frame, so they move with its box
+        /// and do not orbit themselves.
+        /// </summary>
+        private static void ShiftEraseMasks(BoardElement element, Bounds oldBox, Bounds newBox)
+        {
+            if (element.EraseMasks == null) return;
+            for (int i = 0; i < element.EraseMasks.Count; i++)
+                element.EraseMasks[i] = TranslateBounds(element.EraseMasks[i], newBox.Left - oldBox.Left, newBox.Top - oldBox.Top);
         }
 
         /// <summary>
