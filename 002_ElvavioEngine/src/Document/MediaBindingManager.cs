@@ -26,9 +26,10 @@ namespace Elvavio.Engine.Document
         private static readonly Dictionary<string, Guid> _activeByGroup = new();
         private static readonly object _lock = new();
         /// <summary>
-        /// This flag is static and set outside the lock, so it is shared by all threads and all
-        /// groups.
+        /// This flag is per thread, so only nested calls on the dispatching thread take the direct
+        /// path.
         /// </summary>
+        [ThreadStatic]
         private static bool _dispatching;
 
         /// <summary>
