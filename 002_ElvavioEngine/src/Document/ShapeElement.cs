@@ -402,6 +402,8 @@ public sealed class ShapeElement : BoardElement, IFillableShape
             CharacterSpacing = CharacterSpacing,
             ParagraphSpacingBefore = ParagraphSpacingBefore,
             ParagraphSpacingAfter = ParagraphSpacingAfter,
+            Underline = Underline,
+            Strikethrough = Strikethrough,
             Runs = Runs.Select(r => r.Clone()).ToList(),
             Hyperlink = Hyperlink,
             HyperlinkTarget = HyperlinkTarget,
