@@ -282,7 +282,7 @@ public static class AlignmentDetector
         var sortedGroups = groups
             .Select(g => (Lines: g.Lines, Priority: g.Lines.Count > 0 ? g.Lines.Max(x => x.Weight) : 0f))
             .OrderByDescending(g => g.Priority)
-            .Take(MaxGuideGroups)
+            .Take(displayOnly ? MaxGuideGroups : int.MaxValue)
             .ToList();
 
         var result = new List<AlignmentLine>();
@@ -894,8 +894,8 @@ public static class AlignmentDetector
                         {
                             // The sign records which side of the moving element the neighbour sits
                             // on, so a gap delta can be turned into a move in the right direction:
-                            // +1 when the neighbour is to the right.
-                            dirWeight = b.Left >= a.Right ? 1f : -1f;
+                            // -1 when the neighbour is to the right.
+                            dirWeight = b.Left >= a.Right ? -1f : 1f;
                         }
                         else if (involvesReference)
                         {
@@ -918,8 +918,8 @@ public static class AlignmentDetector
                         var dirWeight = 0f;
                         if (involvesMoving)
                         {
-                            // +1 when the neighbour is below the moving element, -1 when above.
-                            dirWeight = b.Top >= a.Bottom ? 1f : -1f;
+                            // -1 when the neighbour is below the moving element, +1 when above.
+                            dirWeight = b.Top >= a.Bottom ? -1f : 1f;
                         }
                         else if (involvesReference)
                         {
@@ -941,7 +941,7 @@ public static class AlignmentDetector
         foreach (var axisGroup in byAxis)
         {
             // Grouping by gap length with a tolerant comparer means each group holds gaps that
-            // count as equal; which groups form depends on the bucketing in FloatComparer.
+            // count as equal; each gap joins the first group key within tolerance.
             foreach (var distGroup in axisGroup.GroupBy(d => d.Dist, new FloatComparer(spacingTolerance)))
             {
                 // A single gap has nothing to equal, so at least two gaps of matching length are
@@ -1013,8 +1013,8 @@ public static class AlignmentDetector
                     foreach (var e in movingEdges)
                     {
                         // Example: reference gaps average 40 and the moving gap is 36 with the
-                        // neighbour to the right (sign +1), so delta is +4 and the moving element
-                        // shifts right; the same gap with the neighbour to the left gives -4.
+                        // neighbour to the right (sign -1), so delta is -4 and the moving element
+                        // shifts left; the same gap with the neighbour to the left gives +4.
                         var delta = e.SpacingWeight * (referenceDist - e.Dist);
                         if (e.Axis == AlignmentAxis.Vertical)
                         {
@@ -1129,10 +1129,9 @@ public static class AlignmentDetector
         public FloatComparer(float tolerance) => _tolerance = tolerance;
         public bool Equals(float x, float y) => Math.Abs(x - y) <= _tolerance;
         /// <summary>
-        /// Buckets are tolerance-wide, so two values within tolerance can still hash to
-        /// neighbouring buckets (e.g. tolerance 2: 2.9 rounds to 1, 3.1 rounds to 2) and then never
-        /// reach Equals, so GroupBy can split values that Equals would pair.
+        /// All values share one hash, so GroupBy always reaches Equals and pairs every value
+        /// within tolerance of a group key.
         /// </summary>
-        public int GetHashCode(float obj) => (int)Math.Round((double)(obj / _tolerance));
+        public int GetHashCode(float obj) => 0;
     }
 }
