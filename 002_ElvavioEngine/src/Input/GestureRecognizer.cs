@@ -57,9 +57,19 @@ public sealed class GestureRecognizer
     {
         _active.Remove(id);
         _order.Remove(id);
-        // Zeroing the distance stops pinch output until the pair is formed again; a third finger
-        // lifting also pauses it.
+        // Zeroing the distance stops pinch output until the pair is formed again; when two or more
+        // contacts remain, pinch state is reseeded from the remaining pair.
         _lastDistance = 0f;
+        if (_active.Count >= 2)
+        {
+            var (a, b) = GetTwoPoints();
+            _lastDistance = a.DistanceTo(b);
+            _lastCenter = Core.PointF2.Midpoint(a, b);
+        }
+        else if (_active.Count == 1)
+        {
+            _lastPosition = _active.Values.First().Position;
+        }
     }
 
     public void Clear() { _active.Clear(); _order.Clear(); _lastDistance = 0f; _lastCenter = default; }
