@@ -371,6 +371,7 @@ public sealed class GifAnimator : IDisposable
                     durations[i] = dur;
 
                     var frameBmp = new SKBitmap(info);
+                    frameBmp.Erase(SKColors.Transparent);
                     var dst = frameBmp.GetPixels();
                     // Naming the previous frame as the required frame lets the codec decode this
                     // frame as a delta on top of it.
@@ -381,6 +382,9 @@ public sealed class GifAnimator : IDisposable
 
                     if (result == SKCodecResult.Success || result == SKCodecResult.IncompleteInput)
                     {
+                        var saved = fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestorePrevious
+                            ? canvasBmp.Copy()
+                            : null;
                         ComposeFrame(canvasBmp, frameBmp, fi, scaleX, scaleY);
 
                         // Takes a copy of the composed canvas, so composing later frames does not
@@ -388,11 +392,24 @@ public sealed class GifAnimator : IDisposable
                         frames[i] = SKImage.FromPixelCopy(info, canvasBmp.GetPixels(), canvasBmp.RowBytes);
                         frameBmp.Dispose();
 
-                        // The erase happens after the snapshot, so this frame still shows its own
-                        // content. The next frame then starts from a transparent canvas.
-                        if (fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestoreBackgroundColor ||
-                            fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestorePrevious)
-                            canvasBmp.Erase(SKColors.Transparent);
+                        // Disposal happens after the snapshot, so this frame still shows its own
+                        // content. The next frame then starts from the disposed canvas.
+                        if (fi.DisposalMethod == SKCodecAnimationDisposalMethod.RestoreBackgroundColor)
+                        {
+                            var fr = fi.FrameRect;
+                            using (var clearCanvas = new SKCanvas(canvasBmp))
+                            using (var clearPaint = new SKPaint { BlendMode = SKBlendMode.Clear })
+                            {
+                                clearCanvas.DrawRect(new SKRect(
+                                    (float)Math.Floor(fr.Left * scaleX), (float)Math.Floor(fr.Top * scaleY),
+                                    (float)Math.Ceiling(fr.Right * scaleX), (float)Math.Ceiling(fr.Bottom * scaleY)), clearPaint);
+                            }
+                        }
+                        else if (saved != null)
+                        {
+                            canvasBmp.Dispose();
+                            canvasBmp = saved;
+                        }
                     }
                     else
                     {
