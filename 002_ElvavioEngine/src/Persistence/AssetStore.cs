@@ -215,6 +215,12 @@ VALUES ($id, $name, $kind, $mime, $ext, $data, $size, $createdAt);";
 
     private static void CopyTable(SqliteConnection srcConn, SqliteConnection dstConn, string table, string insertSql)
     {
+        using (var chk = srcConn.CreateCommand())
+        {
+            chk.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name=$n;";
+            chk.Parameters.AddWithValue("$n", table);
+            if (Convert.ToInt64(chk.ExecuteScalar() ?? 0L) == 0) return;
+        }
         using var cmd = srcConn.CreateCommand();
         cmd.CommandText = $"SELECT * FROM {table};";
         using var reader = cmd.ExecuteReader();
