@@ -304,7 +304,7 @@ public static class IconSceneClassifier
         //   缩放 / 排版 / 布局 / 容器 / 盛装
         ("界面布局", new[]
         {
-            "border", "density", "width", "height", "layout", "view_", "dashboard", "widgets", "window", "tab",
+            "border", "density", "width", "height", "layout", "view", "dashboard", "widgets", "window", "tab",
             "panel", "sidebar", "splitscreen", "vertical", "horizontal", "column", "row", "grid", "margin", "padding",
             "spacing", "wrap", "collapse", "fullscreen", "minimize", "maximize", "open_in", "close_fullscreen",
             "aspect_ratio", "segment", "vertical_split", "horizontal_split", "vertical_shades", "horizontal_rule",
@@ -371,7 +371,7 @@ public static class IconSceneClassifier
             "grocery", "pharmacy", "florist", "casino", "attractions", "castle", "church", "temple", "mosque",
             "synagogue", "stadium", "theater", "park", "village", "landscape", "beach",
             "traffic", "toll", "departure", "arrival", "takeoff", "trip", "travel", "tour", "luggage", "transfer_within",
-            "commute", "transit", "local_", "nightlife", "night_shelter", "roller_skating", "ice_skating",
+            "commute", "transit", "local", "nightlife", "night_shelter", "roller_skating", "ice_skating",
             "sledding", "nordic_walking", "sailing", "snowshoeing", "snowmobile",
             "kitesurfing", "surfing", "scuba", "rowing", "fishing", "golf", "tennis", "basketball",
             "baseball", "football", "hockey", "volleyball", "rugby", "skiing", "snowboarding",
@@ -389,18 +389,18 @@ public static class IconSceneClassifier
         ("媒体影音", new[]
         {
             // ---- 相机画面编辑（基础词 + 家族 + 长尾）----
-            "photo", "camera", "image", "picture", "album", "gallery", "crop", "filter_", "exposure",
-            "aperture", "lens", "flash_", "panorama", "blur", "center_focus",
+            "photo", "camera", "image", "picture", "album", "gallery", "crop", "filter", "exposure",
+            "aperture", "lens", "flash", "panorama", "blur", "center_focus",
             "colorize", "color_lens", "tonality", "vignette", "grain", "flare",
-            "deblur", "dehaze", "hevc", "wb_", "auto_fix", "auto_awesome", "auto_graph",
-            "burst", "macro", "raw_", "invert_colors", "gradient", "looks", "portrait",
-            "rotate_", "flip_", "straighten", "transform", "tune",
+            "deblur", "dehaze", "hevc", "wb", "auto_fix", "auto_awesome", "auto_graph",
+            "burst", "macro", "raw", "invert_colors", "gradient", "looks", "portrait",
+            "rotate", "flip", "straighten", "transform", "tune",
             // ---- 媒体 / 视频 ----
             "videocam", "video", "movie", "film", "clapperboard", "theaters", "play", "pause", "skip",
             "fastforward", "fastrewind", "replay",
             // ---- 音频 ----
             "music", "audiotrack", "piano", "equalizer", "headset", "speaker", "volume",
-            "mic", "microphone", "record_", "voice", "podcast", "radio", "subtitles", "closedcaption",
+            "mic", "microphone", "record", "voice", "podcast", "radio", "subtitles", "closedcaption",
             // ---- 创作 / 直播 / 投屏 / 播放列表 ----
             "slow_motion", "slideshow", "art_track", "branding", "graphic_eq", "palette", "brush", "draw",
             "format_paint", "animation", "motion", "gif", "stream", "live_tv", "cast", "airplay", "dvr",
@@ -535,7 +535,7 @@ public static class IconSceneClassifier
         //   这是「按压/触控」家族（touch_app, pan_tool, pinch 等）
         ("手势触控", new[]
         {
-            "swipe", "touch_app", "pan_tool", "pinch", "drag_", "drag_handle", "drag_indicator",
+            "swipe", "touch_app", "pan_tool", "pinch", "drag", "drag_handle", "drag_indicator",
             "click", "ads_click", "touch", "do_not_touch", "front_hand", "back_hand",
             "sign_language", "sign_language",
         }),
@@ -543,11 +543,11 @@ public static class IconSceneClassifier
         // === 网页应用 ===
         ("网页应用", new[]
         {
-            "web", "browser", "chrome_reader", "apps", "app_", "apps", "install", "get_app", "extension",
+            "web", "browser", "chrome_reader", "apps", "app", "apps", "install", "get_app", "extension",
             "smart_button", "subscriptions", "public", "translate", "wysiwyg",
             "cookie", "phishing", "domain", "html", "css", "javascript", "php",
             "logo_dev", "gite", "whatshot", "rocket", "assistant", "rss_feed", "language",
-            "http", "https", "http_",
+            "http", "https",
             "launch", "exit_to_app", "generating_tokens", "token", "query_stats",
         }),
 
@@ -562,15 +562,15 @@ public static class IconSceneClassifier
             "more", "menu", "list", "select", "check_box", "radio_button", "toggle",
             "move", "open", "expand", "arrow", "chevron", "back", "forward", "reload",
             "download", "upload", "link", "tag", "label", "bookmark", "flag", "highlight",
-            "format_", "text", "font", "bold", "italic", "underline", "align",
-            "indent", "line_", "shape", "triangle", "rotate", "flip", "resize", "input",
+            "format", "text", "font", "bold", "italic", "underline", "align",
+            "indent", "line", "shape", "triangle", "rotate", "flip", "resize", "input",
             "output", "convert", "clear_all", "done_all", "select_all",
             "deselect", "swap", "compare", "split", "join", "transform", "strikethrough",
             "subscript", "superscript", "title", "subject", "text_fields", "text_format",
             "text_decrease", "text_increase", "text_rotate", "text_snippet",
             "spellcheck", "abc", "font_download", "space_bar", "wrap_text",
             "notes", "grading", "edit_note", "note_add", "note_alt", "insert_page_break",
-            "type_specimen", "reorder", "category_", "margin",
+            "type_specimen", "reorder", "category", "margin",
         }),
 
         // ================================================================= 以下为补充词表：基础词表中缺失的长尾词，按场景补回
