@@ -1013,7 +1013,7 @@ public sealed class IconStore : IIconProvider
 
         var info = new IconInfo
         {
-            Id = "9" + DateTime.Now.ToString("yyMMddHHmmss"),
+            Id = "9" + DateTime.Now.ToString("yyMMddHHmmss") + Guid.NewGuid().ToString("N"),
             Name = string.IsNullOrWhiteSpace(name) ? "图片图标" : name.Trim(),
             Category = string.IsNullOrWhiteSpace(category) ? "我的图标" : category.Trim(),
             Keywords = string.IsNullOrWhiteSpace(name) ? "" : name.Trim(),
