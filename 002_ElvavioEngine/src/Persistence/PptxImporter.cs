@@ -232,7 +232,9 @@ namespace Elvavio.Engine.Persistence
             }
 
             // Fill
-            var fill = TryGetFillColor(shape, themeColors);
+            var spPr = shape.Descendants<DocumentFormat.OpenXml.Presentation.ShapeProperties>().FirstOrDefault();
+            var fillElement = spPr?.GetFirstChild<DocumentFormat.OpenXml.Drawing.SolidFill>();
+            var fill = fillElement is null ? null : TryGetSolidColor(fillElement, themeColors);
             // HasFill records whether a real fill was found. FillColor still receives a fallback
             // below, so readers must check HasFill and not the colour.
             var hasFill = fill is not null;
