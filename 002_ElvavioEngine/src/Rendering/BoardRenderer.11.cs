@@ -415,14 +415,14 @@ public sealed partial class BoardRenderer
             case MindMapHandleDir.Down:
                 pill.MoveTo(edgeX - halfThick, edgeY);
                 pill.LineTo(edgeX - halfThick, edgeY + len - halfThick);
-                pill.ArcTo(SKRect.Create(edgeX - halfThick, edgeY + len - thick, thick, thick), 0, 180, false);
+                pill.ArcTo(SKRect.Create(edgeX - halfThick, edgeY + len - thick, thick, thick), 180, -180, false);
                 pill.LineTo(edgeX + halfThick, edgeY);
                 pill.Close();
                 break;
             case MindMapHandleDir.Up:
                 pill.MoveTo(edgeX - halfThick, edgeY);
                 pill.LineTo(edgeX - halfThick, edgeY - len + halfThick);
-                pill.ArcTo(SKRect.Create(edgeX - halfThick, edgeY - len, thick, thick), 0, -180, false);
+                pill.ArcTo(SKRect.Create(edgeX - halfThick, edgeY - len, thick, thick), 180, 180, false);
                 pill.LineTo(edgeX + halfThick, edgeY);
                 pill.Close();
                 break;
