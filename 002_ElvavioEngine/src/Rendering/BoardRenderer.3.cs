@@ -33,7 +33,7 @@ public sealed partial class BoardRenderer
         try
         {
             var m = font.Metrics;
-            ascent = m.Ascent > 0f ? m.Ascent : fallback * 0.8f;
+            ascent = m.Ascent < 0f ? -m.Ascent : fallback * 0.8f;
             descent = m.Descent > 0f ? m.Descent : fallback * 0.2f;
             leading = m.Leading;
         }
@@ -424,13 +424,32 @@ public sealed partial class BoardRenderer
                 Style = SKPaintStyle.Stroke,
                 StrokeCap = layer.StrokeCap,
                 StrokeJoin = layer.StrokeJoin,
-                PathEffect = layer.PathEffect != null ? CreateStrokePathEffect(StrokeStyleOfLayer(shape.BorderStyle, layer), width) : null
+                PathEffect = layer.PathEffect != null ? CreateBorderLayerPathEffect(shape.BorderStyle, width) ?? CreateStrokePathEffect(StrokeStyleOfLayer(shape.BorderStyle, layer), width) : null
             });
             // The input paints are disposed here. Callers must use only the returned list
             // afterwards.
             layer.Dispose();
         }
         return scaled;
+    }
+
+    /// <summary>Dash of a border-style layer, scaled by that layer's own width.</summary>
+    private static SKPathEffect? CreateBorderLayerPathEffect(StrokeStyleKind style, float layerWidth)
+    {
+        float[]? multiples = style switch
+        {
+            StrokeStyleKind.HighSpeedRail => new[] { 3f, 3f },
+            StrokeStyleKind.NormalRail => new[] { 3f, 3f },
+            StrokeStyleKind.OutlineColorDash => new[] { 3f, 3f },
+            StrokeStyleKind.OutlineWhiteDash => new[] { 4f, 4f },
+            StrokeStyleKind.OutlineBlackDash => new[] { 5f, 2f },
+            _ => null,
+        };
+        if (multiples == null) return null;
+        var intervals = new float[multiples.Length];
+        for (int i = 0; i < multiples.Length; i++)
+            intervals[i] = multiples[i] * layerWidth;
+        return SKPathEffect.CreateDash(intervals, 0f);
     }
 
     /// <summary>带 PathEffect 的层取边框样式，否则为实线。</summary>
