@@ -99,7 +99,7 @@ public sealed partial class BoardRenderer
         byte ra = (byte)System.Math.Clamp(fx.ReflectionOpacity * 255f, 0f, 255f);
         using var maskPaint = new SKPaint
         {
-            Color = basePaint.Color.WithAlpha(ra),
+            Color = basePaint.Color.WithAlpha(255),
             IsAntialias = true,
             Style = SKPaintStyle.Fill,
         };
@@ -856,7 +856,7 @@ public sealed partial class BoardRenderer
         }
 
         // 反向走内侧（从末端内侧点回到首端内侧点）。
-        for (int i = n - 1; i >= 1; i--)
+        for (int i = n - 1; i >= 0; i--)
         {
             var nn = NormalAt(pts, i);
             float rr = RRight(i);
