@@ -176,15 +176,18 @@ public sealed partial class BoardRenderer
                     // toward +X. The end arrowhead likewise defaults to arriving from -X.
                     PointF2 startTangent = shape.OutTangents.Count > 0 ? shape.OutTangents[0] : new PointF2(40f, 0f);
                     // Passing (point + tangent) as the "from" point orients the arrowhead along
-                    // the curve's handle rather than along the chord.
-                    DrawArrowHead(ctx, ctx.ToScreen(startPoint + startTangent), ctx.ToScreen(startPoint), paint);
+                    // the curve's handle rather than along the chord. A zero handle falls back to
+                    // the chord toward the neighbouring vertex.
+                    SKPoint startFrom = IsZeroTangent(startTangent) ? ctx.ToScreen(shape.Vertices[1]) : ctx.ToScreen(startPoint + startTangent);
+                    DrawArrowHead(ctx, startFrom, ctx.ToScreen(startPoint), paint);
                 }
                 if (shape.EndArrow)
                 {
                     PointF2 endPoint = shape.Vertices[^1];
                     int lastIndex = shape.Vertices.Count - 1;
                     PointF2 endTangent = lastIndex < shape.InTangents.Count ? shape.InTangents[lastIndex] : new PointF2(-40f, 0f);
-                    DrawArrowHead(ctx, ctx.ToScreen(endPoint + endTangent), ctx.ToScreen(endPoint), paint);
+                    SKPoint endFrom = IsZeroTangent(endTangent) ? ctx.ToScreen(shape.Vertices[lastIndex - 1]) : ctx.ToScreen(endPoint + endTangent);
+                    DrawArrowHead(ctx, endFrom, ctx.ToScreen(endPoint), paint);
                 }
                 break;
             }
@@ -210,7 +213,7 @@ public sealed partial class BoardRenderer
                 // Adjustment1 is clamped to [0, 0.5] and halved. The radius therefore reaches at
                 // most a quarter of the shorter side. For a 100x60 rect with 0.5, the radius is
                 // 15.
-                float radius = Math.Min(rect.Width, rect.Height) * Math.Clamp(shape.Adjustment1, 0f, 0.5f) / 2f;
+                float radius = Math.Min(Math.Abs(rect.Width), Math.Abs(rect.Height)) * Math.Clamp(shape.Adjustment1, 0f, 0.5f) / 2f;
                 using SKRoundRect roundRect = new(rect, radius);
                 if (shape.HasFill)
                     ctx.Canvas.DrawRoundRect(roundRect, fillPaint);
@@ -473,7 +476,7 @@ public sealed partial class BoardRenderer
         SKRect bottomCap = new(rect.Left, rect.Bottom - capHeight, rect.Right, rect.Bottom);
 
         using SKPath body = new();
-        body.AddRect(new SKRect(rect.Left, rect.Top + capHeight / 2f, rect.Right, rect.Bottom), SKPathDirection.Clockwise);
+        body.AddRect(new SKRect(rect.Left, rect.Top + capHeight / 2f, rect.Right, rect.Bottom - capHeight / 2f), SKPathDirection.Clockwise);
         // The body is drawn first so that the cap ellipses paint over its top and bottom edges.
         if (shape.HasFill)
             ctx.Canvas.DrawPath(body, fillPaint);
