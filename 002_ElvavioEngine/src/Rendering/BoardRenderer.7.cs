@@ -296,7 +296,7 @@ public sealed partial class BoardRenderer
         try
         {
             SKTypeface? resolvedTypeface;
-            font.Embolden = ResolveBoldTypeface("微软雅黑", shape.TextBold, shape.TextItalic, out resolvedTypeface);
+            font.Embolden = ResolveBoldTypeface(shape.TextFontFamily, shape.TextBold, shape.TextItalic, out resolvedTypeface);
             if (resolvedTypeface != null)
             {
                 font.Typeface = resolvedTypeface;
@@ -483,7 +483,7 @@ public sealed partial class BoardRenderer
         }
         using SKPaint layerPaint = new SKPaint
         {
-            Color = new SKColor(255, 255, 255, alpha),
+            Color = new SKColor(255, 255, 255, 255),
             ImageFilter = blurFilter,
         };
         // One layer holds every mirrored line, so the blur runs once over the whole reflection
@@ -618,7 +618,7 @@ public sealed partial class BoardRenderer
             {
                 float fp = (run.FontSize ?? shape.TextFontSize) * ctx.Scale;
                 using SKFont runFont = BuildRunFont(run, shape, fp);
-                lineWidth += MeasureTextWidth(runFont, run.Text, 0f);
+                lineWidth += MeasureTextWidth(runFont, run.Text, shape.CharacterSpacing * ctx.Scale);
             }
 
             float x = left;
