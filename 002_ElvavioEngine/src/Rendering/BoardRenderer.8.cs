@@ -92,7 +92,7 @@ public sealed partial class BoardRenderer
             {
                 float fs = (r.FontSize ?? shape.TextFontSize) * ctx.Scale;
                 using var font = BuildRunFont(r, shape, fs);
-                totalRunWidth += MeasureTextWidth(font, r.Text, 0);
+                totalRunWidth += MeasureTextWidth(font, r.Text, charSpacing);
             }
 
             float x = left;
