@@ -154,6 +154,7 @@ public sealed partial class BoardRenderer
 
         if (ElementImageCacheContains(src))
         {
+            lock (_bgDecodeGate) { _bgDecodePending.Remove(src); }
             return;
         }
 
@@ -484,7 +485,8 @@ public sealed partial class BoardRenderer
         byte shadowAlpha = (byte)Math.Clamp(sc.A * style.ShadowOpacity * 255f, 0f, 255f);
         var paintColor = new SKColor((byte)(sc.R * 255f), (byte)(sc.G * 255f), (byte)(sc.B * 255f), shadowAlpha);
 
-        using var shader = SKShader.CreateBitmap(bitmap);
+        using var shader = SKShader.CreateBitmap(bitmap, SKShaderTileMode.Clamp, SKShaderTileMode.Clamp,
+            SKMatrix.CreateScaleTranslation(dest.Width / bitmap.Width, dest.Height / bitmap.Height, dest.Left, dest.Top));
         // SrcIn keeps the bitmap's alpha but replaces its color, so transparent pixels cast no
         // shadow.
         using var tint = SKColorFilter.CreateBlendMode(paintColor, SKBlendMode.SrcIn);
