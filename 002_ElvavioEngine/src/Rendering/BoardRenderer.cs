@@ -161,11 +161,14 @@ public sealed partial class BoardRenderer
             var parts = plain.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             foreach (var part in parts)
                 lines.Add(new List<TextRun> { new TextRun { Text = part } });
-            // In plain mode all offsets stay zero and all lines share one baseline.
+            // In plain mode each line sits one line height below the previous one.
             lineOffsets = new float[lines.Count];
             endsWithNewline = new bool[lines.Count];
             for (int li = 0; li < lines.Count; li++)
+            {
+                lineOffsets[li] = li * lineHeight;
                 endsWithNewline[li] = li < lines.Count - 1;
+            }
         }
 
         var charIndex = 0;
