@@ -205,7 +205,7 @@ public partial class ElvavioBrowser : UserControl
                    "解决办法：升级 Microsoft Edge WebView2 Runtime 到最新版本后重试。";
         }
         if (type.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase) ||
-            type.Contains("IO", StringComparison.OrdinalIgnoreCase) ||
+            root is IOException ||
             msg.Contains("access", StringComparison.OrdinalIgnoreCase) ||
             msg.Contains("locked", StringComparison.OrdinalIgnoreCase))
         {
