@@ -48,7 +48,7 @@ namespace telveTia
                 // holds at that moment.
                 btn.Click += Card_Click;
                 // 双击直接确认
-                btn.MouseLeftButtonDown += delegate (object _, MouseButtonEventArgs e2)
+                btn.PreviewMouseLeftButtonDown += delegate (object _, MouseButtonEventArgs e2)
                 {
                     // ClickCount 2 picks and confirms at once, skipping the OK button.
                     if (e2.ClickCount == 2)
