@@ -55,6 +55,7 @@ public partial class MainWindow : Window
     private void CropBtn_Click(object sender, RoutedEventArgs e)
     {
         // Only the first selected image is edited. Images with no loadable bitmap are ignored.
+        if (_cropMode) return;
         var img = _engine!.SelectedImageItems.FirstOrDefault();
         if (img == null) return;
         if (GetImageBitmapSource(img) == null) return;
@@ -575,6 +576,8 @@ public partial class MainWindow : Window
         if (_removeBgTargetId != null)
         {
             BoardRenderer.EditingImageIds.Remove(_removeBgTargetId.Value);
+            var bgImg = _engine!.Document.CurrentPage.Elements.FirstOrDefault(el => el.Id == _removeBgTargetId.Value) as ImageItem;
+            if (bgImg != null) SetImageSourceForControl(_removeBgTargetId, bgImg.Source);
             SetImageContentVisible(_removeBgTargetId.Value, !ImageRenderInSkia);
         }
         _removeBgTargetId = null;
