@@ -252,7 +252,7 @@ namespace telveTia
                             byte[] srcBytes = store.LoadImage(img.Source);
                             if (srcBytes == null || srcBytes.Length == 0) { fail++; continue; }
 
-                            string newId = CreateThumbnailFromBytes(srcBytes);
+                            string newId = CreateThumbnailFromBytes(srcBytes, store);
                             if (string.IsNullOrEmpty(newId)) { fail++; continue; }
                             results.Add((img, img.ThumbnailAssetId, newId));
                         }
@@ -351,7 +351,7 @@ namespace telveTia
                             if (data == null || data.Length == 0) { failed++; continue; }
                             bool hadOld = !string.IsNullOrEmpty(img.ThumbnailAssetId);
                             string oldThumb = img.ThumbnailAssetId;
-                            string newThumb = CreateThumbnailFromBytes(data);
+                            string newThumb = CreateThumbnailFromBytes(data, store);
                             if (string.IsNullOrEmpty(newThumb)) { failed++; continue; }
                             processedBySource[img.Source] = newThumb;
                             writes.Add((img, oldThumb, newThumb));
@@ -407,7 +407,7 @@ namespace telveTia
 
         /// <summary>用原始字节生成一个缩略图（长边 ≤256；带 alpha 用 PNG，否则 JPEG），
         /// 存入素材库并返回缩略图资源 ID。失败返回 null。</summary>
-        private string CreateThumbnailFromBytes(byte[] data)
+        private string CreateThumbnailFromBytes(byte[] data, AssetStore store)
         {
             try
             {
@@ -483,7 +483,7 @@ namespace telveTia
                     }
                     AssetsLog($"【入库】编码={(originalHasAlpha ? "PNG" : "JPEG")} {thumbMs.Length} 字节");
                     // The file-name extension must match the encoder chosen above.
-                    return _engine.Assets.SaveImageThumbnail(
+                    return store.SaveImageThumbnail(
                         thumbMs.ToArray(),
                         originalHasAlpha ? "thumb.png" : "thumb.jpg");
                 }
