@@ -351,6 +351,9 @@ public partial class MainWindow : WpfWindow
                 Strikethrough = current.Strikethrough,
             };
             applyStyle(probe);
+            // A second, unseeded probe shows which toggle fields the callback writes itself.
+            var touched = new TextRun();
+            applyStyle(touched);
             _editSession.ApplyStyleToSelection(tr =>
             {
                 // Only style fields the callback actually set are copied onto the session run;
@@ -358,10 +361,10 @@ public partial class MainWindow : WpfWindow
                 // attribute.
                 if (probe.FontSize is float fontSize) tr.FontSize = fontSize;
                 if (probe.FontFamily is string fontFamily) tr.FontFamily = fontFamily;
-                if (probe.Bold is bool bold) tr.Bold = bold;
-                if (probe.Italic is bool italic) tr.Italic = italic;
-                if (probe.Underline is bool underline) tr.Underline = underline;
-                if (probe.Strikethrough is bool strikethrough) tr.Strikethrough = strikethrough;
+                if ((touched.Bold != null || probe.Bold != current.Bold) && probe.Bold is bool bold) tr.Bold = bold;
+                if ((touched.Italic != null || probe.Italic != current.Italic) && probe.Italic is bool italic) tr.Italic = italic;
+                if ((touched.Underline != null || probe.Underline != current.Underline) && probe.Underline is bool underline) tr.Underline = underline;
+                if ((touched.Strikethrough != null || probe.Strikethrough != current.Strikethrough) && probe.Strikethrough is bool strikethrough) tr.Strikethrough = strikethrough;
                 if (probe.Color is ColorRgba color) tr.ColorArgb = ColorRgbaToArgb(color);
                 if (probe.TextOutlineColor is ColorRgba outlineColor) tr.TextOutlineColorArgb = ColorRgbaToArgb(outlineColor);
                 if (probe.TextOutlineWidth is float outlineWidth) tr.TextOutlineWidth = outlineWidth;
