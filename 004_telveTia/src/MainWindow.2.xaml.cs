@@ -770,14 +770,29 @@ public partial class MainWindow : Window
                 FriendlyDialogKind.Info,
                 "恢复", "不恢复"))
             {
+                var failed = new List<RecoveryManifestEntry>();
                 foreach (var e in validEntries)
                 {
-                    // A file that fails to load is skipped, and the other entries are still
-                    // opened.
-                    try { OpenRecoveredFile(e.File!, e.Title); } catch { }
+                    // A file that fails to load is kept on disk and recorded, and the other
+                    // entries are still opened.
+                    try { OpenRecoveredFile(e.File!, e.Title); }
+                    catch (Exception ex)
+                    {
+                        failed.Add(e);
+                        AutosaveLog($"[恢复] 恢复文件加载失败 {e.File} 原因={ex.Message}");
+                    }
                 }
-                // 恢复后清理恢复目录，避免下次重复提示。
-                ClearAllRecoveryFiles();
+                if (failed.Count > 0)
+                {
+                    // 保留无法打开的恢复文件，并提示用户。
+                    WriteRecoveryManifest(failed);
+                    StatusText.Text = $"⚠ {failed.Count} 个恢复文件无法打开，已保留：{failed[0].File}";
+                }
+                else
+                {
+                    // 恢复后清理恢复目录，避免下次重复提示。
+                    ClearAllRecoveryFiles();
+                }
             }
             else
             {
