@@ -107,7 +107,7 @@ public partial class MainWindow
                         if (anchors.HasValue)
                         {
                             var (fromAnchor, toAnchor) = anchors.Value;
-                            var (control1, control2) = mindMap.GetRelationshipControlPoints(relationship);
+                            var (control1, control2) = mindMap.GetRelationshipControlPoints(_draggingRelSnapshot);
                             relationship.C1X = control1.X - fromAnchor.X + dx * labelToControlScale;
                             relationship.C1Y = control1.Y - fromAnchor.Y + dy * labelToControlScale;
                             relationship.C2X = control2.X - toAnchor.X + dx * labelToControlScale;
