@@ -147,14 +147,14 @@ public partial class MainWindow
             var h = Math.Abs((float)_placingTextCurrentScreen.Y - (float)_placingTextStartScreen.Y);
             using var fill = new SKPaint
             {
-                Color = new SKColor(24, 0x1A, 0xBC, 0x9C),
+                Color = new SKColor(0x1A, 0xBC, 0x9C, 24),
                 Style = SKPaintStyle.Fill,
             };
             pcanvas.DrawRect(new SKRect(x0, y0, x0 + w, y0 + h), fill);
             using var dashEffect = SKPathEffect.CreateDash(new float[] { 5, 4 }, 0);
             using var borderPaint = new SKPaint
             {
-                Color = new SKColor(176, 0x1A, 0xBC, 0x9C),
+                Color = new SKColor(0x1A, 0xBC, 0x9C, 176),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 1.5f,
                 IsAntialias = true,
@@ -209,7 +209,7 @@ public partial class MainWindow
         // 1. 取色环（40 半径）
         using (var ring = new SKPaint
         {
-            Color = new SKColor(255, 0x1A, 0xBC, 0x9C),
+            Color = new SKColor(0x1A, 0xBC, 0x9C, 255),
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 3f,
             IsAntialias = true,
@@ -221,7 +221,7 @@ public partial class MainWindow
         // 2. 放大镜圆
         using (var bg = new SKPaint
         {
-            Color = new SKColor(240, 255, 255, 255),
+            Color = new SKColor(255, 255, 255, 240),
             Style = SKPaintStyle.Fill,
             IsAntialias = true,
         })
@@ -234,7 +234,7 @@ public partial class MainWindow
         // 3. 十字光标
         using (var cross = new SKPaint
         {
-            Color = new SKColor(255, 224, 48, 48),
+            Color = new SKColor(224, 48, 48, 255),
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 1.5f,
             IsAntialias = true,
@@ -249,7 +249,7 @@ public partial class MainWindow
         // 4. 坐标文本
         using (var textPaint = new SKPaint
         {
-            Color = new SKColor(255, 51, 51, 51),
+            Color = new SKColor(51, 51, 51, 255),
             IsAntialias = true,
         })
         {
@@ -276,7 +276,7 @@ public partial class MainWindow
                 byte r = _bgOriginalPixels[idx + 2];
                 using var textPaint = new SKPaint
                 {
-                    Color = new SKColor(255, 0x1A, 0xBC, 0x9C),
+                    Color = new SKColor(0x1A, 0xBC, 0x9C, 255),
                     IsAntialias = true,
                 };
                 using var font = new SKFont { Size = 12f };
@@ -550,7 +550,7 @@ public partial class MainWindow
         // 裁剪区外压暗
         using (var dim = new SKPaint
         {
-            Color = new SKColor(77, 0, 0, 0),
+            Color = new SKColor(0, 0, 0, 77),
             Style = SKPaintStyle.Fill,
             IsAntialias = true,
         })
@@ -568,7 +568,7 @@ public partial class MainWindow
         using (var dashEffect = SKPathEffect.CreateDash(new float[] { 6, 4 }, 0))
         using (var border = new SKPaint
         {
-            Color = new SKColor(255, 0x1A, 0xBC, 0x9C),
+            Color = new SKColor(0x1A, 0xBC, 0x9C, 255),
             Style = SKPaintStyle.Stroke,
             StrokeWidth = 2f,
             IsAntialias = true,
@@ -595,7 +595,7 @@ public partial class MainWindow
             float radius = hovered ? 11f : 9f;
             using var handleFill = new SKPaint
             {
-                Color = hovered ? new SKColor(255, 255, 154, 0) : new SKColor(255, 0x1A, 0xBC, 0x9C),
+                Color = hovered ? new SKColor(255, 154, 0, 255) : new SKColor(0x1A, 0xBC, 0x9C, 255),
                 Style = SKPaintStyle.Fill,
                 IsAntialias = true,
             };
