@@ -572,13 +572,24 @@ public partial class MainWindow
             {
                 table.HeaderColor = scheme.Header;
             }
-            // Cells are created before their per-cell colors are cleared, so every cell ends up
-            // inheriting the table colors.
+            table.Color = scheme.Text;
+            // Cells are created before their per-cell colors are cleared, so every cell inherits
+            // the table text color; data rows then take the scheme's data color.
             table.EnsureCells();
             foreach (var kv in table.Cells)
             {
                 kv.BackgroundColor = null;
                 kv.TextColor = null;
+            }
+            if (!scheme.TextOnly)
+            {
+                for (int r = 1; r < table.Rows; r++)
+                {
+                    for (int c = 0; c < table.Cols; c++)
+                    {
+                        table.GetCell(r, c).BackgroundColor = scheme.Data;
+                    }
+                }
             }
             StatusText.Text = $"表格配色：{scheme.Name}（整表）";
         }
