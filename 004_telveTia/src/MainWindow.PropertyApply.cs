@@ -246,11 +246,16 @@ public partial class MainWindow
         switch (preview)
         {
             case GroupElement group when host is WpfCanvas panel:
-                // Children are paired by index and the loop stops at the shorter list. Because
-                // skipped children shift the indexes, this only pairs correctly while every child
-                // yields a host.
-                for (int i = 0; i < group.Children.Count && i < panel.Children.Count; i++)
-                    ApplyPreviewBounds((FrameworkElement)panel.Children[i], group.Children[i]);
+                // Children are walked in order alongside the panel's hosts. A child whose kind does
+                // not match the next host had no host created, so it is passed over without
+                // consuming one.
+                for (int i = 0, j = 0; i < group.Children.Count && j < panel.Children.Count; i++)
+                {
+                    var childHost = (FrameworkElement)panel.Children[j];
+                    if (!IsPreviewHostCompatible(childHost, group.Children[i])) continue;
+                    ApplyPreviewBounds(childHost, group.Children[i]);
+                    j++;
+                }
                 return;
             case ShapeElement shape when host is ShapeControl shapeCtrl:
                 ApplyShapeBounds(shapeCtrl, shape);
