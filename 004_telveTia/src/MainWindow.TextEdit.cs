@@ -36,17 +36,19 @@ public partial class MainWindow
         var probe = new TextRun { Bold = baseStyle.Bold, Italic = baseStyle.Italic,
             Underline = baseStyle.Underline, Strikethrough = baseStyle.Strikethrough };
         applyStyle(probe);
+        var touched = new TextRun();
+        applyStyle(touched);
 
-        // Each property is written only when the probe holds a value, so applyStyle changes
+        // Each property is written only when applyStyle sets it, so applyStyle changes
         // exactly the fields it sets and leaves the rest of every run as it was.
         ses.ApplyStyleToSelection(targetRun =>
         {
             if (probe.FontSize is { } size) targetRun.FontSize = size;
             if (probe.FontFamily is { } family) targetRun.FontFamily = family;
-            if (probe.Bold is { } b) targetRun.Bold = b;
-            if (probe.Italic is { } it) targetRun.Italic = it;
-            if (probe.Underline is { } u) targetRun.Underline = u;
-            if (probe.Strikethrough is { } s) targetRun.Strikethrough = s;
+            if (touched.Bold is not null && probe.Bold is { } b) targetRun.Bold = b;
+            if (touched.Italic is not null && probe.Italic is { } it) targetRun.Italic = it;
+            if (touched.Underline is not null && probe.Underline is { } u) targetRun.Underline = u;
+            if (touched.Strikethrough is not null && probe.Strikethrough is { } s) targetRun.Strikethrough = s;
             // The session stores colours as ARGB while runs hold RGBA values, so every colour
             // passes through ColorRgbaToArgb.
             if (probe.Color is { } col) targetRun.ColorArgb = ColorRgbaToArgb(col);
