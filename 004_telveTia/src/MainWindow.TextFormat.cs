@@ -925,9 +925,9 @@ public partial class MainWindow
 
         var mode = GetSelectedLineSpacingMode(TextLineSpacingModeCombo);
         UpdateLineSpacingInputEnabled(TextLineSpacingInputBox, mode);
-        // Switching to Multiple with an unparsable input seeds it with 1.2 times the first
+        // Switching to Fixed with an unparsable input seeds it with 1.2 times the first
         // selected text's size, or 12 when none is selected; for 12 this gives 14.4.
-        if (mode == LineSpacingMode.Multiple && !float.TryParse(TextLineSpacingInputBox.Text, out _))
+        if (mode == LineSpacingMode.Fixed && !float.TryParse(TextLineSpacingInputBox.Text, out _))
         {
             var seed = _engine.SelectedTextItems.FirstOrDefault()?.FontSize ?? 12f;
             TextLineSpacingInputBox.Text = $"{seed * 1.2f:0.#}";
