@@ -64,15 +64,17 @@ public partial class MainWindow
 
         ColorRgba? uniformColor = null;
         bool allSameColor = true;
+        bool colorSeen = false;
 
         foreach (var run in text.Runs)
         {
             if (string.IsNullOrEmpty(run.Text))
                 continue;
-            // A null first colour leaves uniformColor null, so the next non-empty run becomes the
-            // reference; a null colour is therefore never compared against later runs.
-            if (uniformColor == null)
+            // The first non-empty run is the reference even when its colour is null, so a null
+            // colour is compared against later runs.
+            if (!colorSeen)
             {
+                colorSeen = true;
                 uniformColor = run.Color; // 第一段非空 run 的颜色（可能为 null）
                 continue;
             }
@@ -266,17 +268,18 @@ public partial class MainWindow
         // 所有非空段字号一致且与整体字号相差超过 0.05 时，清除各段的显式字号。
         float? uniformSize = null;
         var allSame = true;
+        var sizeSeen = false;
         foreach (var r in runs)
         {
             if (string.IsNullOrEmpty(r.Text)) continue;
-            if (!uniformSize.HasValue)
+            if (!sizeSeen)
             {
+                sizeSeen = true;
                 uniformSize = r.FontSize;
                 continue;
             }
-            // A null size compares as -1, so null runs match only other null runs; if the first
-            // non-empty run is null, uniformSize stays unset and the next run is taken as the
-            // reference instead.
+            // A null size compares as -1, so null runs match only other null runs; the first
+            // non-empty run is the reference even when its size is null.
             if (uniformSize.GetValueOrDefault(-1f) != r.FontSize.GetValueOrDefault(-1f))
             {
                 allSame = false;
@@ -767,6 +770,17 @@ public partial class MainWindow
                 // Marked handled for every click count, so the inner RichTextBox never receives
                 // left presses directly.
                 e.Handled = true;
+                if (e.ClickCount >= 3)
+                {
+                    PlacePointerRegionByElementPoint(element, e.GetPosition(control));
+                    return;
+                }
+                if (e.ClickCount == 2)
+                {
+                    TextDragHost = null;
+                    PlaceCaretByCanvasClick(e.GetPosition(MediaOverlay), selectWord: true);
+                    return;
+                }
                 if (e.ClickCount == 1)
                 {
                     CommitFloatingCaretToEditor();
