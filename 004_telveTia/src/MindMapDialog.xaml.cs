@@ -45,10 +45,10 @@ public partial class MindMapDialog : UserControl
         // Uniform fit into the 340 px square minus a 16 px pad per side: bounds of 200 by 100 give
         // min(308/200, 308/100) = 1.54, so the wider side fills the usable area.
         var scale = Math.Min((size - pad * 2) / boundsW, (size - pad * 2) / boundsH);
-        // Centers the scaled drawing; the offsets ignore bounds.Left and bounds.Top, so the layout
-        // is anchored at the origin passed to Layout.
-        var ox = (size - boundsW * scale) / 2f;
-        var oy = (size - boundsH * scale) / 2f;
+        // Centers the scaled drawing; the offsets subtract bounds.Left and bounds.Top, so nodes at
+        // negative coordinates around the root stay on the canvas.
+        var ox = (size - boundsW * scale) / 2f - bounds.Left * scale;
+        var oy = (size - boundsH * scale) / 2f - bounds.Top * scale;
 
         // The surface is twice the 170 px preview images, so each preview is drawn at double
         // resolution and scaled down for display.
