@@ -65,8 +65,8 @@ public partial class NewPageLayoutDialog : Window
         // editable custom-size UI so the values line up with what OK would produce
         // even before the user touches anything else.
         WidthBox.Text = "1080";
-        HeightBox.Text = "1980";
-        UpdateCustomPreview(1080, 1980);
+        HeightBox.Text = "1920";
+        UpdateCustomPreview(1080, 1920);
     }
 
     private void Option_Checked(object sender, RoutedEventArgs e)
@@ -101,8 +101,8 @@ public partial class NewPageLayoutDialog : Window
 
     private void UpdateCustomPreview(float w, float h)
     {
-        // Fits the custom shape into the 70 px preview box: 1080 by 1980 gives a scale of about
-        // 0.0354, so the shape is about 38 by 70.
+        // Fits the custom shape into the 70 px preview box: 1080 by 1920 gives a scale of about
+        // 0.0365, so the shape is about 39 by 70.
         var scale = Math.Min(70.0 / w, 70.0 / h);
         CustomPreview.Width = w * scale;
         CustomPreview.Height = h * scale;
@@ -125,7 +125,7 @@ public partial class NewPageLayoutDialog : Window
         if (Option916.IsChecked == true)
         {
             CanvasWidth = 1080f;
-            CanvasHeight = 1980f;
+            CanvasHeight = 1920f;
         }
         else if (Option169.IsChecked == true)
         {
