@@ -386,8 +386,10 @@ public sealed class OutlinedTextBlock : FrameworkElement
             }
         }
 
-        // 纵向对齐：文本高度取基线 + 基线×0.25 的下沉量
+        // 纵向对齐：文本高度取（行数−1）×行距 + 基线 + 基线×0.25 的下沉量
         double textHeight = ftBase.Baseline + ftBase.Baseline * 0.25;
+        int textLineCount = Text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n').Length;
+        textHeight += (textLineCount - 1) * (LineHeight > 0 ? LineHeight : FontSize * 1.2);
         double startY = padY;
         if (innerH > textHeight)
         {
@@ -427,9 +429,9 @@ public sealed class OutlinedTextBlock : FrameworkElement
             // Flips about the horizontal line at y = baseline + ReflectionDistance, so the
             // reflection starts just under the text baseline.
             dc.PushTransform(new ScaleTransform(1, -1, x, geomOffset));
-            // The point is pre-mirrored: under the flip, y' = 2·axis − y, so this origin puts the
-            // text's bottom edge (y + Height) at the axis once flipped.
-            var p = new Point(x, 2 * geomOffset - (y + wholeFt.Height));
+            // The text is drawn at its unmirrored origin; under the flip, y' = 2·axis − y, so it
+            // lands below the axis.
+            var p = new Point(x, y);
             // 倒影描边轮廓：翻转经上下文 ScaleTransform
             DrawCharOutline(dc, wholeFt, p, outlineColor, outlineWidth);
             dc.DrawText(wholeFt, p);
@@ -457,7 +459,7 @@ public sealed class OutlinedTextBlock : FrameworkElement
                 double adv = (step2 == 2) ? System.Math.Max(EmCellWidth, cft.WidthIncludingTrailingWhitespace) : AdvanceFor(text[ci].ToString(), 1, cft);
                 double co = CenterOffset(cft, adv);
                 dc.PushTransform(new ScaleTransform(1, -1, cx + co, geomOffset));
-                var cp = new Point(cx + co, 2 * geomOffset - (y + cft.Height));
+                var cp = new Point(cx + co, y);
                 // 倒影描边轮廓（逐字镜像分支）：上下文 ScaleTransform 统一翻转
                 DrawCharOutline(dc, cft, cp, outlineColor, outlineWidth);
                 dc.DrawText(cft, cp);
@@ -913,18 +915,18 @@ public sealed class OutlinedTextBlock : FrameworkElement
         {
             var ft = BuildRunFormattedText(text, run, pixelsPerDip);
             if (ft is null) return 0;
-            // Without spacing, or for one char, the whole text is measured at once; otherwise the
-            // widths of single chars are summed plus n−1 gaps. This wrap width is not the em-cell
-            // width used for drawing.
-            if (System.Math.Abs(spacing) < 0.01 || text.Length <= 1)
-                return ft.WidthIncludingTrailingWhitespace;
-            // 逐字累积：Σ各字自身宽度 + 字距 × (n−1)
+            // Each char takes the same em-cell step used for drawing (cell or glyph width, whichever
+            // is larger); several chars are summed plus n−1 gaps.
+            double emW = (run.FontSize ?? 0) > 0 ? RunEmCellWidth(run, pixelsPerDip) : EmCellWidth;
+            if (text.Length <= 1)
+                return System.Math.Max(EmWidthForChar(text[0]) * emW, ft.WidthIncludingTrailingWhitespace);
+            // 逐字累积：Σ各字步进宽度 + 字距 × (n−1)
             double acc = 0;
             // Iterates UTF-16 chars, so surrogate halves are measured alone here.
             foreach (char c in text)
             {
                 var cft = BuildRunFormattedText(c.ToString(), run, pixelsPerDip);
-                if (cft != null) acc += cft.WidthIncludingTrailingWhitespace;
+                if (cft != null) acc += System.Math.Max(EmWidthForChar(c) * emW, cft.WidthIncludingTrailingWhitespace);
             }
             acc += spacing * (text.Length - 1);
             return acc;
