@@ -972,7 +972,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
             if (System.Math.Abs(charSpacing) < 0.01)
             {
                 dc.PushTransform(new System.Windows.Media.ScaleTransform(1, -1, originX, axisY));
-                var origin = new Point(originX, 2d * axisY - (originY + ft.Height));
+                var origin = new Point(originX, originY);
                 if (outlinePen != null)
                 {
                     var geometry = ft.BuildGeometry(origin);
@@ -991,7 +991,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                     // Each character is flipped around its own x, so the reflection keeps the same
                     // left-to-right order.
                     dc.PushTransform(new System.Windows.Media.ScaleTransform(1, -1, drawX, axisY));
-                    var charOrigin = new Point(drawX, 2d * axisY - (originY + charFt.Height));
+                    var charOrigin = new Point(drawX, originY);
                     if (outlinePen != null)
                     {
                         var geometry = charFt.BuildGeometry(charOrigin);
@@ -2449,10 +2449,11 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
                 StartLineCap = src.StartLineCap,
                 EndLineCap = src.EndLineCap,
             };
-            // Only layers that were dashed get a dash again, taken from the shape's BorderStyle.
+            // Only layers that were dashed get a dash again, copied from the source layer's pen.
             if (src.DashStyle != null && src.DashStyle != System.Windows.Media.DashStyles.Solid)
             {
-                ApplyBorderDashStyle(clone, shape.BorderStyle);
+                clone.DashStyle = src.DashStyle;
+                clone.DashCap = src.DashCap;
             }
             clone.Freeze();
             outList.Add(clone);
