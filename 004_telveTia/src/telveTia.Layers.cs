@@ -255,26 +255,34 @@ public partial class MainWindow
     private void ShowDropIndicator(Border row, bool below)
     {
         Border insertRow = row;
+        bool storeBelow = true;
         if (!below)
         {
             Border? prev = PrevSelectableRow(row);
             if (prev != null)
                 insertRow = prev;
+            else
+                storeBelow = false;
         }
 
-        // The indicator is always stored as "below insertRow": a drop above a row is rewritten as
-        // below the previous selectable row, so only one form needs to be tracked and the early
-        // return skips rebuilding when the pointer stays in the same gap.
-        if (_layerDropIndicatorRow == insertRow && _layerDropIndicatorBelow)
+        // The indicator is stored as "below insertRow" whenever possible: a drop above a row is
+        // rewritten as below the previous selectable row; only above the first row is it kept as
+        // "above". The early return skips rebuilding when the pointer stays in the same gap.
+        if (_layerDropIndicatorRow == insertRow && _layerDropIndicatorBelow == storeBelow)
             return;
 
         ClearDropIndicator();
         _layerDropIndicatorRow = insertRow;
-        _layerDropIndicatorBelow = true;
+        _layerDropIndicatorBelow = storeBelow;
 
         // Widen the gap by 8 px on both sides of the insertion point: the bottom of insertRow and
         // the top of the next selectable row, on top of the normal 3 px margin.
         const double extra = 8;
+        if (!storeBelow)
+        {
+            ApplyGap(insertRow, extraTop: extra, extraBottom: 0);
+            return;
+        }
         var next = NextSelectableRow(insertRow);
         ApplyGap(insertRow, extraTop: 0, extraBottom: extra);
         if (next != null)
