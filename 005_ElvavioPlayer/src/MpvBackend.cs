@@ -295,7 +295,8 @@ public sealed partial class MpvPlayer : IDisposable
             // Options set with mpv_set_option_string must come before mpv_initialize, or they are
             // not applied as startup options.
             SetOption("wid", hwnd.ToString());
-            SetOption("osc", "no");
+            SetOption("osc", "yes");
+            SetOption("script-opts", "osc-visibility=never");
             SetOption("input-default-bindings", "yes");
             SetOption("input-vo-keyboard", "yes");
             SetOption("keep-open", "yes");
@@ -371,7 +372,8 @@ public sealed partial class MpvPlayer : IDisposable
         {
             // Use the libmpv VO for software rendering via mpv_render_context
             SetOption("vo", "libmpv");
-            SetOption("osc", "no");
+            SetOption("osc", "yes");
+            SetOption("script-opts", "osc-visibility=never");
             SetOption("keep-open", "yes");
             SetOption("loop-file", "inf");
             SetOption("hwdec", "no");
