@@ -545,7 +545,7 @@ public partial class VideoPlayerControl : UserControl, IDisposable
                 }
                 else
                 {
-                    _player.SetMute(false);
+                    _player.SetMute(_pendingMute);
                 }
             }
         }
@@ -651,7 +651,7 @@ public partial class VideoPlayerControl : UserControl, IDisposable
                 {
                     if (attempts < 50)
                     {
-                        PollForScreenshot(path, attempts + 1);
+                        RetryAfterDelay(() => PollForScreenshot(path, attempts + 1));
                         return;
                     }
 
@@ -894,7 +894,7 @@ public partial class VideoPlayerControl : UserControl, IDisposable
                 {
                     if (attempts < 50)
                     {
-                        PollForScreenshotFile(path, attempts + 1, onCaptured);
+                        RetryAfterDelay(() => PollForScreenshotFile(path, attempts + 1, onCaptured));
                         return;
                     }
                     onCaptured(null);
@@ -924,6 +924,13 @@ public partial class VideoPlayerControl : UserControl, IDisposable
         _player?.Dispose();
         _player = null;
         _host = null;
+    }
+
+    private void RetryAfterDelay(Action retry)
+    {
+        var t = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(20) };
+        t.Tick += (_, _) => { t.Stop(); retry(); };
+        t.Start();
     }
 
     public bool IsPlaying()
@@ -1000,6 +1007,7 @@ public partial class VideoPlayerControl : UserControl, IDisposable
     {
         _player?.ToggleMute();
         var isMuted = _player?.GetPropertyString("mute") == "yes";
+        _pendingMute = isMuted;
         MuteBtn.Content = isMuted ? "🔇" : "🔊";
         MuteChanged?.Invoke(this, isMuted);
     }
