@@ -515,6 +515,12 @@ public sealed partial class BoardEngine
             newVertices.Add(new PointF2(nx, ny));
         }
         shape.Vertices = newVertices;
+        // Tangents are offsets from their vertex, so they scale from the unchanged original too.
+        if (_dragOriginalElement is ShapeElement src)
+        {
+            shape.OutTangents = src.OutTangents.ConvertAll(t => new PointF2(t.X * scaleX, t.Y * scaleY));
+            shape.InTangents = src.InTangents.ConvertAll(t => new PointF2(t.X * scaleX, t.Y * scaleY));
+        }
     }
 
     /// <summary>
