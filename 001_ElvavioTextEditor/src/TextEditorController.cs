@@ -293,7 +293,7 @@ public sealed class TextEditorController
         if (targetLine == lineIndex) return;
         // The column is measured from the caret's offset clamped into the line, so an offset past
         // the line's last character maps to the line end.
-        float x = layout.Lines[lineIndex].XOfInLine(Math.Clamp(_session.CaretIndex - layout.Lines[lineIndex].StartIndex, 0, layout.Lines[lineIndex].CharCount));
+        float x = layout.PointOfCaret(_session.CaretIndex, 0f, 0f).X;
         int targetIndex = TextLayout.HitTestInLineByX(layout.Lines[targetLine], x);
         if (extendSelection)
         {
