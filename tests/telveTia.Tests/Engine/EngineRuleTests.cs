@@ -121,6 +121,42 @@ public class EngineRuleTests
         Assert.True(left.GetBounds().Top > 500);
     }
 
+    [Fact]
+    public void Erasing_annotations_leaves_strokes_outside_the_eraser_as_they_were()
+    {
+        var engine = NewEngine();
+        engine.CurrentTool = ToolType.Pen;
+        engine.Tsmode();
+        var points = Trace(8, new PointF2(100, 100), new PointF2(300, 180));
+        engine.PointerDown(new Elvavio.Engine.Input.TouchPoint(points[0], pressure: 0.5f, id: 1));
+        foreach (var p in points.Skip(1))
+            engine.PointerMove(new Elvavio.Engine.Input.TouchPoint(p, pressure: 0.5f, id: 1));
+        engine.PointerUp(1, points[^1]);
+        var stroke = Assert.IsType<StrokeElement>(Assert.Single(engine.GetCurrentAnnotations()));
+        var pressures = stroke.Pressures.ToList();
+        Assert.Contains(0.5f, pressures);
+
+        Assert.Null(engine.EraseAnnotationAtRect(new Bounds(600, 600, 700, 700), out bool hitStroke));
+        Assert.False(hitStroke);
+        var left = Assert.IsType<StrokeElement>(Assert.Single(engine.GetCurrentAnnotations()));
+        Assert.Equal(pressures, left.Pressures);
+    }
+
+    [Fact]
+    public void Erasing_an_annotation_at_a_point_can_be_undone()
+    {
+        var engine = NewEngine();
+        engine.CurrentTool = ToolType.Pen;
+        engine.Tsmode();
+        Draw(engine, Trace(8, new PointF2(100, 100), new PointF2(300, 180)));
+        Draw(engine, Trace(8, new PointF2(100, 600), new PointF2(300, 680)));
+
+        engine.EraseAt(new PointF2(200, 640));
+        Assert.Single(engine.GetCurrentAnnotations());
+        Assert.True(engine.UndoAnnotation());
+        Assert.Equal(2, engine.GetCurrentAnnotations().Count);
+    }
+
     // ---- selection and arrangement ----
 
     [Fact]
@@ -186,6 +222,71 @@ public class EngineRuleTests
         Assert.Equal([c, a, b], engine.Document.CurrentPage.Elements);
         engine.Undo();
         Assert.Equal([c, b, a], engine.Document.CurrentPage.Elements);
+    }
+
+    [Fact]
+    public void Deleting_several_elements_and_undoing_puts_them_back_in_their_layer_order()
+    {
+        var engine = NewEngine();
+        var a = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(0, 0), new PointF2(10, 10)]);
+        var b = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(0, 0), new PointF2(10, 10)]);
+        var c = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(0, 0), new PointF2(10, 10)]);
+        var d = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(0, 0), new PointF2(10, 10)]);
+        engine.SelectElement(b);
+        engine.AddToSelection(c);
+
+        Assert.True(engine.DeleteSelectedElements());
+        Assert.Equal([a, d], engine.Document.CurrentPage.Elements);
+        engine.Undo();
+        Assert.Equal([a, b, c, d], engine.Document.CurrentPage.Elements);
+    }
+
+    [Fact]
+    public void Letting_go_of_copy_mid_drag_moves_the_original_and_leaves_no_copy()
+    {
+        var engine = NewEngine();
+        var vp = engine.Viewport;
+        var shape = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(300, 300), new PointF2(400, 400)]);
+        engine.SelectElement(shape);
+
+        Assert.True(engine.BeginMove(vp.ToScreen(350, 350)));
+        engine.UpdateMove(vp.ToScreen(400, 350), copyMode: true);
+        engine.UpdateMove(vp.ToScreen(487, 350), copyMode: false);
+        engine.EndMove();
+
+        Assert.Same(shape, Assert.Single(engine.Document.CurrentPage.Elements));
+        Assert.Equal(new Bounds(437, 300, 537, 400), Box(shape));
+    }
+
+    [Fact]
+    public void A_curve_resized_by_its_handle_scales_its_tangents_with_its_vertices()
+    {
+        var engine = NewEngine();
+        var vp = engine.Viewport;
+        var curve = engine.InsertShape(ShapeKind.Bezier, [new PointF2(300, 300), new PointF2(400, 400), new PointF2(500, 300)]);
+        var before = curve.OutTangents.ToList();
+        var start = Box(curve);
+        engine.SelectElement(curve);
+
+        Assert.True(engine.BeginHandleDrag(SelectionHandle.BottomRight, vp.ToScreen(curve.GetBounds().Right, curve.GetBounds().Bottom)));
+        engine.UpdateHandleDrag(vp.ToScreen(curve.GetBounds().Right + 200, curve.GetBounds().Bottom + 100));
+        engine.EndHandleDrag();
+
+        float sx = Box(curve).Width / start.Width;
+        for (int i = 0; i < before.Count; i++)
+            Assert.Equal(before[i].X * sx, curve.OutTangents[i].X, 0.01f);
+    }
+
+    [Fact]
+    public void A_curve_scaled_by_the_transformer_scales_its_tangents()
+    {
+        var curve = new ShapeElement { Kind = ShapeKind.Bezier, Vertices = [new PointF2(0, 0), new PointF2(100, 0)] };
+        curve.AutoComputeSmoothTangents();
+        var before = curve.OutTangents.ToList();
+
+        ElementTransformer.Scale(curve, new PointF2(0, 0), 2f, 3f);
+
+        Assert.Equal(before.Select(t => new PointF2(t.X * 2f, t.Y * 3f)), curve.OutTangents);
     }
 
     [Fact]

@@ -31,6 +31,30 @@ public class TextLayoutTests
     }
 
     [Fact]
+    public void Layout_SurrogatePairIsOneSlotForCaretAndHitTest()
+    {
+        var layout = TextLayout.Measure("\U0001F600ab", null, Style, maxWidth: 0f);
+        var line = layout.Lines[0];
+        Assert.Equal(3, line.CharCount);
+
+        // Index 2 sits after the pair, i.e. at the second slot edge, and every caret point hits back.
+        Assert.Equal(line.CharLeft[1], layout.PointOfCaret(2, 0f, 0f).X);
+        foreach (int i in new[] { 0, 2, 3, 4 })
+        {
+            var p = layout.PointOfCaret(i, 0f, 0f);
+            Assert.Equal(i, TextLayout.HitTest(layout, new SKPoint(p.X, p.Y + layout.LineHeight / 2)));
+        }
+    }
+
+    [Fact]
+    public void Measure_RunWithoutFontSizeUsesTheBaseSize()
+    {
+        var runs = new[] { new TextRun("a", 0f), new TextRun("b", 20f) };
+        var layout = TextLayout.Measure("ab", runs, Style, 0f);
+        Assert.Equal(TextLayout.Measure("ab", null, Style, 0f).Lines[0].Width, layout.Lines[0].Width, 3);
+    }
+
+    [Fact]
     public void Measure_SoftWrapsAtMaxWidth()
     {
         var free = TextLayout.Measure("aaaa", null, Style, 0f);
