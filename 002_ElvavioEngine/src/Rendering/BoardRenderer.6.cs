@@ -306,7 +306,7 @@ public sealed partial class BoardRenderer
         var rect = SKRect.Create(p0.X, p0.Y, p1.X - p0.X, p1.Y - p0.Y);
         // The adjustment is clamped to 0..0.5 and halved, so the radius is at most a quarter of
         // the shorter side. For example, 200×80 at 0.5 gives 20.
-        float radius = Math.Min(rect.Width, rect.Height) * Math.Clamp(shape.Adjustment1, 0f, 0.5f) / 2f;
+        float radius = Math.Min(Math.Abs(rect.Width), Math.Abs(rect.Height)) * Math.Clamp(shape.Adjustment1, 0f, 0.5f) / 2f;
 
         if (shape.HasFill) ctx.Canvas.DrawRoundRect(rect, radius, radius, fillPaint);
         ctx.Canvas.DrawRoundRect(rect, radius, radius, paint);
