@@ -116,6 +116,24 @@ public class EngineJobTests
     }
 
     [Fact]
+    public void A_shape_dragged_near_equal_spacing_snaps_to_the_equal_gap()
+    {
+        var engine = NewEngine();
+        var vp = engine.Viewport;
+        engine.InsertShape(ShapeKind.Rectangle, [new PointF2(100, 300), new PointF2(200, 400)], strokeWidth: 0);
+        engine.InsertShape(ShapeKind.Rectangle, [new PointF2(240, 300), new PointF2(340, 400)], strokeWidth: 0);
+        var moving = engine.InsertShape(ShapeKind.Rectangle, [new PointF2(500, 300), new PointF2(600, 400)], strokeWidth: 0);
+        engine.SelectElement(moving);
+
+        // Dropped with a 39 gap to its neighbour; the other gap is 40.
+        Assert.True(engine.BeginMove(vp.ToScreen(550, 350)));
+        engine.UpdateMove(vp.ToScreen(429, 350));
+        engine.EndMove();
+
+        Assert.Equal(380, Box(moving).Left, 0.5f);
+    }
+
+    [Fact]
     public void Undo_and_redo_walk_back_and_forth_through_insert_and_move()
     {
         var engine = NewEngine();
@@ -237,6 +255,39 @@ public class EngineJobTests
     }
 
     [Fact]
+    public void A_pptx_shape_with_only_an_outline_colour_imports_unfilled()
+    {
+        var path = Path.Combine(TempDir(), "outline.pptx");
+        using (var doc = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+        {
+            var pres = doc.AddPresentationPart();
+            var ids = new P.SlideIdList();
+            pres.Presentation = new P.Presentation(ids, new P.SlideSize { Cx = 9525000, Cy = 5715000 });
+            var slide = pres.AddNewPart<SlidePart>();
+            var tree = new P.ShapeTree(
+                new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },
+                    new P.NonVisualGroupShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                new P.GroupShapeProperties(),
+                new P.Shape(
+                    new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "box" },
+                        new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                    new P.ShapeProperties(
+                        new A.Transform2D(new A.Offset { X = 952500, Y = 952500 }, new A.Extents { Cx = 1905000, Cy = 952500 }),
+                        new A.PresetGeometry { Preset = A.ShapeTypeValues.Rectangle },
+                        new A.NoFill(),
+                        new A.Outline(new A.SolidFill(new A.RgbColorModelHex { Val = "00FF00" })))));
+            slide.Slide = new P.Slide(new P.CommonSlideData(tree));
+            ids.Append(new P.SlideId { Id = 256, RelationshipId = pres.GetIdOfPart(slide) });
+        }
+
+        var result = new PptxImporter(NewEngine().Assets).Import(path);
+
+        var box = Assert.IsType<ShapeElement>(Assert.Single(result.Document.Pages[0].Elements));
+        Assert.False(box.HasFill);
+        Assert.Equal(ColorRgba.FromArgb(255, 0, 255, 0), box.Color);
+    }
+
+    [Fact]
     public void The_icon_store_offers_built_in_and_seeded_icons_by_keyword_and_category_and_they_draw()
     {
         var store = new IconStore();
@@ -318,6 +369,46 @@ public class EngineJobTests
         Assert.Equal(new HashSet<SKColor> { SKColors.Red, SKColors.Blue }, seen);
         GifAnimator.Invalidate(id);
         Assert.Null(GifAnimator.TryGet(id));
+    }
+
+    [Fact]
+    public void A_gif_frame_that_restores_the_background_clears_only_its_own_rectangle()
+    {
+        // 2×1: frame 0 paints both pixels red; frame 1 paints the right pixel blue and restores the
+        // background; frame 2 paints the right pixel green. Frame 2 keeps the red left pixel.
+        var animator = GifAnimator.Get(Guid.NewGuid().ToString("N"), DisposalGif());
+
+        Assert.NotNull(animator);
+        Assert.Equal(3, animator!.FrameCount);
+        var end = DateTime.UtcNow.AddMilliseconds(1500);
+        SKColor? leftOfGreen = null;
+        while (DateTime.UtcNow < end && leftOfGreen == null)
+        {
+            using var bmp = SKBitmap.FromImage(animator.GetCurrentFrame()!);
+            if (bmp.GetPixel(1, 0) == SKColors.Lime) leftOfGreen = bmp.GetPixel(0, 0);
+            Thread.Sleep(10);
+        }
+        Assert.Equal(SKColors.Red, leftOfGreen);
+    }
+
+    private static byte[] DisposalGif()
+    {
+        var b = new List<byte>();
+        b.AddRange("GIF89a"u8.ToArray());
+        b.AddRange([2, 0, 1, 0, 0x81, 0, 0]);
+        b.AddRange([255, 0, 0, 0, 0, 255, 0, 255, 0, 0, 0, 0]);
+        // (left, width, disposal, LZW bytes): 3-bit codes clear, pixel(s), end.
+        foreach (var (left, width, disposal, lzw) in new (byte, byte, byte, byte[])[]
+        {
+            (0, 2, 1, [0x04, 0x0A]), (1, 1, 2, [0x4C, 0x01]), (1, 1, 1, [0x54, 0x01]),
+        })
+        {
+            b.AddRange([0x21, 0xF9, 4, (byte)(disposal << 2), 20, 0, 0, 0]);
+            b.AddRange([0x2C, left, 0, 0, 0, width, 0, 1, 0, 0]);
+            b.AddRange([2, (byte)lzw.Length, .. lzw, 0]);
+        }
+        b.Add(0x3B);
+        return b.ToArray();
     }
 
     /// <summary>A 1×1 GIF with a red and a blue frame, 300 ms each (LZW: clear, one index, end; 3-bit codes).</summary>

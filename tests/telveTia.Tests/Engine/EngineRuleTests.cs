@@ -157,6 +157,21 @@ public class EngineRuleTests
         Assert.Equal(2, engine.GetCurrentAnnotations().Count);
     }
 
+    [Fact]
+    public void A_pinch_goes_on_zooming_after_a_third_finger_lifts()
+    {
+        var engine = NewEngine();
+        engine.CurrentTool = ToolType.Select;
+        engine.PointerDown(new Elvavio.Engine.Input.TouchPoint(new PointF2(400, 500), id: 1));
+        engine.PointerDown(new Elvavio.Engine.Input.TouchPoint(new PointF2(600, 500), id: 2));
+        engine.PointerDown(new Elvavio.Engine.Input.TouchPoint(new PointF2(500, 800), id: 3));
+        engine.PointerUp(3);
+
+        engine.PointerMove(new Elvavio.Engine.Input.TouchPoint(new PointF2(800, 500), id: 2));
+
+        Assert.Equal(2f, engine.Viewport.Zoom, 0.01f);
+    }
+
     // ---- selection and arrangement ----
 
     [Fact]

@@ -183,4 +183,40 @@ public class RenderingTests
         Assert.Single(editor.Lines);
         Assert.InRange(selectionWidth, editor.Lines[0].Width - 2f, editor.Lines[0].Width + 2f);
     }
+
+    [Fact]
+    public void Editing_selection_of_a_later_plain_line_is_drawn_on_that_line()
+    {
+        var engine = NewEngine();
+        engine.Renderer.RenderTextElements = true;
+        var text = engine.InsertText(new Bounds(100, 100, 900, 400), "first\nsecond", 40f);
+        text.Runs = [];
+
+        using var bmp = new SKBitmap(Size, Size);
+        using (var canvas = new SKCanvas(bmp))
+        {
+            engine.Viewport.SetViewportSize(Size, Size);
+            BoardRenderer.EditingTextId = text.Id;
+            BoardRenderer.EditingTextOverrides[text.Id] = new BoardRenderer.TextEditOverride
+            {
+                Text = text.Text,
+                SelectionStart = 6,
+                SelectionLength = 6,
+                SelectionColor = new SKColor(0, 255, 0),
+                SelectionBorderColor = null,
+            };
+            try { engine.Render(new RenderContext(canvas, engine.Viewport)); }
+            finally
+            {
+                BoardRenderer.EditingTextOverrides.Remove(text.Id);
+                BoardRenderer.EditingTextId = null;
+            }
+        }
+
+        var selection = PixelsOf(bmp, new SKColor(0, 255, 0));
+        Assert.NotEmpty(selection);
+        float lineHeight = 40f * engine.Viewport.Scale;
+        float top = engine.Viewport.ToScreen(0, text.GetBounds().Top).Y;
+        Assert.True(selection.Min(p => p.Y) > top + lineHeight, $"selection starts at {selection.Min(p => p.Y)}, text at {top}");
+    }
 }
