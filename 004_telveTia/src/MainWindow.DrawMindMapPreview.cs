@@ -378,7 +378,7 @@ public partial class MainWindow
         var stroke = style.Stroke;
         using var vertexFill = new SKPaint
         {
-            Color = new SKColor(255, 52, 152, 219),
+            Color = new SKColor(52, 152, 219, 255),
             Style = SKPaintStyle.Fill,
             IsAntialias = true,
         };
@@ -515,7 +515,7 @@ public partial class MainWindow
         {
             using var hoverPaint = new SKPaint
             {
-                Color = new SKColor(128, 52, 152, 219),
+                Color = new SKColor(52, 152, 219, 128),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 1.5f,
                 IsAntialias = true,
@@ -529,7 +529,7 @@ public partial class MainWindow
             using var tangentDash = SKPathEffect.CreateDash(new[] { 3f, 3f }, 0);
             using var tangentLinePaint = new SKPaint
             {
-                Color = new SKColor(144, 52, 152, 219),
+                Color = new SKColor(52, 152, 219, 144),
                 Style = SKPaintStyle.Stroke,
                 StrokeWidth = 1f,
                 IsAntialias = true,
@@ -537,7 +537,7 @@ public partial class MainWindow
             };
             using var tangentHandlePaint = new SKPaint
             {
-                Color = new SKColor(255, 224, 96, 48),
+                Color = new SKColor(224, 96, 48, 255),
                 Style = SKPaintStyle.Fill,
                 IsAntialias = true,
             };
