@@ -223,37 +223,37 @@ public sealed partial class BoardEngine
 
         // Only the dragged element's own snap bounds form the moving set, so the union is just
         // that box.
-        var others = new List<Bounds> { GetSnapBounds(_dragTargetElement) };
-        var currentCombinedBounds = Bounds.Union(others);
+        var movingBounds = new List<Bounds> { GetSnapBounds(_dragTargetElement) };
+        var currentCombinedBounds = Bounds.Union(movingBounds);
 
         const float searchRadiusPx = 900f;
         // The search radius is fixed in screen pixels and converted to world units. At a zoom of
         // 2, for example, 900 px covers 450 world units. The lower bound on the scale avoids
         // division by zero.
         float searchRadius = searchRadiusPx / Math.Max(Viewport.Scale, 0.0001f);
-        var searchBoxS = currentCombinedBounds.Inflate(searchRadius);
+        var searchBox = currentCombinedBounds.Inflate(searchRadius);
 
-        float mcxS = (currentCombinedBounds.Left + currentCombinedBounds.Right) / 2f;
-        float mcyS = (currentCombinedBounds.Top + currentCombinedBounds.Bottom) / 2f;
+        float mcx = (currentCombinedBounds.Left + currentCombinedBounds.Right) / 2f;
+        float mcy = (currentCombinedBounds.Top + currentCombinedBounds.Bottom) / 2f;
 
         // Candidates are limited to unlocked elements near the dragged box, sorted by squared
         // distance from its center and capped at 40 to keep detection cost bounded on crowded
         // pages.
-        var cx = Document.CurrentPage.Elements
+        var candidates = Document.CurrentPage.Elements
             .Where(e => e != _dragTargetElement && !e.IsLocked)
             .Select(e => (
                 El: e,
                 Box: GetSnapBounds(e),
-                Dist2: Dist2Of(GetSnapBounds(e), mcxS, mcyS),
+                Dist2: Dist2Of(GetSnapBounds(e), mcx, mcy),
                 Rot: e.Rotation))
-            .Where(x => x.Box.Intersects(searchBoxS))
+            .Where(x => x.Box.Intersects(searchBox))
             .OrderBy(x => x.Dist2)
             .Take(40)
             .ToList();
 
-        var others2 = cx.Select(x => x.Box).ToList();
-        var otherRotations = cx.Select(x => x.Rot).ToList();
-        var otherCategories = cx.Select(x => CategoryOf(x.El)).ToList();
+        var candidateBounds = candidates.Select(x => x.Box).ToList();
+        var candidateRotations = candidates.Select(x => x.Rot).ToList();
+        var candidateCategories = candidates.Select(x => CategoryOf(x.El)).ToList();
 
         // Guides are rebuilt from scratch every frame, so stale guides from the previous handle
         // position never linger.
@@ -272,17 +272,17 @@ public sealed partial class BoardEngine
             new Bounds(0f, 0f, Viewport.CanvasWidth, Viewport.CanvasHeight));
 
         var newGuides = AlignmentDetector.Detect(
-            others,
-            others2,
+            movingBounds,
+            candidateBounds,
             out _, out _, out _, out _, out _,
             snapDist, guideLen, hideOuterDist,
             pageFrame: pageFrame,
             rotationFactor: rotFactor,
-            referenceRotations: otherRotations,
+            referenceRotations: candidateRotations,
             sameGroupIndices: null,
             scale: Viewport.Scale,
             movingCategory: CategoryOf(_dragTargetElement),
-            referenceCategories: otherCategories,
+            referenceCategories: candidateCategories,
             true,
             null,
             out _, out _);

@@ -795,7 +795,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         }
 
         var imgs = node.Attachments.Where(a => a.Kind == MindMapAttachmentKind.Image).ToList();
-        var viewLinksFirst = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
+        var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
 
         float paddingX = 4f * Scale;
         float imgBottomGap = 6f * Scale;
@@ -804,18 +804,18 @@ public sealed class MindMapElement : BoardElement, ITransformable
 
         // Image rows stack upward from baseY. When non-image badges exist, a badge row plus a gap
         // is reserved beneath the image rows first.
-        float baseY = viewLinksFirst.Count > 0 ? p.Y + h - paddingX - AttBadgeSize * Scale - imgBottomGap : p.Y + h - paddingX;
+        float baseY = iconAtts.Count > 0 ? p.Y + h - paddingX - AttBadgeSize * Scale - imgBottomGap : p.Y + h - paddingX;
 
-        if (viewLinksFirst.Count > 0)
+        if (iconAtts.Count > 0)
         {
-            float rowW = viewLinksFirst.Count * badgeW + (viewLinksFirst.Count - 1) * imgBottomGap;
+            float rowW = iconAtts.Count * badgeW + (iconAtts.Count - 1) * imgBottomGap;
             float rowX = p.X + w / 2f - rowW / 2f;
             float rowY = p.Y + h - paddingX - badgeW;
-            for (int i = 0; i < viewLinksFirst.Count; i++)
+            for (int i = 0; i < iconAtts.Count; i++)
             {
                 float x = rowX + i * (badgeW + imgBottomGap);
                 if (point.X >= x && point.X <= x + badgeW && point.Y >= rowY && point.Y <= rowY + badgeW)
-                    return node.Attachments.IndexOf(viewLinksFirst[i]);
+                    return node.Attachments.IndexOf(iconAtts[i]);
             }
         }
 
@@ -824,13 +824,13 @@ public sealed class MindMapElement : BoardElement, ITransformable
             float startY = baseY - imgs.Count * rowH;
             float padding = 10f * Scale;
             float markerSize = 14f * Scale;
-            float editEditRightGap = 4f * Scale;
+            float editMarkerGap = 4f * Scale;
             float rowX = p.X + padding;
-            float rowW = p.X + w - padding - markerSize - editEditRightGap;
+            float rowRight = p.X + w - padding - markerSize - editMarkerGap;
             for (int i = 0; i < imgs.Count; i++)
             {
                 float y = startY + i * rowH;
-                if (point.X >= rowX && point.X <= rowW && point.Y >= y && point.Y <= y + rowH)
+                if (point.X >= rowX && point.X <= rowRight && point.Y >= y && point.Y <= y + rowH)
                     return node.Attachments.IndexOf(imgs[i]);
             }
         }
@@ -872,18 +872,18 @@ public sealed class MindMapElement : BoardElement, ITransformable
         float h = node.Height * Scale;
 
         var imgs = node.Attachments.Where(a => a.Kind == MindMapAttachmentKind.Image).ToList();
-        var viewLinksFirst = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
+        var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
         if (imgs.Count == 0) return -1;
 
         float paddingX = 4f * Scale;
         float imgBottomGap = 6f * Scale;
         float badgeW = AttBadgeSize * Scale;
-        float baseY = viewLinksFirst.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;
+        float baseY = iconAtts.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;
         float rowH = AttRowHeight * Scale;
         float startY = baseY - imgs.Count * rowH;
         float padding = 10f * Scale;
         float markerSize = 14f * Scale;
-        float edtRightX = p.X + w - padding - markerSize;
+        float editMarkerX = p.X + w - padding - markerSize;
 
         for (int i = 0; i < imgs.Count; i++)
         {
@@ -891,7 +891,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
             // The edit marker is hit-tested as a circle slightly larger than half the marker size,
             // centred at the right end of each image row.
             float r = markerSize * 0.6f;
-            float cx = edtRightX + markerSize / 2f;
+            float cx = editMarkerX + markerSize / 2f;
             float cy = y + rowH / 2f;
             if (DistanceSq(point, new PointF2(cx, cy)) <= r * r)
                 return node.Attachments.IndexOf(imgs[i]);
@@ -917,7 +917,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         float h = node.Height * Scale;
 
         var imgs = node.Attachments.Where(a => a.Kind == MindMapAttachmentKind.Image).ToList();
-        var viewLinksFirst = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
+        var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
         if (imgs.Count == 0) return null;
 
         int vi = imgs.IndexOf(node.Attachments[attIndex]);
@@ -927,7 +927,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         float imgBottomGap = 6f * Scale;
         float badgeW = AttBadgeSize * Scale;
         float rowH = AttRowHeight * Scale;
-        float baseY = viewLinksFirst.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;
+        float baseY = iconAtts.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;
 
         float startY = baseY - imgs.Count * rowH + vi * rowH;
         float padding = 10f * Scale;
@@ -935,9 +935,9 @@ public sealed class MindMapElement : BoardElement, ITransformable
         // The text area starts after the padding plus a 14-unit icon and a 4-unit gap. Its width
         // is never below 1.
         float rowX = p.X + padding + 14f * Scale + 4f * Scale;
-        float rowW = p.X + w - padding - markerSize - 4f * Scale;
+        float rowRight = p.X + w - padding - markerSize - 4f * Scale;
 
-        return (rowX, startY, MathF.Max(1f, rowW - rowX), rowH);
+        return (rowX, startY, MathF.Max(1f, rowRight - rowX), rowH);
     }
 
     public void ToggleCollapse(MindMapNode node)

@@ -618,21 +618,21 @@ public sealed partial class BoardRenderer
 
         const float EditIconRatio = 0.5f;
         using (var ip = new SKPaint { Color = new SKColor(0x88, 0x88, 0x88), IsAntialias = true, Style = SKPaintStyle.Fill })
-        using (var font2 = new SKFont { Size = cellH * EditIconRatio })
+        using (var iconFont = new SKFont { Size = cellH * EditIconRatio })
         {
             // fallback typeface to avoid missing emoji/symbol
             {
                 try
                 {
                     var tfEmoji = ResolveTextTypeface("Segoe UI Symbol", SKFontStyleWeight.Normal, SKFontStyleSlant.Upright);
-                    if (tfEmoji != null) font2.Typeface = tfEmoji;
+                    if (tfEmoji != null) iconFont.Typeface = tfEmoji;
                 }
                 catch { }
             }
-            var iw = font2.MeasureText("✏", ip);
+            var iw = iconFont.MeasureText("✏", ip);
             var ix = delRect.MidX - iw / 2f;
-            var iy = delRect.MidY - font2.Metrics.CapHeight / 2f;
-            ctx.Canvas.DrawText("✏", ix, iy, font2, ip);
+            var iy = delRect.MidY - iconFont.Metrics.CapHeight / 2f;
+            ctx.Canvas.DrawText("✏", ix, iy, iconFont, ip);
 
             using var bp = new SKPaint { Color = SKColors.White, IsAntialias = true, Style = SKPaintStyle.Fill };
             using var bf = new SKFont { Size = cellH * 0.46f };

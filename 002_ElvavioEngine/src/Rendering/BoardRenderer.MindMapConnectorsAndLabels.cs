@@ -399,7 +399,7 @@ namespace Elvavio.Engine.Rendering
             var canvas = ctx.Canvas;
             var imageAtts = node.Attachments.Where(a => a.Kind == MindMapAttachmentKind.Image).ToList();
             // Every kind other than image, video included, is drawn as a centred row of icons.
-            var audioAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
+            var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
             float imgSpacing = 4f * elementScale * scale;
             float iconSpacing = 6f * elementScale * scale;
             // Start at bottom of node, content grows upward
@@ -408,23 +408,23 @@ namespace Elvavio.Engine.Rendering
             // the item just placed.
             float y = nodeBottom - imgSpacing;
             // Draw audio/video icons first, just above the bottom
-            if (audioAtts.Count > 0)
+            if (iconAtts.Count > 0)
             {
                 float size = 20f * elementScale * scale;
                 y -= size;
                 // Worked example: 3 icons of size 20 with 6 px spacing give a width of 3*20 + 2*6
                 // = 72, centred on the node.
-                float totalW = audioAtts.Count * size + (audioAtts.Count - 1) * iconSpacing;
+                float totalW = iconAtts.Count * size + (iconAtts.Count - 1) * iconSpacing;
                 float x = rect.MidX - totalW / 2;
-                for (int i = 0; i < audioAtts.Count; i++)
+                for (int i = 0; i < iconAtts.Count; i++)
                 {
                     var iconRect = SKRect.Create(x, y, size, size);
-                    DrawMindMapAttachmentBadge(ctx, mindMap, audioAtts[i], iconRect);
+                    DrawMindMapAttachmentBadge(ctx, mindMap, iconAtts[i], iconRect);
                     x += size + iconSpacing;
                 }
             }
             // Draw image list above the icons
-            float imgBottom = audioAtts.Count > 0 ? y - iconSpacing : nodeBottom - imgSpacing;
+            float imgBottom = iconAtts.Count > 0 ? y - iconSpacing : nodeBottom - imgSpacing;
             if (imageAtts.Count > 0)
             {
                 float rowH = 20f * elementScale * scale;

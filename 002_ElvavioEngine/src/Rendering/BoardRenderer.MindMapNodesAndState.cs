@@ -58,9 +58,9 @@ public sealed partial class BoardRenderer
 
         // Each image adds 20 to the height, and any non-image attachments add one shared 26-high
         // row.
-        float vectorRowH = images.Count * 20f;                       // 图片区：每张 20
-        float imageRowH = vectors.Count > 0 ? 26f : 0f;              // 非图片区：20 icon + 6 padding
-        float totalH = vectorRowH + imageRowH;
+        float imageRowsH = images.Count * 20f;                       // 图片区：每张 20
+        float iconRowH = vectors.Count > 0 ? 26f : 0f;               // 非图片区：20 icon + 6 padding
+        float totalH = imageRowsH + iconRowH;
         // The 6 is added only when the area is non-empty. Two images and three other attachments
         // give 40 + 26 + 6 = 72.
         if (totalH > 0f) totalH += 6f;                                // 上下 stroke 各 3
