@@ -754,7 +754,7 @@ public sealed partial class BoardEngine
     /// <summary>
     /// 进入笔记/教学模式，模式名为 modeName。
     /// </summary>
-    public void Tsmode(string modeName = "汇报模式")
+    public void EnterTeachingMode(string modeName = "汇报模式")
     {
         // Entering again while already in teaching mode is ignored, so the saved recognition state
         // is not overwritten by false.

@@ -56,7 +56,7 @@ namespace telveTia
 
             // The mode is set on the engine before any window is created, so the window sees the
             // right mode.
-            _engine.Tsmode(liveMode ? "直播模式" : "汇报模式");
+            _engine.EnterTeachingMode(liveMode ? "直播模式" : "汇报模式");
 
             if (liveMode)
             {

@@ -320,7 +320,7 @@ public class EngineJobTests
         engine.AddPage();
         engine.GoToPage(0);
         engine.CurrentTool = ToolType.Pen;
-        engine.Tsmode();
+        engine.EnterTeachingMode();
 
         Draw(engine, Trace(8, new PointF2(100, 500), new PointF2(300, 520), new PointF2(500, 500), new PointF2(700, 520)));
 

@@ -126,7 +126,7 @@ public class EngineRuleTests
     {
         var engine = NewEngine();
         engine.CurrentTool = ToolType.Pen;
-        engine.Tsmode();
+        engine.EnterTeachingMode();
         var points = Trace(8, new PointF2(100, 100), new PointF2(300, 180));
         engine.PointerDown(new Elvavio.Engine.Input.TouchPoint(points[0], pressure: 0.5f, id: 1));
         foreach (var p in points.Skip(1))
@@ -147,7 +147,7 @@ public class EngineRuleTests
     {
         var engine = NewEngine();
         engine.CurrentTool = ToolType.Pen;
-        engine.Tsmode();
+        engine.EnterTeachingMode();
         Draw(engine, Trace(8, new PointF2(100, 100), new PointF2(300, 180)));
         Draw(engine, Trace(8, new PointF2(100, 600), new PointF2(300, 680)));
 
