@@ -1136,7 +1136,7 @@ public static class DocumentSerializer
                 vb.ButtonText = string.IsNullOrEmpty(d.VideoBtnText) ? "▶ 播放视频" : d.VideoBtnText;
                 vb.VideoSource = d.VideoBtnSource ?? "";
                 vb.VideoBounds = d.VideoBtnVideoBounds == null ? default : FromDto(d.VideoBtnVideoBounds);
-                vb.VideoAspectRatio = d.VideoBtnAspectRatio > 0f ? d.VideoBtnAspectRatio : 1.7777778f;
+                vb.VideoAspectRatio = d.VideoBtnAspectRatio > 0f ? d.VideoBtnAspectRatio : 16f / 9f;
                 vb.PlayGroupId = string.IsNullOrEmpty(d.VideoBtnPlayGroupId) ? "video-button" : d.VideoBtnPlayGroupId;
                 vb.LayoutBounds = d.LayoutBounds == null ? default : FromDto(d.LayoutBounds);
                 break;

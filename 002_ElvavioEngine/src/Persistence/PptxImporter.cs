@@ -130,7 +130,7 @@ namespace Elvavio.Engine.Persistence
         // EMU-to-logical constant: 914400 EMU per inch / 96 logical pixels per inch = 9525 EMU per pixel
         // Simplified: logical_coord = EMU_value * 0.00010498687 (≈ 96/914400)
         // E.g., 9525000 EMU * 0.00010498687 ≈ 1000.0 logical pixels; 6858000 EMU * 0.00010498687 ≈ 719.9 logical pixels
-        private const float EmuToLogical = 0.00010498687f;
+        private const float EmuToLogical = 96f / 914400f;
 
         /// <summary>
         /// This dispatches one shape-tree node by type. Groups recurse into their children. Any

@@ -231,7 +231,7 @@ public sealed partial class BoardRenderer
             // For simplicity, split ellipse at angle toward target with a narrow wedge
             float angle = MathF.Atan2((adjustPoint.Y - cy) / ry, (adjustPoint.X - cx) / rx);
             // Tail arc half-width angle (in ellipse parametric space, approximate)
-            float halfAngle = 0.19634955f; // ~11.25°
+            float halfAngle = MathF.PI / 16f; // ~11.25°
 
             // Arc around the rest of the ellipse, leaving a gap toward the adjust point
             // Start angle in degrees (SKPath arcs use degrees, clockwise from 3 o'clock)

@@ -574,8 +574,8 @@ public sealed partial class BoardRenderer
         // Both roots sit on the same side of the edge midpoint, the side facing the tip, so the
         // tail leans toward it. For an edge length of 130, the near root is 10 from the midpoint
         // and the far root is 50.
-        float nearOffset = edgeLen * 0.07692308f;
-        float farOffset = edgeLen * 0.3846154f;
+        float nearOffset = edgeLen * (1f / 13f);
+        float farOffset = edgeLen * (5f / 13f);
 
         if (edge == TailEdge.Top || edge == TailEdge.Bottom)
         {

@@ -336,7 +336,7 @@ public sealed partial class BoardRenderer
         for (int i = 0; i < n; i++)
         {
             // 使用 smoothed speed s（来自 speeds）
-            float raw = (speeds[i] - 0.15f) / 1.0500001f;
+            float raw = (speeds[i] - 0.15f) / (1.2f - 0.15f);
             raw = System.Math.Clamp(raw, 0f, 1f);
             float speedScale = 1f - 0.62f * raw;
 
@@ -413,7 +413,7 @@ public sealed partial class BoardRenderer
                 avgSpeed /= earlyCount;
             }
 
-            float speedFactor = 1f - System.Math.Clamp((avgSpeed - 0.15f) / 1.0500001f, 0f, 1f);
+            float speedFactor = 1f - System.Math.Clamp((avgSpeed - 0.15f) / (1.2f - 0.15f), 0f, 1f);
             // headFade uses the pause value at the third point (or at the last point if there are
             // fewer), so a slow, hesitant start thickens the head.
             float headFade = earlyCount > 0 ? speedRaw[earlyCount - 1] : 0f;
@@ -476,7 +476,7 @@ public sealed partial class BoardRenderer
             if (drawEndTip && n >= 4)
             {
                 float speedVal = speeds[n - 1];
-                float tailRaw = 1f - System.Math.Clamp((speedVal - 0.15f) / 1.0500001f, 0f, 1f);
+                float tailRaw = 1f - System.Math.Clamp((speedVal - 0.15f) / (1.2f - 0.15f), 0f, 1f);
                 float tailSpeedWeight = System.Math.Clamp(System.Math.Max(tailRaw, speedRaw[n - 1] * 1.1f), 0f, 1f);
                 if (tailSpeedWeight > 0.5f)
                 {
