@@ -786,7 +786,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
             var (dispW, dispH) = AttImageDisplaySize(node.Attachments[0]);
             float iw = dispW * Scale;
             float ih = dispH * Scale;
-            float gap = 6f * Scale;
+            float gap = AttGap * Scale;
             float ix = p.X + w / 2f - iw / 2f;
             float iy = p.Y + gap;
             if (point.X >= ix && point.X <= ix + iw && point.Y >= iy && point.Y <= iy + ih)
@@ -798,7 +798,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
 
         float paddingX = 4f * Scale;
-        float imgBottomGap = 6f * Scale;
+        float imgBottomGap = AttGap * Scale;
         float badgeW = AttBadgeSize * Scale;
         float rowH = AttRowHeight * Scale;
 
@@ -876,7 +876,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         if (imgs.Count == 0) return -1;
 
         float paddingX = 4f * Scale;
-        float imgBottomGap = 6f * Scale;
+        float imgBottomGap = AttGap * Scale;
         float badgeW = AttBadgeSize * Scale;
         float baseY = iconAtts.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;
         float rowH = AttRowHeight * Scale;
@@ -924,7 +924,7 @@ public sealed class MindMapElement : BoardElement, ITransformable
         if (vi < 0) return null;
 
         float paddingX = 4f * Scale;
-        float imgBottomGap = 6f * Scale;
+        float imgBottomGap = AttGap * Scale;
         float badgeW = AttBadgeSize * Scale;
         float rowH = AttRowHeight * Scale;
         float baseY = iconAtts.Count > 0 ? p.Y + h - paddingX - badgeW - imgBottomGap : p.Y + h - paddingX;

@@ -401,7 +401,7 @@ namespace Elvavio.Engine.Rendering
             // Every kind other than image, video included, is drawn as a centred row of icons.
             var iconAtts = node.Attachments.Where(a => a.Kind != MindMapAttachmentKind.Image).ToList();
             float imgSpacing = 4f * elementScale * scale;
-            float iconSpacing = 6f * elementScale * scale;
+            float iconSpacing = AttachmentGap * elementScale * scale;
             // Start at bottom of node, content grows upward
             float nodeBottom = rect.Bottom;
             // Content is laid out upward from the node's bottom edge, so y is always the top of
@@ -410,7 +410,7 @@ namespace Elvavio.Engine.Rendering
             // Draw audio/video icons first, just above the bottom
             if (iconAtts.Count > 0)
             {
-                float size = 20f * elementScale * scale;
+                float size = AttachmentBadgeSize * elementScale * scale;
                 y -= size;
                 // Worked example: 3 icons of size 20 with 6 px spacing give a width of 3*20 + 2*6
                 // = 72, centred on the node.
@@ -427,7 +427,7 @@ namespace Elvavio.Engine.Rendering
             float imgBottom = iconAtts.Count > 0 ? y - iconSpacing : nodeBottom - imgSpacing;
             if (imageAtts.Count > 0)
             {
-                float rowH = 20f * elementScale * scale;
+                float rowH = ImageListRowHeight * elementScale * scale;
                 // Rows are stacked so the last image row ends at imgBottom.
                 float imgTop = imgBottom - imageAtts.Count * rowH;
                 for (int i = 0; i < imageAtts.Count; i++)

@@ -31,7 +31,7 @@ public sealed partial class BoardRenderer
         }
         // An image with a zero or negative ImageW or ImageH falls through to the 20×20 size used
         // for every other attachment kind.
-        return (20f, 20f);
+        return (AttachmentBadgeSize, AttachmentBadgeSize);
     }
 
     /// <summary>把单节点右侧附件区占用的宽高算出来，MeasureMindMapNodeSize 使用。</summary>
@@ -58,7 +58,7 @@ public sealed partial class BoardRenderer
 
         // Each image adds 20 to the height, and any non-image attachments add one shared 26-high
         // row.
-        float imageRowsH = images.Count * 20f;                       // 图片区：每张 20
+        float imageRowsH = images.Count * ImageListRowHeight;        // 图片区：每张 20
         float iconRowH = vectors.Count > 0 ? 26f : 0f;               // 非图片区：20 icon + 6 padding
         float totalH = imageRowsH + iconRowH;
         // The 6 is added only when the area is non-empty. Two images and three other attachments
@@ -73,7 +73,7 @@ public sealed partial class BoardRenderer
         if (vectors.Count > 0)
         {
             // 非图片附件横排：每个 20 宽，间隔 6
-            float vw = vectors.Count * 20f + (vectors.Count - 1) * 6f;
+            float vw = vectors.Count * AttachmentBadgeSize + (vectors.Count - 1) * AttachmentGap;
             rowW = MathF.Max(rowW, vw);
         }
 
