@@ -5,7 +5,7 @@ using SkiaSharp;
 
 namespace Elvavio.Engine.Rendering;
 
-// 选择框渲染器（白板元素文档§8.7）
+// 选择框渲染器
 //   - 通用元素选择框：#4FA8E0 描边、8 个控制点（4 角 + 4 边中点）
 public sealed class SelectionRenderer
 {
@@ -30,7 +30,7 @@ public sealed class SelectionRenderer
     // 旋转手柄颜色
     public SKColor RotateHandleColor { get; set; } = new(46, 204, 113);  // 绿色
 
-    // 群组容器框 §6.5.5：#4A90D9 虚线（无旋转手柄/连接点）
+    // 群组容器框：#4A90D9 虚线（无旋转手柄/连接点）
     public SKColor GroupContainerBorderColor { get; set; } = new(74, 144, 217);
 
     // 线段编辑模式下控制点命中结果的编号基数
@@ -81,7 +81,7 @@ public sealed class SelectionRenderer
         // negative sizes.
         if (bounds.Width <= 0 || bounds.Height <= 0) return;
 
-        // 根元素（视频/PDF）不允许旋转——重用同一规则隐藏旋转相关视觉（实施规范 §8.4 / 功能设计 §4.1.4）
+        // 根元素（视频/PDF）不允许旋转——重用同一规则隐藏旋转相关视觉
         var center = new PointF2((bounds.Left + bounds.Right) / 2, (bounds.Top + bounds.Bottom) / 2);
         var screenCenter = ctx.ToScreen(center);
 
@@ -597,7 +597,7 @@ public sealed class SelectionRenderer
         DrawHandle(ctx, new SKPoint(rect.Left, rect.MidY), handleBorderColor);   // 左中
         DrawHandle(ctx, new SKPoint(rect.Right, rect.MidY), handleBorderColor);  // 右中
 
-        // 旋转手柄（锁定时不可旋转；根元素不允许旋转时隐藏——实施规范 §8.4）
+        // 旋转手柄（锁定时不可旋转；根元素不允许旋转时隐藏）
         if (!locked && !noRotate)
         {
             var handlePos = new SKPoint(rect.MidX, rect.Top - RotateHandleOffset);
@@ -641,7 +641,7 @@ public sealed class SelectionRenderer
         return rect.Contains(localPoint);
     }
 
-    /// <summary>渲染群组容器框（§6.5.5 虚线 #4A90D9，无旋转/连接点）</summary>
+    /// <summary>渲染群组容器框（虚线 #4A90D9，无旋转/连接点）</summary>
     public void RenderGroupContainer(RenderContext ctx, BoardElement group)
     {
         if (group is null) return;
@@ -875,10 +875,10 @@ public sealed class SelectionRenderer
         if (Distance(effectivePoint, new SKPoint(rect.Left, rect.Bottom)) <= r) return SelectionHandle.BottomLeft;
         if (Distance(effectivePoint, new SKPoint(rect.Right, rect.Bottom)) <= r) return SelectionHandle.BottomRight;
 
-        // 根元素：4 角之外不可点击（资源类不允许调整/移动——实施规范 §8.4）
+        // 根元素：4 角之外不可点击（资源类不允许调整/移动）
         if (nonRotatable) return SelectionHandle.None;
 
-        // 表格/按钮：无旋转手柄（实施规范 §8.4）
+        // 表格/按钮：无旋转手柄
         if (!isTable && !isVideoButton)
         {
             // The rotate handle sits RotateHandleOffset above the top edge. With the defaults it
@@ -958,7 +958,7 @@ public sealed class SelectionRenderer
         return DistanceToSegment(screenPoint, last, first) <= threshold;
     }
 
-    /// <summary>闭合平滑段（贝塞尔模式，最后锚点 → 首锚点）命中测试（收尾计划 §6.4）</summary>
+    /// <summary>闭合平滑段（贝塞尔模式，最后锚点 → 首锚点）命中测试</summary>
     public bool HitTestClosedSmoothSegment(Viewport viewport, ShapeElement shape, SKPoint screenPoint, float threshold = 6f)
     {
         if (shape == null || shape.Vertices.Count < 3)
