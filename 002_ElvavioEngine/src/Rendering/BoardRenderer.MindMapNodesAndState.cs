@@ -8,7 +8,7 @@ using SkiaSharp;
 namespace Elvavio.Engine.Rendering;
 
 /// <summary>
-/// 白板渲染器。把一块 <see cref="Board"/> 画到传入的 <c>ctx.Canvas</c> 上。
+/// 白板渲染器。把一块 <see cref="BoardDocument"/> 画到传入的 <c>ctx.Canvas</c> 上。
 /// 坐标换算统一走 <see cref="RenderContext.ToScreen(PointF2)"/>。
 /// </summary>
 public sealed partial class BoardRenderer

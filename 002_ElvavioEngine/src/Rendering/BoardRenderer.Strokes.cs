@@ -5,7 +5,7 @@ using SkiaSharp;
 
 namespace Elvavio.Engine.Rendering;
 
-/// <summary>以 Skia 绘制白板元素（非 Avalonia Canvas）。</summary>
+/// <summary>以 Skia 绘制白板元素（非 WPF Canvas）。</summary>
 public sealed partial class BoardRenderer
 {
     private static void DrawTextShadow(
