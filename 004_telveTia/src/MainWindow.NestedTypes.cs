@@ -34,14 +34,14 @@ namespace telveTia
         }
         private enum ImageStyleKind { None, Border, Shadow, Reflection }
         [StructLayout(LayoutKind.Auto)]
-        private struct bw
+        private struct PixelBuffer
         {
             public byte[] px; public int stride;
         }
 
-        private sealed partial class cu
+        private sealed partial class TextControlPointerHandlers
         {
-            internal void alx(object s, MouseButtonEventArgs e)
+            internal void OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
             {
                 // Pointer-down on a text control: a click on the text being edited is left to the
                 // editor, the format brush takes priority next, then double-click opens editing,
@@ -49,101 +49,101 @@ namespace telveTia
                 // setup.
                 Point clickPoint = e.GetPosition(this.control);
                 MainWindow.TELog($"Down Id={MainWindow.Short(this.element.Id)} ClickCount={e.ClickCount} " +
-                    $"已选中={this.element.IsSelected} 编辑中={(this.alw._editingTextId.HasValue ? MainWindow.Short(this.alw._editingTextId.Value) : "无")} " +
+                    $"已选中={this.element.IsSelected} 编辑中={(this.owner._editingTextId.HasValue ? MainWindow.Short(this.owner._editingTextId.Value) : "无")} " +
                     $"控件实际={this.control.ActualWidth:0.#}x{this.control.ActualHeight:0.#} " +
                     $"设定={this.control.Width:0.#}x{this.control.Height:0.#} " +
                     $"点击点=({clickPoint.X:0.#},{clickPoint.Y:0.#}) " +
                     $"落在控件内={clickPoint.X >= 0 && clickPoint.Y >= 0 && clickPoint.X <= this.control.ActualWidth && clickPoint.Y <= this.control.ActualHeight} " +
-                    $"锁定={this.element.IsLocked} 格式刷={this.alw._formatBrushSample != null}", true);
+                    $"锁定={this.element.IsLocked} 格式刷={this.owner._formatBrushSample != null}", true);
                 // While this element is in text edit, mouse input belongs to the editor, so
                 // neither a move nor a new selection may start here.
-                if (this.alw._editingTextId == this.element.Id)
+                if (this.owner._editingTextId == this.element.Id)
                 {
                     return;
                 }
                 // The format brush takes the click before the double-click and selection paths, so
                 // a brush click never starts a move or a handle drag.
-                if (this.alw._formatBrushSample != null && this.alw.CanApplyFormatBrushTo(this.element))
+                if (this.owner._formatBrushSample != null && this.owner.CanApplyFormatBrushTo(this.element))
                 {
-                    MainWindow.FbLog($"TextControlMouseDown.格式刷拦截 目标Id={this.element.Id.ToString().Substring(0, 8)} 源Id={this.alw._formatBrushSource?.Id.ToString().Substring(0, 8)}");
+                    MainWindow.FbLog($"TextControlMouseDown.格式刷拦截 目标Id={this.element.Id.ToString().Substring(0, 8)} 源Id={this.owner._formatBrushSource?.Id.ToString().Substring(0, 8)}");
                     // Only one text edit may be active, so an edit on a different element has to
                     // end before this element enters edit state.
-                    if (this.alw._editingTextId.HasValue && this.alw._editingTextId.Value != this.element.Id)
+                    if (this.owner._editingTextId.HasValue && this.owner._editingTextId.Value != this.element.Id)
                     {
-                        MainWindow.FbLog("TextControlMouseDown.先结束旧编辑 " + this.alw._editingTextId.Value.ToString().Substring(0, 8));
-                        this.alw.EndActiveTextEdit();
+                        MainWindow.FbLog("TextControlMouseDown.先结束旧编辑 " + this.owner._editingTextId.Value.ToString().Substring(0, 8));
+                        this.owner.EndActiveTextEdit();
                     }
-                    this.alw._engine.SelectElement(this.element);
+                    this.owner._engine.SelectElement(this.element);
                     // The pending target tells the later mouse-up which element should receive the
                     // copied format once the drag-select ends.
-                    this.alw._formatBrushPendingTarget = this.element.Id;
-                    Point overlayPoint = e.GetPosition(this.alw.MediaOverlay);
-                    MainWindow.FbLog("TextControlMouseDown.进入编辑态 pending=" + this.alw._formatBrushPendingTarget.ToString().Substring(0, 8));
-                    this.alw.BeginTextEdit(this.element, false, overlayPoint, false);
-                    if (this.alw._editController != null)
+                    this.owner._formatBrushPendingTarget = this.element.Id;
+                    Point overlayPoint = e.GetPosition(this.owner.MediaOverlay);
+                    MainWindow.FbLog("TextControlMouseDown.进入编辑态 pending=" + this.owner._formatBrushPendingTarget.ToString().Substring(0, 8));
+                    this.owner.BeginTextEdit(this.element, false, overlayPoint, false);
+                    if (this.owner._editController != null)
                     {
                         // When the controller has no pointer mapping, the overlay point is used as
                         // content coordinates unchanged.
-                        SKPoint contentPos = this.alw._editController.PointerToContent?.Invoke(overlayPoint) ?? new SKPoint((float)overlayPoint.X, (float)overlayPoint.Y);
+                        SKPoint contentPos = this.owner._editController.PointerToContent?.Invoke(overlayPoint) ?? new SKPoint((float)overlayPoint.X, (float)overlayPoint.Y);
                         MainWindow.FbLog($"TextControlMouseDown.BeginDragSelect contentPos=({contentPos.X:F1},{contentPos.Y:F1})");
-                        this.alw._editController.BeginDragSelect(contentPos);
+                        this.owner._editController.BeginDragSelect(contentPos);
                     }
-                    this.alw.StatusText.Text = "格式刷：拖拽框选要应用格式的文字，松开后应用";
+                    this.owner.StatusText.Text = "格式刷：拖拽框选要应用格式的文字，松开后应用";
                     e.Handled = true;
-                    this.alw.InvalidateCanvas();
-                    this.alw.SelectionOverlay.InvalidateVisual();
+                    this.owner.InvalidateCanvas();
+                    this.owner.SelectionOverlay.InvalidateVisual();
                     return;
                 }
                 // The second press of a double-click arrives after the first press already started
                 // a move or a handle drag, so both are torn down before editing begins.
                 if (e.ClickCount == 2)
                 {
-                    this.alw.DcBeginDoubleClick("TextControlMouseDown");
+                    this.owner.DcBeginDoubleClick("TextControlMouseDown");
                     MainWindow.DcLog("[2-ClickCount]", "ClickCount=2 控件元素Id=" + this.element.Id.ToString().Substring(0, 8));
-                    if (this.alw._mediaDragging)
+                    if (this.owner._mediaDragging)
                     {
-                        this.alw._mediaDragging = false;
-                        this.alw._mediaDragElement = null;
+                        this.owner._mediaDragging = false;
+                        this.owner._mediaDragElement = null;
                         // The move is ended with false, which is passed where the mouse-up path
                         // passes true, so the small shift from the first press is not kept as a
                         // finished move.
-                        this.alw._engine.EndMove(false);
+                        this.owner._engine.EndMove(false);
                         this.control.ReleaseMouseCapture();
                     }
-                    if (this.alw.EndHandleDragUi(false))
+                    if (this.owner.EndHandleDragUi(false))
                     {
                         this.control.ReleaseMouseCapture();
                     }
-                    this.alw._engine.SelectElement(this.element);
-                    Point overlayPoint = e.GetPosition(this.alw.MediaOverlay);
+                    this.owner._engine.SelectElement(this.element);
+                    Point overlayPoint = e.GetPosition(this.owner.MediaOverlay);
                     MainWindow.DcLog("[3-命中]", $"控件入口命中文本；overlay坐标=({overlayPoint.X:F1},{overlayPoint.Y:F1}) → 调用 BeginTextEdit");
-                    this.alw.BeginTextEdit(this.element, false, overlayPoint, true);
+                    this.owner.BeginTextEdit(this.element, false, overlayPoint, true);
                     e.Handled = true;
                     return;
                 }
                 // Either Ctrl or Shift makes the click additive. This flag, the earlier selection
                 // state and the moved flag are read again on mouse-up to tell a click from a drag.
                 bool additive = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Shift)) != 0;
-                this.alw._clickAdditive = additive;
-                this.alw._clickWasSelected = this.element.IsSelected;
-                this.alw._clickMoved = false;
-                Point screen = e.GetPosition(this.alw.CanvasElement);
+                this.owner._clickAdditive = additive;
+                this.owner._clickWasSelected = this.element.IsSelected;
+                this.owner._clickMoved = false;
+                Point screen = e.GetPosition(this.owner.CanvasElement);
                 SKPoint screenPoint = new SKPoint((float)screen.X, (float)screen.Y);
                 // Handles are only tested on a plain click, so a Ctrl or Shift click over a handle
                 // still changes the selection instead of resizing.
                 if (!additive)
                 {
-                    foreach (BoardElement selected in this.alw._engine.SelectedElements)
+                    foreach (BoardElement selected in this.owner._engine.SelectedElements)
                     {
                         // Hit-testing runs in screen space against the current viewport, because
                         // handles are drawn at a fixed screen size.
-                        SelectionHandle handle = this.alw._engine.Renderer.SelectionRenderer.HitTest(this.alw._engine.Viewport, selected, screenPoint);
+                        SelectionHandle handle = this.owner._engine.Renderer.SelectionRenderer.HitTest(this.owner._engine.Viewport, selected, screenPoint);
                         if (handle != SelectionHandle.None)
                         {
-                            this.alw._isDraggingHandle = true;
-                            this.alw._draggingHandle = handle;
-                            this.alw._engine.BeginHandleDrag(handle, screenPoint, selected);
-                            this.alw.SetPreviewOpacity(true);
+                            this.owner._isDraggingHandle = true;
+                            this.owner._draggingHandle = handle;
+                            this.owner._engine.BeginHandleDrag(handle, screenPoint, selected);
+                            this.owner.SetPreviewOpacity(true);
                             // Capture keeps move and up events on this control while a handle is
                             // dragged outside its bounds.
                             this.control.CaptureMouse();
@@ -155,7 +155,7 @@ namespace telveTia
                 // The engine hit-test can return an element that is not this control's own
                 // element, such as one stacked above it, so that element is preferred and this
                 // control's element is only the fallback.
-                BoardElement hit = this.alw._engine.HitTestElementAtScreen(screenPoint, false);
+                BoardElement hit = this.owner._engine.HitTestElementAtScreen(screenPoint, false);
                 if (additive)
                 {
                     BoardElement target = hit ?? this.element;
@@ -164,21 +164,21 @@ namespace telveTia
                     // moves all of it.
                     if (!target.IsSelected)
                     {
-                        this.alw._engine.ToggleSelect(target);
+                        this.owner._engine.ToggleSelect(target);
                     }
                 }
                 else
                 {
-                    this.alw._engine.SelectElement(hit ?? this.element);
+                    this.owner._engine.SelectElement(hit ?? this.element);
                 }
-                this.alw.InvalidateCanvas();
-                this.alw.UpdateStatus();
-                this.alw._mediaDragging = true;
-                this.alw._mediaDragElement = this.element;
-                this.alw._mediaDragStartScreen = screen;
+                this.owner.InvalidateCanvas();
+                this.owner.UpdateStatus();
+                this.owner._mediaDragging = true;
+                this.owner._mediaDragElement = this.element;
+                this.owner._mediaDragStartScreen = screen;
                 // Each press of a plain click starts an engine move. Whether anything actually
                 // moved is decided by the 3-pixel threshold in the move handler.
-                this.alw._engine.BeginMove(screenPoint);
+                this.owner._engine.BeginMove(screenPoint);
                 this.control.CaptureMouse();
                 e.Handled = true;
             }
@@ -187,40 +187,40 @@ namespace telveTia
             /// Pointer move: this updates a handle drag, updates a move drag, or with the button up
             /// and no drag sets only the hover cursor.
             /// </summary>
-            internal void aly(object s, MouseEventArgs e)
+            internal void OnMouseMove(object sender, MouseEventArgs e)
             {
-                if (this.alw._editingTextId == this.element.Id)
+                if (this.owner._editingTextId == this.element.Id)
                 {
                     return;
                 }
-                if (this.alw._isDraggingHandle && e.LeftButton == MouseButtonState.Pressed)
+                if (this.owner._isDraggingHandle && e.LeftButton == MouseButtonState.Pressed)
                 {
-                    Point handlePoint = e.GetPosition(this.alw.CanvasElement);
-                    this.alw._engine.UpdateHandleDrag(new SKPoint((float)handlePoint.X, (float)handlePoint.Y));
-                    this.alw.InvalidateStaticCache();
-                    this.alw.SyncMediaControls();
-                    this.alw.InvalidateCanvas();
+                    Point handlePoint = e.GetPosition(this.owner.CanvasElement);
+                    this.owner._engine.UpdateHandleDrag(new SKPoint((float)handlePoint.X, (float)handlePoint.Y));
+                    this.owner.InvalidateStaticCache();
+                    this.owner.SyncMediaControls();
+                    this.owner.InvalidateCanvas();
                     return;
                 }
                 // With no drag and no button held this is only a hover, so only the cursor is
                 // updated.
-                if (!this.alw._mediaDragging && e.LeftButton != MouseButtonState.Pressed)
+                if (!this.owner._mediaDragging && e.LeftButton != MouseButtonState.Pressed)
                 {
-                    this.control.Cursor = this.alw.UpdateHoverCursor(e.GetPosition(this.alw.CanvasElement));
+                    this.control.Cursor = this.owner.UpdateHoverCursor(e.GetPosition(this.owner.CanvasElement));
                     return;
                 }
-                if (this.alw._mediaDragging && this.alw._mediaDragElement != null)
+                if (this.owner._mediaDragging && this.owner._mediaDragElement != null)
                 {
                     // The button can be released outside the window without a mouse-up reaching
                     // here, so a move seen with the button up ends the drag flag.
                     if (e.LeftButton != MouseButtonState.Pressed)
                     {
-                        this.alw._mediaDragging = false;
+                        this.owner._mediaDragging = false;
                         return;
                     }
-                    Point current = e.GetPosition(this.alw.CanvasElement);
-                    double dx = current.X - this.alw._mediaDragStartScreen.X;
-                    double dy = current.Y - this.alw._mediaDragStartScreen.Y;
+                    Point current = e.GetPosition(this.owner.CanvasElement);
+                    double dx = current.X - this.owner._mediaDragStartScreen.X;
+                    double dy = current.Y - this.owner._mediaDragStartScreen.Y;
                     // Movement below 3 pixels on both axes is ignored, so small jitter still
                     // counts as a click. For example, a press at (100,100) and a pointer at
                     // (102,101) moves nothing.
@@ -228,16 +228,16 @@ namespace telveTia
                     {
                         return;
                     }
-                    this.alw._clickMoved = true;
+                    this.owner._clickMoved = true;
                     bool ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
                     bool shift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
-                    this.alw._engine.UpdateMove(new SKPoint((float)current.X, (float)current.Y), ctrl, shift);
+                    this.owner._engine.UpdateMove(new SKPoint((float)current.X, (float)current.Y), ctrl, shift);
                     // The start point is reset to the current position after each update, so each
                     // later threshold check measures from the last applied position and not from
                     // the original press.
-                    this.alw._mediaDragStartScreen = current;
-                    this.alw.SyncMediaControls();
-                    this.alw.InvalidateCanvas();
+                    this.owner._mediaDragStartScreen = current;
+                    this.owner.SyncMediaControls();
+                    this.owner.InvalidateCanvas();
                 }
             }
 
@@ -245,56 +245,56 @@ namespace telveTia
             /// Pointer up: this finishes a handle drag or a move, then decides between a deselect
             /// toggle and entering text edit.
             /// </summary>
-            internal void alz(object s, MouseButtonEventArgs e)
+            internal void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
             {
-                if (this.alw._editingTextId == this.element.Id)
+                if (this.owner._editingTextId == this.element.Id)
                 {
                     return;
                 }
                 // A text box resized by its handles may end up shorter than its text, so the
                 // minimum height is enforced once, after the drag ends.
-                if (this.alw.EndHandleDragUi(true))
+                if (this.owner.EndHandleDragUi(true))
                 {
-                    this.alw.EnforceTextMinHeight(this.element);
+                    this.owner.EnforceTextMinHeight(this.element);
                     this.control.ReleaseMouseCapture();
-                    this.alw.SyncMediaControls();
-                    this.alw.UpdateStatus();
-                    this.alw.InvalidateCanvas();
+                    this.owner.SyncMediaControls();
+                    this.owner.UpdateStatus();
+                    this.owner.InvalidateCanvas();
                     return;
                 }
-                if (this.alw._mediaDragging)
+                if (this.owner._mediaDragging)
                 {
-                    bool isClick = !this.alw._clickMoved;
+                    bool isClick = !this.owner._clickMoved;
                     // An additive click on an element that was already selected, with no movement,
                     // deselects it. This completes the toggle that mouse-down held back.
-                    if (this.alw._clickAdditive && this.alw._clickWasSelected && isClick && this.element.IsSelected)
+                    if (this.owner._clickAdditive && this.owner._clickWasSelected && isClick && this.element.IsSelected)
                     {
-                        this.alw._engine.ToggleSelect(this.element);
-                        this.alw.InvalidateCanvas();
+                        this.owner._engine.ToggleSelect(this.element);
+                        this.owner.InvalidateCanvas();
                     }
-                    this.alw._mediaDragging = false;
-                    this.alw._mediaDragElement = null;
-                    this.alw._engine.EndMove(true);
-                    if (this.alw._clickMoved)
+                    this.owner._mediaDragging = false;
+                    this.owner._mediaDragElement = null;
+                    this.owner._engine.EndMove(true);
+                    if (this.owner._clickMoved)
                     {
                         // Holding Ctrl at the end of a moved drag rebuilds the media controls
                         // rather than only syncing them, since the set of elements may have
                         // changed.
                         if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                         {
-                            this.alw.RebuildMediaControls();
+                            this.owner.RebuildMediaControls();
                         }
-                        this.alw.SyncMediaControls();
+                        this.owner.SyncMediaControls();
                     }
                     this.control.ReleaseMouseCapture();
-                    this.alw.UpdateStatus();
+                    this.owner.UpdateStatus();
                     // A plain second click on an element that was already selected, with no
                     // movement, enters text edit. This gives click-to-edit without a double-click.
-                    if (isClick && !this.alw._clickAdditive && this.alw._clickWasSelected && this.alw._editingTextId != this.element.Id)
+                    if (isClick && !this.owner._clickAdditive && this.owner._clickWasSelected && this.owner._editingTextId != this.element.Id)
                     {
-                        Point overlayPoint = e.GetPosition(this.alw.MediaOverlay);
-                        this.alw.BeginTextEdit(this.element, false, overlayPoint, false);
-                        this.alw.InvalidateCanvas();
+                        Point overlayPoint = e.GetPosition(this.owner.MediaOverlay);
+                        this.owner.BeginTextEdit(this.element, false, overlayPoint, false);
+                        this.owner.InvalidateCanvas();
                     }
                 }
             }
@@ -303,25 +303,25 @@ namespace telveTia
             /// Losing capture in the middle of a drag aborts it, so drag state is not left set
             /// after focus is stolen.
             /// </summary>
-            internal void ama(object s, MouseEventArgs e)
+            internal void OnLostMouseCapture(object sender, MouseEventArgs e)
             {
-                this.alw.AbortControlDrag();
+                this.owner.AbortControlDrag();
             }
 
-            internal void amb(object s, MouseButtonEventArgs e)
+            internal void OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
             {
-                Point point = e.GetPosition(this.alw.CanvasElement);
-                BoardElement hit = this.alw._engine.HitTestElementAtScreen(new SKPoint((float)point.X, (float)point.Y), false);
-                this.alw._engine.SelectElement(hit ?? this.element);
-                this.alw.InvalidateCanvas();
+                Point point = e.GetPosition(this.owner.CanvasElement);
+                BoardElement hit = this.owner._engine.HitTestElementAtScreen(new SKPoint((float)point.X, (float)point.Y), false);
+                this.owner._engine.SelectElement(hit ?? this.element);
+                this.owner.InvalidateCanvas();
                 e.Handled = true;
             }
 
-            internal void amc(object s, MouseButtonEventArgs e)
+            internal void OnMouseRightButtonUp(object sender, MouseButtonEventArgs e)
             {
-                Point point = e.GetPosition(this.alw.CanvasElement);
-                BoardElement hit = this.alw._engine.HitTestElementAtScreen(new SKPoint((float)point.X, (float)point.Y), false);
-                this.alw.ShowZOrderMenu(this.control, hit ?? this.element);
+                Point point = e.GetPosition(this.owner.CanvasElement);
+                BoardElement hit = this.owner._engine.HitTestElementAtScreen(new SKPoint((float)point.X, (float)point.Y), false);
+                this.owner.ShowZOrderMenu(this.control, hit ?? this.element);
                 e.Handled = true;
             }
 
@@ -329,9 +329,9 @@ namespace telveTia
             /// While this element is in text edit, only a press in its 6-pixel border strip starts
             /// a move. Presses inside that strip are left to the text editor.
             /// </summary>
-            internal void amd(object s, MouseButtonEventArgs e)
+            internal void OnEditBorderPreviewMouseDown(object sender, MouseButtonEventArgs e)
             {
-                if (this.alw._editingTextId != this.element.Id)
+                if (this.owner._editingTextId != this.element.Id)
                 {
                     return;
                 }
@@ -352,57 +352,57 @@ namespace telveTia
                     e.Handled = true;
                     return;
                 }
-                Point overlayPoint = e.GetPosition(this.alw.MediaOverlay);
+                Point overlayPoint = e.GetPosition(this.owner.MediaOverlay);
                 SKPoint movePoint = new SKPoint((float)overlayPoint.X, (float)overlayPoint.Y);
                 // The edit has to end before the move begins, because the move and up handlers
                 // return early while _editingTextId still equals this element.
-                this.alw.EndActiveTextEdit();
-                this.alw._mediaDragging = true;
-                this.alw._mediaDragElement = this.element;
+                this.owner.EndActiveTextEdit();
+                this.owner._mediaDragging = true;
+                this.owner._mediaDragElement = this.element;
                 // This start point is in MediaOverlay coordinates, while the move handler measures
                 // against CanvasElement positions. The threshold check therefore assumes the two
                 // surfaces share an origin.
-                this.alw._mediaDragStartScreen = overlayPoint;
-                this.alw._clickMoved = false;
-                this.alw._engine.BeginMove(movePoint);
+                this.owner._mediaDragStartScreen = overlayPoint;
+                this.owner._clickMoved = false;
+                this.owner._engine.BeginMove(movePoint);
                 this.control.CaptureMouse();
                 e.Handled = true;
             }
 
-            internal void ame(object s, MouseEventArgs e)
+            internal void OnEditBorderMouseMove(object sender, MouseEventArgs e)
             {
-                if (this.alw._editingTextId != this.element.Id)
+                if (this.owner._editingTextId != this.element.Id)
                 {
                     return;
                 }
                 Point local = e.GetPosition(this.control);
                 double width = this.control.ActualWidth;
                 double height = this.control.ActualHeight;
-                // The cursor shown here matches the border rule in amd, SizeAll in the strip and
-                // IBeam inside, and it is not changed for locked elements.
+                // The cursor shown here matches the border rule in OnEditBorderPreviewMouseDown,
+                // SizeAll in the strip and IBeam inside, and it is not changed for locked elements.
                 Mouse.OverrideCursor = (local.X <= 6 || local.Y <= 6 || local.X >= width - 6 || local.Y >= height - 6) && !this.element.IsLocked
                     ? Cursors.SizeAll
                     : Cursors.IBeam;
             }
 
-            internal void amf(object s, MouseEventArgs e)
+            internal void OnMouseLeave(object sender, MouseEventArgs e)
             {
                 // The override cursor is cleared only when this element is being edited, because
-                // that is the only case in which ame set it.
-                if (this.alw._editingTextId == this.element.Id)
+                // that is the only case in which OnEditBorderMouseMove set it.
+                if (this.owner._editingTextId == this.element.Id)
                 {
                     Mouse.OverrideCursor = null;
                 }
             }
 
-            public MainWindow alw;
+            public MainWindow owner;
             public Border control;
             public TextElement element;
         }
 
-        private sealed class dr
+        private sealed class CollapseToggle
         {
-            internal void aor()
+            internal void Toggle()
             {
                 this.mindMap.ToggleCollapse(this.collapseNode);
             }
@@ -411,76 +411,76 @@ namespace telveTia
             public MindMapNode collapseNode;
         }
 
-        private sealed class ds
+        private sealed class NodeHandleContext
         {
             public MindMapNode node;
             public MindMapNodeHandle handle;
-            public dr aos;
+            public CollapseToggle collapse;
         }
 
-        private sealed class dt
+        private sealed class AddChildAction
         {
-            internal void aou()
+            internal void Run()
             {
                 // New child nodes are created with the text "新节点" on the chosen side.
-                this.child = this.aot.aos.mindMap.AddChildTo(this.aot.node, "新节点", this.childSide);
+                this.child = this.context.collapse.mindMap.AddChildTo(this.context.node, "新节点", this.childSide);
             }
 
             public MindMapNode child;
             public MindMapSide childSide;
-            public ds aot;
+            public NodeHandleContext context;
         }
 
-        private sealed class du
+        private sealed class InsertSiblingAction
         {
-            internal void aow()
+            internal void Run()
             {
                 // The sibling is inserted on the left only when the handle that was used is
                 // SideLeft.
-                this.sibling = this.aov.aos.mindMap.InsertSibling(this.aov.node, "新节点", this.aov.handle == MindMapNodeHandle.InsertAbove);
+                this.sibling = this.context.collapse.mindMap.InsertSibling(this.context.node, "新节点", this.context.handle == MindMapNodeHandle.InsertAbove);
             }
 
             public MindMapNode sibling;
-            public ds aov;
+            public NodeHandleContext context;
         }
 
-        private sealed class dv
+        private sealed class InsertParentAction
         {
-            internal void aoy()
+            internal void Run()
             {
-                this.newParent = this.aox.aos.mindMap.InsertParent(this.aox.node, "新节点");
+                this.newParent = this.context.collapse.mindMap.InsertParent(this.context.node, "新节点");
             }
 
             public MindMapNode newParent;
-            public ds aox;
+            public NodeHandleContext context;
         }
 
-        private sealed class dw
+        private sealed class AddLeftChildAction
         {
-            internal void apa()
+            internal void Run()
             {
-                this.leftChild = this.aoz.aos.mindMap.AddChildTo(this.aoz.node, "新节点", MindMapSide.Left);
+                this.leftChild = this.context.collapse.mindMap.AddChildTo(this.context.node, "新节点", MindMapSide.Left);
             }
 
             public MindMapNode leftChild;
-            public ds aoz;
+            public NodeHandleContext context;
         }
         [StructLayout(LayoutKind.Auto)]
-        private struct fr
+        private struct ConnectorBrush
         {
             public SolidColorBrush line;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct fs
+        private struct NodeMetrics
         {
             public double nodeW, nodeH;
             public SolidColorBrush nodeFill, nodeBorder;
         }
 
-        private sealed class ek
+        private sealed class RecentItemPathMatch
         {
-            internal bool ari(string k)
+            internal bool Matches(string k)
             {
                 return string.Equals(k, this.item.Path, StringComparison.OrdinalIgnoreCase);
             }
@@ -488,19 +488,19 @@ namespace telveTia
             public RecentFileItem item;
         }
 
-        private sealed class eo
+        private sealed class PathMatch
         {
-            internal bool arn(string k)
+            internal bool Matches(string k)
             {
                 return string.Equals(k, this.path, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal bool aro(string k)
+            internal bool MatchesSecondUse(string k)
             {
                 return string.Equals(k, this.path, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal bool arp(string k)
+            internal bool MatchesThirdUse(string k)
             {
                 return string.Equals(k, this.path, StringComparison.OrdinalIgnoreCase);
             }
@@ -509,9 +509,9 @@ namespace telveTia
         }
         public enum RecentSortColumn { None, Name, Updated, Size, Star }
 
-        private sealed class fi
+        private sealed class IdMatch
         {
-            internal bool asx(BoardElement el)
+            internal bool Matches(BoardElement el)
             {
                 return el.Id == this.bgTargetId;
             }
@@ -519,9 +519,9 @@ namespace telveTia
             public Guid bgTargetId;
         }
 
-        private sealed class fj
+        private sealed class ParentChildMatch
         {
-            internal bool asy(BoardElement el)
+            internal bool Matches(BoardElement el)
             {
                 return this.firstParent.Children.Contains(el);
             }
@@ -529,9 +529,9 @@ namespace telveTia
             public GroupElement firstParent;
         }
 
-        private sealed class fl
+        private sealed class ShapeIdMatch
         {
-            internal bool ata(ShapeElement s)
+            internal bool Matches(ShapeElement s)
             {
                 return s.Id == this.traceId;
             }
@@ -539,14 +539,14 @@ namespace telveTia
             public Guid traceId;
         }
 
-        private sealed class fm
+        private sealed class TextIdMatch
         {
-            internal bool atb(TextElement t)
+            internal bool Matches(TextElement t)
             {
                 return t.Id == this.textCandId;
             }
 
-            internal bool atc(TextElement t)
+            internal bool MatchesSecondUse(TextElement t)
             {
                 return t.Id == this.textCandId;
             }
@@ -554,9 +554,9 @@ namespace telveTia
             public Guid textCandId;
         }
 
-        private sealed class fq
+        private sealed class MindMapScaleAction
         {
-            internal void atf()
+            internal void Run()
             {
                 // The same factor is applied on both axes around the anchor, and the bounds are
                 // then recalculated so that the root node keeps its page position.
@@ -570,9 +570,9 @@ namespace telveTia
             public PointF2 rootPage;
         }
 
-        private sealed class iy
+        private sealed class StaleIdFilter
         {
-            internal bool awu(Guid id)
+            internal bool IsStale(Guid id)
             {
                 return !this.liveIds.Contains(id);
             }
@@ -580,9 +580,9 @@ namespace telveTia
             public HashSet<Guid> liveIds;
         }
 
-        private sealed class iz
+        private sealed class StaleGroupIdFilter
         {
-            internal bool awv(Guid id)
+            internal bool IsStale(Guid id)
             {
                 return !this.liveGroupIds.Contains(id);
             }
@@ -590,15 +590,15 @@ namespace telveTia
             public HashSet<Guid> liveGroupIds;
         }
 
-        private sealed class ja
+        private sealed class LayerRowHandlers
         {
-            internal void awx(object s, MouseButtonEventArgs e)
+            internal void OnExpandClick(object sender, MouseButtonEventArgs e)
             {
-                this.aww.ToggleGroupExpanded(this.element.Id);
+                this.owner.ToggleGroupExpanded(this.element.Id);
                 e.Handled = true;
             }
 
-            internal void awy()
+            internal void LimitLabelWidth()
             {
                 // Before layout ActualWidth is 0, and a MaxWidth of 0 would hide the text. Once
                 // laid out, the label is limited to two thirds of the row, so a 300-pixel row
@@ -609,55 +609,55 @@ namespace telveTia
                 }
             }
 
-            internal void awz(object s, SizeChangedEventArgs e)
+            internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
             {
-                this.awy();
+                this.LimitLabelWidth();
             }
 
-            internal void axa(object s, RoutedEventArgs e)
+            internal void OnLoaded(object sender, RoutedEventArgs e)
             {
-                this.awy();
+                this.LimitLabelWidth();
             }
 
-            internal void axb(object s, MouseButtonEventArgs e)
+            internal void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
             {
                 MainWindow.LgLog(string.Concat(new string[]
                 {
                 "行.MouseLeftButtonDown «", 
                 MainWindow.DescribeLayer(this.element), 
                 "»  ", 
-                this.aww.LgState("Down")
+                this.owner.LgState("Down")
                 }));
                 // Ctrl or Shift makes a layer-row click additive, which matches the canvas click
                 // rule.
                 bool additive = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
-                this.aww.SelectLayerElement(this.element, additive);
-                this.aww._layerDragSource = this.element;
-                this.aww._layerDragStartPoint = e.GetPosition(null);
+                this.owner.SelectLayerElement(this.element, additive);
+                this.owner._layerDragSource = this.element;
+                this.owner._layerDragStartPoint = e.GetPosition(null);
                 // The grab offset inside the row is kept so the drag ghost stays at the same spot
                 // under the pointer.
-                this.aww._layerGhostGrabOffset = e.GetPosition(this.outer);
+                this.owner._layerGhostGrabOffset = e.GetPosition(this.outer);
                 // If capture fails the drag candidate is dropped, because move events could
                 // otherwise stop arriving in the middle of a drag.
                 if (!this.outer.CaptureMouse())
                 {
                     MainWindow.LgLog("行.CaptureMouse 失败 → 放弃本次拖拽候选");
-                    this.aww._layerDragSource = null;
+                    this.owner._layerDragSource = null;
                 }
                 e.Handled = true;
             }
 
-            internal void axc(object s, MouseButtonEventArgs e)
+            internal void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
             {
                 // Releasing while dragging commits the reorder. Releasing before the threshold was
                 // reached only clears the candidate.
-                if (this.aww._layerDragging)
+                if (this.owner._layerDragging)
                 {
-                    this.aww.FinishLayerDrag(true);
+                    this.owner.FinishLayerDrag(true);
                 }
                 else
                 {
-                    this.aww._layerDragSource = null;
+                    this.owner._layerDragSource = null;
                 }
                 if (this.outer.IsMouseCaptured)
                 {
@@ -665,43 +665,43 @@ namespace telveTia
                 }
             }
 
-            internal void axd(object s, MouseEventArgs e)
+            internal void OnLostMouseCapture(object sender, MouseEventArgs e)
             {
                 // Losing capture in the middle of a drag cancels the reorder instead of committing
                 // it.
-                if (this.aww._layerDragging)
+                if (this.owner._layerDragging)
                 {
-                    MainWindow.LgLog("行.LostMouseCapture（拖拽中）→ 取消拖拽  " + this.aww.LgState("LostCapture"));
-                    this.aww.FinishLayerDrag(false);
+                    MainWindow.LgLog("行.LostMouseCapture（拖拽中）→ 取消拖拽  " + this.owner.LgState("LostCapture"));
+                    this.owner.FinishLayerDrag(false);
                     return;
                 }
-                this.aww._layerDragSource = null;
+                this.owner._layerDragSource = null;
             }
 
-            internal void axe(object s, MouseButtonEventArgs e)
+            internal void OnMouseRightButtonUp(object sender, MouseButtonEventArgs e)
             {
-                this.aww.ShowLayerRowContextMenu(this.outer, this.element);
+                this.owner.ShowLayerRowContextMenu(this.outer, this.element);
                 e.Handled = true;
             }
 
-            internal void axf(object s, MouseEventArgs e)
+            internal void OnMouseMove(object sender, MouseEventArgs e)
             {
-                if (this.aww._layerDragging)
+                if (this.owner._layerDragging)
                 {
-                    this.aww.UpdateLayerDrag(e);
+                    this.owner.UpdateLayerDrag(e);
                     return;
                 }
                 if (e.LeftButton != MouseButtonState.Pressed)
                 {
                     return;
                 }
-                if (this.aww._layerDragSource == null)
+                if (this.owner._layerDragSource == null)
                 {
                     return;
                 }
                 Point point = e.GetPosition(null);
-                double dy = Math.Abs(point.Y - this.aww._layerDragStartPoint.Y);
-                double dx = Math.Abs(point.X - this.aww._layerDragStartPoint.X);
+                double dy = Math.Abs(point.Y - this.owner._layerDragStartPoint.Y);
+                double dx = Math.Abs(point.X - this.owner._layerDragStartPoint.X);
                 // A drag starts only once the system drag distance is reached on at least one
                 // axis, so ordinary clicks on a row never reorder the layers.
                 if (dy < SystemParameters.MinimumVerticalDragDistance && dx < SystemParameters.MinimumHorizontalDragDistance)
@@ -711,15 +711,15 @@ namespace telveTia
                 MainWindow.LgLog(string.Concat(new string[]
                 {
                 $"行.MouseMove 达阈值 dx={dx:0.0} dy={dy:0.0} → 开始拖拽  ",
-                this.aww.LgState("DragStart")
+                this.owner.LgState("DragStart")
                 }));
-                this.aww.BeginLayerDrag(this.outer);
+                this.owner.BeginLayerDrag(this.outer);
                 // The first update runs right away, so the ghost appears at the pointer without
                 // waiting for another move event.
-                this.aww.UpdateLayerDrag(e);
+                this.owner.UpdateLayerDrag(e);
             }
 
-            public MainWindow aww;
+            public MainWindow owner;
             public BoardElement element;
             public Border outer;
             public TextBlock textBlock;

@@ -233,17 +233,17 @@ public partial class MainWindow
             Tag = (tb, box, rect)
         };
 
-        // 选中 / 移动 / 双击进入编辑 / 格式刷：cu 在编辑器自己的处理之前接手（编辑中的本元素除外）
-        var pointer = new cu { alw = this, control = border, element = textItem };
-        border.PreviewMouseLeftButtonDown += pointer.alx;
-        border.PreviewMouseLeftButtonDown += pointer.amd;
-        border.MouseMove += pointer.aly;
-        border.MouseMove += pointer.ame;
-        border.MouseLeftButtonUp += pointer.alz;
-        border.LostMouseCapture += pointer.ama;
-        border.MouseRightButtonDown += pointer.amb;
-        border.MouseRightButtonUp += pointer.amc;
-        border.MouseLeave += pointer.amf;
+        // 选中 / 移动 / 双击进入编辑 / 格式刷：TextControlPointerHandlers 在编辑器自己的处理之前接手（编辑中的本元素除外）
+        var pointer = new TextControlPointerHandlers { owner = this, control = border, element = textItem };
+        border.PreviewMouseLeftButtonDown += pointer.OnPreviewMouseLeftButtonDown;
+        border.PreviewMouseLeftButtonDown += pointer.OnEditBorderPreviewMouseDown;
+        border.MouseMove += pointer.OnMouseMove;
+        border.MouseMove += pointer.OnEditBorderMouseMove;
+        border.MouseLeftButtonUp += pointer.OnMouseLeftButtonUp;
+        border.LostMouseCapture += pointer.OnLostMouseCapture;
+        border.MouseRightButtonDown += pointer.OnMouseRightButtonDown;
+        border.MouseRightButtonUp += pointer.OnMouseRightButtonUp;
+        border.MouseLeave += pointer.OnMouseLeave;
 
         return border;
     }
