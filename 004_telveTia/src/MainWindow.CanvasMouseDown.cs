@@ -39,10 +39,10 @@ namespace telveTia
             // ✅ 双击诊断打点：MouseDown 入口
             if (DoubleClickDebug)
             {
-                var __dcPos = e.GetPosition(CanvasElement);
-                var __dcHit = _engine.HitTestElementAtScreen(new SKPoint((float)__dcPos.X, (float)__dcPos.Y), allowEnterGroup: false);
+                var clickPos = e.GetPosition(CanvasElement);
+                var clickHit = _engine.HitTestElementAtScreen(new SKPoint((float)clickPos.X, (float)clickPos.Y), allowEnterGroup: false);
                 if (e.ClickCount == 2) DcBeginDoubleClick("CanvasElement_MouseDown");
-                DcLog("[1-入口画布]",$"ClickCount={e.ClickCount} 点=({__dcPos.X:F1},{__dcPos.Y:F1}) " + $"命中={__dcHit?.GetType().Name ?? "null"}({__dcHit?.Id.ToString().Substring(0, 8) ?? "-"}) " + $"scale={_engine.Viewport.Scale:F4}");
+                DcLog("[1-入口画布]",$"ClickCount={e.ClickCount} 点=({clickPos.X:F1},{clickPos.Y:F1}) " + $"命中={clickHit?.GetType().Name ?? "null"}({clickHit?.Id.ToString().Substring(0, 8) ?? "-"}) " + $"scale={_engine.Viewport.Scale:F4}");
             }
             // 用户开始新的鼠标操作，清残留的 pending
             HealOrphanMoveSession();
@@ -52,12 +52,12 @@ namespace telveTia
             // ✅ 文本编辑诊断打点：MouseDown 入口
             if (TextEditDebug)
             {
-                var __tePos = e.GetPosition(CanvasElement);
-                var __teHit = _engine.HitTestElementAtScreen(new SKPoint((float)__tePos.X, (float)__tePos.Y), allowEnterGroup: false) as TextElement;
-                if (__teHit != null)
+                var canvasPos = e.GetPosition(CanvasElement);
+                var textHit = _engine.HitTestElementAtScreen(new SKPoint((float)canvasPos.X, (float)canvasPos.Y), allowEnterGroup: false) as TextElement;
+                if (textHit != null)
                 {
-                    bool __hasCtrl = _textControls.TryGetValue(__teHit.Id, out var __ctrl);
-                    TELog($"OverlayDown 画布点=({__tePos.X:0.#},{__tePos.Y:0.#}) " + $"命中文本={Short(__teHit.Id)} " + $"有控件={__hasCtrl} " + $"控件尺寸={(__hasCtrl ? $"{__ctrl.ActualWidth:0.#}x{__ctrl.ActualHeight:0.#}" : "-")} " + $"逻辑框=({__teHit.LayoutBounds.Left:0.#},{__teHit.LayoutBounds.Top:0.#} " + $"{__teHit.LayoutBounds.Width:0.#}x{__teHit.LayoutBounds.Height:0.#}) " + $"scale={_engine.Viewport.Scale:0.0000} ClickCount={e.ClickCount}", force: true);
+                    bool hasControl = _textControls.TryGetValue(textHit.Id, out var textControl);
+                    TELog($"OverlayDown 画布点=({canvasPos.X:0.#},{canvasPos.Y:0.#}) " + $"命中文本={Short(textHit.Id)} " + $"有控件={hasControl} " + $"控件尺寸={(hasControl ? $"{textControl.ActualWidth:0.#}x{textControl.ActualHeight:0.#}" : "-")} " + $"逻辑框=({textHit.LayoutBounds.Left:0.#},{textHit.LayoutBounds.Top:0.#} " + $"{textHit.LayoutBounds.Width:0.#}x{textHit.LayoutBounds.Height:0.#}) " + $"scale={_engine.Viewport.Scale:0.0000} ClickCount={e.ClickCount}", force: true);
                 }
             }
             // 关系线挂起状态下左键 → 在点击处落下关系线

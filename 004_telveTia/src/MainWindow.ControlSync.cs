@@ -281,9 +281,9 @@ public partial class MainWindow : Window
             Panel.SetZIndex(iconCtrl, zIndex++);
             return;
         }
-        if (el is IconElement iconItem2 && _iconImageControls.TryGetValue(iconItem2.Id, out var iconImgCtrl))
+        if (el is IconElement iconImageItem && _iconImageControls.TryGetValue(iconImageItem.Id, out var iconImgCtrl))
         {
-            ApplyIconImageBounds(iconImgCtrl, iconItem2);
+            ApplyIconImageBounds(iconImgCtrl, iconImageItem);
             Panel.SetZIndex(iconImgCtrl, zIndex++);
             return;
         }

@@ -205,18 +205,18 @@ public partial class MainWindow
             foreach (var rel in conns)
             {
                 var relRef = rel;
-                var fromNode2 = mindMap.FindNode(rel.FromNodeId);
+                var fromNode = mindMap.FindNode(rel.FromNodeId);
                 string relLabel;
                 // An empty ToNodeId marks a relationship that ends at a free point instead of a
                 // node.
                 if (!string.IsNullOrEmpty(rel.ToNodeId))
                 {
-                    var toNode2 = mindMap.FindNode(rel.ToNodeId);
-                    relLabel = "删除联系：" + (fromNode2?.Text ?? "?") + " → " + (toNode2?.Text ?? "?");
+                    var toNode = mindMap.FindNode(rel.ToNodeId);
+                    relLabel = "删除联系：" + (fromNode?.Text ?? "?") + " → " + (toNode?.Text ?? "?");
                 }
                 else
                 {
-                    relLabel = "删除联系：" + (fromNode2?.Text ?? "?") + " → (自由落点)";
+                    relLabel = "删除联系：" + (fromNode?.Text ?? "?") + " → (自由落点)";
                 }
                 var removeRel = new MenuItem { Header = relLabel };
                 removeRel.IsEnabled = !isTeaching;

@@ -226,9 +226,9 @@ public partial class MainWindow : Window
     private void CanvasElement_MouseWheel(object? sender, MouseWheelEventArgs e)
     {
         // 确保 Viewport 与实际画布尺寸一致
-        var elem2 = UseCpuCanvas ? (System.Windows.FrameworkElement)CanvasElementCpu : (System.Windows.FrameworkElement)CanvasElement;
-        if (elem2.ActualWidth > 0 && elem2.ActualHeight > 0)
-            _engine.Viewport.SetViewportSize((float)elem2.ActualWidth, (float)elem2.ActualHeight);
+        var elem = UseCpuCanvas ? (System.Windows.FrameworkElement)CanvasElementCpu : (System.Windows.FrameworkElement)CanvasElement;
+        if (elem.ActualWidth > 0 && elem.ActualHeight > 0)
+            _engine.Viewport.SetViewportSize((float)elem.ActualWidth, (float)elem.ActualHeight);
 
         bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
         bool shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
