@@ -8,7 +8,6 @@ using Elvavio.Engine;
 using Elvavio.Engine.Document;
 using Elvavio.Engine.Core;
 using Path = System.IO.Path;
-using ShapeTableElement = Elvavio.Engine.Document.TableElement;
 
 namespace telveTia;
 

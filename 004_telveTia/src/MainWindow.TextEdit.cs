@@ -14,7 +14,6 @@ using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 using WpfTextAlignment = System.Windows.TextAlignment;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
-using WpfStrokeLineCap = System.Windows.Media.PenLineCap;
 
 namespace telveTia;
 
