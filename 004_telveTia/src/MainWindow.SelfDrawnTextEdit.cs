@@ -23,11 +23,11 @@ public partial class MainWindow
 {
     // ---------- 开始编辑（双击/工具回车/全选快捷键共用） ----------
 
-    private void BeginTextEditV2(TextElement textItem, bool selectAll,
+    private void BeginSelfDrawnTextEdit(TextElement textItem, bool selectAll,
         Point? caretAtMouse, bool selectWordAtCaret)
     {
         // 只有换了编辑目标才先结束旧会话。
-        if (_editSession != null && _editingTextId != textItem.Id) EndTextEditV2(commit: true);
+        if (_editSession != null && _editingTextId != textItem.Id) EndSelfDrawnTextEdit(commit: true);
 
         // 默认 run：形状走自己的字段，孤立文本走原来的。
         var defaultRun = _editShapeTarget != null
@@ -48,12 +48,12 @@ public partial class MainWindow
 
         // _engine.Viewport.Scale = 屏幕像素 / 文档点，不缩放时等于 1。
         double docScale = _engine.Viewport.Scale > 0f ? _engine.Viewport.Scale : 1.0;
-        FontLog($"BeginTextEditV2 id={textItem.Id.ToString()[..8]} 形状={_editShapeTarget != null} " +
+        FontLog($"BeginSelfDrawnTextEdit id={textItem.Id.ToString()[..8]} 形状={_editShapeTarget != null} " +
                 $"scale={docScale:F6} " +
                 $"文档字号={textItem.FontSize} → 默认run屏幕DIP={defaultRun.FontSize:F3} " +
                 $"文档Runs={textItem.Runs?.Count ?? 0} 文档文本长度={(textItem.Text ?? "").Length} " +
                 $"文档含NL={(textItem.Text ?? "").Contains('\n')}");
-        DumpSessionRuns("BeginTextEditV2.会话初始化后");
+        DumpSessionRuns("BeginSelfDrawnTextEdit.会话初始化后");
         var controller = new Elvavio.TextEditor.TextEditorController(session)
         {
             DefaultRun = defaultRun,
@@ -191,19 +191,19 @@ public partial class MainWindow
         InvalidateCanvas();
         UpdateEditingSelectionRecord();
         DcLog("[5-会话]", $"已建立 _editSession/_editController  WrapWidth={controller.WrapWidth:F1}");
-        DcReportEditState("BeginTextEditV2", textItem);
+        DcReportEditState("BeginSelfDrawnTextEdit", textItem);
     }
 
     // ---------- 结束编辑 ----------
 
-    private void EndTextEditV2(bool commit = true)
+    private void EndSelfDrawnTextEdit(bool commit = true)
     {
         // 先做全部 Detach/写回，最后才清 session + id。
         if (_editSession == null || _editingTextId is not Guid id) return;
         var stack = new StackTrace(1, false);
-        DcLog("[7-结束]", $"EndTextEditV2 commit={commit} id={id.ToString()[..8]} " +
+        DcLog("[7-结束]", $"EndSelfDrawnTextEdit commit={commit} id={id.ToString()[..8]} " +
                $"调用方={stack.GetFrame(0)?.GetMethod()?.Name}");
-        FontLog($"EndTextEditV2 进入 commit={commit} id={id.ToString()[..8]} " +
+        FontLog($"EndSelfDrawnTextEdit 进入 commit={commit} id={id.ToString()[..8]} " +
                 $"sessionContainsNL={_editSession.Text.Contains('\n')} " +
                 $"调用方={stack.GetFrame(0)?.GetMethod()?.Name}");
 
@@ -243,11 +243,11 @@ public partial class MainWindow
             if (commit && textItem is not null)
             {
                 string newText = session.Text;
-                FontLog($"EndTextEditV2 commit HasRichText={session.HasRichText} Runs={session.Runs?.Count ?? 0} " +
+                FontLog($"EndSelfDrawnTextEdit commit HasRichText={session.HasRichText} Runs={session.Runs?.Count ?? 0} " +
                         $"session.Text 含换行={newText.Contains('\n')} 长度={newText.Length} 文本='{Short(newText)}'");
                 bool ok = SessionRunsConsistent(session, out string runDiag);
-                FontLog($"EndTextEditV2 退出前自洽性={ok} {runDiag}");
-                DumpSessionRuns("EndTextEditV2.写回前");
+                FontLog($"EndSelfDrawnTextEdit 退出前自洽性={ok} {runDiag}");
+                DumpSessionRuns("EndSelfDrawnTextEdit.写回前");
                 if (session.HasRichText && session.Runs is { } runs)
                 {
                     textItem.Runs = ConvertRunsToDocument(runs, textItem);
@@ -335,7 +335,7 @@ public partial class MainWindow
     // ---------- 会话 → 渲染覆盖 ----------
 
     /// <summary>把当前会话状态写进 BoardRenderer.EditingTextOverrides（按编辑目标 id，
-    /// 编辑期间由它覆盖渲染）。由 BeginTextEditV2/Changed 调用，不在绘制里回调。</summary>
+    /// 编辑期间由它覆盖渲染）。由 BeginSelfDrawnTextEdit/Changed 调用，不在绘制里回调。</summary>
     private void SyncEditSessionToRenderer(TextElement textItem)
     {
         if (_editSession == null || _editController == null) return;

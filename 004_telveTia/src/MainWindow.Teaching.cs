@@ -46,7 +46,7 @@ namespace telveTia
         {
             if (!EnsureDocumentBeforeTeaching(liveMode ? "直播模式" : "汇报模式")) return;
             // 安全起见先结束任何进行中的文字编辑态，防止离开窗口后仍把键盘事件抢走
-            try { if (_editSession != null) EndTextEditV2(true); } catch (Exception) { }
+            try { if (_editSession != null) EndSelfDrawnTextEdit(true); } catch (Exception) { }
             // 汇报/直播：暂停所有视频播放（进入播放模式后用户手动点击播放）
             foreach (var vp in _videoPlayers.Values) {
                 // A failing player must not stop the others from pausing or block the session from

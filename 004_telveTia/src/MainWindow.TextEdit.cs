@@ -157,7 +157,7 @@ public partial class MainWindow
 
         // 切换到新形状编辑前先收口旧编辑会话
         if (_editSession != null)
-            EndTextEditV2(commit: true);
+            EndSelfDrawnTextEdit(commit: true);
 
         SwitchShapeTab(1);
         _editShapeTarget = shape;
@@ -177,8 +177,8 @@ public partial class MainWindow
         rtb.LostKeyboardFocus += (s, e) => { };
         rtb.KeyDown += (s, e) =>
         {
-            if (e.Key == Key.Escape) { EndTextEditV2(commit: false); e.Handled = true; }
-            else if (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Control) != 0) { EndTextEditV2(commit: true); e.Handled = true; }
+            if (e.Key == Key.Escape) { EndSelfDrawnTextEdit(commit: false); e.Handled = true; }
+            else if (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Control) != 0) { EndSelfDrawnTextEdit(commit: true); e.Handled = true; }
         };
 
         rtb.Visibility = Visibility.Visible;
@@ -204,7 +204,7 @@ public partial class MainWindow
         }
 
         var pseudoText = BuildPseudoTextElementFromShape(shape);
-        BeginTextEditV2(pseudoText, selectAll: true, caretAtMouse: null, selectWordAtCaret: false);
+        BeginSelfDrawnTextEdit(pseudoText, selectAll: true, caretAtMouse: null, selectWordAtCaret: false);
         StatusText.Text = "形状文字编辑：输入后点击空白处或 Ctrl+Enter 完成";
     }
 
@@ -262,7 +262,7 @@ public partial class MainWindow
     private void EndShapeTextEdit(bool commit)
     {
         if (_editShapeTarget is null) return;
-        EndTextEditV2(commit);
+        EndSelfDrawnTextEdit(commit);
     }
 
     private (int row, int col)? HitTestTableCell(TableElement table, PointF2 worldPt)

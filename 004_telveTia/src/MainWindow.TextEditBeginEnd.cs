@@ -26,7 +26,7 @@ namespace telveTia;
 public partial class MainWindow : WpfWindow
 {
     /// <summary>
-    /// 进入文字编辑：自研编辑器开启时走 BeginTextEditV2，否则显示 RichTextBox 并定位光标/选区。
+    /// 进入文字编辑：自研编辑器开启时走 BeginSelfDrawnTextEdit，否则显示 RichTextBox 并定位光标/选区。
     /// </summary>
     private void BeginTextEdit(TextElement textItem, bool selectAll = true, WpfPoint? caretAtMouse = null, bool selectWordAtCaret = false)
     {
@@ -51,8 +51,8 @@ public partial class MainWindow : WpfWindow
                 selfDrawnEditor.Visibility = Visibility.Visible;
             }
 
-            DcLog("[4-分支]", "走 v2 自研编辑器路径 → BeginTextEditV2");
-            BeginTextEditV2(textItem, selectAll, caretAtMouse, selectWordAtCaret);
+            DcLog("[4-分支]", "走 v2 自研编辑器路径 → BeginSelfDrawnTextEdit");
+            BeginSelfDrawnTextEdit(textItem, selectAll, caretAtMouse, selectWordAtCaret);
             SelectionOverlay?.InvalidateVisual();
             DcReportEditState("BeginTextEdit.v2", textItem);
             return;
@@ -193,7 +193,7 @@ public partial class MainWindow : WpfWindow
             ? false
             : _editingTextId == textItem.Id)
         {
-            EndTextEditV2(commit: true);
+            EndSelfDrawnTextEdit(commit: true);
             SelectionOverlay?.InvalidateVisual();
             return;
         }
