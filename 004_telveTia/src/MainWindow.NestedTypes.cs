@@ -621,13 +621,7 @@ namespace telveTia
 
             internal void OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
             {
-                MainWindow.LgLog(string.Concat(new string[]
-                {
-                "行.MouseLeftButtonDown «", 
-                MainWindow.DescribeLayer(this.element), 
-                "»  ", 
-                this.owner.LgState("Down")
-                }));
+                MainWindow.LgLog("行.MouseLeftButtonDown «" + MainWindow.DescribeLayer(this.element) + "»  " + this.owner.LgState("Down"));
                 // Ctrl or Shift makes a layer-row click additive, which matches the canvas click
                 // rule.
                 bool additive = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
@@ -708,11 +702,7 @@ namespace telveTia
                 {
                     return;
                 }
-                MainWindow.LgLog(string.Concat(new string[]
-                {
-                $"行.MouseMove 达阈值 dx={dx:0.0} dy={dy:0.0} → 开始拖拽  ",
-                this.owner.LgState("DragStart")
-                }));
+                MainWindow.LgLog($"行.MouseMove 达阈值 dx={dx:0.0} dy={dy:0.0} → 开始拖拽  " + this.owner.LgState("DragStart"));
                 this.owner.BeginLayerDrag(this.outer);
                 // The first update runs right away, so the ghost appears at the pointer without
                 // waiting for another move event.

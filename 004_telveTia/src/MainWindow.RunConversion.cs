@@ -410,7 +410,7 @@ namespace telveTia
                     LineCharAdvances = MeasureLineCharAdvances(
                         editBox,
                         plain,
-                        textItem.CharacterSpacing * (float)_engine.Viewport.Scale),
+                        textItem.CharacterSpacing * _engine.Viewport.Scale),
                 };
             }
             catch

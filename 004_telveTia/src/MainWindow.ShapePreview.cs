@@ -602,7 +602,7 @@ namespace telveTia
                     float ra=(r-l)/2, rb=(b-t)/2, cx=(l+r)/2, cy=(t+b)/2;
                     float ia=ra*0.8f, ib=rb*0.8f;
                     // The start point is the top of the outer ellipse.
-                    path.MoveTo(cx+ra*(float)System.MathF.Cos(-MathF.PI/2), cy+rb*(float)System.MathF.Sin(-MathF.PI/2));
+                    path.MoveTo(cx+ra*System.MathF.Cos(-MathF.PI/2), cy+rb*System.MathF.Sin(-MathF.PI/2));
                     // The outer ellipse runs clockwise for half a turn from the top to the bottom.
                     // The inner ellipse, at 80% size, then runs back, giving a half-ring band on
                     // the right.

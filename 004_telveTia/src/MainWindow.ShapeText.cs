@@ -97,7 +97,7 @@ public partial class MainWindow
         // element-level style stays untouched.
         if (_editSession != null && _editSession.HasSelection)
         {
-            var scale = (float)_engine.Viewport.Scale;
+            var scale = _engine.Viewport.Scale;
             _editSession.ApplyStyleToSelection(tr =>
             {
                 tr.ColorArgb = ColorRgbaToArgb(preset.TextColor);

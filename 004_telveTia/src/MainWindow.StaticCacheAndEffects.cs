@@ -121,7 +121,7 @@ namespace telveTia
             foreach (var id in animIds) _animatedIdsForRecord.Add(id);
 
             _staticCacheDirty = false;
-            _staticCacheScale = (float)vp.Scale;
+            _staticCacheScale = vp.Scale;
             _staticCacheOffsetX = vp.OffsetX;
             _staticCacheOffsetY = vp.OffsetY;
             _staticCacheDpi = dpiScale;
