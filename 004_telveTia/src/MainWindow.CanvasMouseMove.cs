@@ -85,7 +85,7 @@ public partial class MainWindow
                 else if (_draggingRelHandle == 5 && _draggingRelSnapshot != null)
                 {
                     // 三次贝塞尔中点随控制点移动 3/4，故控制点按 4/3 倍偏移使标签跟随鼠标
-                    const float labelToControlScale = 1.3333334f;
+                    const float labelToControlScale = 4f / 3f;
                     float dx = relCanvas.X - _draggingRelLabelStart.X;
                     float dy = relCanvas.Y - _draggingRelLabelStart.Y;
                     if (_draggingRelSnapshot.HasControlPoints)
