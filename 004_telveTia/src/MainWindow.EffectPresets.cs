@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         try
         {
             ShapeReflectionOpacitySlider.Value = fx.ReflectionOpacity;
-            ShapeReflectionOpacityValue.Text = $"{fx.ReflectionOpacity * 100f:0}%";
+            ShapeReflectionOpacityValue.Text = $"{fx.ReflectionOpacity * PercentScale:0}%";
             ShapeReflectionDistanceSlider.Value = fx.ReflectionDistance;
             ShapeReflectionDistanceValue.Text = $"{fx.ReflectionDistance:0}磅";
         }
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
     {
         if (_suppressStyleEvents) return;
         float v = (float)e.NewValue;
-        ShapeReflectionOpacityValue.Text = $"{v * 100f:0}%";
+        ShapeReflectionOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyEffects(fx => fx.ReflectionOpacity = v);
     }
 
@@ -534,7 +534,7 @@ public partial class MainWindow : Window
     {
         if (_suppressStyleEvents) return;
         float v = (float)e.NewValue;
-        ShapeOpacityValue.Text = $"{v * 100f:0}%";
+        ShapeOpacityValue.Text = $"{v * PercentScale:0}%";
 
         // 首次调大（从 0 开始）且颜色仍为默认 Alpha 0 时，自动切到黑色
         if (e.OldValue <= 0 && v > 0)

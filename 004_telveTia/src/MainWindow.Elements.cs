@@ -425,7 +425,7 @@ public partial class MainWindow
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
         // Opacity runs from 0 to 1, so 0.35 is shown as "35%".
-        OpacityValue.Text = $"{v * 100:0}%";
+        OpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyStyle(s => s.Opacity = v);
     }
 
@@ -499,7 +499,7 @@ public partial class MainWindow
             ImageShadowBlurSlider.Value = style.ShadowBlur;
             ImageShadowBlurValue.Text = $"{style.ShadowBlur:0}磅";
             ImageShadowOpacitySlider.Value = style.ShadowOpacity;
-            ImageShadowOpacityValue.Text = $"{style.ShadowOpacity * 100:0}%";
+            ImageShadowOpacityValue.Text = $"{style.ShadowOpacity * PercentScale:0}%";
             ImageShadowColorBtn.Background = ToOpaqueBrush(style.ShadowColor);
         }
         finally
@@ -546,7 +546,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        ImageShadowOpacityValue.Text = $"{v * 100:0}%";
+        ImageShadowOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyStyle(s =>
         {
             s.ShadowOpacity = v;
@@ -596,7 +596,7 @@ public partial class MainWindow
         try
         {
             ImageReflectionOpacitySlider.Value = style.ReflectionOpacity;
-            ImageReflectionOpacityValue.Text = $"{style.ReflectionOpacity * 100:0}%";
+            ImageReflectionOpacityValue.Text = $"{style.ReflectionOpacity * PercentScale:0}%";
             ImageReflectionDistanceSlider.Value = style.ReflectionDistance;
             ImageReflectionDistanceValue.Text = $"{style.ReflectionDistance:0}磅";
         }
@@ -610,7 +610,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        ImageReflectionOpacityValue.Text = $"{v * 100:0}%";
+        ImageReflectionOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyStyle(s => s.ReflectionOpacity = v);
     }
 

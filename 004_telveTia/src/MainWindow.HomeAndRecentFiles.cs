@@ -9,6 +9,7 @@ using System.IO;
 using Elvavio.Engine;
 using Elvavio.Engine.Commands;
 using Elvavio.Engine.Persistence;
+using Elvavio.Engine.Rendering;
 using SkiaSharp;
 using System.Linq;
 using System.Text.Json;
@@ -669,8 +670,8 @@ namespace telveTia
         {
             // 37.795277 pixels make one centimetre at 96 DPI, so 1920×1080 px comes to about 50.8
             // cm × 28.58 cm.
-            float wCm = w / 37.795277f;
-            float hCm = h / 37.795277f;
+            float wCm = w / BoardRenderer.LogicalPerCm;
+            float hCm = h / BoardRenderer.LogicalPerCm;
             string dims = $"{wCm:0.##}cm × {hCm:0.##}cm";
             var note = MatchAspectRatioNote(wCm, hCm);
             if (note != null) dims += $" ({note})";

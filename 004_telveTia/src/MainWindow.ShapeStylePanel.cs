@@ -378,7 +378,7 @@ public partial class MainWindow : Window
         // programmatic slider changes don't write back to the shapes.
         if (_suppressStyleEvents) return;
         var opacity = (float)e.NewValue;
-        ShapeFillOpacityValue.Text = $"{opacity * 100:0}%";
+        ShapeFillOpacityValue.Text = $"{opacity * PercentScale:0}%";
 
         foreach (var item in _engine.SelectedFillableItems)
         {
@@ -403,7 +403,7 @@ public partial class MainWindow : Window
     {
         if (_suppressStyleEvents) return;
         var opacity = (float)e.NewValue;
-        ShapeBorderOpacityValue.Text = $"{opacity * 100:0}%";
+        ShapeBorderOpacityValue.Text = $"{opacity * PercentScale:0}%";
 
         foreach (var item in _engine.SelectedFillableItems)
         {
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
             ShapeShadowBlurSlider.Value = effects.ShadowBlur;
             ShapeShadowBlurValue.Text = $"{effects.ShadowBlur:0}磅";
             ShapeShadowOpacitySlider.Value = effects.ShadowOpacity;
-            ShapeShadowOpacityValue.Text = $"{effects.ShadowOpacity * 100:0}%";
+            ShapeShadowOpacityValue.Text = $"{effects.ShadowOpacity * PercentScale:0}%";
             ShapeShadowColorBtn.Background = ToOpaqueBrush(effects.ShadowColor);
         }
         finally
@@ -649,7 +649,7 @@ public partial class MainWindow : Window
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        ShapeShadowOpacityValue.Text = $"{v * 100:0}%";
+        ShapeShadowOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyEffects(fx =>
         {
             fx.ShadowOpacity = v;

@@ -394,7 +394,7 @@ public partial class MainWindow
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
         // Slider values run from 0 to 1 and are shown as percentages, e.g. 0.35 shows as "35%".
-        ShapeTextFillOpacityValue.Text = $"{v * 100:0}%";
+        ShapeTextFillOpacityValue.Text = $"{v * PercentScale:0}%";
         foreach (var el in _engine.SelectedClosedShapeItems)
         {
             var c = el.TextColor;
@@ -411,7 +411,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        ShapeTextOutlineOpacityValue.Text = $"{v * 100:0}%";
+        ShapeTextOutlineOpacityValue.Text = $"{v * PercentScale:0}%";
         foreach (var el in _engine.SelectedClosedShapeItems)
         {
             // A shape without an outline colour is left without one; only its runs' outline
@@ -496,7 +496,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        LineShadowOpacityValue.Text = $"{v * 100:0}%";
+        LineShadowOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyEffects(fx =>
         {
             fx.ShadowOpacity = v;
@@ -520,7 +520,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        LineReflectionOpacityValue.Text = $"{v * 100:0}%";
+        LineReflectionOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyEffects(fx => fx.ReflectionOpacity = v);
     }
 
@@ -528,7 +528,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var v = (float)e.NewValue;
-        LineOpacityValue.Text = $"{v * 100:0}%";
+        LineOpacityValue.Text = $"{v * PercentScale:0}%";
         ApplyEffects(fx => fx.Opacity = v);
     }
 }

@@ -422,7 +422,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var opacity = (float)e.NewValue;
-        TextShadowOpacityValue.Text = $"{opacity * 100:0}%";
+        TextShadowOpacityValue.Text = $"{opacity * PercentScale:0}%";
         ApplyTextEffects(fx =>
         {
             fx.ShadowOpacity = opacity;
@@ -475,7 +475,7 @@ public partial class MainWindow
         try
         {
             TextReflectionOpacitySlider.Value = fx.ReflectionOpacity;
-            TextReflectionOpacityValue.Text = $"{fx.ReflectionOpacity * 100:0}%";
+            TextReflectionOpacityValue.Text = $"{fx.ReflectionOpacity * PercentScale:0}%";
             TextReflectionDistanceSlider.Value = fx.ReflectionDistance;
             TextReflectionDistanceValue.Text = $"{fx.ReflectionDistance:0}磅";
         }
@@ -486,7 +486,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var value = (float)e.NewValue;
-        TextReflectionOpacityValue.Text = $"{value * 100:0}%";
+        TextReflectionOpacityValue.Text = $"{value * PercentScale:0}%";
         ApplyTextEffects(fx => fx.ReflectionOpacity = value);
     }
 
@@ -502,7 +502,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var opacity = (float)e.NewValue;
-        TextOpacityValue.Text = $"{opacity * 100:0}%";
+        TextOpacityValue.Text = $"{opacity * PercentScale:0}%";
         // Opacity goes through the generic effects, not the text-only effects used by the shadow
         // and reflection sliders.
         ApplyEffects(fx => fx.Opacity = opacity);

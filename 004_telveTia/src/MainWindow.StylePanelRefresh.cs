@@ -409,11 +409,11 @@ public partial class MainWindow
             ImageShadowBlurSlider.Value = style.ShadowBlur;
             ImageShadowBlurValue.Text = $"{style.ShadowBlur:0}磅";
             ImageShadowOpacitySlider.Value = style.ShadowOpacity;
-            ImageShadowOpacityValue.Text = $"{style.ShadowOpacity * 100:0}%";
+            ImageShadowOpacityValue.Text = $"{style.ShadowOpacity * PercentScale:0}%";
             ImageShadowColorBtn.Background = ToOpaqueBrush(style.ShadowColor);
             SetReflectionButtonVisual(ImageReflectionBtn, style.HasReflection, style.ReflectionPreset);
             ImageReflectionOpacitySlider.Value = style.ReflectionOpacity;
-            ImageReflectionOpacityValue.Text = $"{style.ReflectionOpacity * 100:0}%";
+            ImageReflectionOpacityValue.Text = $"{style.ReflectionOpacity * PercentScale:0}%";
             ImageReflectionDistanceSlider.Value = style.ReflectionDistance;
             ImageReflectionDistanceValue.Text = $"{style.ReflectionDistance:0}磅";
         }
@@ -564,7 +564,7 @@ public partial class MainWindow
             TextShadowOpacitySlider.Value = te.ShadowOpacity;
             SetReflectionButtonVisual(TextReflectionBtn, te.HasReflection, te.ReflectionPreset);
             TextReflectionOpacitySlider.Value = te.ReflectionOpacity;
-            TextReflectionOpacityValue.Text = $"{te.ReflectionOpacity * 100:0}%";
+            TextReflectionOpacityValue.Text = $"{te.ReflectionOpacity * PercentScale:0}%";
             TextReflectionDistanceSlider.Value = te.ReflectionDistance;
             TextReflectionDistanceValue.Text = $"{te.ReflectionDistance:0}磅";
             // When Effects is null, the slider shows full opacity.

@@ -532,7 +532,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var a = (float)e.NewValue;
-        TextFillOpacityValue.Text = $"{a * 100:0}%";
+        TextFillOpacityValue.Text = $"{a * PercentScale:0}%";
         foreach (var t in _engine.SelectedTextItems)
         {
             var c = t.Color;
@@ -548,7 +548,7 @@ public partial class MainWindow
     {
         if (_suppressStyleEvents) return;
         var a = (float)e.NewValue;
-        TextOutlineOpacityValue.Text = $"{a * 100:0}%";
+        TextOutlineOpacityValue.Text = $"{a * PercentScale:0}%";
         foreach (var t in _engine.SelectedTextItems)
         {
             // Texts with no outline color keep no outline, but their run outline colors are still
