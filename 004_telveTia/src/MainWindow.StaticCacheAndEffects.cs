@@ -459,9 +459,9 @@ namespace telveTia
             // Y 轴翻转后下移
             var floorTransforms = new System.Windows.Media.TransformGroup();
             floorTransforms.Children.Add(new System.Windows.Media.ScaleTransform(1.0, -1.0));
-            // The scale is applied before the translate, so the flipped rectangle, which now
-            // extends upward from y=0, is moved down by h plus border plus distance to sit below
-            // the image.
+            // The scale is applied before the translate. The rectangle flips about its centre
+            // (RenderTransformOrigin is 0.5,0.5, set in CreateImageControl), so it still spans
+            // 0..h; the translate by h plus border plus distance then moves it below the image.
             floorTransforms.Children.Add(new System.Windows.Media.TranslateTransform(0, h + borderThickness + distance));
 
             floorRect.RenderTransform = floorTransforms;
