@@ -195,7 +195,7 @@ public partial class MainWindow
             }
         }
 
-        // L23: list relationships connected to this node
+        // List relationships connected to this node
         var conns = mindMap.Relationships
             .Where(r => r.FromNodeId == node.Id || r.ToNodeId == node.Id)
             .ToList();
@@ -229,7 +229,7 @@ public partial class MainWindow
             }
         }
 
-        // L23: list summaries under this node
+        // List summaries under this node
         var sumsHere = mindMap.Summaries.Where(s => s.RootNodeId == node.Id).ToList();
         if (sumsHere.Count > 0)
         {
