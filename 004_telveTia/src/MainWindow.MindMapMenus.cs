@@ -195,7 +195,7 @@ public partial class MainWindow
             }
         }
 
-        // L23: list relationships connected to this node
+        // List relationships connected to this node
         var conns = mindMap.Relationships
             .Where(r => r.FromNodeId == node.Id || r.ToNodeId == node.Id)
             .ToList();
@@ -205,18 +205,18 @@ public partial class MainWindow
             foreach (var rel in conns)
             {
                 var relRef = rel;
-                var fromNode2 = mindMap.FindNode(rel.FromNodeId);
+                var fromNode = mindMap.FindNode(rel.FromNodeId);
                 string relLabel;
                 // An empty ToNodeId marks a relationship that ends at a free point instead of a
                 // node.
                 if (!string.IsNullOrEmpty(rel.ToNodeId))
                 {
-                    var toNode2 = mindMap.FindNode(rel.ToNodeId);
-                    relLabel = "删除联系：" + (fromNode2?.Text ?? "?") + " → " + (toNode2?.Text ?? "?");
+                    var toNode = mindMap.FindNode(rel.ToNodeId);
+                    relLabel = "删除联系：" + (fromNode?.Text ?? "?") + " → " + (toNode?.Text ?? "?");
                 }
                 else
                 {
-                    relLabel = "删除联系：" + (fromNode2?.Text ?? "?") + " → (自由落点)";
+                    relLabel = "删除联系：" + (fromNode?.Text ?? "?") + " → (自由落点)";
                 }
                 var removeRel = new MenuItem { Header = relLabel };
                 removeRel.IsEnabled = !isTeaching;
@@ -229,7 +229,7 @@ public partial class MainWindow
             }
         }
 
-        // L23: list summaries under this node
+        // List summaries under this node
         var sumsHere = mindMap.Summaries.Where(s => s.RootNodeId == node.Id).ToList();
         if (sumsHere.Count > 0)
         {
