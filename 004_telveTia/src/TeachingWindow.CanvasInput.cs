@@ -36,10 +36,10 @@ public partial class TeachingWindow
 
     private static System.Windows.Media.Brush CreateFrozenBrush(byte r, byte g, byte b)
     {
-        System.Windows.Media.SolidColorBrush solid = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        System.Windows.Media.SolidColorBrush brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
         // Frozen brushes cannot be changed and can be shared between elements.
-        solid.Freeze();
-        return solid;
+        brush.Freeze();
+        return brush;
     }
 
     private void ApplyToolActiveState(System.Windows.Controls.Button btn, bool isActive)
@@ -68,18 +68,18 @@ public partial class TeachingWindow
 
     private static System.Windows.Media.Brush CreateFrozenInk(byte alpha)
     {
-        System.Windows.Media.SolidColorBrush solid = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, 0, 0, 0));
-        solid.Freeze();
-        return solid;
+        System.Windows.Media.SolidColorBrush brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, 0, 0, 0));
+        brush.Freeze();
+        return brush;
     }
 
     private void SyncToolButtonHighlights()
     {
         // The eraser button is shown only while the current page has annotations.
-        bool flag = this._engine.GetCurrentAnnotations().Count > 0;
+        bool hasAnnotations = this._engine.GetCurrentAnnotations().Count > 0;
         this.ApplyToolActiveState(this.SelectBtn, this._isSelectMode);
         this.ApplyToolActiveState(this.PenBtn, (!this._isSelectMode && this._engine.CurrentTool == Elvavio.Engine.Core.ToolType.Pen));
-        System.Windows.Visibility visibility = flag ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        System.Windows.Visibility visibility = hasAnnotations ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         if (this.EraserBtn.Visibility != visibility)
         {
             this.EraserBtn.Visibility = visibility;
@@ -108,25 +108,25 @@ public partial class TeachingWindow
         Elvavio.Engine.Core.ToolType tool = this._engine.CurrentTool;
         Elvavio.Engine.Core.PointF2 shapeStartWorld = this._shapeStartWorld;
         Elvavio.Engine.Core.PointF2 shapeCurrentWorld = this._shapeCurrentWorld;
-        float num = Math.Abs(shapeCurrentWorld.X - shapeStartWorld.X);
-        float num2 = Math.Abs(shapeCurrentWorld.Y - shapeStartWorld.Y);
+        float dragWidth = Math.Abs(shapeCurrentWorld.X - shapeStartWorld.X);
+        float dragHeight = Math.Abs(shapeCurrentWorld.Y - shapeStartWorld.Y);
         // A Star with less than 4 world units of drag on both axes counts as a tap and gets a
         // 60x60 default box, so a single click still drops a star; every other shape tool discards
         // such a tiny drag as an accidental click.
-        if (tool == Elvavio.Engine.Core.ToolType.Star && num < 4f && num2 < 4f)
+        if (tool == Elvavio.Engine.Core.ToolType.Star && dragWidth < 4f && dragHeight < 4f)
         {
             shapeCurrentWorld = new Elvavio.Engine.Core.PointF2(shapeStartWorld.X + 60f, shapeStartWorld.Y + 60f);
         }
-        else if (tool != Elvavio.Engine.Core.ToolType.Star && num < 4f && num2 < 4f)
+        else if (tool != Elvavio.Engine.Core.ToolType.Star && dragWidth < 4f && dragHeight < 4f)
         {
             return;
         }
-        System.Collections.Generic.List<Elvavio.Engine.Core.PointF2> list = TeachingWindow.BuildShapeVertices(tool, shapeStartWorld, shapeCurrentWorld);
-        if (list.Count == 0)
+        System.Collections.Generic.List<Elvavio.Engine.Core.PointF2> vertices = TeachingWindow.BuildShapeVertices(tool, shapeStartWorld, shapeCurrentWorld);
+        if (vertices.Count == 0)
         {
             return;
         }
-        this._engine.InsertAnnotationShape(TeachingWindow.ToolToShapeKind(tool), list);
+        this._engine.InsertAnnotationShape(TeachingWindow.ToolToShapeKind(tool), vertices);
     }
 
     private static Elvavio.Engine.Document.ShapeKind ToolToShapeKind(Elvavio.Engine.Core.ToolType tool)
@@ -152,45 +152,45 @@ public partial class TeachingWindow
 
     private static System.Collections.Generic.List<Elvavio.Engine.Core.PointF2> BuildShapeVertices(Elvavio.Engine.Core.ToolType tool, Elvavio.Engine.Core.PointF2 w0, Elvavio.Engine.Core.PointF2 w1)
     {
-        System.Collections.Generic.List<Elvavio.Engine.Core.PointF2> list = new System.Collections.Generic.List<Elvavio.Engine.Core.PointF2>();
+        System.Collections.Generic.List<Elvavio.Engine.Core.PointF2> vertices = new System.Collections.Generic.List<Elvavio.Engine.Core.PointF2>();
         switch (tool)
         {
             case Elvavio.Engine.Core.ToolType.Line:
             case Elvavio.Engine.Core.ToolType.Arrow:
-                list.Add(w0);
-                list.Add(w1);
+                vertices.Add(w0);
+                vertices.Add(w1);
                 break;
             case Elvavio.Engine.Core.ToolType.Rectangle:
             case Elvavio.Engine.Core.ToolType.Ellipse:
                 // Rectangle and Ellipse store a normalized min/max box, so dragging up or left
                 // gives the same shape as dragging down or right.
-                list.Add(new Elvavio.Engine.Core.PointF2(Math.Min(w0.X, w1.X), Math.Min(w0.Y, w1.Y)));
-                list.Add(new Elvavio.Engine.Core.PointF2(Math.Max(w0.X, w1.X), Math.Max(w0.Y, w1.Y)));
+                vertices.Add(new Elvavio.Engine.Core.PointF2(Math.Min(w0.X, w1.X), Math.Min(w0.Y, w1.Y)));
+                vertices.Add(new Elvavio.Engine.Core.PointF2(Math.Max(w0.X, w1.X), Math.Max(w0.Y, w1.Y)));
                 break;
             case Elvavio.Engine.Core.ToolType.Star:
                 {
-                    float num = (w0.X + w1.X) / 2f;
-                    float num2 = (w0.Y + w1.Y) / 2f;
+                    float centerX = (w0.X + w1.X) / 2f;
+                    float centerY = (w0.Y + w1.Y) / 2f;
                     // The star radius is half the larger side of the drag box, so it always fits
                     // the square around the drag; for a 100x40 drag the outer radius is 50 and the
                     // inner radius 20.
-                    float num3 = Math.Max(Math.Abs(w1.X - w0.X), Math.Abs(w1.Y - w0.Y)) / 2f;
+                    float outerRadius = Math.Max(Math.Abs(w1.X - w0.X), Math.Abs(w1.Y - w0.Y)) / 2f;
                     // Inner vertices sit at 40% of the outer radius, which gives the usual
                     // five-pointed outline.
-                    float num4 = num3 * 0.4f;
+                    float innerRadius = outerRadius * 0.4f;
                     for (int i = 0; i < 10; i++)
                     {
-                        float num5 = ((i % 2 == 0) ? num3 : num4);
+                        float radius = ((i % 2 == 0) ? outerRadius : innerRadius);
                         // Starts at -π/2 so the first outer point is straight up, then steps π/5
                         // (36°) per vertex; ten vertices alternate outer and inner, so even
                         // indices are tips.
-                        float num6 = (float)(-1.5707963267948966 + (double)i * Math.PI / 5.0);
-                        list.Add(new Elvavio.Engine.Core.PointF2(num + num5 * (float)Math.Cos(num6), num2 + num5 * (float)Math.Sin(num6)));
+                        float angle = (float)(-1.5707963267948966 + (double)i * Math.PI / 5.0);
+                        vertices.Add(new Elvavio.Engine.Core.PointF2(centerX + radius * (float)Math.Cos(angle), centerY + radius * (float)Math.Sin(angle)));
                     }
                     break;
                 }
         }
-        return list;
+        return vertices;
     }
 
     private void UndoBtn_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -245,10 +245,10 @@ public partial class TeachingWindow
             {
                 System.Windows.Point position = e.GetPosition(this.ActiveCanvas);
                 Elvavio.Engine.Core.PointF2 pointerPosition = this.GetPointerPosition(position);
-                SkiaSharp.SKPoint sKPoint = new SkiaSharp.SKPoint((float)position.X, (float)position.Y);
+                SkiaSharp.SKPoint screenPoint = new SkiaSharp.SKPoint((float)position.X, (float)position.Y);
                 // On-canvas annotation buttons are hit-tested in screen coordinates before
                 // annotations, so a button drawn over an annotation takes the click.
-                System.Nullable<Elvavio.Engine.BoardEngine.AnnotationButton> annotationButton = this._engine.HitTestAnnotationButton(sKPoint);
+                System.Nullable<Elvavio.Engine.BoardEngine.AnnotationButton> annotationButton = this._engine.HitTestAnnotationButton(screenPoint);
                 if (annotationButton.HasValue)
                 {
                     this.HandleAnnotationButton(annotationButton.Value);
@@ -259,17 +259,17 @@ public partial class TeachingWindow
                 {
                     // Annotations are hit-tested in world coordinates with a 6-unit tolerance so
                     // thin strokes can still be picked.
-                    Elvavio.Engine.Document.BoardElement boardElement = this._engine.HitTestAnnotation(pointerPosition, 6f);
-                    if (boardElement != null)
+                    Elvavio.Engine.Document.BoardElement annotation = this._engine.HitTestAnnotation(pointerPosition, 6f);
+                    if (annotation != null)
                     {
-                        this._engine.SelectAnnotation(boardElement);
-                        Elvavio.Engine.Rendering.SelectionHandle selectionHandle = this._engine.Renderer.SelectionRenderer.HitTest(this._viewport, boardElement, sKPoint);
+                        this._engine.SelectAnnotation(annotation);
+                        Elvavio.Engine.Rendering.SelectionHandle handle = this._engine.Renderer.SelectionRenderer.HitTest(this._viewport, annotation, screenPoint);
                         // Pressing on a selection handle resizes; pressing elsewhere on the
                         // annotation moves it, or clones it when clone mode is on.
-                        if (selectionHandle != Elvavio.Engine.Rendering.SelectionHandle.None)
+                        if (handle != Elvavio.Engine.Rendering.SelectionHandle.None)
                         {
                             this._annotationDragMode = TeachingWindow.AnnotationDragMode.Handle;
-                            this._engine.BeginAnnotationHandleDrag(selectionHandle, pointerPosition);
+                            this._engine.BeginAnnotationHandleDrag(handle, pointerPosition);
                         }
                         else
                         {
@@ -295,7 +295,7 @@ public partial class TeachingWindow
         }
         else
         {
-            Elvavio.Engine.Core.PointF2 pointerPosition2 = this.GetPointerPosition(e.GetPosition(this.ActiveCanvas));
+            Elvavio.Engine.Core.PointF2 pointerPosition = this.GetPointerPosition(e.GetPosition(this.ActiveCanvas));
             // In Pen mode a press that lands on the floating eraser grabs the eraser instead of
             // starting a stroke; the eraser is moved at once so it jumps under the pointer.
             if (this._engine.CurrentTool == Elvavio.Engine.Core.ToolType.Pen && e.ChangedButton == System.Windows.Input.MouseButton.Left && this._floatingEraserPosInited && TeachingWindow.FloatingEraserEnabled && this.HitFloatingEraser(e.GetPosition(this.ActiveCanvas)))
@@ -307,16 +307,16 @@ public partial class TeachingWindow
             else if (this._engine.CurrentTool == Elvavio.Engine.Core.ToolType.Eraser)
             {
                 this._erasing = true;
-                this._eraseWorld = pointerPosition2;
+                this._eraseWorld = pointerPosition;
                 // BeginAnnotationAction opens the erase gesture that CommitAnnotationAction closes
                 // on release, so one drag of erasing is a single action in the engine.
                 this._engine.BeginAnnotationAction();
-                Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition2);
-                System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
+                Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
+                System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
                 // The redraw region covers both the eraser rectangle and whatever the engine
                 // erased, with an 8-unit margin so anti-aliased edges are redrawn too.
-                Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-                this.InvalidateBgCache(bounds.Inflate(8f));
+                Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+                this.InvalidateBgCache(dirty.Inflate(8f));
                 this.RefreshCanvas();
             }
             else if (TeachingWindow.IsShapeTool(this._engine.CurrentTool))
@@ -325,8 +325,8 @@ public partial class TeachingWindow
                 if (changedButton == System.Windows.Input.MouseButton.Left)
                 {
                     this._drawingShape = true;
-                    this._shapeStartWorld = pointerPosition2;
-                    this._shapeCurrentWorld = pointerPosition2;
+                    this._shapeStartWorld = pointerPosition;
+                    this._shapeCurrentWorld = pointerPosition;
                     this.RefreshCanvas();
                 }
             }
@@ -334,12 +334,12 @@ public partial class TeachingWindow
             {
                 // A right-button drag is passed to the engine with its last TouchPoint flag set,
                 // but only outside teaching mode; in that case ink catch-up is not started.
-                bool flag = e.ChangedButton == System.Windows.Input.MouseButton.Right && !this._engine.IsTeachingMode;
-                Elvavio.Engine.Input.TouchPoint input = new Elvavio.Engine.Input.TouchPoint(pointerPosition2, 1f, 1f, 0, flag);
+                bool isRightDrag = e.ChangedButton == System.Windows.Input.MouseButton.Right && !this._engine.IsTeachingMode;
+                Elvavio.Engine.Input.TouchPoint input = new Elvavio.Engine.Input.TouchPoint(pointerPosition, 1f, 1f, 0, isRightDrag);
                 this._engine.PointerDown(input);
-                if (!flag)
+                if (!isRightDrag)
                 {
-                    this.NotePointerPosition(pointerPosition2, 1f);
+                    this.NotePointerPosition(pointerPosition, 1f);
                     this.StartInkCatchUp();
                 }
                 this.RefreshCanvas();
@@ -368,30 +368,30 @@ public partial class TeachingWindow
         }
         else if (this._floatingEraseActive && e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
         {
-            System.Windows.Point position2 = e.GetPosition(this.ActiveCanvas);
-            this.MoveFloatingEraser(position2, position2);
+            System.Windows.Point position = e.GetPosition(this.ActiveCanvas);
+            this.MoveFloatingEraser(position, position);
         }
         else if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed || e.RightButton == System.Windows.Input.MouseButtonState.Pressed)
         {
-            Elvavio.Engine.Core.PointF2 pointerPosition2 = this.GetPointerPosition(e.GetPosition(this.ActiveCanvas));
+            Elvavio.Engine.Core.PointF2 pointerPosition = this.GetPointerPosition(e.GetPosition(this.ActiveCanvas));
             if (this._engine.CurrentTool == Elvavio.Engine.Core.ToolType.Eraser && this._erasing)
             {
-                this._eraseWorld = pointerPosition2;
-                Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition2);
-                System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
-                Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-                this.InvalidateBgCache(bounds.Inflate(8f));
+                this._eraseWorld = pointerPosition;
+                Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
+                System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+                Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+                this.InvalidateBgCache(dirty.Inflate(8f));
             }
             else if (this._drawingShape)
             {
-                this._shapeCurrentWorld = pointerPosition2;
+                this._shapeCurrentWorld = pointerPosition;
                 this.RefreshCanvas();
             }
             else
             {
-                Elvavio.Engine.Input.TouchPoint input = new Elvavio.Engine.Input.TouchPoint(pointerPosition2, 1f, 1f, 0, e.RightButton == System.Windows.Input.MouseButtonState.Pressed);
+                Elvavio.Engine.Input.TouchPoint input = new Elvavio.Engine.Input.TouchPoint(pointerPosition, 1f, 1f, 0, e.RightButton == System.Windows.Input.MouseButtonState.Pressed);
                 this._engine.PointerMove(input);
-                this.NotePointerPosition(pointerPosition2, 1f);
+                this.NotePointerPosition(pointerPosition, 1f);
                 this.RequestRender();
             }
         }
@@ -460,10 +460,10 @@ public partial class TeachingWindow
             this._diagStrokeIndex++;
             double actualWidth = base.ActualWidth;
             double actualHeight = base.ActualHeight;
-            double num2 = 1.0;
+            double dpiScale = 1.0;
             try
             {
-                num2 = VisualTreeHelper.GetDpi(this).DpiScaleX;
+                dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
             }
             catch
             {
@@ -473,14 +473,14 @@ public partial class TeachingWindow
             float offsetY = this._viewport.OffsetY;
             float zoom = this._viewport.Zoom;
             int count = stroke.Points.Count;
-            double num3 = 0.0;
+            double totalLength = 0.0;
             for (int i = 1; i < count; i++)
             {
-                float num4 = stroke.Points[i].X - stroke.Points[i - 1].X;
-                float num5 = stroke.Points[i].Y - stroke.Points[i - 1].Y;
-                num3 += Math.Sqrt(num4 * num4 + num5 * num5);
+                float dx = stroke.Points[i].X - stroke.Points[i - 1].X;
+                float dy = stroke.Points[i].Y - stroke.Points[i - 1].Y;
+                totalLength += Math.Sqrt(dx * dx + dy * dy);
             }
-            double num6 = ((count > 1) ? (num3 / (count - 1)) : 0.0);
+            double averageSpacing = ((count > 1) ? (totalLength / (count - 1)) : 0.0);
         }
         catch (System.Exception)
         {
@@ -541,11 +541,11 @@ public partial class TeachingWindow
         {
             return;
         }
-        Elvavio.Engine.Core.PointF2 value = this._lastPointerWorld.Value;
+        Elvavio.Engine.Core.PointF2 pointer = this._lastPointerWorld.Value;
         int count = activeStroke.Points.Count;
         // Skip the catch-up point when the stroke already ends within 0.5 units of the pointer,
         // which keeps duplicate points out of the stroke.
-        if (count >= 1 && activeStroke.Points[count - 1].DistanceTo(value) > 0.5f)
+        if (count >= 1 && activeStroke.Points[count - 1].DistanceTo(pointer) > 0.5f)
         {
             long lastTick;
             if (activeStroke.Times.Count <= 0)
@@ -559,11 +559,11 @@ public partial class TeachingWindow
             }
             // The timestamp is kept at least 8 ms after the stroke's last point, so stroke times
             // keep rising even when the tick has not moved since the last sample.
-            long num2 = Math.Max(Environment.TickCount64, lastTick + 8L);
-            activeStroke.AddPoint(value, Math.Clamp(this._lastPointerPressure, 0.05f, 1f), num2);
+            long timestamp = Math.Max(Environment.TickCount64, lastTick + 8L);
+            activeStroke.AddPoint(pointer, Math.Clamp(this._lastPointerPressure, 0.05f, 1f), timestamp);
             // The smoother is moved to the catch-up point so the next move event continues from
             // there.
-            this._engine.Smoother.AlignTo(value);
+            this._engine.Smoother.AlignTo(pointer);
             this.RequestRender();
         }
         this._inkCaughtUp = true;
@@ -645,9 +645,9 @@ public partial class TeachingWindow
             this._eraseWorld = pointerPosition;
             this._engine.BeginAnnotationAction();
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
-            Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-            this.InvalidateBgCache(bounds.Inflate(8f));
+            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+            this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
             e.Handled = true;
         }
@@ -692,9 +692,9 @@ public partial class TeachingWindow
         {
             this._eraseWorld = pointerPosition;
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
-            Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-            this.InvalidateBgCache(bounds.Inflate(8f));
+            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+            this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
             e.Handled = true;
         }
@@ -783,9 +783,9 @@ public partial class TeachingWindow
             this._eraseWorld = pointerPosition;
             this._engine.BeginAnnotationAction();
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
-            Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-            this.InvalidateBgCache(bounds.Inflate(8f));
+            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+            this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
             e.Handled = true;
         }
@@ -830,9 +830,9 @@ public partial class TeachingWindow
         {
             this._eraseWorld = pointerPosition;
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> nullable = this._engine.EraseAnnotationAtRect(eraseRect);
-            Elvavio.Engine.Core.Bounds bounds = (nullable.HasValue ? TeachingWindow.UnionBounds(eraseRect, nullable.Value) : eraseRect);
-            this.InvalidateBgCache(bounds.Inflate(8f));
+            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
+            this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
             e.Handled = true;
         }
@@ -924,18 +924,18 @@ public partial class TeachingWindow
         {
             return;
         }
-        long tickCount = Environment.TickCount64;
-        System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>();
-        foreach (System.Collections.Generic.KeyValuePair<int, System.ValueTuple<double, double, long>> keyValuePair in this._threeFingerTouches)
+        long now = Environment.TickCount64;
+        System.Collections.Generic.List<int> staleIds = new System.Collections.Generic.List<int>();
+        foreach (System.Collections.Generic.KeyValuePair<int, System.ValueTuple<double, double, long>> touch in this._threeFingerTouches)
         {
-            if (tickCount - keyValuePair.Value.Item3 > TeachingWindow.TouchStaleTimeout)
+            if (now - touch.Value.Item3 > TeachingWindow.TouchStaleTimeout)
             {
-                list.Add(keyValuePair.Key);
+                staleIds.Add(touch.Key);
             }
         }
-        foreach (int num in list)
+        foreach (int id in staleIds)
         {
-            this._threeFingerTouches.Remove(num);
+            this._threeFingerTouches.Remove(id);
         }
         if (this._threeFingerTouches.Count == 0)
         {

@@ -144,12 +144,12 @@ public partial class TeachingWindow : Window
                         _liveVideoHaveBasePos = false;
                         _liveVideoBasePos = default;
                     }
-                    else if (TryMeasureFitSize(out var ww2, out var hh2))
+                    else if (TryMeasureFitSize(out var fitW, out var fitH))
                     {
                         host.HorizontalAlignment = HorizontalAlignment.Center;
                         host.VerticalAlignment = VerticalAlignment.Center;
-                        host.Width = ww2;
-                        host.Height = hh2;
+                        host.Width = fitW;
+                        host.Height = fitH;
                         _liveVideoHaveBasePos = false;
                         _liveVideoBasePos = default;
                     }
@@ -294,12 +294,12 @@ public partial class TeachingWindow : Window
         double top = 12;
 
         // 根据内容区域调整按钮位置，避免压盖内容；拖动中按基础位置 + 平移偏移估算内容矩形
-        bool _dragging = _liveVideoDragActive || _liveContentDragging;
+        bool dragging = _liveVideoDragActive || _liveContentDragging;
         var contentRect = _liveVideoHostRect;
         // While dragging, the last measured rect is stale and the layout pass was skipped. The
         // content rect is therefore rebuilt as base position plus pan, which keeps the button
         // clear of the moving video.
-        if (_dragging && _liveVideoHaveBasePos && !_liveMediaIsImage && !_liveMediaIsPdf)
+        if (dragging && _liveVideoHaveBasePos && !_liveMediaIsImage && !_liveMediaIsPdf)
             contentRect = new Rect(_liveVideoBasePos.X + _liveContentPan.X, _liveVideoBasePos.Y + _liveContentPan.Y,
                                   LiveMediaHost?.ActualWidth ?? 0, LiveMediaHost?.ActualHeight ?? 0);
         if (!contentRect.IsEmpty && contentRect.Width > 0 && contentRect.Height > 0)

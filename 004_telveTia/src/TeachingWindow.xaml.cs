@@ -656,19 +656,19 @@ public partial class TeachingWindow : Window
         // The vertical cap is the work-area height minus LiveWorkAreaMargin, never below
         // LiveWindowMinHeight. Width is then derived from the capped height by the page aspect and
         // floored at 160.
-        var minHeightFlush = Math.Max(LiveWindowMinHeight, work.Height - LiveWorkAreaMargin);
-        if (h > minHeightFlush)
+        var maxHeight = Math.Max(LiveWindowMinHeight, work.Height - LiveWorkAreaMargin);
+        if (h > maxHeight)
         {
-            h = minHeightFlush;
+            h = maxHeight;
             // 按比例重算 w
             w = h / aspect;
             if (w < 160) w = 160;
         }
         // ⭐ 宽方向超限：Width 上限 = 工作区宽 - 16。
-        var minWidthFlush = work.Width - 16;
-        if (w > minWidthFlush)
+        var maxWidth = work.Width - 16;
+        if (w > maxWidth)
         {
-            w = minWidthFlush;
+            w = maxWidth;
             h = Math.Max(LiveWindowMinHeight, w * aspect);
         }
         return (w, h);
