@@ -85,7 +85,7 @@ public partial class TeachingWindow
             this.EraserBtn.Visibility = visibility;
             // The toolbar is re-fitted at Loaded priority, after the visibility change has gone
             // through layout.
-            this.Dispatcher.BeginInvoke(new System.Action(this.AdaptBottomToolbars), System.Windows.Threading.DispatcherPriority.Loaded, Array.Empty<object>());
+            this.Dispatcher.BeginInvoke(new System.Action(this.AdaptBottomToolbars), System.Windows.Threading.DispatcherPriority.Loaded);
         }
         if (this._floatingEraserPosInited)
         {
@@ -184,7 +184,7 @@ public partial class TeachingWindow
                         // Starts at -π/2 so the first outer point is straight up, then steps π/5
                         // (36°) per vertex; ten vertices alternate outer and inner, so even
                         // indices are tips.
-                        float angle = (float)(-1.5707963267948966 + (double)i * Math.PI / 5.0);
+                        float angle = (float)(-Math.PI / 2 + i * Math.PI / 5);
                         vertices.Add(new Elvavio.Engine.Core.PointF2(centerX + radius * (float)Math.Cos(angle), centerY + radius * (float)Math.Sin(angle)));
                     }
                     break;
@@ -248,7 +248,7 @@ public partial class TeachingWindow
                 SkiaSharp.SKPoint screenPoint = new SkiaSharp.SKPoint((float)position.X, (float)position.Y);
                 // On-canvas annotation buttons are hit-tested in screen coordinates before
                 // annotations, so a button drawn over an annotation takes the click.
-                System.Nullable<Elvavio.Engine.BoardEngine.AnnotationButton> annotationButton = this._engine.HitTestAnnotationButton(screenPoint);
+                Elvavio.Engine.BoardEngine.AnnotationButton? annotationButton = this._engine.HitTestAnnotationButton(screenPoint);
                 if (annotationButton.HasValue)
                 {
                     this.HandleAnnotationButton(annotationButton.Value);
@@ -312,7 +312,7 @@ public partial class TeachingWindow
                 // on release, so one drag of erasing is a single action in the engine.
                 this._engine.BeginAnnotationAction();
                 Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-                System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+                Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
                 // The redraw region covers both the eraser rectangle and whatever the engine
                 // erased, with an 8-unit margin so anti-aliased edges are redrawn too.
                 Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
@@ -321,8 +321,7 @@ public partial class TeachingWindow
             }
             else if (TeachingWindow.IsShapeTool(this._engine.CurrentTool))
             {
-                System.Windows.Input.MouseButton changedButton = e.ChangedButton;
-                if (changedButton == System.Windows.Input.MouseButton.Left)
+                if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
                 {
                     this._drawingShape = true;
                     this._shapeStartWorld = pointerPosition;
@@ -378,7 +377,7 @@ public partial class TeachingWindow
             {
                 this._eraseWorld = pointerPosition;
                 Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-                System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+                Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
                 Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
                 this.InvalidateBgCache(dirty.Inflate(8f));
             }
@@ -554,8 +553,7 @@ public partial class TeachingWindow
             }
             else
             {
-                System.Collections.Generic.List<long> times = activeStroke.Times;
-                lastTick = times[times.Count - 1];
+                lastTick = activeStroke.Times[^1];
             }
             // The timestamp is kept at least 8 ms after the stroke's last point, so stroke times
             // keep rising even when the tick has not moved since the last sample.
@@ -581,7 +579,7 @@ public partial class TeachingWindow
             System.Windows.Input.TabletDevice tabletDevice = stylusDevice.TabletDevice;
             // Only a tablet of type Stylus counts as a pen; touch on a tablet device also raises
             // stylus events and is left to the touch handlers.
-            return ((tabletDevice != null) ? new bool?(tabletDevice.Type == System.Windows.Input.TabletDeviceType.Stylus) : null) ?? false;
+            return tabletDevice?.Type == System.Windows.Input.TabletDeviceType.Stylus;
         }
         catch
         {
@@ -645,7 +643,7 @@ public partial class TeachingWindow
             this._eraseWorld = pointerPosition;
             this._engine.BeginAnnotationAction();
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
             Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
             this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
@@ -692,7 +690,7 @@ public partial class TeachingWindow
         {
             this._eraseWorld = pointerPosition;
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
             Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
             this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
@@ -783,7 +781,7 @@ public partial class TeachingWindow
             this._eraseWorld = pointerPosition;
             this._engine.BeginAnnotationAction();
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
             Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
             this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
@@ -830,7 +828,7 @@ public partial class TeachingWindow
         {
             this._eraseWorld = pointerPosition;
             Elvavio.Engine.Core.Bounds eraseRect = this.GetEraseRect(pointerPosition);
-            System.Nullable<Elvavio.Engine.Core.Bounds> erased = this._engine.EraseAnnotationAtRect(eraseRect);
+            Elvavio.Engine.Core.Bounds? erased = this._engine.EraseAnnotationAtRect(eraseRect);
             Elvavio.Engine.Core.Bounds dirty = (erased.HasValue ? TeachingWindow.UnionBounds(eraseRect, erased.Value) : eraseRect);
             this.InvalidateBgCache(dirty.Inflate(8f));
             this.RefreshCanvas();
@@ -901,7 +899,7 @@ public partial class TeachingWindow
                 // the timer is not already running.
                 if (!this._threeFingerTouches.ContainsKey(id))
                 {
-                    this._threeFingerTouches[id] = new System.ValueTuple<double, double, long>(touchPos.X, touchPos.Y, Environment.TickCount64);
+                    this._threeFingerTouches[id] = (touchPos.X, touchPos.Y, Environment.TickCount64);
                 }
                 if (this._threeFingerTouches.Count >= 3 && !this._threeFingerClearFired && !this._threeFingerHoldTimer.IsEnabled)
                 {
@@ -926,7 +924,7 @@ public partial class TeachingWindow
         }
         long now = Environment.TickCount64;
         System.Collections.Generic.List<int> staleIds = new System.Collections.Generic.List<int>();
-        foreach (System.Collections.Generic.KeyValuePair<int, System.ValueTuple<double, double, long>> touch in this._threeFingerTouches)
+        foreach (System.Collections.Generic.KeyValuePair<int, (double, double, long)> touch in this._threeFingerTouches)
         {
             if (now - touch.Value.Item3 > TeachingWindow.TouchStaleTimeout)
             {
