@@ -24,9 +24,9 @@ public sealed class IconPickerControl : ContentControl
     public void EnsureInitialized()
     {
         if (Content != null) return;
-        var list = new IconInsertDialog();
-        list.CloseBtn.Visibility = Visibility.Collapsed;
-        list.IconSelected += icon => IconSelected?.Invoke(icon);
-        Content = list;
+        var dialog = new IconInsertDialog();
+        dialog.CloseBtn.Visibility = Visibility.Collapsed;
+        dialog.IconSelected += icon => IconSelected?.Invoke(icon);
+        Content = dialog;
     }
 }

@@ -415,9 +415,9 @@ public sealed class OutlinedTextBlock : FrameworkElement
         if (string.IsNullOrEmpty(text)) return;
 
         double baseline = wholeFt.Baseline;
-        double e5 = y + baseline;
+        double baselineY = y + baseline;
         double d = TextEffects.ReflectionDistance;
-        double geomOffset = e5 + d;
+        double geomOffset = baselineY + d;
         // Opacity is clamped to 0–1 before pushing; the matching Pop closes the method after both
         // branches.
         dc.PushOpacity(System.Math.Clamp(TextEffects.ReflectionOpacity, 0f, 1f));
@@ -835,43 +835,43 @@ public sealed class OutlinedTextBlock : FrameworkElement
                     var ft = BuildRunFormattedText(run.Text, run, pixelsPerDip);
                     if (ft is null) continue;
                     // 翻转轴 = (基线 + 字形底部下沉) 中点 + ReflectionDistance
-                    double e5 = baseline - ft.Baseline;
-                    double d2 = ft.Baseline * 0.25;
+                    double glyphTop = baseline - ft.Baseline;
+                    double descentSink = ft.Baseline * 0.25;
                     Brush? reflOutline = run.TextOutlineColor != null ? ToBrush(run.TextOutlineColor.Value) : OutlineColor;
                     double reflOutlineWidth = run.TextOutlineWidth ?? OutlineWidth;
                     // Flip axis is the midpoint between the line baseline and the glyph bottom
                     // (top + ascent + ascent×0.25), shifted down by ReflectionDistance. Example:
-                    // baseline 100, ft.Baseline 16, so e5 = 84, d2 = 4 and the axis is (100 + 84 +
-                    // 16 + 4) / 2 + rd = 102 + rd.
-                    double yFullyMirrored = (baseline + e5 + ft.Baseline + d2) / 2 + rd;
+                    // baseline 100, ft.Baseline 16, so glyphTop = 84, descentSink = 4 and the axis
+                    // is (100 + 84 + 16 + 4) / 2 + rd = 102 + rd.
+                    double yFullyMirrored = (baseline + glyphTop + ft.Baseline + descentSink) / 2 + rd;
                     double spacing = CharacterSpacing;
                     // A run with a positive FontSize gets its own cell width; otherwise the
                     // element's cached cell is used, the same as DrawEmCells.
                     double emWidth = (run is not null && (run.FontSize ?? 0) > 0)
                         ? RunEmCellWidth(run, pixelsPerDip)
                         : EmCellWidth;
-                    double _cx = x;
-                    for (int _ci = 0; _ci < run.Text.Length; _ci++)
+                    double cx = x;
+                    for (int ci = 0; ci < run.Text.Length; ci++)
                     {
-                        int _step = (char.IsHighSurrogate(run.Text[_ci]) && _ci + 1 < run.Text.Length && char.IsLowSurrogate(run.Text[_ci + 1])) ? 2 : 1;
-                        var _cft = BuildRunFormattedText(run.Text.Substring(_ci, _step), run, pixelsPerDip);
-                        if (_cft is null)
+                        int step = (char.IsHighSurrogate(run.Text[ci]) && ci + 1 < run.Text.Length && char.IsLowSurrogate(run.Text[ci + 1])) ? 2 : 1;
+                        var cft = BuildRunFormattedText(run.Text.Substring(ci, step), run, pixelsPerDip);
+                        if (cft is null)
                         {
-                            if (_step == 2) _ci++;
+                            if (step == 2) ci++;
                             continue;
                         }
-                        double _adv = System.Math.Max((_step == 2 ? 1.0 : EmWidthForChar(run.Text[_ci])) * emWidth, _cft.WidthIncludingTrailingWhitespace);
-                        double _co = CenterOffset(_cft, _adv);
-                        dc.PushTransform(new ScaleTransform(1, -1, _cx + _co, yFullyMirrored));
+                        double adv = System.Math.Max((step == 2 ? 1.0 : EmWidthForChar(run.Text[ci])) * emWidth, cft.WidthIncludingTrailingWhitespace);
+                        double co = CenterOffset(cft, adv);
+                        dc.PushTransform(new ScaleTransform(1, -1, cx + co, yFullyMirrored));
                         // The glyph is drawn at its unmirrored top y; the ScaleTransform about
                         // yFullyMirrored mirrors it below the axis.
-                        var _cp = new Point(_cx + _co, e5);
+                        var cp = new Point(cx + co, glyphTop);
                         // 倒影描边轮廓：上下文 ScaleTransform 统一翻转
-                        DrawCharOutline(dc, _cft, _cp, reflOutline, reflOutlineWidth);
-                        dc.DrawText(_cft, _cp);
+                        DrawCharOutline(dc, cft, cp, reflOutline, reflOutlineWidth);
+                        dc.DrawText(cft, cp);
                         dc.Pop();
-                        _cx += _adv + spacing;
-                        if (_step == 2) _ci++;
+                        cx += adv + spacing;
+                        if (step == 2) ci++;
                     }
                     // The reflection advances by MeasureRunBoxWidth plus spacing, while the main
                     // pass advances by the drawn width; when a glyph is wider than its cell the

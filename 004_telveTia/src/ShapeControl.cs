@@ -2479,38 +2479,38 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         {
             StrokeStyleKind.HighSpeedRail => new List<System.Windows.Media.Pen>
             {
-                sk(System.Windows.Media.Brushes.Red, w),
-                sk(System.Windows.Media.Brushes.White, w * 0.65),
-                sk(System.Windows.Media.Brushes.Red, w, new[] { 3.0, 3.0 }),
+                RoundPen(System.Windows.Media.Brushes.Red, w),
+                RoundPen(System.Windows.Media.Brushes.White, w * 0.65),
+                RoundPen(System.Windows.Media.Brushes.Red, w, new[] { 3.0, 3.0 }),
             },
             StrokeStyleKind.NormalRail => new List<System.Windows.Media.Pen>
             {
-                sk(System.Windows.Media.Brushes.Black, w),
-                sk(System.Windows.Media.Brushes.White, w * 0.65),
-                sk(System.Windows.Media.Brushes.Black, w, new[] { 3.0, 3.0 }),
+                RoundPen(System.Windows.Media.Brushes.Black, w),
+                RoundPen(System.Windows.Media.Brushes.White, w * 0.65),
+                RoundPen(System.Windows.Media.Brushes.Black, w, new[] { 3.0, 3.0 }),
             },
             StrokeStyleKind.OutlineColorDash => new List<System.Windows.Media.Pen>
             {
-                sk(mainBrush, w),
-                sk(System.Windows.Media.Brushes.White, w * 0.65),
-                sk(mainBrush, w, new[] { 3.0, 3.0 }),
+                RoundPen(mainBrush, w),
+                RoundPen(System.Windows.Media.Brushes.White, w * 0.65),
+                RoundPen(mainBrush, w, new[] { 3.0, 3.0 }),
             },
             StrokeStyleKind.OutlineWhiteDash => new List<System.Windows.Media.Pen>
             {
-                sk(System.Windows.Media.Brushes.White, w),
-                sk(mainBrush, w * 0.6, new[] { 4.0, 4.0 }),
+                RoundPen(System.Windows.Media.Brushes.White, w),
+                RoundPen(mainBrush, w * 0.6, new[] { 4.0, 4.0 }),
             },
             StrokeStyleKind.OutlineBlackDash => new List<System.Windows.Media.Pen>
             {
-                sk(System.Windows.Media.Brushes.Black, w),
-                sk(System.Windows.Media.Brushes.White, w * 0.8),
-                sk(mainBrush, w * 0.75, new[] { 5.0, 2.0 }),
+                RoundPen(System.Windows.Media.Brushes.Black, w),
+                RoundPen(System.Windows.Media.Brushes.White, w * 0.8),
+                RoundPen(mainBrush, w * 0.75, new[] { 5.0, 2.0 }),
             },
             _ => null,
         };
     }
 
-    internal static System.Windows.Media.Pen sk(System.Windows.Media.Brush brush, double width,
+    internal static System.Windows.Media.Pen RoundPen(System.Windows.Media.Brush brush, double width,
         double[]? dashMultiples = null)
     {
         var p = new System.Windows.Media.Pen(brush, width)
