@@ -240,7 +240,7 @@ public partial class MindMapDialog : UserControl
             busPath.MoveTo(childMinX, childRects.First(rr => Math.Abs(rr.MidX - childMinX) < 0.5f).Top);
             busPath.LineTo(childMinX, busY + r);
             if (r > 0)
-                busPath.CubicTo(childMinX, busY + r * 0.44770002f, childMinX + r * 0.44770002f, busY, childMinX + r, busY);
+                busPath.CubicTo(childMinX, busY + r * (1f - 0.5523f), childMinX + r * (1f - 0.5523f), busY, childMinX + r, busY);
             else
                 busPath.LineTo(childMinX, busY);
         }
@@ -253,7 +253,7 @@ public partial class MindMapDialog : UserControl
         if (firstRightMatches)
         {
             if (r > 0)
-                busPath.CubicTo(childMaxX - r + r * 0.44770002f, busY, childMaxX, busY + r * 0.44770002f, childMaxX, busY + r);
+                busPath.CubicTo(childMaxX - r + r * (1f - 0.5523f), busY, childMaxX, busY + r * (1f - 0.5523f), childMaxX, busY + r);
             else
                 busPath.LineTo(childMaxX, busY);
             busPath.LineTo(childMaxX, childRects.First(rr => Math.Abs(rr.MidX - childMaxX) < 0.5f).Top);
