@@ -1,5 +1,5 @@
 // Stand-in servers for telveTia, not the real services. One HttpListener on 127.0.0.1 answers the
-// calls the client makes (004_telveTia/src: QrLoginService, VipService, EntitlementService,
+// calls the client makes (telveTia/src: QrLoginService, VipService, EntitlementService,
 // UpdateService, AppConfig's probes and user centre), written from those calls:
 // - sign-in: QR code (a PNG rendered here) with an event key; "waiting" until Scan confirms it, as a
 //   phone would; every user is a non-member (vip 0);
