@@ -445,7 +445,11 @@ public sealed partial class BoardRenderer
             StrokeStyleKind.OutlineBlackDash => new[] { 5f, 2f },
             _ => null,
         };
-        if (multiples == null) return null;
+        return multiples == null ? null : Dash(multiples, layerWidth);
+    }
+
+    private static SKPathEffect Dash(float[] multiples, float layerWidth)
+    {
         var intervals = new float[multiples.Length];
         for (int i = 0; i < multiples.Length; i++)
             intervals[i] = multiples[i] * layerWidth;
@@ -460,14 +464,6 @@ public sealed partial class BoardRenderer
 
     private static List<SKPaint> BuildBorderStrokeLayers(ShapeElement shape, float scale)
     {
-        SKPathEffect Dash(float[] multiples, float layerWidth)
-        {
-            var intervals = new float[multiples.Length];
-            for (int i = 0; i < multiples.Length; i++)
-                intervals[i] = multiples[i] * layerWidth;
-            return SKPathEffect.CreateDash(intervals, 0f);
-        }
-
         // 虚线层用平头端点，实线层用圆头（同 BuildBorderStrokeUnderlay）。
         SKPaint Stroke(float width, SKColor color, SKPathEffect? effect) => new SKPaint
         {
