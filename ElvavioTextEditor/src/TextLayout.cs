@@ -386,7 +386,7 @@ public static class TextLayout
 
         var target = layout.Lines[idx];
         // The in-line slot is mapped back to its UTF-16 offset before being added to StartIndex.
-        return target.StartIndex + OffsetOfSlot(target, HitTestInLine(target, p.X));
+        return HitTestInLineByX(target, p.X);
     }
 
     static int OffsetOfSlot(LayoutLine l, int slot) => slot < l.SlotStarts.Length ? l.SlotStarts[slot] : slot;
