@@ -79,6 +79,9 @@ public sealed class RichTextEditAdapter
 
     public string ReadText(RichTextBox box) => GetPlainText(box);
 
+    /// <summary>去掉末尾的一个段落分隔（"\r\n"、"\n" 或 "\r"），其余换行保留。</summary>
+    public static string TrimParagraphBreak(string s) => s.EndsWith("\r\n", StringComparison.Ordinal) ? s[..^2] : s.EndsWith('\n') || s.EndsWith('\r') ? s[..^1] : s;
+
     /// <summary>当前选区（规范纯文本坐标）：(SelectionStart, SelectionLength)。</summary>
     public (int Start, int Length) GetSelection(RichTextBox box)
     {
@@ -90,8 +93,7 @@ public sealed class RichTextEditAdapter
         int start = WpfLengthToPlainLength(begin);
         // Strip a trailing paragraph break so that a selection running to the end of a paragraph
         // does not count that terminator as a selected character.
-        string selTrim = sel.EndsWith("\r\n", StringComparison.Ordinal) ? sel[..^2] : (sel.Length > 0 && (sel[^1] == '\n' || sel[^1] == '\r')) ? sel[..^1] : sel;
-        int length = WpfLengthToPlainLength(selTrim);
+        int length = WpfLengthToPlainLength(TrimParagraphBreak(sel));
         ClampSelection(GetPlainText(box), ref start, ref length);
         return (start, length);
     }

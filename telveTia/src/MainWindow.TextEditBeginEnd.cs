@@ -388,7 +388,7 @@ public partial class MainWindow : WpfWindow
         var range = new WpfTextRange(sel.Start, sel.End);
         // A selection reaching the end of a paragraph brings along its line break; trimming that
         // one break stops it from counting toward the styled length.
-        var selectedText = TrimParagraphBreak(range.Text);
+        var selectedText = RichTextEditAdapter.TrimParagraphBreak(range.Text);
         // Clicking a style button can collapse the RichTextBox selection; the range saved by
         // RestoreEditingSelection is used to recover it.
         if (string.IsNullOrEmpty(selectedText))
@@ -400,7 +400,7 @@ public partial class MainWindow : WpfWindow
             var startPtr = GetTextPointerAt(box, selStart);
             var endPtr = GetTextPointerAt(box, selStart + selLen);
             range = new WpfTextRange(startPtr, endPtr);
-            selectedText = TrimParagraphBreak(range.Text);
+            selectedText = RichTextEditAdapter.TrimParagraphBreak(range.Text);
         }
 
         if (string.IsNullOrEmpty(selectedText)) return false;
@@ -433,8 +433,6 @@ public partial class MainWindow : WpfWindow
             _applyingStyleToSelection = false;
         }
     }
-
-    private static string TrimParagraphBreak(string s) => s.EndsWith("\r\n", StringComparison.Ordinal) ? s[..^2] : s.EndsWith('\n') || s.EndsWith('\r') ? s[..^1] : s;
 
     /// <summary>
     /// 将 ColorRgba 转为 0xAARRGGBB 整数颜色。
