@@ -11,7 +11,12 @@ using EditorRun = Elvavio.TextEditor.TextRun;
 
 namespace telveTia.Tests.Engine;
 
+/// <summary>BoardRenderer's editing overrides are static and entering teaching mode clears them, so these tests run alone.</summary>
+[CollectionDefinition("renderer statics", DisableParallelization = true)]
+public sealed class RendererStaticsCollection { }
+
 /// <summary>The engine's rendering job: a page with text, shapes, tables and mind maps drawn to a bitmap.</summary>
+[Collection("renderer statics")]
 public class RenderingTests
 {
     private const int Size = 1000;
