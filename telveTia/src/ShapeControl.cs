@@ -1436,8 +1436,8 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         // normalised there.
         if (len < 1) return;
         double ux = dx / len, uy = dy / len;
-        double size = 12.0 * ScaleOf2(from, to);
-        double halfW = 6.0 * ScaleOf2(from, to);
+        double size = 12.0 * ArrowheadScale(from, to);
+        double halfW = 6.0 * ArrowheadScale(from, to);
 
         // The point named tip is the base centre, 12 px back from the endpoint. The head's wings
         // spread 6 px either side of it.
@@ -1944,7 +1944,7 @@ public sealed class ShapeControl : System.Windows.FrameworkElement
         return new Point((world.X - b.Left) * sw, (world.Y - b.Top) * sh);
     }
 
-    private static double ScaleOf2(Point a, Point b)
+    private static double ArrowheadScale(Point a, Point b)
     {
         return 1; // fixed size arrowheads; stroke thickness scales separately
     }
