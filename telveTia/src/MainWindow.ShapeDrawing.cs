@@ -255,18 +255,18 @@ public partial class MainWindow : Window
                         // second loop starts at -π/2, so the two halves join into one closed
                         // outline with no duplicate end points.
                         double angle = System.Math.PI / 2 + i * System.Math.PI / seg;
-                        // Right half: when the box is wider than tall, the centre shifts right by
+                        // Left half: when the box is wider than tall, the centre shifts left by
                         // rx - min(rx, ry), so the end cap keeps radius min(rx, ry) and the
                         // straight sides stretch. Example: a 100x40 box gives rx=50, ry=20, cap
-                        // radius 20, cap centre 30 right of cx.
-                        double x = cx + (rx - System.Math.Min(rx, ry)) + System.Math.Min(rx, ry) * System.Math.Cos(angle);
+                        // radius 20, cap centre 30 left of cx.
+                        double x = cx - (rx - System.Math.Min(rx, ry)) + System.Math.Min(rx, ry) * System.Math.Cos(angle);
                         double y = cy + System.Math.Min(rx, ry) * System.Math.Sin(angle);
                         points.Add(new PointF2((float)x, (float)y));
                     }
                     for (int i = 0; i < seg; i++)
                     {
                         double angle = -System.Math.PI / 2 + i * System.Math.PI / seg;
-                        double x = cx - (rx - System.Math.Min(rx, ry)) + System.Math.Min(rx, ry) * System.Math.Cos(angle);
+                        double x = cx + (rx - System.Math.Min(rx, ry)) + System.Math.Min(rx, ry) * System.Math.Cos(angle);
                         double y = cy + System.Math.Min(rx, ry) * System.Math.Sin(angle);
                         points.Add(new PointF2((float)x, (float)y));
                     }

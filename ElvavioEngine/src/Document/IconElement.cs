@@ -251,19 +251,19 @@ namespace Elvavio.Engine.Document
                 case ShapeKind.FlowTerminator:
                 {
                     // The caps have the radius of half the shorter side; the two loops give 16
-                    // samples each for the right and left half circles, which are joined by
+                    // samples each for the left and right half circles, which are joined by
                     // straight edges.
                     float r = Math.Min(width, height) / 2f;
                     int seg = 16;
                     for (int i = 0; i < seg; i++)
                     {
                         double angle = Math.PI / 2 + i * Math.PI / seg;
-                        verts.Add(new PointF2(cx + (width / 2 - r) + r * (float)Math.Cos(angle), cy + r * (float)Math.Sin(angle)));
+                        verts.Add(new PointF2(cx - (width / 2 - r) + r * (float)Math.Cos(angle), cy + r * (float)Math.Sin(angle)));
                     }
                     for (int i = 0; i < seg; i++)
                     {
                         double angle = -Math.PI / 2 + i * Math.PI / seg;
-                        verts.Add(new PointF2(cx - (width / 2 - r) + r * (float)Math.Cos(angle), cy + r * (float)Math.Sin(angle)));
+                        verts.Add(new PointF2(cx + (width / 2 - r) + r * (float)Math.Cos(angle), cy + r * (float)Math.Sin(angle)));
                     }
                     break;
                 }

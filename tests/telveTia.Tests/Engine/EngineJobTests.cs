@@ -300,6 +300,10 @@ public class EngineJobTests
         Assert.Contains(store.QueryIcons(seeded.Categories[0], "", "material"), i => i.Id == seeded.Id);
         Assert.Contains("基础", store.GetCategories());
         Assert.All(store.QueryIcons("基础", "", "builtin"), i => Assert.Contains("基础", i.Categories));
+        // A terminator's outline in a wide box reaches both side edges with its round caps.
+        var terminator = IconElement.BuildVectorVertices(ShapeKind.FlowTerminator, new Bounds(0, 0, 200, 50));
+        Assert.Equal(0, terminator.Min(p => p.X), 3);
+        Assert.Equal(200, terminator.Max(p => p.X), 3);
 
         var engine = NewEngine();
         var bounds = new Bounds(100, 100, 300, 300);
