@@ -735,6 +735,12 @@ public sealed partial class MpvPlayer : IDisposable
                         }
                         break;
                     case MpvInterop.MPV_EVENT_PROPERTY_CHANGE:
+                        // With keep-open=yes mpv sends no end-file at the natural end; it pauses
+                        // and sets eof-reached instead.
+                        if (ev->reply_userdata == ObsEofReached && GetPropertyString("eof-reached") == "yes")
+                        {
+                            PlaybackEnded?.Invoke(this, EventArgs.Empty);
+                        }
                         StateUpdated?.Invoke();
                         break;
                     case MpvInterop.MPV_EVENT_LOG_MESSAGE:

@@ -65,6 +65,12 @@ public class MpvPlayerTests
             Assert.True(WaitUntil(() => player.GetPropertyDouble("time-pos") > 0.3));
             Assert.Equal("no", player.GetPropertyString("pause"));
             Assert.InRange(player.GetPropertyDouble("time-pos"), 0.3, 2.0);
+
+            // With looping off, playing on to the end raises PlaybackEnded.
+            var ended = false;
+            player.PlaybackEnded += (_, _) => ended = true;
+            player.SetLoop(false);
+            Assert.True(WaitUntil(() => ended));
         }
         finally
         {
