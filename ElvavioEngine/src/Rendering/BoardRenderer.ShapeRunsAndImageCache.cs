@@ -768,8 +768,16 @@ public sealed partial class BoardRenderer
                 ImgTrace.Record(ShortId(image.Id), "★未绘制★ bitmap=null");
                 return;
             }
+            // A cached bitmap is drawn under the cache gate, read again there, so a background
+            // decode cannot evict or replace (and dispose) it before or while it is drawn.
             if (borrowed)
-                DrawImageCore(ctx, image, bitmap, false);
+            {
+                lock (_elementImageCacheGate)
+                {
+                    if (_elementImageCache.TryGetValue(image.Source!, out var held) && held != null)
+                        DrawImageCore(ctx, image, held, false);
+                }
+            }
             else
             {
                 using (bitmap)
