@@ -44,10 +44,9 @@ public partial class MainWindow
             ItalicBtn.Background = BrushesFor(shape.TextItalic);       ItalicBtn.Foreground = shape.TextItalic ? Brushes.White : (Brush)new SolidColorBrush(Color.FromRgb(55, 65, 81));
             SelectFontFamilyCombo(shape.TextFontFamily);
             // The char spacing combo is rebuilt before it is synced, so the value picked from the
-            // shape has an entry to select. This method fills ShapeTextCharSpacingCombo, the same
-            // combo the closed-shape panel uses.
-            InitCharSpacingCombo(ShapeTextCharSpacingCombo, true);
-            SyncCharSpacingCombo(ShapeTextCharSpacingCombo, shape.CharacterSpacing);
+            // shape has an entry to select.
+            InitCharSpacingCombo(TextCharSpacingCombo, isShape: false);
+            SyncCharSpacingCombo(TextCharSpacingCombo, shape.CharacterSpacing);
             TextParaBeforeSlider.Value = shape.ParagraphSpacingBefore;
             TextParaBeforeValue.Text = $"{shape.ParagraphSpacingBefore:0.#} 磅";
             TextParaAfterSlider.Value = shape.ParagraphSpacingAfter;
