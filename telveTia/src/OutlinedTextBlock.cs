@@ -406,7 +406,7 @@ public sealed class OutlinedTextBlock : FrameworkElement
     }
 
     /// <summary>
-    /// 倒影文本渲染（无 Runs 路径）：按倒影透明度绘制上下翻转的文本；逐字（spacing≠0）模式逐字镜像。
+    /// 倒影文本渲染（无 Runs 路径）：按倒影透明度逐行逐字绘制上下翻转的文本。
     /// </summary>
     private void DrawTextReflection(DrawingContext dc, string text, double x, double y, double spacing, Typeface typeface, FormattedText wholeFt,
         Brush? outlineColor, double outlineWidth)
@@ -415,58 +415,21 @@ public sealed class OutlinedTextBlock : FrameworkElement
         if (string.IsNullOrEmpty(text)) return;
 
         double baseline = wholeFt.Baseline;
-        double baselineY = y + baseline;
         double d = TextEffects.ReflectionDistance;
-        double geomOffset = baselineY + d;
-        // Opacity is clamped to 0–1 before pushing; the matching Pop closes the method after both
-        // branches.
+        // Opacity is clamped to 0–1 before pushing; the matching Pop closes the method.
         dc.PushOpacity(System.Math.Clamp(TextEffects.ReflectionOpacity, 0f, 1f));
-        // With near-zero spacing the whole FormattedText is mirrored at once; otherwise each glyph
-        // is mirrored at the same positions DrawEmCells uses, so the reflection lines up with the
-        // cells.
-        if (System.Math.Abs(spacing) < 0.01)
+        // Each line is mirrored about its own baseline + ReflectionDistance, drawn with the same
+        // em cells, line step and line start DrawEmText uses, so the reflection lines up with the
+        // text.
+        double lineStep = LineHeight > 0 ? LineHeight : FontSize * 1.2;
+        string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+        for (int li = 0; li < lines.Length; li++)
         {
-            // Flips about the horizontal line at y = baseline + ReflectionDistance, so the
-            // reflection starts just under the text baseline.
-            dc.PushTransform(new ScaleTransform(1, -1, x, geomOffset));
-            // The text is drawn at its unmirrored origin; under the flip, y' = 2·axis − y, so it
-            // lands below the axis.
-            var p = new Point(x, y);
-            // 倒影描边轮廓：翻转经上下文 ScaleTransform
-            DrawCharOutline(dc, wholeFt, p, outlineColor, outlineWidth);
-            dc.DrawText(wholeFt, p);
+            if (lines[li].Length == 0) continue;
+            double rowY = y + li * lineStep;
+            dc.PushTransform(new ScaleTransform(1, -1, x, rowY + baseline + d));
+            DrawEmCells(dc, lines[li], LineStartX(lines[li], x, spacing), rowY, typeface, spacing, outlineColor, outlineWidth);
             dc.Pop();
-        }
-        else
-        {
-            // 逐字镜像（逐字渲染时）
-            double cx = x;
-            for (int ci = 0; ci < text.Length; ci++)
-            {
-                // A high surrogate followed by a low surrogate is measured and drawn as one glyph;
-                // a lone surrogate is handled as a single char.
-                int step2 = (char.IsHighSurrogate(text[ci]) && ci + 1 < text.Length && char.IsLowSurrogate(text[ci + 1])) ? 2 : 1;
-                var cft = BuildCharFormattedText(text.Substring(ci, step2), typeface);
-                if (cft is null)
-                {
-                    // When the glyph is skipped, the second half of a pair must still be consumed
-                    // so the low surrogate is not drawn alone.
-                    if (step2 == 2) ci++;
-                    continue;
-                }
-                // A surrogate pair takes one full cell (or its real width if wider); other
-                // characters go through AdvanceFor, which uses the em ratio of that character.
-                double adv = (step2 == 2) ? System.Math.Max(EmCellWidth, cft.WidthIncludingTrailingWhitespace) : AdvanceFor(text[ci].ToString(), 1, cft);
-                double co = CenterOffset(cft, adv);
-                dc.PushTransform(new ScaleTransform(1, -1, cx + co, geomOffset));
-                var cp = new Point(cx + co, y);
-                // 倒影描边轮廓（逐字镜像分支）：上下文 ScaleTransform 统一翻转
-                DrawCharOutline(dc, cft, cp, outlineColor, outlineWidth);
-                dc.DrawText(cft, cp);
-                dc.Pop();
-                cx += adv + spacing;
-                if (step2 == 2) ci++;
-            }
         }
         dc.Pop();
     }
@@ -793,8 +756,8 @@ public sealed class OutlinedTextBlock : FrameworkElement
                 Brush? runOutline = run.TextOutlineColor != null ? ToBrush(run.TextOutlineColor.Value) : OutlineColor;
                 double runOutlineWidth = run.TextOutlineWidth ?? OutlineWidth;
                 // The return value is the run's drawn width, so x advances by glyph steps only; no
-                // character spacing is added between consecutive runs here, unlike the reflection
-                // pass, which adds spacing after each run.
+                // character spacing is added between consecutive runs, here or in the reflection
+                // pass.
                 x += DrawEmCells(dc, run.Text, x, y, run, pixelsPerDip, charSpacing, runOutline, runOutlineWidth);
             }
         }
@@ -873,10 +836,9 @@ public sealed class OutlinedTextBlock : FrameworkElement
                         cx += adv + spacing;
                         if (step == 2) ci++;
                     }
-                    // The reflection advances by MeasureRunBoxWidth plus spacing, while the main
-                    // pass advances by the drawn width; when a glyph is wider than its cell the
-                    // two can drift apart.
-                    x += MeasureRunBoxWidth(run.Text, run, spacing, pixelsPerDip) + spacing;
+                    // Like the main pass, the next run starts at the drawn width, without the
+                    // spacing after the last glyph.
+                    x = cx - spacing;
                 }
             }
             dc.Pop();
