@@ -418,19 +418,9 @@ public sealed class OutlinedTextBlock : FrameworkElement
         double d = TextEffects.ReflectionDistance;
         // Opacity is clamped to 0–1 before pushing; the matching Pop closes the method.
         dc.PushOpacity(System.Math.Clamp(TextEffects.ReflectionOpacity, 0f, 1f));
-        // Each line is mirrored about its own baseline + ReflectionDistance, drawn with the same
-        // em cells, line step and line start DrawEmText uses, so the reflection lines up with the
-        // text.
-        double lineStep = LineHeight > 0 ? LineHeight : FontSize * 1.2;
-        string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-        for (int li = 0; li < lines.Length; li++)
-        {
-            if (lines[li].Length == 0) continue;
-            double rowY = y + li * lineStep;
-            dc.PushTransform(new ScaleTransform(1, -1, x, rowY + baseline + d));
-            DrawEmCells(dc, lines[li], LineStartX(lines[li], x, spacing), rowY, typeface, spacing, outlineColor, outlineWidth);
-            dc.Pop();
-        }
+        // Each line is mirrored about its own baseline + ReflectionDistance, laid out by DrawEmText
+        // as the text is, so the reflection lines up with the text.
+        DrawEmText(dc, text, x, y, spacing, typeface, outlineColor, outlineWidth, baseline + d);
         dc.Pop();
     }
 
@@ -451,9 +441,12 @@ public sealed class OutlinedTextBlock : FrameworkElement
         return ft;
     }
 
-    /// <summary>按逻辑行逐字绘制文本；各行起始 x 经 LineStartX 对齐，行距为 LineHeight（≤0 时按字号×1.2）。</summary>
+    /// <summary>
+    /// 按逻辑行逐字绘制文本；各行起始 x 经 LineStartX 对齐，行距为 LineHeight（≤0 时按字号×1.2）。
+    /// 给出 <paramref name="mirrorAxis"/> 时，各行以「行顶 + mirrorAxis」为轴上下翻转（倒影）。
+    /// </summary>
     private void DrawEmText(DrawingContext dc, string text, double x, double y, double spacing, Typeface typeface,
-        Brush? outlineColor, double outlineWidth)
+        Brush? outlineColor, double outlineWidth, double? mirrorAxis = null)
     {
         if (string.IsNullOrEmpty(text)) return;
         // This path treats any positive LineHeight as set and falls back to FontSize×1.2; NaN
@@ -470,7 +463,9 @@ public sealed class OutlinedTextBlock : FrameworkElement
             if (renderLine.Length == 0) continue;
             double rowY = y + li * lineStep;
             double lineX = LineStartX(renderLine, x, spacing);
+            if (mirrorAxis is double axis) dc.PushTransform(new ScaleTransform(1, -1, lineX, rowY + axis));
             DrawEmCells(dc, renderLine, lineX, rowY, typeface, spacing, outlineColor, outlineWidth);
+            if (mirrorAxis is not null) dc.Pop();
         }
     }
 
